@@ -1,0 +1,64 @@
+using System;
+using System.ServiceModel;
+using System.Threading.Tasks;
+using Castle.DynamicProxy;
+
+namespace Foundation.Rpc.Client.Internal.Interception
+{
+    /// <summary>
+    /// Maps WCF failures of async service calls to this library's exceptions, keeping the original
+    /// as the inner exception.
+    /// </summary>
+    internal sealed class ServiceManagementCommunicationErrorAsyncInterceptor : AsyncInterceptorBase
+    {
+        /// <inheritdoc />
+        protected override async Task InterceptAsync(IInvocation invocation, Func<IInvocation, Task> proceed)
+        {
+            try
+            {
+                await proceed(invocation).ConfigureAwait(false);
+            }
+            catch (FaultException faultException)
+            {
+                throw new ServiceFaultException(faultException.Message, faultException);
+            }
+            catch (CommunicationException communicationException)
+            {
+                throw new ServiceUnavailableException(communicationException.Message, communicationException);
+            }
+            catch (TimeoutException timeoutException)
+            {
+                throw new ServiceUnavailableException(timeoutException.Message, timeoutException);
+            }
+            catch (ObjectDisposedException disposedException)
+            {
+                throw new ServiceUnavailableException(disposedException.Message, disposedException);
+            }
+        }
+
+        /// <inheritdoc />
+        protected override async Task<TResult> InterceptAsync<TResult>(IInvocation invocation, Func<IInvocation, Task<TResult>> proceed)
+        {
+            try
+            {
+                return await proceed(invocation).ConfigureAwait(false);
+            }
+            catch (FaultException faultException)
+            {
+                throw new ServiceFaultException(faultException.Message, faultException);
+            }
+            catch (CommunicationException communicationException)
+            {
+                throw new ServiceUnavailableException(communicationException.Message, communicationException);
+            }
+            catch (TimeoutException timeoutException)
+            {
+                throw new ServiceUnavailableException(timeoutException.Message, timeoutException);
+            }
+            catch (ObjectDisposedException disposedException)
+            {
+                throw new ServiceUnavailableException(disposedException.Message, disposedException);
+            }
+        }
+    }
+}

@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Foundation.Annotations;
+using Foundation.Common;
+using Foundation.Common.Data;
+using Foundation.Common.Diagnostics;
+using Foundation.Composition;
+using Foundation.Composition.Annotations;
+using Foundation.Common.Threading;
+using Foundation.Common.Vpn;
+using static Foundation.Common.Extensions.FormatExtensions;
+using static Foundation.Common.Extensions.KeyValuePairExtensions;
+
+namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
+{
+    /// <summary>
+    /// Collects failed section queries per location and replays them when traffic becomes diverted;
+    /// turning diversion off cancels a running replay.
+    /// </summary>
+    internal sealed class DiscoveryScheduler : IServiceControls, IDisposable, IDiscoveryScheduler
+    {
+        private static readonly NLog.ILogger Logger = NLog.LogManager.GetCurrentClassLogger();
+        private readonly ConcurrentDictionary<VpnLocation, IImmutableSet<SectionMetadata>> _scheduled;
+        private readonly ReaderWriterLockSlim _cancellationLock;
+        private readonly IValueChangedProvider<Common.Bool> _isTrafficDivertedChangedProvider;
+        private CancellationTokenSource _cancellation;
+        private IServiceRegistry _serviceRegistry;
+
+        public DiscoveryScheduler(IValueProviderCatalog valueProviderCatalog)
+        {
+            Check.NotNull(valueProviderCatalog, nameof(valueProviderCatalog));
+            _cancellationLock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
+            _scheduled = new ConcurrentDictionary<VpnLocation, IImmutableSet<SectionMetadata>>();
+            _isTrafficDivertedChangedProvider = valueProviderCatalog.Get<Common.Bool>("IsTrafficDiverted").WithChangeNotification();
+        }
+
+        internal IServiceRegistry ServiceRegistry
+        {
+            get => _serviceRegistry;
+            [Externally]
+            set => _serviceRegistry = value;
+        }
+
+        private CancellationToken CancellationToken
+        {
+            get
+            {
+                _cancellationLock.EnterReadLock();
+                try
+                {
+                    // Read under the lock so a token is never taken from a source Cancel is
+                    // replacing.
+                    return _cancellation.Token;
+                }
+                finally
+                {
+                    _cancellationLock.ExitReadLock();
+                }
+            }
+        }
+
+        public void Initialize()
+        {
+            _cancellation = new CancellationTokenSource();
+            _isTrafficDivertedChangedProvider.ValueChanged += HandleIsTrafficDivertedChanged;
+        }
+
+        public void Schedule(VpnLocation virtualLocation, IReadOnlyCollection<SectionMetadata> items)
+        {
+            #region Precoditions
+
+            Check.NotNull(virtualLocation, nameof(virtualLocation));
+            Check.NotNull(items, nameof(items));
+
+            #endregion
+
+
+            var itemsClone = items.ToImmutableHashSet(SectionMetadata.KeyComparer);
+
+            // Repeated schedules for one location merge by section key into one pending set.
+            var scheduled = _scheduled.AddOrUpdate(virtualLocation, itemsClone, (location, set) => set.Union(itemsClone));
+
+            if (Logger.IsTraceEnabled) Logger.Debug(CultureInfo.InvariantCulture, "Querying {0} sections for '{1}' scheduled.", scheduled.Select(x => x.Key).Format('\''), virtualLocation);
+        }
+
+        public void Dispose()
+        {
+            _isTrafficDivertedChangedProvider.ValueChanged -= HandleIsTrafficDivertedChanged;
+            Cancel(true);
+            _cancellationLock.Dispose();
+        }
+
+        private async Task Execute(CancellationToken token)
+        {
+            Logger.Trace("Execute querying jobs.");
+            await ContextEx.SwitchToThreadPool();
+
+            // Resolves the registered discovery source, so the replay can go through the caching
+            // layer and refresh the cache.
+            var discoverySource = _serviceRegistry.GetInstance<IServiceDiscoverySource>();
+            using (var enumerator = _scheduled.GetEnumerator())
+            {
+                while (enumerator.MoveNext() && token.CanBeCanceled)
+                {
+                    var (location, set) = enumerator.Current;
+
+                    try
+                    {
+                        await discoverySource.QuerySections(location, set, token);
+                        // A location is removed only after its query succeeds; failures stay
+                        // queued for the next diversion.
+                        _scheduled.TryRemove(location, out set);
+                    }
+                    catch (OperationCanceledException exception) when (exception.CancellationToken == token)
+                    {
+                        Logger.Trace("Querying jobs canceled.");
+                        return;
+                    }
+                }
+            }
+        }
+
+        private async void HandleIsTrafficDivertedChanged(object sender, ValueEventArgs<Common.Bool> args)
+        {
+            if (!args.Value)
+            {
+                Cancel();
+                return;
+            }
+
+            await ContextEx.SwitchToThreadPool();
+
+            var cancellationToken = CancellationToken;
+            try
+            {
+                // Runs with a token taken at this moment; a later Cancel signals it and installs a
+                // new source for the next run.
+                await Task.Run(async () => await Execute(cancellationToken), cancellationToken);
+            }
+            catch (OperationCanceledException exception) when (exception.CancellationToken == cancellationToken)
+            {
+                Logger.Trace("Querying jobs canceled.");
+            }
+            catch (ServiceDiscoveryException exception)
+            {
+                Logger.Error(exception, "{0}: Failed to execute discovery scheduler.", nameof(HandleIsTrafficDivertedChanged));
+            }
+            catch (Exception exception)
+            {
+                ExceptionPolicy.ReportException(exception);
+                throw;
+            }
+        }
+
+        private void Cancel(bool disposing = false)
+        {
+            _cancellationLock.EnterUpgradeableReadLock();
+            try
+            {
+                _cancellation.Cancel();
+                if (disposing)
+                {
+                    // On dispose the source is not replaced, so later reads of CancellationToken
+                    // would see a disposed source.
+                    _cancellation.Dispose();
+                    return;
+                }
+
+                // The upgradeable lock lets readers continue during Cancel() and excludes them
+                // only while the source is swapped.
+                _cancellationLock.EnterWriteLock();
+                try
+                {
+                    _cancellation = new CancellationTokenSource();
+                }
+                finally
+                {
+                    _cancellationLock.ExitWriteLock();
+                }
+            }
+            finally
+            {
+                _cancellationLock.ExitUpgradeableReadLock();
+            }
+        }
+    }
+}

@@ -1,0 +1,169 @@
+using System;
+using System.Linq;
+using System.ServiceModel;
+using System.Threading.Tasks;
+using Foundation.Analytics;
+using Foundation.Analytics.GA.Parameters;
+using Foundation.Backend;
+using Foundation.Backend.Api;
+using Foundation.Common;
+using Foundation.Common.Activation;
+using Foundation.Common.Analytics;
+using Foundation.Common.Data;
+using Foundation.Common.Data.Persistence;
+using Foundation.Common.Data.Persistence.Registry;
+using Foundation.Common.Diagnostics;
+using Foundation.Common.Events;
+using Foundation.Common.Extensions;
+using Foundation.Common.Rpc;
+using Foundation.Common.Rpc.Data;
+using Foundation.Common.Rpc.Subscription;
+using Foundation.Common.Rpc.Subscription.Catalog;
+using Foundation.Common.Rpc.Subscription.Identification;
+using Foundation.Common.Type;
+using Foundation.Common.Vpn;
+using Foundation.Composition;
+using Foundation.ImportExport;
+using Foundation.NativeCrashReport;
+using Foundation.Networking;
+using Foundation.Networking.NetAdapters;
+using Foundation.NotificationChannel;
+using Foundation.Premium;
+using Foundation.Premium.Ipm;
+using Foundation.ProductPlatform;
+using Foundation.ProductPlatform.Purchases;
+using Foundation.ReferralPrograms.Referrals;
+using Foundation.Rpc.WinService;
+using Foundation.Sdk;
+using Foundation.Sdk.AppProtection;
+using Foundation.Sdk.Features;
+using Foundation.Sdk.Features.Toggling;
+using Foundation.ServiceDiscovery;
+using Foundation.Shell;
+using Foundation.Tracking;
+using Foundation.TrustedWifi;
+using Foundation.Update;
+using Foundation.Vpn;
+using Foundation.Vpn.BandwidthLimit;
+using Foundation.Vpn.FamilyVpn;
+using Foundation.Vpn.Firewall;
+using Foundation.Vpn.Firewall.Permissions;
+using Foundation.Vpn.Hydra;
+using Foundation.Windows;
+using Calnoren.Common;
+using Calnoren.Common.Ipc;
+using Calnoren.Common.Rpc;
+using Calnoren.Common.Rpc.Channels;
+using Calnoren.Common.Rpc.FeatureRestriction;
+using Calnoren.Common.Rpc.Promotions;
+using Calnoren.Common.Rpc.Support;
+using Calnoren.Common.Rpc.Tracking;
+using Calnoren.Common.Rpc.Wifi;
+using Calnoren.Common.Wcf;
+using Calnoren.Service.Access;
+using Calnoren.Service.Activation;
+using Calnoren.Service.Activation.Exporting;
+using Calnoren.Service.Application;
+using Calnoren.Service.Application.DataContainers;
+using Calnoren.Service.Application.DataUpgrade;
+using Calnoren.Service.Application.Features;
+using Calnoren.Service.Application.Startup;
+using Calnoren.Service.Backend;
+using Calnoren.Service.BroadbandQuota.Settings;
+using Calnoren.Service.Business;
+using Calnoren.Service.Business.LicenseType;
+using Calnoren.Service.Business.Messaging;
+using Calnoren.Service.Business.OwnerIpm;
+using Calnoren.Service.Common;
+using Calnoren.Service.Common.FeatureToggles;
+using Calnoren.Service.Common.FrostWall;
+using Calnoren.Service.Common.LicenseService;
+using Calnoren.Service.Common.Locator;
+using Calnoren.Service.Common.LogCollection;
+using Calnoren.Service.Common.Privacy;
+using Calnoren.Service.Common.Settings;
+using Calnoren.Service.Crashes;
+using Calnoren.Service.Crashes.DmpSubmission;
+using Calnoren.Service.DataAccess;
+using Calnoren.Service.DataAccess.Settings;
+using Calnoren.Service.DataAccess.Settings.Ab;
+using Calnoren.Service.Errors;
+using Calnoren.Service.Features;
+using Calnoren.Service.Firewall;
+using Calnoren.Service.FrostWall.Intrusions;
+using Calnoren.Service.FrostWall.Restrictions;
+using Calnoren.Service.FrostWall.Settings;
+using Calnoren.Service.FrostWall.Settings.Virustotal;
+using Calnoren.Service.Management;
+using Calnoren.Service.Promotions;
+using Calnoren.Service.Proxy;
+using Calnoren.Service.Scp;
+using Calnoren.Service.Subscriptions;
+using Calnoren.Service.Subscriptions.PackageIdShim;
+using Calnoren.Service.Support;
+using Calnoren.Service.System;
+using Calnoren.Service.Vpn.Hydra;
+
+namespace Calnoren.Service.Application
+{
+    public partial class ManagementChannelImpl : IManagementChannel
+    {
+
+        /// <summary>
+        /// Materializes the active promotions into an array so the result handed back over the
+        /// channel is a fixed snapshot. Unlike the other operation, a failure here is not wrapped
+        /// by Try and reaches the caller unlogged.
+        /// </summary>
+        public virtual async Task<Promotion[]> GetPromotionsAsync() => (await _promotionsService.GetActivePromotionsAsync().ConfigureAwait(false)).ToArray();
+
+
+        /// <summary>
+        /// The saving amount is fetched through DoChangableOperationTryGet rather than directly, so
+        /// it follows whatever rules that wrapper applies to the operation.
+        /// </summary>
+        public virtual async Task<double> GetTopMoneySavingAmountAsync() => await DoChangableOperationTryGet(_promotionsService.GetActiveTopMoneySavingAmount);
+
+
+        /// <summary>
+        /// Runs an asynchronous operation and turns any failure into a fault for the caller. The
+        /// caller name is only used for the log entry and the fault, so it may be null.
+        /// </summary>
+        private static async Task<TResult> Try<TResult>(Func<Task<TResult>> action, string caller = null)
+        {
+            try
+            {
+                // Awaiting inside the try is what lets a faulted task be caught here; returning
+                // the task without awaiting would let its exception escape this handler.
+                return await action().ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                // The full exception, including its inner chain, is logged before it is reduced to
+                // a single message.
+                Logger.Error(ex, "Operation failed at {Operation}", caller);
+                // GetBaseException yields the innermost exception, so a failure wrapped in layers
+                // such as an AggregateException reports its root message, not the wrapper's.
+                var message = ex.GetBaseException().Message;
+                throw CreateFaultException(caller, message);
+            }
+        }
+
+        /// <summary>
+        /// Same as the parameterless form, but passes one argument to the operation so the caller
+        /// need not wrap it in a closure.
+        /// </summary>
+        private static async Task<TResult> Try<TArg1, TResult>(Func<TArg1, Task<TResult>> action, TArg1 arg1, string caller = null)
+        {
+            try
+            {
+                return await action(arg1).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, "Operation failed at {Operation}", caller);
+                var message = ex.GetBaseException().Message;
+                throw CreateFaultException(caller, message);
+            }
+        }
+    }
+}

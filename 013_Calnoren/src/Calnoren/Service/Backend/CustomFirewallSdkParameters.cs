@@ -1,0 +1,17 @@
+using Foundation.Firewall.NetFilter;
+
+namespace CALNOREN.Service.Backend
+{
+  /// <summary>
+  /// Parameters handed to the NetFilter firewall SDK.
+  /// </summary>
+  internal sealed class CustomFirewallSdkParameters : INetFilterSdkParameters
+  {
+    public string DriverName => "ZentaVik5 NetFilter";
+
+    /// <summary>
+    /// Zero handler threads is passed through to the SDK as is.
+    /// </summary>
+    public uint HandlerThreads => 0;
+  }
+}
