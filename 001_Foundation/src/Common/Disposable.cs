@@ -86,10 +86,10 @@ namespace Foundation.Common {
             Check.NotNull(disposables, nameof(disposables));
 
             // Zero items return the shared Empty. The single item's Dispose is bound now, when
-            // Create is called.
+            // Create is called; a single null item is skipped, as the many-item path skips it.
             return disposables.Count switch {
                 0 => Empty,
-                1 => new ActionBasedDisposable(disposables.First().Dispose),
+                1 => disposables.First() is { } single ? new ActionBasedDisposable(single.Dispose) : Empty,
                 _ => new MultiCastDisposable(disposables)
             };
         }

@@ -7,10 +7,8 @@ using System.CodeDom;
 using System.Reflection;
 using System.Net;
 using Foundation.Annotations;
-using Foundation.Data;
 using Microsoft.CSharp;
 using Foundation.Common.Reflection;
-using Foundation.Serialization;
 
 namespace Foundation.Common.Reflection
 {
@@ -352,7 +350,7 @@ namespace Foundation.Common.Reflection
                     break;
 
                 case TypeCode.Int32:
-                    if (item is Data.Integer) return (int)(Data.Integer)item;
+                    if (item is Integer) return (int)(Integer)item;
                     break;
 
                 case TypeCode.Int64:
@@ -360,11 +358,11 @@ namespace Foundation.Common.Reflection
                     break;
 
                 case TypeCode.Double:
-                    if (item is DoublePrecision) return (double)(Data.DoublePrecision)item;
+                    if (item is DoublePrecision) return (double)(DoublePrecision)item;
                     break;
 
                 case TypeCode.DateTime:
-                    if (item is Data.TimePoint) return (DateTime)(Data.TimePoint)item;
+                    if (item is TimePoint) return (DateTime)(TimePoint)item;
                     break;
 
                 // TimeOffset and TimeDuration have no matching type code, so they are recognised
@@ -403,7 +401,7 @@ namespace Foundation.Common.Reflection
                 case TypeCode.Object:
                     if (IsWellKnownSystemType(type)) return true;
                     if (IsDynamicBag(type)) return true;
-                    if (type.IsArray) type.GetElementType();
+                    if (type.IsArray) return ((Array)value).Cast<object>().All(CheckValue);
                     break;
             }
 

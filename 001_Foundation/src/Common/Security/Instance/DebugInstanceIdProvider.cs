@@ -19,9 +19,10 @@ namespace Foundation.Common.Security.Instance {
         #region Private Fields
 
         /// <summary>
-        /// Hash information file for debugging.
+        /// Hash information file for debugging, in Temp at the system drive's root. The separator
+        /// keeps the root defined where the system directory is empty (Mono), which gives "/".
         /// </summary>
-        private static readonly String HashInfoFileDebug = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "Temp", "hash-info-dbg.cfg");
+        private static readonly String HashInfoFileDebug = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar), "Temp", "hash-info-dbg.cfg");
         
         /// <summary>
         /// The wrapped provider; its value is the base that the debug file modifies.

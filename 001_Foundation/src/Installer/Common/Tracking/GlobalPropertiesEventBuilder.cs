@@ -8,7 +8,7 @@ namespace Foundation.Installer.Common.Tracking
     /// <summary>
     /// Provides mechanism for adding new properties to a payload available for all events.
     /// </summary>
-    public sealed class GlobalPropertiesEventBuilder : IEventBuilder
+    public sealed class GlobalPropertiesEventBuilder : IGlobalPropertiesService
     {
         private readonly ConcurrentDictionary<string, object>
             _globalProperties = new ConcurrentDictionary<string, object>();

@@ -1,0 +1,7 @@
+namespace Foundation.Installer.Common.Logging
+{
+    public interface ILogger
+    {
+        void Log(string format, params object[] args);
+    }
+}
