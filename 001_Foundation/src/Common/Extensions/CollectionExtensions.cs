@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -23,5 +24,22 @@ namespace Foundation.Common.Extensions
         }
 
         public static T NotNull<T>([ValidatedNotNull] this T value, string name) => Check.NotNull(value, name);
+
+        [ThreadStatic]
+        private static Random _random;
+
+        /// <summary>
+        /// One element picked uniformly at random; an empty list throws InvalidOperationException.
+        /// </summary>
+        public static T GetRandomElement<T>([ValidatedNotNull] this IReadOnlyList<T> items)
+        {
+            if (Check.NotNull(items, nameof(items)).Count == 0)
+            {
+                throw new InvalidOperationException("The list is empty.");
+            }
+
+            var random = _random ?? (_random = new Random(Guid.NewGuid().GetHashCode()));
+            return items[random.Next(items.Count)];
+        }
     }
 }
