@@ -21,6 +21,7 @@ namespace Foundation.Networking
         public NetworkEvents()
         {
             _networkListManager = new NETWORKLIST.NetworkListManagerClass();
+            _networkListManager.NetworkConnectionConnectivityChanged += HandleConnectivityChanged;
         }
 
         #region INetworkEvents Members

@@ -5,10 +5,11 @@ namespace Foundation.Annotations
 {
     /// <summary>
     /// Argument checks; each returns the value it checked so it can be used in an assignment.
+    /// NotNull is also an extension: value.NotNull(nameof(value)).
     /// </summary>
     public static class Check
     {
-        public static T NotNull<T>([ValidatedNotNull] T value, string name)
+        public static T NotNull<T>([ValidatedNotNull] this T value, string name)
         {
             if (value == null)
             {

@@ -69,7 +69,7 @@ namespace Foundation.Networking.Internet
         public void Dispose()
         {
             // Releases the COM object. The instance must not be used afterwards.
-            Marshal.ReleaseComObject(_networkListManager);
+            if (Marshal.IsComObject(_networkListManager)) Marshal.ReleaseComObject(_networkListManager);
         }
     }
 }

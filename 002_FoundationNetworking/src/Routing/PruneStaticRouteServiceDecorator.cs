@@ -16,7 +16,7 @@ namespace Foundation.Networking.Routing
     ///     Decorates an IStaticRouteService by pruning stale routes on initialize,
     ///     storing 'owned' routes for re-adding on deinitialization.
     /// </summary>
-    internal sealed class PruneStaticRouteServiceDecorator : IStaticRouteService, IServiceControls
+    internal sealed class PruneStaticRouteServiceDecorator : IStaticRouteService, IServiceControls, IAsyncDisposable
     {
         [NotNull]
         private const string DataContainerKey = "StaticRoutes";

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Foundation.Annotations;
 using Foundation.Common;
+using Foundation.Common.Debugging;
 using Foundation.Common.Threading;
 using Foundation.Common.Web;
 using JetBrains.Annotations;
@@ -34,7 +35,8 @@ namespace Foundation.Networking.Web
             Check.NotNull(networkEvents, nameof(networkEvents));
 
             _networkEvents = networkEvents;
-            _httpChannel = new HttpChannel(new Uri("https://www.ipinfo-provider.example"), new ChannelParameters
+            // The quirk networking/ip-information/url points the service at another server.
+            _httpChannel = new HttpChannel(new Uri(Quirks.Instance["networking"]["ip-information"].Get<string>("url").Value ?? "https://www.ipinfo-provider.example"), new ChannelParameters
             {
                 Timeout = Timeout
             });

@@ -23,8 +23,6 @@ namespace Foundation.Common.Extensions
             return new ReadOnlyCollection<T>(list);
         }
 
-        public static T NotNull<T>([ValidatedNotNull] this T value, string name) => Check.NotNull(value, name);
-
         [ThreadStatic]
         private static Random _random;
 

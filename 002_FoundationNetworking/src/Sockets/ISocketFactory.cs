@@ -1,0 +1,11 @@
+using System.Net.Sockets;
+
+namespace Foundation.Networking.Sockets
+{
+    public interface ISocketFactory
+    {
+        Socket CreateSocket();
+
+        void DestroySocket(Socket socket);
+    }
+}
