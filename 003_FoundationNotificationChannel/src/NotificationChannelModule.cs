@@ -1,5 +1,6 @@
 using Foundation.Annotations;
 using Foundation.Common.Data;
+using Foundation.Common.Debugging;
 using Foundation.Composition;
 using JetBrains.Annotations;
 
@@ -17,9 +18,10 @@ namespace Foundation.NotificationChannel {
     public void Register([NotNull] ICompositionRegistrar registrar) {
       registrar = Check.NotNull(registrar, nameof(registrar));
 
-      // Publishes the fixed server address under "HostProvider". NotificationChannelService reads
-      // that key to build its endpoint.
-      _valueProviderRegistrar.Register<string>("HostProvider", ValueProvider.Create(NotificationServer));
+      // Publishes the server address under "HostProvider", the fixed one unless the quirk
+      // notification-channel/host names another. NotificationChannelService reads that key to build
+      // its endpoint.
+      _valueProviderRegistrar.Register<string>("HostProvider", ValueProvider.Create(Quirks.Instance["notification-channel"].Get<string>("host").Value ?? NotificationServer));
       
       // Open generic registration gives one singleton service per closed message type.
       registrar.RegisterSingleton(

@@ -6,6 +6,7 @@ using System.Globalization;
 using Foundation.Annotations;
 using Foundation.Common;
 using Foundation.Common.Data;
+using Foundation.Common.Debugging;
 using Foundation.Common.Diagnostics;
 using Foundation.Common.Reflection;
 using Foundation.Common.Serialization;
@@ -19,8 +20,6 @@ namespace Foundation.NotificationChannel {
   internal sealed class NotificationChannelService<TMessage> : NotificationChannelService, INotificationChannelService<TMessage>, IObserverInternal<TMessage>
     where TMessage : MessageBase {
     private static readonly ILogger Logger = LogManager.GetCurrentClassLogger();
-    private readonly object _connectionSync = new object();
-    private readonly ConcurrentDictionary<string, IDisposable> _subscriptions = new ConcurrentDictionary<string, IDisposable>();
 
     [SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "0"), DebuggerStepThrough]
     public NotificationChannelService(IValueProviderCatalog valueProviderCatalog)
@@ -38,7 +37,7 @@ namespace Foundation.NotificationChannel {
           // takes the shared channel for that endpoint from the factory.
           var notificationTcpChannel = NotificationTcpChannel;
           if (notificationTcpChannel == null) {
-            var endPoint = CreateEndpoint(HostProvider.Value, NotificationPort);
+            var endPoint = CreateEndpoint(HostProvider.Value, Quirks.Instance["notification-channel"].Get<int?>("port").Value ?? NotificationPort);
             notificationTcpChannel = NotificationTcpChannel = NotificationChannelFactory.GetOrCreate(endPoint, KeepAliveTimeout);
           }
           notificationChannel = NotificationChannelFactory<TMessage>.GetOrCreate(notificationTcpChannel);

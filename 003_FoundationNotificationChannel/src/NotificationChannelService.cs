@@ -24,8 +24,8 @@ namespace Foundation.NotificationChannel {
 
     private static readonly ILogger Logger = LogManager.GetCurrentClassLogger();
     private readonly IDisposable _isTrafficDivertedUnsubscriber;
-    private readonly object _connectionSync = new object();
-    private readonly ConcurrentDictionary<string, IDisposable> _subscriptions;
+    protected readonly object _connectionSync = new object();
+    protected readonly ConcurrentDictionary<string, IDisposable> _subscriptions;
     private INotificationTcpChannel _notificationTcpChannel;
     private bool _connected;
 

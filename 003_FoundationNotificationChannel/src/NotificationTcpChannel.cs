@@ -19,11 +19,12 @@ namespace Foundation.NotificationChannel
   public sealed class NotificationTcpChannel : ObservableBase<byte[]>, INotificationTcpChannel
   {
     private static readonly TimeSpan ReconnectInterval = TimeSpan.FromSeconds(5.0);
-    private static readonly TimeSpan StartReceivingDelay = TimeSpan.FromSeconds(5.0);
+    // Settable so that tests need not wait seconds for each connect.
+    internal static TimeSpan StartReceivingDelay = TimeSpan.FromSeconds(5.0);
     private const int MaxReconnectCount = 5;
     private const int HeaderSize = 4;
 
-    private const string KeepAliveMessageText = "\0\0\0\02{}";
+    private const string KeepAliveMessageText = "\0\0\0\u0002{}";
 
     private static readonly ILogger Logger = LogManager.GetCurrentClassLogger();
     private static readonly byte[] EmptyMessage = new byte[0];
@@ -431,6 +432,8 @@ namespace Foundation.NotificationChannel
           Logger.Error(exceptions, CultureInfo.InvariantCulture, "{0}", nameof(HandleConnectResult));
         }
 
+        if (!cancellationToken.IsCancellationRequested)
+          RestartReceiving();
         return TaskServices.CompletedTask;
       }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Foundation.Common.Extensions;
 using Foundation.Installer.Common;
 using Foundation.Installer.Common.Logging;
 using Foundation.Installer.Common.OperationQueue;

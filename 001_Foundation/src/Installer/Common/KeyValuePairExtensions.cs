@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Foundation.Installer.Common
+namespace Foundation.Common.Extensions
 {
     /// <summary>
     /// Provides helper methods for key value pair.

@@ -1,0 +1,61 @@
+using System;
+using Foundation.Annotations;
+
+namespace Foundation.Common.Data
+{
+    public static class ValueProvider
+    {
+        /// <summary>A provider of one fixed value.</summary>
+        public static IValueProvider<T> Create<T>(T value) => new FixedValueProvider<T>(value);
+
+        /// <summary>A provider that calls the getter at each read of Value.</summary>
+        public static IValueProvider<T> Create<T>([NotNull] Func<T> getter) => new GetterValueProvider<T>(Check.NotNull(getter, nameof(getter)));
+
+        private sealed class FixedValueProvider<T> : IValueProvider<T>
+        {
+            public FixedValueProvider(T value)
+            {
+                Value = value;
+            }
+
+            public T Value { get; }
+
+            public override string ToString() => Convert.ToString(Value);
+        }
+
+        private sealed class GetterValueProvider<T> : IValueProvider<T>
+        {
+            private readonly Func<T> _getter;
+
+            public GetterValueProvider(Func<T> getter)
+            {
+                _getter = getter;
+            }
+
+            public T Value => _getter();
+        }
+    }
+
+    public static class ValueProviderExtensions
+    {
+        /// <summary>
+        /// Subscribes the handler if the provider also raises ValueChanged; disposing the
+        /// unsubscriber detaches it. Otherwise returns false and a null unsubscriber.
+        /// </summary>
+        public static bool TryObserveValueChanged<T>([NotNull] this IValueProvider<T> provider, [NotNull] EventHandler<ValueEventArgs<T>> handler, out IDisposable unsubscriber)
+        {
+            Check.NotNull(provider, nameof(provider));
+            Check.NotNull(handler, nameof(handler));
+
+            if (provider is IValueChangedProvider<T> changedProvider)
+            {
+                changedProvider.ValueChanged += handler;
+                unsubscriber = Disposable.Create(() => changedProvider.ValueChanged -= handler);
+                return true;
+            }
+
+            unsubscriber = null;
+            return false;
+        }
+    }
+}
