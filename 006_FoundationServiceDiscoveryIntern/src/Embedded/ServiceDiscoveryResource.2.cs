@@ -1,13 +1,10 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
-using Foundation.ServiceDiscovery.Internal.FileCache;
 
 namespace Foundation.ServiceDiscovery.Internal.Embedded
 {
 
-	[GeneratedCode("Microsoft.VisualStudio.TextTemplating.Sdk.Host.15.0", "16.0.0.0")]
-	internal static class ServiceDiscoveryResource
+	internal static partial class ServiceDiscoveryResource
 	{
 
 		public static class USSTRM

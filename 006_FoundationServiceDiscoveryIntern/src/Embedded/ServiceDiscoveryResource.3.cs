@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using JetBrains.Annotations;
 
 namespace Foundation.ServiceDiscovery.Internal.Embedded {
-[System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.TextTemplating.Sdk.Host.15.0", "16.0.0.0")]
-internal static class ServiceDiscoveryResource {
+internal static partial class ServiceDiscoveryResource {
     public static class BY {
         public static readonly RawSection Template = new RawSection(new RawSectionMetadata("template", @"{""id"": ""template_calnoren_windows_embedded"", ""timestamp"": 1574627193, ""payload"":{""embedded"":true}}"), @"{
     ""afvpn"": {

@@ -4,7 +4,7 @@ namespace Foundation.ServiceDiscovery.Internal.Embedded
 {
 	internal static class ServiceDiscoveryResourceExtensions
 	{
-		public static Section GetEmbeddedSection(Common.Vpn.VpnLocation location, string key)
+		public static Section GetEmbeddedSection(this Common.Vpn.VpnLocation location, string key)
 		{
 			// Sections for a specific location take precedence over the shared ones.
 			if (ServiceDiscoveryResource.SectionsByVirtualLocation.TryGetValue(location.Code, out IDictionary<string, RawSection> sectionsForLocation) &&

@@ -106,19 +106,20 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
             var discoverySource = _serviceRegistry.GetInstance<IServiceDiscoverySource>();
             using (var enumerator = _scheduled.GetEnumerator())
             {
-                while (enumerator.MoveNext() && token.CanBeCanceled)
+                while (enumerator.MoveNext() && !token.IsCancellationRequested)
                 {
                     var (location, set) = enumerator.Current;
+                    // Taken out before the query: the caching source schedules again what fails
+                    // (it swallows discovery errors), and what is scheduled meanwhile stays queued.
+                    if (!_scheduled.TryRemove(location, out set)) continue;
 
                     try
                     {
                         await discoverySource.QuerySections(location, set, token);
-                        // A location is removed only after its query succeeds; failures stay
-                        // queued for the next diversion.
-                        _scheduled.TryRemove(location, out set);
                     }
-                    catch (OperationCanceledException exception) when (exception.CancellationToken == token)
+                    catch (OperationCanceledException) when (token.IsCancellationRequested)
                     {
+                        Schedule(location, set);
                         Logger.Trace("Querying jobs canceled.");
                         return;
                     }

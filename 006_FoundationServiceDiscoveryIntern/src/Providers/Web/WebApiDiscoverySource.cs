@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Foundation.Annotations;
 using Foundation.Common;
 using Foundation.Common.Data;
+using Foundation.Common.Debugging;
 using Foundation.Common.Diagnostics;
 using Foundation.Common.Events;
 using Foundation.Common.Extensions;
@@ -43,7 +44,7 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Web
         /// Endpoints are shuffled once per instance, so different clients start on different
         /// servers; Cycle() moves to the next one.
         /// </summary>
-        private readonly CyclingValueProvider<Uri> _baseEndpointCycler = new CyclingValueProvider<Uri>(ServiceDiscoveryResource.ServiceDiscoveryEndpoints.AsReadOnly().Shuffle());
+        private readonly CyclingValueProvider<Uri> _baseEndpointCycler = new CyclingValueProvider<Uri>(ServiceDiscoveryEndpoints.AsReadOnly().Shuffle());
         private readonly IDisposable _configurationChangePropagator;
         private readonly ConcurrentDictionary<string, int> _statistics = new ConcurrentDictionary<string, int>();
         private readonly Timer _statisticsTimer;
@@ -77,6 +78,12 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Web
             // dictionary is filled and drained only in that case.
             if (Logger.IsTraceEnabled) _statisticsTimer = new Timer(HandleStatisticsTimerTick, null, StatisticsTimerPeriod, StatisticsTimerPeriod);
         }
+
+        /// <summary>
+        /// The quirk "service-discovery"/"endpoints", a list of base URLs, when set; else the
+        /// embedded endpoints.
+        /// </summary>
+        private static Uri[] ServiceDiscoveryEndpoints => Quirks.Instance["service-discovery"].Get<Uri[]>("endpoints").Value ?? ServiceDiscoveryResource.ServiceDiscoveryEndpoints;
 
         private IProductInstance Product { get; }
         private INetworkEvents NetworkEvents { get; }
