@@ -61,9 +61,9 @@ namespace Foundation.Networking
             // Default strategy; the block below may wrap it.
             registrar.RegisterSingleton<IInternetConnectionCheckingStrategy, NetworkAwarenessServiceInternetConnectionCheckingStrategy>();
 
-            // Only when the reported OS version is exactly 6.1 is the DNS probe added as a
-            // fallback.
-            if (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 1)
+            // Only when the reported Windows version is exactly 6.1 is the DNS probe added as a
+            // fallback (elsewhere, e.g. under Mono, OSVersion is the kernel's version).
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 1)
             {
                 // Registered under its concrete type only, so it does not replace the interface
                 // registration above.
