@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Foundation.Annotations;
+using Foundation.Common.Debugging;
 using Foundation.Common.Extensions;
 using NLog;
 
@@ -95,7 +96,7 @@ namespace Foundation.Speedtest.Bing
 
             var startInfo = new ProcessStartInfo
             {
-                FileName = "Speedtest.Cli.exe",
+                FileName = Quirks.Instance["speedtest"]["bing"].Get<string>("cli").Value ?? "Speedtest.Cli.exe",
                 Arguments = string.Format(System.Globalization.CultureInfo.InvariantCulture, "-INTERVAL {0}", refreshInterval.TotalMilliseconds),
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

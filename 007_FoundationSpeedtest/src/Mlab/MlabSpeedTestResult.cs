@@ -78,14 +78,14 @@ namespace Foundation.Speedtest.Mlab
         public void FinishedDownload()
         {
             long median = CalculateMedian(_downloadSpeedValues);
-            // The byte count comes from the last progress value of the phase.
-            Download = _downloadResult = new MlabSpeedTestSpeedResult(median, Download.Bytes);
+            // The byte count comes from the last progress value of the phase, 0 when none came.
+            Download = _downloadResult = new MlabSpeedTestSpeedResult(median, Download?.Bytes ?? 0);
         }
 
         public void FinishedUpload()
         {
             long median = CalculateMedian(_uploadSpeedValues);
-            Upload = _uploadResult = new MlabSpeedTestSpeedResult(median, Upload.Bytes);
+            Upload = _uploadResult = new MlabSpeedTestSpeedResult(median, Upload?.Bytes ?? 0);
         }
 
         public void Finished()

@@ -6,9 +6,9 @@ namespace Foundation.Speedtest.Mlab
     {
         public MlabSpeedTestSpeedResult(AppInfo appInfo)
         {
-            // Elapsed time is truncated to whole milliseconds. For example, 5,000,000 bytes over
-            // 2,500,000 µs is 2,500 ms, giving 2,000,000 bytes per second.
-            Bandwidth = CalculateSpeed(appInfo.ByteCount, appInfo.ElapsedMicroseconds / 1000);
+            // For example, 5,000,000 bytes over 2,500,000 µs give 2,000,000 bytes per second. The
+            // time is taken in microseconds: in whole milliseconds a report under 1 ms divided by 0.
+            Bandwidth = CalculateSpeed(appInfo.ByteCount, appInfo.ElapsedMicroseconds);
             Bytes = appInfo.ByteCount;
         }
 
@@ -22,6 +22,6 @@ namespace Foundation.Speedtest.Mlab
 
         public long Bytes { get; }
 
-        private static long CalculateSpeed(long totalBytes, long totalMilliseconds) => (long)(totalBytes / (totalMilliseconds / 1000.0));
+        private static long CalculateSpeed(long totalBytes, long totalMicroseconds) => totalMicroseconds > 0 ? (long)(totalBytes / (totalMicroseconds / 1000000.0)) : 0;
     }
 }

@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Foundation.Annotations;
+using Foundation.Common.Debugging;
 using Foundation.Common.Extensions;
 using Foundation.Common.Serialization;
 using Logger = NLog.ILogger;
@@ -55,7 +56,7 @@ namespace Foundation.Speedtest.Ookla
             {
                 StartInfo = new ProcessStartInfo
                 {
-                    FileName = SpeedTestApp,
+                    FileName = Quirks.Instance["speedtest"]["ookla"].Get<string>("cli").Value ?? SpeedTestApp,
                     Arguments = args,
 
                     UseShellExecute = false,
@@ -111,7 +112,7 @@ namespace Foundation.Speedtest.Ookla
                 throw new SpeedtestException("Unable to get a list of speed test servers.", ex);
             }
 
-            return serverLocationDto?.Servers ?? Enumerable.Empty<ISpeedtestServer>().ToReadOnlyCollection();
+            return (IReadOnlyCollection<ISpeedtestServer>)serverLocationDto?.Servers ?? Enumerable.Empty<ISpeedtestServer>().ToReadOnlyCollection();
         }
 
         public async Task<ISpeedtestResult> RunSpeedTest(ISpeedtestServer server, IProgress<ISpeedtestResult> progress, CancellationToken cancellationToken)

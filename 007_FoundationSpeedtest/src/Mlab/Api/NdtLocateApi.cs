@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
+using Foundation.Common.Debugging;
 using Newtonsoft.Json;
 
 namespace Foundation.Speedtest.Mlab.Api
@@ -30,7 +31,7 @@ namespace Foundation.Speedtest.Mlab.Api
 
             try
             {
-                using var resultStream = await httpClient.GetStreamAsync("https://locate.measurementlab.net/v2/nearest/ndt/ndt7").ConfigureAwait(false);
+                using var resultStream = await httpClient.GetStreamAsync(Quirks.Instance["speedtest"]["mlab"].Get<string>("locate-url").Value ?? "https://locate.measurementlab.net/v2/nearest/ndt/ndt7").ConfigureAwait(false);
                 using var streamReader = new StreamReader(resultStream);
                 using var jsonTextReader = new JsonTextReader(streamReader);
 
