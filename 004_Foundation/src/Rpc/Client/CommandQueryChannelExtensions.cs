@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using Foundation.Annotations;
 
@@ -23,6 +25,21 @@ namespace Foundation.Rpc.Client
         {
             Check.NotNull(channel, nameof(channel));
             return AsTyped<TResponse>(await channel.SendQueryAsync(request).ConfigureAwait(false));
+        }
+
+        /// <summary>
+        /// The response as TResponse; a null response stays null, a response of another type throws.
+        /// </summary>
+        private static TResponse AsTyped<TResponse>(Response response)
+            where TResponse : Response
+        {
+            if (response == null || response is TResponse)
+            {
+                return (TResponse) response;
+            }
+
+            throw new InvalidCastException(string.Format(CultureInfo.InvariantCulture, "The service answered {0} where {1} was expected.",
+                                                         response.GetType().FullName, typeof(TResponse).FullName));
         }
     }
 }

@@ -60,6 +60,19 @@ namespace Foundation.Rpc.Client
             return Enumerable.Empty<Type>();
         }
 
+        /// <summary>
+        /// Resolves the interceptors in the order registered; async interceptors are adapted to
+        /// IInterceptor.
+        /// </summary>
+        private IEnumerable<IInterceptor> BuildInterceptors(IServiceRegistry registry)
+        {
+            foreach (var interceptorType in ProvideInterceptorTypes().Concat(DefaultProvideInterceptorTypes()))
+            {
+                var interceptor = registry.GetInstance(interceptorType);
+                yield return interceptor as IInterceptor ?? ((IAsyncInterceptor) interceptor).ToInterceptor();
+            }
+        }
+
         private static IEnumerable<Type> DefaultProvideInterceptorTypes()
         {
             yield return typeof(WaitForAsyncInvocationsInterceptor);

@@ -2,6 +2,7 @@ using System;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using Foundation.Annotations;
+using JetBrains.Annotations;
 
 namespace Foundation.Rpc.Client.Internal
 {
@@ -144,6 +145,9 @@ namespace Foundation.Rpc.Client.Internal
 
         private void CommunicationObjectOnFaulted(object sender, EventArgs e)
         {
+            // Detached first: aborting a faulted channel raises Closed, which would drop it twice.
+            ((ICommunicationObject) sender).Faulted -= CommunicationObjectOnFaulted;
+            ((ICommunicationObject) sender).Closed -= CommunicationObjectOnFaulted;
             ((ICommunicationObject) sender).Abort();
 
             // Clearing the channel makes the next GetChannel open a new one; Drop is raised after

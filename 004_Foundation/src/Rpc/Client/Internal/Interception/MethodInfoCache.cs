@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Reflection;
 using Foundation.Annotations;
 
@@ -23,7 +24,9 @@ namespace Foundation.Rpc.Client.Internal.Interception
         {
             // A null result is cached as well, and Type.GetMethod throws AmbiguousMatchException
             // for overloaded names.
-            return _cache.GetOrAdd(name, _targetType.GetMethod);
+            // On an interface type GetMethod does not see the methods of its base interfaces, so
+            // those are searched next.
+            return _cache.GetOrAdd(name, x => _targetType.GetMethod(x) ?? _targetType.GetInterfaces().Select(i => i.GetMethod(x)).FirstOrDefault(m => m != null));
         }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using Castle.DynamicProxy;
@@ -12,11 +14,11 @@ namespace Foundation.Rpc.Client.Internal.Interception
     internal sealed class ServiceManagementCommunicationErrorAsyncInterceptor : AsyncInterceptorBase
     {
         /// <inheritdoc />
-        protected override async Task InterceptAsync(IInvocation invocation, Func<IInvocation, Task> proceed)
+        protected override async Task InterceptAsync(IInvocation invocation, IInvocationProceedInfo proceedInfo, Func<IInvocation, IInvocationProceedInfo, Task> proceed)
         {
             try
             {
-                await proceed(invocation).ConfigureAwait(false);
+                await proceed(invocation, proceedInfo).ConfigureAwait(false);
             }
             catch (FaultException faultException)
             {
@@ -33,15 +35,20 @@ namespace Foundation.Rpc.Client.Internal.Interception
             catch (ObjectDisposedException disposedException)
             {
                 throw new ServiceUnavailableException(disposedException.Message, disposedException);
+            }
+            catch (Exception transportException) when (transportException is IOException || transportException is SocketException)
+            {
+                // Mono's WCF lets the transport's own errors through where .NET wraps them.
+                throw new ServiceUnavailableException(transportException.Message, transportException);
             }
         }
 
         /// <inheritdoc />
-        protected override async Task<TResult> InterceptAsync<TResult>(IInvocation invocation, Func<IInvocation, Task<TResult>> proceed)
+        protected override async Task<TResult> InterceptAsync<TResult>(IInvocation invocation, IInvocationProceedInfo proceedInfo, Func<IInvocation, IInvocationProceedInfo, Task<TResult>> proceed)
         {
             try
             {
-                return await proceed(invocation).ConfigureAwait(false);
+                return await proceed(invocation, proceedInfo).ConfigureAwait(false);
             }
             catch (FaultException faultException)
             {
@@ -58,6 +65,11 @@ namespace Foundation.Rpc.Client.Internal.Interception
             catch (ObjectDisposedException disposedException)
             {
                 throw new ServiceUnavailableException(disposedException.Message, disposedException);
+            }
+            catch (Exception transportException) when (transportException is IOException || transportException is SocketException)
+            {
+                // Mono's WCF lets the transport's own errors through where .NET wraps them.
+                throw new ServiceUnavailableException(transportException.Message, transportException);
             }
         }
     }

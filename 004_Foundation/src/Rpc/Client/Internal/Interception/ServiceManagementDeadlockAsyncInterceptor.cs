@@ -15,12 +15,12 @@ namespace Foundation.Rpc.Client.Internal.Interception
     internal sealed class ServiceManagementDeadlockAsyncInterceptor : AsyncInterceptorBase
     {
         protected override async Task InterceptAsync(
-            IInvocation invocation,
-            Func<IInvocation, Task> proceed)
+            IInvocation invocation, IInvocationProceedInfo proceedInfo,
+            Func<IInvocation, IInvocationProceedInfo, Task> proceed)
         {
             try
             {
-                await proceed(invocation).ConfigureAwait(false);
+                await proceed(invocation, proceedInfo).ConfigureAwait(false);
             }
             finally
             {
@@ -34,12 +34,12 @@ namespace Foundation.Rpc.Client.Internal.Interception
         }
 
         protected override async Task<TResult> InterceptAsync<TResult>(
-            IInvocation invocation,
-            Func<IInvocation, Task<TResult>> proceed)
+            IInvocation invocation, IInvocationProceedInfo proceedInfo,
+            Func<IInvocation, IInvocationProceedInfo, Task<TResult>> proceed)
         {
             try
             {
-                return await proceed(invocation).ConfigureAwait(false);
+                return await proceed(invocation, proceedInfo).ConfigureAwait(false);
             }
             finally
             {

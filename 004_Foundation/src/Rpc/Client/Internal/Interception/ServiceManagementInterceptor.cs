@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.ServiceModel;
 using Castle.DynamicProxy;
 using Foundation.Annotations;
 
@@ -42,6 +43,13 @@ namespace Foundation.Rpc.Client.Internal.Interception
                 }
                 catch (TargetInvocationException ex)
                 {
+                    // A call that failed other than by a fault leaves the channel unusable; Mono's
+                    // WCF does not fault it, so it is aborted here and the next call reconnects.
+                    if (!(ex.InnerException is FaultException))
+                    {
+                        (channel as ICommunicationObject)?.Abort();
+                    }
+
                     // Unwraps the reflection wrapper so callers see the channel's own exception
                     // and stack trace.
                     ExceptionDispatchInfo

@@ -58,11 +58,11 @@ namespace Foundation.Rpc.Client.Internal.Interception
             return map;
         }
 
-        protected override async Task InterceptAsync(IInvocation invocation, Func<IInvocation, Task> proceed)
+        protected override async Task InterceptAsync(IInvocation invocation, IInvocationProceedInfo proceedInfo, Func<IInvocation, IInvocationProceedInfo, Task> proceed)
         {
             try
             {
-                await proceed(invocation).ConfigureAwait(false);
+                await proceed(invocation, proceedInfo).ConfigureAwait(false);
             }
             catch (ServiceFaultException serviceFaultException)
             {
@@ -77,12 +77,12 @@ namespace Foundation.Rpc.Client.Internal.Interception
         }
 
         protected override async Task<TResult> InterceptAsync<TResult>(
-            IInvocation invocation,
-            Func<IInvocation, Task<TResult>> proceed)
+            IInvocation invocation, IInvocationProceedInfo proceedInfo,
+            Func<IInvocation, IInvocationProceedInfo, Task<TResult>> proceed)
         {
             try
             {
-                return await proceed(invocation)
+                return await proceed(invocation, proceedInfo)
                     .ConfigureAwait(false);
             }
             catch (ServiceFaultException serviceFaultException)
