@@ -63,12 +63,19 @@ namespace Stubs.ServiceDiscovery
 
         public void Dispose() => _listener.Close();
 
-        /// <summary>The section's current version: the published one, else its first own value.</summary>
+        /// <summary>The section's current version: the published one, else its first own value (for
+        /// ipsec_servers naming this machine's IPsec servers).</summary>
         private (string Id, long Timestamp, JObject Value) Current(string location, string key)
         {
             if (!_sections.TryGetValue(location + "/" + key, out var section))
             {
-                Publish(location, key, new JObject {["location"] = location, ["section"] = key});
+                var value = new JObject {["location"] = location, ["section"] = key};
+                if (key.Equals("ipsec_servers", StringComparison.OrdinalIgnoreCase))
+                {
+                    value["domains"] = new JArray("localhost", "127.0.0.1"); // IPsec servers: this machine
+                }
+
+                Publish(location, key, value);
                 section = _sections[location + "/" + key];
             }
 

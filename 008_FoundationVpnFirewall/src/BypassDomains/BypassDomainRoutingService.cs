@@ -82,12 +82,11 @@ namespace Foundation.Vpn.Firewall.BypassDomains
         {
             Logger.Trace(CultureInfo.InvariantCulture, "InvalidateDomains");
 
-            var originalDomainsToBypass = _currentDomainsToBypass;
             _currentDomainsToBypass = ImmutableHashSet.ToImmutableHashSet(newDomainsToBypass, StringComparer.OrdinalIgnoreCase);
 
-            // Only exact entries that were removed lose their routes. Routes for subdomains were
-            // recorded under the subdomain name, so they stay until CleanAllRoutes.
-            var removedDomains = originalDomainsToBypass.Except(_currentDomainsToBypass);
+            // Routes are recorded under the answered name, so every recorded name the new list no
+            // longer covers (a removed entry or a subdomain of one) loses its routes.
+            var removedDomains = _resolvedDomains.Domains.Where(domain => !_currentDomainsToBypass.Any(x => IsSameOrSubdomain(domain, x)));
             lock (_resolvedDomainsLock)
             {
                 foreach (var removedDomain in removedDomains)

@@ -73,7 +73,7 @@ namespace Foundation.Common.Data
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        void ICollection<KeyValuePair<string, object>>.Add(KeyValuePair<string, object> item) => Add(item.Key, item.Value);
+        public void Add(KeyValuePair<string, object> item) => Add(item.Key, item.Value);
 
         bool ICollection<KeyValuePair<string, object>>.Contains(KeyValuePair<string, object> item) => ((ICollection<KeyValuePair<string, object>>)_values).Contains(item);
 

@@ -13,6 +13,9 @@ namespace Foundation.Common.Extensions
 
         public static ReadOnlyCollection<T> AsReadOnly<T>([ValidatedNotNull] this T[] items) => Array.AsReadOnly(Check.NotNull(items, nameof(items)));
 
+        /// <summary>A read-only copy of the items.</summary>
+        public static IReadOnlyList<T> ToReadOnlyList<T>([ValidatedNotNull] this IEnumerable<T> items) => Array.AsReadOnly(Check.NotNull(items, nameof(items)).ToArray());
+
         /// <summary>A copy of the items in random order (Fisher–Yates).</summary>
         public static IReadOnlyList<T> Shuffle<T>([ValidatedNotNull] this IEnumerable<T> items)
         {

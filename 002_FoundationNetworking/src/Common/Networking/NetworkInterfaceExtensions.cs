@@ -25,6 +25,13 @@ namespace Foundation.Common.Networking
         public static IEnumerable<UnicastIPAddressInformation> GetIpAddresses(this NetworkInterface networkInterface) =>
             networkInterface.GetIPProperties().UnicastAddresses;
 
+        /// <summary>The interface's index (as GetIndex), false when it has none.</summary>
+        public static bool TryGetIndex(this NetworkInterface networkInterface, out int index)
+        {
+            index = (int)networkInterface.GetIndex();
+            return index != (int)NetworkInterfaceIndex.Unknown;
+        }
+
         /// <summary>The IPv4 index, else the IPv6 index; Unknown when the interface has neither.</summary>
         internal static NetworkInterfaceIndex GetIndex(this NetworkInterface networkInterface)
         {

@@ -83,9 +83,8 @@ namespace Foundation.Vpn.Ipsec
 
         private static NetworkInterface GetVirtualNetworkInterface(NetworkInterface[] allNetworkInterfaces, IConnection connection)
         {
-            // Guid.Parse throws FormatException for an interface Id that is not a GUID, and that
-            // exception leaves the constructor.
-            return allNetworkInterfaces.FirstOrDefault(networkInterface => Guid.Parse(networkInterface.Id) == connection.EntryId);
+            // An interface Id that is not a GUID (Mono gives the interface's name) matches nothing.
+            return allNetworkInterfaces.FirstOrDefault(networkInterface => Guid.TryParse(networkInterface.Id, out var id) && id == connection.EntryId);
         }
 
         private static int? GetAdapterIndex(NetworkInterface networkInterface)
@@ -99,7 +98,7 @@ namespace Foundation.Vpn.Ipsec
             _connectionWatcher.Dispose();
         }
 
-        public VpnConnectionCounters GetStatistics()
+        public VpnConnectionCounters? GetStatistics()
         {
             // After a disconnect, the last counters read are returned without querying again. If
             // no read ever succeeded, the field's default is returned.

@@ -166,18 +166,20 @@ namespace Foundation.Vpn.Ipsec
 
             var configuration = (IpsecConnectionConfiguration)connectionAttemptInfo;
 
-            var entry = await EnsureDialEntry(configuration.Domain)
-                .ConfigureAwait(false);
-
-            // Checked after the entry is rebuilt, so a conflict still leaves this product's old
-            // entry removed.
-            if (_networkInterfaceCatalog.HasActiveTunnelConnections())
-            {
-                throw new VpnAdapterException(NetworkAdapterStatus.Conflict);
-            }
-
             try
             {
+                // Inside the try, so a failed entry or a conflict is logged, completes the log and
+                // leaves no entry behind.
+                var entry = await EnsureDialEntry(configuration.Domain)
+                    .ConfigureAwait(false);
+
+                // Checked after the entry is rebuilt, so a conflict still leaves this product's old
+                // entry removed.
+                if (_networkInterfaceCatalog.HasActiveTunnelConnections())
+                {
+                    throw new VpnAdapterException(NetworkAdapterStatus.Conflict);
+                }
+
                 ConnectionHandle connectionHandle;
                 using (var dialer = new Dialer(_rasFactory))
                 {

@@ -1,0 +1,104 @@
+// Stand-in for the firewall engine behind Foundation.Firewall.IFirewallEngine: the Windows Filtering
+// Platform filters (FwpmFilterAdd0/FwpmFilterDeleteById0 in fwpuclnt.dll) and the NetFilter SDK
+// driver's rules and UDP callbacks (nf_addRule/nf_deleteRules, udpReceive in nfapi.dll), which 013
+// registers through WindowsFilteringPlatformModule and NetFilterSdkModule. It holds the rules it is
+// given, in order, and keeps how often it was given them. Deliver hands it an inbound UDP datagram,
+// as the driver sees one: the datagram is handed on (UdpDataReceived) when an inbound filtering
+// rule selects it, by the rule's conditions (unset ones match anything; a rule for a process does
+// not match a datagram of none). FirewallEngineModule registers it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Foundation.Common;
+using Foundation.Composition;
+using Foundation.Firewall.Events;
+using Foundation.Firewall.Rules;
+
+namespace Foundation.Firewall
+{
+    public sealed class FirewallEngine : IFirewallEngine
+    {
+        private readonly object _sync = new object();
+        private IReadOnlyList<FilteringRule> _filteringRules = new FilteringRule[0];
+        private IReadOnlyList<BindingRule> _bindingRules = new BindingRule[0];
+        private int _applyCount;
+
+        public event EventHandler<ValueEventArgs<IUdpDataEventParameters>> UdpDataReceived;
+
+        /// <summary>Raised after each Apply, with the filtering rules' names.</summary>
+        public event EventHandler<ValueEventArgs<IReadOnlyList<string>>> Applied;
+
+        public IReadOnlyList<FilteringRule> FilteringRules
+        {
+            get
+            {
+                lock (_sync)
+                {
+                    return _filteringRules;
+                }
+            }
+        }
+
+        public IReadOnlyList<BindingRule> BindingRules
+        {
+            get
+            {
+                lock (_sync)
+                {
+                    return _bindingRules;
+                }
+            }
+        }
+
+        public int ApplyCount => Volatile.Read(ref _applyCount);
+
+        public void Apply(IReadOnlyList<FilteringRule> filteringRules, IReadOnlyList<BindingRule> bindingRules)
+        {
+            if (filteringRules == null || bindingRules == null || filteringRules.Contains(null) || bindingRules.Contains(null))
+            {
+                throw new ArgumentException("The rules must be given, with no null among them.");
+            }
+
+            lock (_sync)
+            {
+                _filteringRules = filteringRules.ToArray();
+                _bindingRules = bindingRules.ToArray();
+                Interlocked.Increment(ref _applyCount);
+            }
+
+            Applied?.Invoke(this, new ValueEventArgs<IReadOnlyList<string>>(filteringRules.Select(x => x.Name).ToArray()));
+        }
+
+        /// <summary>An inbound UDP datagram from remote to local; true if a rule selected it and it was handed on.</summary>
+        public bool Deliver(IPEndPoint remote, IPEndPoint local, byte[] data)
+        {
+            if (!FilteringRules.Any(x => Selects(x, remote, local)))
+            {
+                return false;
+            }
+
+            UdpDataReceived?.Invoke(this, new ValueEventArgs<IUdpDataEventParameters>(new UdpDataEventParameters(remote, local, data)));
+            return true;
+        }
+
+        private static bool Selects(FilteringRule rule, IPEndPoint remote, IPEndPoint local) =>
+            rule.Direction == FilteringRuleDirection.Inbound &&
+            rule.ProcessName == null &&
+            (rule.Protocol == ProtocolType.Unspecified || rule.Protocol == ProtocolType.Udp) &&
+            (rule.AddressFamily == AddressFamily.Unspecified || rule.AddressFamily == remote.AddressFamily) &&
+            Matches(rule.LocalIPAddress, local.Address) && (rule.LocalPort == 0 || rule.LocalPort == local.Port) &&
+            Matches(rule.RemoteIPAddress, remote.Address) && (rule.RemotePorts.Count == 0 || rule.RemotePorts.Contains(remote.Port));
+
+        private static bool Matches(IPAddress condition, IPAddress address) =>
+            condition == null || condition.Equals(IPAddress.Any) || condition.Equals(IPAddress.IPv6Any) || condition.Equals(address);
+    }
+
+    /// <summary>Registers the engine stand-in as IFirewallEngine, in place of 013's WFP and NetFilter modules.</summary>
+    public sealed class FirewallEngineModule : ICompositionModule
+    {
+        public void Register(ICompositionRegistrar registrar) => registrar.RegisterSingleton<IFirewallEngine, FirewallEngine>();
+    }
+}
