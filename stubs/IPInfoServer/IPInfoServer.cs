@@ -41,7 +41,7 @@ namespace Stubs.IPInfo
 
         public void Dispose() => _listener.Close();
 
-        public static string Describe(IPAddress address)
+        private static string Describe(IPAddress address)
         {
             var (_, _, isp, country) = Ranges.FirstOrDefault(x => InRange(address, x.Network, x.PrefixLength));
             return JsonConvert.SerializeObject(new { ip = address.ToString(), isp = isp ?? "Unknown", country_code = country ?? "ZZ" });

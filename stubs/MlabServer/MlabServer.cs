@@ -45,7 +45,7 @@ namespace Stubs.Mlab
 
         private readonly TcpListener _listener;
         private readonly MlabServerOptions _options;
-        private long _downloadBytes, _uploadBytes, _measurements, _locateRequests;
+        private long _downloadBytes, _uploadBytes, _measurements;
 
         private MlabServer(int port, MlabServerOptions options)
         {
@@ -66,7 +66,6 @@ namespace Stubs.Mlab
 
         public long MeasurementsSent => Interlocked.Read(ref _measurements);
 
-        public long LocateRequests => Interlocked.Read(ref _locateRequests);
 
         public static MlabServer Start(int port = 0, MlabServerOptions options = null) => new MlabServer(port, options);
 
@@ -103,7 +102,6 @@ namespace Stubs.Mlab
                     headers.TryGetValue("upgrade", out var upgrade);
                     if (method == "GET" && path == LocatePath)
                     {
-                        Interlocked.Increment(ref _locateRequests);
                         headers.TryGetValue("host", out var host);
                         WriteResponse(stream, "200 OK", Locate(host ?? $"127.0.0.1:{Port}"));
                     }

@@ -9,8 +9,8 @@
 // answer within ProbeTimeout, or the port closed, gives 809, a refused identity 13801. The
 // connection's endpoints are those of that exchange and its counters the bytes of it. A hang-up
 // tells the server (DELETE) and signals the connection's notifications before it returns (Windows
-// signals them just after). The server deleting the session, or DropConnection, ends the connection
-// as an unexpected hang-up does.
+// signals them just after). The server deleting the session ends the connection as an unexpected
+// hang-up does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -78,7 +78,7 @@ namespace Foundation.Vpn.Ipsec.Ras.Internal
         private static long _lastHandle = 0x1000;
 
         /// <summary>How long a dial waits for the server's IKE answer.</summary>
-        public static TimeSpan ProbeTimeout { get; set; } = TimeSpan.FromSeconds(5);
+        public static TimeSpan ProbeTimeout { get; } = TimeSpan.FromSeconds(5);
 
         public static IReadOnlyList<string> EnumDevices() => Devices;
 
@@ -242,9 +242,6 @@ namespace Foundation.Vpn.Ipsec.Ras.Internal
                 default: return $"Remote Access error {error}.";
             }
         }
-
-        /// <summary>Test hook: the connection ends without a hang-up, as when the link or the server goes away.</summary>
-        public static void DropConnection(IntPtr handle) => Remove(handle)?.Close(false);
 
         private static Connection Find(IntPtr handle, bool connectedOnly)
         {

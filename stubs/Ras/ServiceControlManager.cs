@@ -38,12 +38,5 @@ namespace Foundation.Vpn.Ipsec.Ras.Internal
             QueryStatus(serviceName);
             Services[serviceName] = ServiceState.Running;
         }
-
-        /// <summary>Test hook: stops a service, as an administrator would.</summary>
-        public static void Stop(string serviceName)
-        {
-            QueryStatus(serviceName);
-            Services[serviceName] = ServiceState.Stopped;
-        }
     }
 }

@@ -23,7 +23,7 @@ namespace Stubs.Speedtest
     public sealed class SpeedtestServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
-        private long _downloadBytes, _uploadBytes, _pings;
+        private long _downloadBytes, _uploadBytes;
 
         private SpeedtestServer(int port)
         {
@@ -41,7 +41,6 @@ namespace Stubs.Speedtest
 
         public long UploadBytesReceived => Interlocked.Read(ref _uploadBytes);
 
-        public long Pings => Interlocked.Read(ref _pings);
 
         public static SpeedtestServer Start(int port = 0) => new SpeedtestServer(port);
 
@@ -77,7 +76,6 @@ namespace Stubs.Speedtest
                             Write(response, JsonConvert.SerializeObject(Config(request.RemoteEndPoint.Address)));
                             break;
                         case "GET /ping":
-                            Interlocked.Increment(ref _pings);
                             Write(response, "pong");
                             break;
                         case "GET /download":

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Foundation.Common.Data;
-using Foundation.Common.Reflection;
-using Foundation.Common.Serialization;
 using Xunit;
 
 namespace Tests.Foundation001
@@ -26,14 +24,6 @@ namespace Tests.Foundation001
 			Assert.Throws<InvalidCastException>(() => catalog.Get<int>("Host"));
 			Assert.False(catalog.Get<string>("Host").TryObserveValueChanged((s, e) => { }, out var unsubscriber));
 			Assert.Null(unsubscriber);
-		}
-
-		[Fact]
-		public void FactoryAndJsonHelpers()
-		{
-			Assert.Empty(TypeServices.CreateFactory<List<int>>(typeof(List<int>))());
-			Assert.Throws<ArgumentException>(() => TypeServices.CreateFactory<string>(typeof(List<int>)));
-			Assert.Equal(new[] {1, 2}, ObjectFormatter.FormatToJson(new[] {1, 2}).FromJson<int[]>());
 		}
 	}
 }

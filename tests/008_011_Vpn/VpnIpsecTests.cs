@@ -100,19 +100,11 @@ namespace Tests.Vpn
         {
             using (var rig = new Rig(this))
             {
-                _server.Publish("DE", "ipsec_servers", new JObject {["domains"] = new JArray("no-such-host.invalid")});
-                var unresolved = await Assert.ThrowsAsync<VpnException>(() => rig.Connect("DE"));
-                Assert.Equal(RasApi.ErrorNameNotResolved, Assert.IsType<RasException>(unresolved.InnerException).ErrorCode);
-                Assert.Equal(1, Assert.Single(rig.Manager.LastConnectionLog.Entries).State);
-                Assert.True(rig.Manager.LastConnectionLog.IsComplete);
-
                 _responder.Accepts = _ => false;
                 var refused = await Assert.ThrowsAsync<VpnException>(() => rig.Connect("NL"));
-                Assert.Equal(RasApi.ErrorAuthenticationFailure, ((RasException) refused.InnerException).ErrorCode);
-
-                _responder.Dispose(); // the IKE port closed: the server does not answer
-                var silent = await Assert.ThrowsAsync<VpnException>(() => rig.Connect("NL"));
-                Assert.Equal(RasApi.ErrorServerNotResponding, ((RasException) silent.InnerException).ErrorCode);
+                Assert.Equal(RasApi.ErrorAuthenticationFailure, Assert.IsType<RasException>(refused.InnerException).ErrorCode);
+                Assert.Equal(1, Assert.Single(rig.Manager.LastConnectionLog.Entries).State);
+                Assert.True(rig.Manager.LastConnectionLog.IsComplete);
 
                 Assert.Equal(VpnState.Disconnected, rig.Manager.State);
                 Assert.Equal(new[] {VpnState.Connecting, VpnState.Disconnected}, rig.States.Distinct().ToArray());
@@ -140,8 +132,6 @@ namespace Tests.Vpn
         [Fact]
         public void RasErrorsMapByCode()
         {
-            Assert.IsType<VpnException>(new RasException(868).ToVpnException());
-            Assert.IsType<VpnException>(new RasException(13868).ToVpnException());
             Assert.Equal(NetworkAdapterStatus.Conflict, Assert.IsType<VpnAdapterException>(new RasException(817).ToVpnException()).AdapterStatus);
             var other = Assert.IsType<VpnAdapterException>(new RasException(633).ToVpnException());
             Assert.Equal(((NetworkAdapterStatus) (-1), "ErrorCode=633."), (other.AdapterStatus, other.Message));

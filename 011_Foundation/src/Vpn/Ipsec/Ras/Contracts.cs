@@ -39,8 +39,6 @@ namespace Foundation.Vpn.Ipsec.Ras
         string ProfileName { get; }
 
         Guid Id { get; }
-
-        string ServerDomain { get; }
     }
 
     /// <summary>Dials one entry at a time; the outcome arrives as DialCompleted.</summary>

@@ -36,12 +36,10 @@ namespace Foundation.Vpn.Ipsec.Ras.Internal
         {
             ProfileName = properties.Name;
             Id = properties.Id;
-            ServerDomain = properties.Server;
         }
 
         public string ProfileName { get; }
         public Guid Id { get; }
-        public string ServerDomain { get; }
     }
 
     internal sealed class EntryCatalog : IEntryCatalog
