@@ -10,7 +10,8 @@ namespace Foundation.ServiceDiscovery
     /// Registers IServiceDiscoverySource as the web API source behind the caching source, with the
     /// cache, the scheduler of failed queries and the report factory. The host registers what they
     /// take: IProductInstance, IUserStatus, IDataContainer, IValueProviderCatalog (with
-    /// "IsTrafficDiverted"), INetworkEvents, IEventBus and IMetaEventTracker.
+    /// "IsTrafficDiverted"), INetworkEvents, IEventBus and IMetaEventTracker. Settings served for
+    /// every location come as IServiceConfigurationDiscoverer&lt;T&gt; (e.g. ExperimentsData).
     /// </summary>
     public sealed class ServiceDiscoveryModule : ICompositionModule
     {
@@ -23,6 +24,7 @@ namespace Foundation.ServiceDiscovery
             registrar.RegisterSingleton<IDiscoveryScheduler, DiscoveryScheduler>();
             registrar.RegisterSingleton<IServiceDiscoverySource, WebApiDiscoverySource>();
             registrar.RegisterSingletonDecorator<IServiceDiscoverySource, CachingDiscoverySource>();
+            registrar.RegisterSingleton(typeof(IServiceConfigurationDiscoverer<>), typeof(ServiceConfigurationDiscoverer<>));
         }
 
         private sealed class ReportFactory : IServiceDiscoveryReportFactory

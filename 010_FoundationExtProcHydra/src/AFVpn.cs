@@ -233,6 +233,7 @@ namespace Foundation.ExtProc.Hydra
 							{
 								vpn.Dispose();
 								TranslateInvalidCastException(rpcObj, ex);
+								throw;
 							}
 							catch (ExternalException ex)
 							{
@@ -432,6 +433,7 @@ namespace Foundation.ExtProc.Hydra
 								{
 									vpn.Dispose();
 									TranslateInvalidCastException(rpcObj, ex);
+									throw;
 								}
 								catch (ExternalException ex)
 								{
@@ -578,10 +580,10 @@ namespace Foundation.ExtProc.Hydra
 				return IPAddress.TryParse(text, out IPAddress parsed) ? parsed : IPAddress.None;
 
 			if (address is Int32 signedValue)
-				return new IPAddress(BitConverter.GetBytes(signedValue).Reverse().ToArray());
+				return new IPAddress(Enumerable.Reverse(BitConverter.GetBytes(signedValue)).ToArray());
 
 			if (address is UInt32 unsignedValue)
-				return new IPAddress(BitConverter.GetBytes(unsignedValue).Reverse().ToArray());
+				return new IPAddress(Enumerable.Reverse(BitConverter.GetBytes(unsignedValue)).ToArray());
 
 			return IPAddress.None;
 		}
@@ -701,13 +703,13 @@ namespace Foundation.ExtProc.Hydra
 		void ITunnelController.NotifyState(TunnelState state)
 		{
 			Logger.Trace(CultureInfo.InvariantCulture, "State notification ({0})", state);
-			StateChanged.SafeInvoke(this, new ValueEventArgs<OperationalState>(state));
+			StateChanged.SafeInvoke(this, new ValueEventArgs<OperationalState>((OperationalState)state));
 		}
 
 		void ITunnelController.NotifyError(TunnelError error)
 		{
 			Logger.Trace(CultureInfo.InvariantCulture, "Error notification ({0})", error);
-			ErrorOccurred.SafeInvoke(this, new ValueEventArgs<OperationalError>(error));
+			ErrorOccurred.SafeInvoke(this, new ValueEventArgs<OperationalError>((OperationalError)error));
 		}
 
 		void ITunnelController.NotifyFin()
@@ -1359,7 +1361,7 @@ namespace Foundation.ExtProc.Hydra
 		/// </summary>
 		public void Dispose()
 		{
-			if (RpcObj != null)
+			if (RpcObj != null && Marshal.IsComObject(RpcObj))
 				Marshal.ReleaseComObject(RpcObj);
 
 			if (ProcessHandle != null)

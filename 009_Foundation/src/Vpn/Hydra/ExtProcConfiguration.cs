@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using Foundation.Annotations;
+using Foundation.Common.Debugging;
 using Foundation.Sdk;
 using JetBrains.Annotations;
 using NLog;
@@ -43,11 +44,11 @@ namespace Foundation.Vpn.Hydra
 
 
         /// <summary>
-        /// Resolved once per process from the entry assembly's folder. The x86 and x64 tool
-        /// directories sit beneath it.
+        /// The entry assembly's folder (this assembly's where the host has no entry assembly), or the
+        /// quirk ext-proc/hydra/tools. The x86 and x64 tool directories sit beneath it.
         /// </summary>
-        private static readonly string ToolsBase = Path.GetFullPath(Path.GetDirectoryName(Assembly.GetEntryAssembly()
-                                                                                           .Location));
+        private static string ToolsBase => Quirks.Instance["ext-proc"]["hydra"].Get<string>("tools").Value ?? Path.GetFullPath(Path.GetDirectoryName(
+            (Assembly.GetEntryAssembly() ?? typeof(ExtProcConfiguration).Assembly).Location));
 
         private static readonly ILogger Logger = LogManager.GetCurrentClassLogger();
 

@@ -79,7 +79,7 @@ namespace Foundation.Vpn.Hydra
             // The log collector is cancelled and drained before the process stops, so the final
             // log pass does not query a stopped host.
             await _finalLogCollector.DisposeAsync().ConfigureAwait(false);
-            await _host.Stop().ConfigureAwait(false);
+            await _host.Stop(0).ConfigureAwait(false);
 
             Dispose();
         }
@@ -108,7 +108,7 @@ namespace Foundation.Vpn.Hydra
                 // The listeners subscribe before Stop is called so a fast state change or exit is
                 // not missed; the first to finish cancels the rest.
                 var wrapper = TaskServices.WhenAnyCancelRest(Listen(), disconnectErrorToken.Token);
-                await _host.Stop().ConfigureAwait(false);
+                await _host.Stop(0).ConfigureAwait(false);
                 await wrapper.ConfigureAwait(false);
             }
             catch (ExtProcException e)

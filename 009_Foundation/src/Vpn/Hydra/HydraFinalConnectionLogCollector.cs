@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Foundation.Annotations;
 using Foundation.Common;
 using Foundation.Common.Interop;
-using Foundation.Common.Logging;
 using Foundation.ExtProc.Hydra;
 
 namespace Foundation.Vpn.Hydra

@@ -187,8 +187,9 @@ namespace Foundation.Vpn.Hydra
                         // Removes every rule for this path regardless of case, so two permits of
                         // the same process are both undone by the first disposal.
                         _processPermitRules.RemoveAll(x => string.Equals(x.ProcessName, path, StringComparison.OrdinalIgnoreCase));
-                        UpdateRules();
                     }
+
+                    UpdateRules();
                 });
         }
 

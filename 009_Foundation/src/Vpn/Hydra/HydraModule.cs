@@ -38,7 +38,7 @@ namespace Foundation.Vpn.Hydra
             // once under IHydraConsumeFirewallRules, so that the rule producer and the firewall
             // see the same rules. Whether both resolve to one instance depends on the registrar.
             registrar.AppendToSingletonCollection<IFirewallModule, HydraFirewallModule>();
-            registrar.RegisterSingleton<IHydraConsumeFirewallRules, HydraFirewallModule>();
+            registrar.RegisterSingleton<IHydraConsumeFirewallRules, HydraFirewallModuleForwarder>();
 
             // Registered under its own concrete type, so consumers resolve it by class, not by an
             // interface.

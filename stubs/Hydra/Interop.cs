@@ -1,0 +1,131 @@
+// Stand-ins for the Windows COM plumbing part 010 calls, in the namespace it imports:
+// - HRESULT: the COM status codes (winerror.h) with HRESULT_FROM_WIN32 and the exception a code maps to.
+// - OleAutomation.GetRunningObject: the running object table lookup by item name (CreateItemMoniker +
+//   IRunningObjectTable::GetObject in ole32.dll). The table here lives in this process only (no COM
+//   server can register across processes here); RegisterRunningObject is the server's side of it
+//   (IRunningObjectTable::Register).
+// - IOleMarshaller: the registrar of proxy/stub marshalling for interfaces (CoRegisterPSClsid).
+// - ActivationContext: the registration-free COM activation context (CreateActCtx, ActivateActCtx,
+//   DeactivateActCtx in kernel32.dll) made from a manifest, with a type library as its resource or
+//   without; activation here keeps the per-thread stack of active contexts, as Windows does, and
+//   nothing else.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using Foundation.Common;
+
+namespace Foundation.Common.Interop
+{
+    public readonly struct HRESULT : IEquatable<HRESULT>
+    {
+        public static readonly HRESULT S_OK = new HRESULT(0);
+        public static readonly HRESULT E_NOINTERFACE = new HRESULT(unchecked((int) 0x80004002));
+        public static readonly HRESULT MK_E_UNAVAILABLE = new HRESULT(unchecked((int) 0x800401E3));
+        public static readonly HRESULT RPC_E_DISCONNECTED = new HRESULT(unchecked((int) 0x80010108));
+
+        public HRESULT(int value)
+        {
+            Value = value;
+        }
+
+        public int Value { get; }
+
+        public bool Failed => Value < 0;
+
+        public int Facility => (Value >> 16) & 0x1FFF;
+
+        public int Code => Value & 0xFFFF;
+
+        /// <summary>HRESULT_FROM_WIN32.</summary>
+        public static implicit operator HRESULT(Win32Error error) =>
+            new HRESULT((int) error <= 0 ? (int) error : unchecked((int) (((uint) error & 0xFFFF) | (7u << 16) | 0x80000000)));
+
+        public static bool operator ==(HRESULT left, HRESULT right) => left.Value == right.Value;
+
+        public static bool operator !=(HRESULT left, HRESULT right) => left.Value != right.Value;
+
+        /// <summary>The exception the code maps to (Marshal.GetExceptionForHR); null for a success code.</summary>
+        public Exception GetException() => Failed ? Marshal.GetExceptionForHR(Value) ?? new COMException(null, Value) : null;
+
+        public bool Equals(HRESULT other) => Value == other.Value;
+
+        public override bool Equals(object obj) => obj is HRESULT other && Equals(other);
+
+        public override int GetHashCode() => Value;
+
+        public override string ToString() => "0x" + Value.ToString("X8");
+    }
+
+    public static class OleAutomation
+    {
+        private static readonly ConcurrentDictionary<string, object> RunningObjects = new ConcurrentDictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The object registered under the item name; InvalidOperationException over MK_E_UNAVAILABLE when none is.</summary>
+        public static object GetRunningObject(string itemName)
+        {
+            if (itemName != null && RunningObjects.TryGetValue(itemName, out var value))
+            {
+                return value;
+            }
+
+            throw new InvalidOperationException($"No object is registered as '{itemName}' in the running object table.",
+                new COMException("Operation unavailable", HRESULT.MK_E_UNAVAILABLE.Value));
+        }
+
+        /// <summary>Registers the object under the item name until the result is disposed.</summary>
+        public static IDisposable RegisterRunningObject(string itemName, object value)
+        {
+            if (!RunningObjects.TryAdd(itemName ?? throw new ArgumentNullException(nameof(itemName)), value ?? throw new ArgumentNullException(nameof(value))))
+            {
+                throw new COMException("The item name is already registered.", unchecked((int) 0x000401E7)); // MK_S_MONIKERALREADYREGISTERED
+            }
+
+            return Disposable.Create(() => RunningObjects.TryRemove(itemName, out _));
+        }
+    }
+
+    public interface IOleMarshaller
+    {
+        /// <summary>Makes the interface marshallable between apartments and processes.</summary>
+        void Register(Type interfaceType);
+    }
+
+    public sealed class ActivationContext
+    {
+        [ThreadStatic] private static Stack<ActivationContext> t_active;
+
+        private ActivationContext(string manifestPath, string typeLibraryPath)
+        {
+            ManifestPath = manifestPath;
+            TypeLibraryPath = typeLibraryPath;
+        }
+
+        public string ManifestPath { get; }
+
+        /// <summary>The type library the context carries besides the manifest, or null.</summary>
+        public string TypeLibraryPath { get; }
+
+        /// <summary>The context active on this thread, or null.</summary>
+        public static ActivationContext Current => t_active != null && t_active.Count > 0 ? t_active.Peek() : null;
+
+        public static ActivationContext Create(string manifestPath, string typeLibraryPath = null) =>
+            new ActivationContext(manifestPath ?? throw new ArgumentNullException(nameof(manifestPath)), typeLibraryPath);
+
+        /// <summary>Makes this the thread's active context until the result is disposed, on the same thread.</summary>
+        public IDisposable Activate()
+        {
+            var stack = t_active ?? (t_active = new Stack<ActivationContext>());
+            stack.Push(this);
+            return Disposable.Create(() =>
+            {
+                if (t_active == null || t_active.Count == 0 || !ReferenceEquals(t_active.Peek(), this))
+                {
+                    throw new InvalidOperationException("The activation context is not the thread's active one."); // ERROR_SXS_EARLY_DEACTIVATION
+                }
+
+                t_active.Pop();
+            });
+        }
+    }
+}
