@@ -1,7 +1,9 @@
 // Stand-in support for the IP Helper change notifications (NotifyIpInterfaceChange,
 // NotifyRouteChange2, NotifyUnicastIpAddressChange and CancelMibChangeNotify2): keeps the
 // registered callbacks, hands out the handle whose release cancels a registration, and delivers
-// notifications to the registrations of the row's address family.
+// notifications to the registrations of the row's address family. For rows read from the machine,
+// while a registration exists, each change of the machine's network is delivered as the
+// differences from the rows last read.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,15 +18,29 @@ namespace Foundation.Common.Networking
         private readonly object _sync = new object();
         private readonly Dictionary<long, Subscriber> _subscribers = new Dictionary<long, Subscriber>();
         private readonly Func<TRow, AddressFamily> _familyOf;
-        private readonly Action<bool> _hasSubscribersChanged;
+        private readonly Func<IEnumerable<TRow>> _readRows;
+        private readonly Func<TRow, object> _keyOf;
+        private readonly Func<TRow, TRow, bool> _differ;
+        private IReadOnlyDictionary<object, TRow> _known;
         private long _lastId;
 
         /// <param name="familyOf">The address family of a row.</param>
-        /// <param name="hasSubscribersChanged">Called with true on the first registration and false after the last.</param>
-        public ChangeSubscribers(Func<TRow, AddressFamily> familyOf, Action<bool> hasSubscribersChanged)
+        public ChangeSubscribers(Func<TRow, AddressFamily> familyOf)
         {
             _familyOf = familyOf;
-            _hasSubscribersChanged = hasSubscribersChanged;
+        }
+
+        /// <param name="familyOf">The address family of a row.</param>
+        /// <param name="readRows">Reads the machine's rows.</param>
+        /// <param name="keyOf">What identifies a row from one reading to the next.</param>
+        /// <param name="differ">Whether a row's values changed (a Parameter notification).</param>
+        public ChangeSubscribers(Func<TRow, AddressFamily> familyOf, Func<IEnumerable<TRow>> readRows, Func<TRow, object> keyOf,
+            Func<TRow, TRow, bool> differ)
+            : this(familyOf)
+        {
+            _readRows = readRows;
+            _keyOf = keyOf;
+            _differ = differ;
         }
 
         /// <summary>
@@ -51,7 +67,7 @@ namespace Foundation.Common.Networking
                 _subscribers.Add(id, subscriber);
             }
 
-            if (first) _hasSubscribersChanged(true);
+            if (first) WatchMachine(true);
 
             if (initialRows != null)
             {
@@ -80,13 +96,37 @@ namespace Foundation.Common.Networking
             }
         }
 
-        /// <summary>
-        /// Delivers what differs between two snapshots of the rows: Delete for rows gone, Add for new
-        /// rows, Parameter for rows whose values changed.
-        /// </summary>
-        public void NotifyDifferences<TKey>(IReadOnlyDictionary<TKey, TRow> before, IReadOnlyDictionary<TKey, TRow> after,
-            Func<TRow, TRow, bool> differ)
+        private IReadOnlyDictionary<object, TRow> ReadMachine() =>
+            _readRows().GroupBy(_keyOf).ToDictionary(g => g.Key, g => g.First());
+
+        private void WatchMachine(bool on)
         {
+            if (_readRows == null) return;
+
+            if (on)
+            {
+                lock (_sync) _known = ReadMachine();
+                MachineNetwork.Changed += HandleMachineChanged;
+            }
+            else
+            {
+                MachineNetwork.Changed -= HandleMachineChanged;
+            }
+        }
+
+        /// <summary>
+        /// Delivers what differs from the rows last read: Delete for rows gone, Add for new rows,
+        /// Parameter for rows whose values changed.
+        /// </summary>
+        private void HandleMachineChanged()
+        {
+            IReadOnlyDictionary<object, TRow> before, after;
+            lock (_sync)
+            {
+                before = _known;
+                _known = after = ReadMachine();
+            }
+
             foreach (var gone in before.Where(p => !after.ContainsKey(p.Key)))
             {
                 Notify(gone.Value, MibNotificationType.Delete);
@@ -98,7 +138,7 @@ namespace Foundation.Common.Networking
                 {
                     Notify(now.Value, MibNotificationType.Add);
                 }
-                else if (differ(old, now.Value))
+                else if (_differ(old, now.Value))
                 {
                     Notify(now.Value, MibNotificationType.Parameter);
                 }
@@ -113,7 +153,7 @@ namespace Foundation.Common.Networking
                 last = _subscribers.Remove(id) && _subscribers.Count == 0;
             }
 
-            if (last) _hasSubscribersChanged(false);
+            if (last) WatchMachine(false);
         }
 
         private sealed class Subscriber

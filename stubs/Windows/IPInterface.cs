@@ -17,10 +17,8 @@ namespace Foundation.Common.Networking
     {
         public delegate void IPInterfaceChangeCallback(IntPtr callerContext, IPInterfaceRow row, MibNotificationType notificationType);
 
-        private static readonly object Sync = new object();
-        private static readonly ChangeSubscribers<IPInterfaceRow> Subscribers =
-            new ChangeSubscribers<IPInterfaceRow>(row => row.Family, Watch);
-        private static IReadOnlyDictionary<(AddressFamily, NetworkInterfaceIndex), IPInterfaceRow> _known;
+        private static readonly ChangeSubscribers<IPInterfaceRow> Subscribers = new ChangeSubscribers<IPInterfaceRow>(
+            row => row.Family, ReadRows, row => (row.Family, row.InterfaceIndex), (old, now) => old.Connected != now.Connected);
 
         /// <summary>
         /// Registers for IP interface changes of the family (Unspecified: both). With
@@ -64,34 +62,6 @@ namespace Foundation.Common.Networking
                     yield return new IPInterfaceRow(AddressFamily.InterNetworkV6, machineInterface.Index, machineInterface.IsUp);
                 }
             }
-        }
-
-        private static IReadOnlyDictionary<(AddressFamily, NetworkInterfaceIndex), IPInterfaceRow> Snapshot() =>
-            ReadRows().GroupBy(r => (r.Family, r.InterfaceIndex)).ToDictionary(g => g.Key, g => g.First());
-
-        private static void Watch(bool on)
-        {
-            if (on)
-            {
-                lock (Sync) _known = Snapshot();
-                MachineNetwork.Changed += HandleMachineChanged;
-            }
-            else
-            {
-                MachineNetwork.Changed -= HandleMachineChanged;
-            }
-        }
-
-        private static void HandleMachineChanged()
-        {
-            IReadOnlyDictionary<(AddressFamily, NetworkInterfaceIndex), IPInterfaceRow> before, after;
-            lock (Sync)
-            {
-                before = _known;
-                _known = after = Snapshot();
-            }
-
-            Subscribers.NotifyDifferences(before, after, (old, now) => old.Connected != now.Connected);
         }
     }
 }

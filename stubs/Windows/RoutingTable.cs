@@ -26,7 +26,7 @@ namespace Foundation.Common.Networking
 
         private static readonly object Sync = new object();
         private static readonly ChangeSubscribers<IPForwardRow> Subscribers =
-            new ChangeSubscribers<IPForwardRow>(row => row.DestinationPrefix.AddressFamily, _ => { });
+            new ChangeSubscribers<IPForwardRow>(row => row.DestinationPrefix.AddressFamily);
         private static List<IPForwardRow> _rows;
 
         /// <summary>

@@ -18,10 +18,8 @@ namespace Foundation.Common.Networking
     {
         public delegate void UnicastIPAddressChangeCallback(IntPtr callerContext, UnicastIPAddressRow row, MibNotificationType notificationType);
 
-        private static readonly object Sync = new object();
-        private static readonly ChangeSubscribers<UnicastIPAddressRow> Subscribers =
-            new ChangeSubscribers<UnicastIPAddressRow>(row => row.Address.AddressFamily, Watch);
-        private static IReadOnlyDictionary<(IPAddress, NetworkInterfaceIndex), UnicastIPAddressRow> _known;
+        private static readonly ChangeSubscribers<UnicastIPAddressRow> Subscribers = new ChangeSubscribers<UnicastIPAddressRow>(
+            row => row.Address.AddressFamily, ReadRows, row => (row.Address, row.InterfaceIndex), (old, now) => old.PrefixLength != now.PrefixLength);
 
         /// <summary>
         /// Registers for unicast address changes of the family (Unspecified: both). With
@@ -56,33 +54,5 @@ namespace Foundation.Common.Networking
 
         private static IEnumerable<UnicastIPAddressRow> ReadRows() =>
             MachineNetwork.ReadInterfaces().SelectMany(i => i.Addresses);
-
-        private static IReadOnlyDictionary<(IPAddress, NetworkInterfaceIndex), UnicastIPAddressRow> Snapshot() =>
-            ReadRows().GroupBy(r => (r.Address, r.InterfaceIndex)).ToDictionary(g => g.Key, g => g.First());
-
-        private static void Watch(bool on)
-        {
-            if (on)
-            {
-                lock (Sync) _known = Snapshot();
-                MachineNetwork.Changed += HandleMachineChanged;
-            }
-            else
-            {
-                MachineNetwork.Changed -= HandleMachineChanged;
-            }
-        }
-
-        private static void HandleMachineChanged()
-        {
-            IReadOnlyDictionary<(IPAddress, NetworkInterfaceIndex), UnicastIPAddressRow> before, after;
-            lock (Sync)
-            {
-                before = _known;
-                _known = after = Snapshot();
-            }
-
-            Subscribers.NotifyDifferences(before, after, (old, now) => old.PrefixLength != now.PrefixLength);
-        }
     }
 }
