@@ -70,3 +70,44 @@ namespace Foundation.Composition
         IServiceRegistry Build();
     }
 }
+
+namespace Foundation.Composition.SimpleInjector
+{
+    /// <summary>The registration names of the service's inline modules, on the registrar's singletons.</summary>
+    public static class RegistrarExtensions
+    {
+        public static void RegisterSingle<TService, TImplementation>(this ICompositionRegistrar registrar) where TImplementation : class, TService
+        {
+            registrar.RegisterSingleton<TService, TImplementation>();
+        }
+
+        /// <summary>The factory runs when the service is first resolved.</summary>
+        public static void RegisterSingle<TService>(this ICompositionRegistrar registrar, Func<TService> factory) where TService : class
+        {
+            registrar.RegisterSingleton(typeof(TService), _ => factory());
+        }
+
+        /// <summary>A singleton initialized when created (an IServiceControls is initialized by the container).</summary>
+        public static void RegisterSingleInitializer<TService, TImplementation>(this ICompositionRegistrar registrar) where TImplementation : class, TService
+        {
+            registrar.RegisterSingleton<TService, TImplementation>();
+        }
+
+        public static void RegisterInitializer<TService, TImplementation>(this ICompositionRegistrar registrar) where TImplementation : class, TService
+        {
+            registrar.RegisterSingleton<TService, TImplementation>();
+        }
+    }
+}
+
+namespace Foundation.Composition
+{
+    public static class ServiceRegistryExtensions
+    {
+        /// <summary>Disposes the registry asynchronously when it can be.</summary>
+        public static System.Threading.Tasks.Task TryAsyncDispose(this IServiceRegistry registry)
+        {
+            return registry is IAsyncDisposable disposable ? disposable.DisposeAsync().AsTask() : Common.Threading.TaskServices.CompletedTask;
+        }
+    }
+}

@@ -11,6 +11,25 @@ namespace Foundation.Common.Data
         /// <summary>A provider that calls the getter at each read of Value.</summary>
         public static IValueProvider<T> Create<T>([NotNull] Func<T> getter) => new GetterValueProvider<T>(Check.NotNull(getter, nameof(getter)));
 
+        /// <summary>A getter's value, for a state read through an object-typed holder.</summary>
+        public static IValueProvider<T> Create<TState, T>([NotNull] Func<T> getter) => Create(getter);
+
+        /// <summary>The first provider's value unless it is null, else the second's.</summary>
+        public static IValueProvider<T> Coalesce<T>([NotNull] IValueProvider<T> first, [NotNull] IValueProvider<T> second) where T : class
+        {
+            Check.NotNull(first, nameof(first));
+            Check.NotNull(second, nameof(second));
+            return Create(() => first.Value ?? second.Value);
+        }
+
+        /// <summary>The source's value mapped by the projection at each read.</summary>
+        public static IValueProvider<TResult> Project<T, TResult>([NotNull] this IValueProvider<T> source, [NotNull] Func<T, TResult> projection)
+        {
+            Check.NotNull(source, nameof(source));
+            Check.NotNull(projection, nameof(projection));
+            return Create(() => projection(source.Value));
+        }
+
         private sealed class FixedValueProvider<T> : IValueProvider<T>
         {
             public FixedValueProvider(T value)

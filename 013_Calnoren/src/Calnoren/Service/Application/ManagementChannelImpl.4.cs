@@ -142,12 +142,9 @@ namespace Calnoren.Service.Application
 		
 		internal IFirstRunService FirstRunService => ef;
 
-		public async ValueTask DisposeAsync()
-		{
-		}
-		
 		public void Dispose()
 		{
+			DisposeAsync().AsTask().GetAwaiter().GetResult();
 		}
 		
 		/// <summary>

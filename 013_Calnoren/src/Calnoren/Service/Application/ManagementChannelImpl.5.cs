@@ -382,93 +382,7 @@ public partial class ManagementChannelImpl :
         return _connectedTimeService.ConnectedTime;
     }
 
-    /// <inheritdoc/>
-    public async Task<SubscriptionStatus> SignIn(SignInInfo info)
-    {
-        var authenticationResult = await _purchaseFacade.SignIn(info);
-        // Compares with true so a missing (null) success value counts as a failure too.
-        if (authenticationResult.Success != true)
-        {
-            Logger.Error(
-                "Principal login result; success: {IsSuccess}, code {Code}, duration {Duration}",
-                authenticationResult.Success,
-                authenticationResult.Code,
-                authenticationResult.Duration);
-            var errorMessage = string.Format(
-                CultureInfo.InvariantCulture,
-                "{0} ({1} {2})",
-                authenticationResult.ErrorMessage,
-                StatusCodes.HttpPrefix,
-                authenticationResult.Code);
-            // FaultException carries the message back to the WCF client, with the response code
-            // appended after the HTTP prefix.
-            throw new FaultException(errorMessage);
-        }
-        Logger.Info(
-            "Sign-in result; success: {IsSuccess}, code {Code}, duration {Duration}",
-            authenticationResult.Success,
-            authenticationResult.Code,
-            authenticationResult.Duration);
 
-        await ManagementService.InitializeAdvertisements().ConfigureAwait(false);
-
-        EventTracker.SetUserInfo(authenticationResult.EmailAddress, authenticationResult.EmailAddress);
-
-        await LogExecutionTime(
-            "Set user cliend preferences",
-            async () =>
-            {
-                // Null results from CreateRule are dropped, so items that produce no rule are left
-                // out of the preferences sent.
-                var splitTunnelingPreferences = _registryDataContainer.IfExists(RegistryKeys.SplitTunnelingPreferences).Read<SplitTunnelingPreferences>();
-                var splitTunnelingIncludeItems = splitTunnelingPreferences.IncludeItems
-                    .Select(FirewallBackendExtensions.CreateRule)
-                    .Where(o => o != null)
-                    .Cast<SplitTunnelRule>()
-                    .ToArray();
-                var splitTunnelingExcludeItems = splitTunnelingPreferences.ExcludeItems
-                    .Select(FirewallBackendExtensions.CreateRule)
-                    .Where(o => o != null)
-                    .Cast<SplitTunnelRule>()
-                    .ToArray();
-                await ManagementService.SetClientPreferences(
-                    GetVpnConnectionPreferences(),
-                    GetCibaPreferences(),
-                    splitTunnelingIncludeItems,
-                    splitTunnelingExcludeItems).ConfigureAwait(false);
-            }).ConfigureAwait(false);
-
-        // Started here and awaited after the notification setup, so both run together instead of
-        // one after the other.
-        var debugInfoTask = ManagementService.SendIssueDebugReport(info.Username).ConfigureAwait(false);
-        await LogExecutionTime(
-            "Initialize subscription expired notifications",
-            () => NotificationServices.GetInstance<SubscriptionNotificationService>()
-                .InitializeAsync(authenticationResult.Pass.Service.SubscriptionPaidThrough),
-            TimeSpan.FromSeconds(3)).ConfigureAwait(false);
-
-        await debugInfoTask;
-
-        Logger.Info("Returning from SignIn");
-        // A remote address is passed only while connected; otherwise null is passed.
-        return ManagementService.GetSubscriptionStatus(
-                VpnConnectionBackendExtensions.IsConnected(_vpnConnectionService) ? VpnServerNetworkSelector.CurrentVpnNetworkAdapter.RemoteEndPoint.Address : null)
-            .StatusChange();
-    }
-
-    /// <inheritdoc/>
-    public async Task<SubscriptionStatus> SignOut()
-    {
-        await _purchaseFacade.SignOut();
-        // Clears the tracked user identity that SignIn set from the email address.
-        EventTracker.SetUserInfo(string.Empty, string.Empty);
-        ManagementService.StopNotifications();
-        // Resets the connected-time clock so the next account starts from a fresh state.
-        _connectedTimeService.ResetClockState();
-        return ManagementService.GetSubscriptionStatus(
-                VpnConnectionBackendExtensions.IsConnected(_vpnConnectionService) ? VpnServerNetworkSelector.CurrentVpnNetworkAdapter.RemoteEndPoint.Address : null)
-            .StatusChange();
-    }
 
     /// <inheritdoc/>
     public async Task<SubscriptionStatus> QuerySubscription(bool invalidate)
@@ -626,9 +540,5 @@ public partial class ManagementChannelImpl :
         _eventsBroadcaster.OnHardwareAdapterChanged(e.OldValue, e.NewValue, e.Sleeping);
     }
 
-    private async Task InternalConnect(string reason)
-    {
-        await _vpnConnectionService.Connect(reason);
-    }
 }
 }

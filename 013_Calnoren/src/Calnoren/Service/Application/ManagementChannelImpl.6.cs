@@ -48,12 +48,6 @@ namespace Calnoren.Service.Application
 
     public partial class ManagementChannelImpl : IManagementChannel
     {
-        private async Task InternalConnectTo(
-            string location, string reason)
-        {
-            await _vpnConnectionService.ConnectToAsync(
-                location, reason);
-        }
 
         private async Task<string> GetProtocolAsync()
         {
@@ -66,12 +60,6 @@ namespace Calnoren.Service.Application
             await _vpnConnectionService.Reconnect();
         }
 
-        private async Task InternalDisconnect(
-            ConnectionReason reason)
-        {
-            await _vpnConnectionService.DisconnectAsync(
-                reason);
-        }
 
         /// <summary>
         /// The payload is a JSON object that is easier to send from client

@@ -45,7 +45,7 @@ namespace Calnoren.Service.Application
       return response.Locations.Select(CreateVpnLocation).ToReadOnlyCollection();
     }
 
-    async ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
       // Only the first caller runs the teardown; later or concurrent calls see a count above 1 and
       // return at once, so disposal happens at most once.

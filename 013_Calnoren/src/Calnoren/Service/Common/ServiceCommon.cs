@@ -1,0 +1,188 @@
+namespace Calnoren.Service.Common
+{
+    using System;
+    using System.Linq;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using Foundation.Common;
+    using Foundation.Common.Data;
+    using Foundation.Common.Data.Persistence;
+    using Foundation.Common.Data.Persistence.Registry;
+    using Foundation.Common.Serialization;
+    using Foundation.Sdk;
+    using Calnoren.Common.Rpc;
+    using Calnoren.Common.Support;
+    using Calnoren.Service.Application;
+    using ServiceHost.Product;
+
+    /// <summary>The names of the service's values in its registry container.</summary>
+    public static class RegistryKeys
+    {
+        public const string ServiceContainer = "TelroLix.VPN.Service";
+        public const string GdprPolicyAccepted = "GdprPolicyAccepted";
+        public const string PremiumPaidOnly = "PaidOnly";
+        public const string CredentialsPreferences = "CredentialsPreferences";
+        public const string QuickLocations = "QuickLocations";
+        public const string VirtualLocation = "VirtualLocation1";
+        public const string PrivacyPolicyUrl = "PrivacyPolicyUrl";
+        public const string PrivacyPolicyLocalUrl = "PrivacyPolicyLocalUrl";
+        public const string TrialStatus = "TrialStatus";
+        public const string InstalledVersion = "InstalledVersion";
+    }
+
+    public static class Consts
+    {
+        public const string VpnOffRequestDatetimeRegistryKey = "VpnOffRequestDatetime";
+    }
+
+    public static class Constants
+    {
+        public const string ProtocolHydraUdp = ProtocolType.Hydra;
+
+        public static class Event
+        {
+            public const string GlobalProperties = "GlobalProperties";
+        }
+    }
+
+    /// <summary>The quirk keys the service reads.</summary>
+    public static class Quirk
+    {
+        public const string ManagementChannelVariant = "management-channel-variant";
+    }
+
+    /// <summary>The application's settings as the UI's first-run, quick-location and trial jobs see them.</summary>
+    public sealed class ApplicationSettings
+    {
+        public string[] QuickLocations { get; set; }
+        public bool ShowPrivacyPolicy { get; set; }
+        public string PrivacyPolicyUrl { get; set; }
+        public string PrivacyPolicyLocalUrl { get; set; }
+        public TrialwareStatus TrialStatus { get; set; }
+        public string DefaultVpnLocation { get; set; }
+    }
+
+    /// <summary>
+    /// Reads and writes <see cref="ApplicationSettings"/> in the service's registry container, each
+    /// setting under the value the service's own valuables use: the quick locations as a JSON list in
+    /// "QuickLocations", the default location in "VirtualLocation1", and the privacy policy shown
+    /// until "GdprPolicyAccepted" is set.
+    /// </summary>
+    public sealed class SettingsAccessor
+    {
+        private static readonly Lazy<SettingsAccessor> Shared = new Lazy<SettingsAccessor>(
+            () => new SettingsAccessor(new DataContainerCatalog(new RegistryDataContainerFactory()).SystemDataContainer.Open(RegistryKeys.ServiceContainer)));
+
+        private readonly IDataContainer _container;
+        private readonly SemaphoreSlim _updates = new SemaphoreSlim(1, 1);
+
+        public SettingsAccessor(IDataContainer container)
+        {
+            _container = container;
+        }
+
+        public static SettingsAccessor Instance => Shared.Value;
+
+        public ApplicationSettings Read()
+        {
+            return new ApplicationSettings
+            {
+                QuickLocations = _container.TryRead(RegistryKeys.QuickLocations, out string quick) && !string.IsNullOrEmpty(quick) ? quick.FromJson<string[]>() : new string[0],
+                ShowPrivacyPolicy = !(_container.TryRead(RegistryKeys.GdprPolicyAccepted, out Bool accepted) && accepted),
+                PrivacyPolicyUrl = _container.TryRead(RegistryKeys.PrivacyPolicyUrl, out string url) ? url : null,
+                PrivacyPolicyLocalUrl = _container.TryRead(RegistryKeys.PrivacyPolicyLocalUrl, out string localUrl) ? localUrl : null,
+                TrialStatus = _container.TryRead(RegistryKeys.TrialStatus, out TrialwareStatus trial) ? trial : new TrialwareStatus(),
+                DefaultVpnLocation = _container.TryRead(RegistryKeys.VirtualLocation, out string location) ? location : null
+            };
+        }
+
+        public Task<ApplicationSettings> ReadAsync() => Task.Run(Read);
+
+        /// <summary>Applies the change to the settings read now and writes back what it changed.</summary>
+        public async Task<DataOutcome> UpdateAsync(Action<ApplicationSettings, CancellationToken> change)
+        {
+            await _updates.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                var before = Read();
+                var after = Read();
+                change(after, CancellationToken.None);
+                var written = true;
+                if (!after.QuickLocations.SequenceEqual(before.QuickLocations))
+                {
+                    written &= _container.TryWrite(RegistryKeys.QuickLocations, Newtonsoft.Json.JsonConvert.SerializeObject(after.QuickLocations));
+                }
+
+                if (after.DefaultVpnLocation != before.DefaultVpnLocation)
+                {
+                    written &= _container.TryWrite(RegistryKeys.VirtualLocation, after.DefaultVpnLocation);
+                }
+
+                if (after.TrialStatus != before.TrialStatus)
+                {
+                    written &= _container.TryWrite(RegistryKeys.TrialStatus, after.TrialStatus);
+                }
+
+                return new DataOutcome(written ? Flaw.None : Flaw.Failed);
+            }
+            finally
+            {
+                _updates.Release();
+            }
+        }
+    }
+
+    /// <summary>Whether this start is the first after an install or an update, from the version stored at the last start.</summary>
+    public interface IFirstRunService
+    {
+        bool IsFirstInstall { get; }
+
+        bool IsFirstUpdate { get; }
+
+        /// <summary>Ends the first run: from now on neither holds.</summary>
+        void Reset();
+    }
+
+    internal sealed class FirstRunService : IFirstRunService
+    {
+        private int _ended;
+
+        public FirstRunService(IDataContainer container, IProductInstance productInstance)
+        {
+            var services = container.Open(RegistryKeys.ServiceContainer);
+            var current = productInstance.Version.ToString();
+            var stored = services.TryRead(RegistryKeys.InstalledVersion, out string version) ? version : null;
+            IsFirstInstallAtStart = stored == null;
+            IsFirstUpdateAtStart = stored != null && stored != current;
+            services.TryWrite(RegistryKeys.InstalledVersion, current);
+        }
+
+        private bool IsFirstInstallAtStart { get; }
+
+        private bool IsFirstUpdateAtStart { get; }
+
+        public bool IsFirstInstall => IsFirstInstallAtStart && Volatile.Read(ref _ended) == 0;
+
+        public bool IsFirstUpdate => IsFirstUpdateAtStart && Volatile.Read(ref _ended) == 0;
+
+        public void Reset() => Interlocked.Exchange(ref _ended, 1);
+    }
+
+    /// <summary>Whether the service is running, and whether its last run ended gracefully.</summary>
+    public interface IGracefulChecker
+    {
+        bool IsRunning { get; set; }
+
+        bool IsGraceful { get; }
+    }
+
+    /// <summary>The product's bundle flags, carried by the client tag's suffix.</summary>
+    internal static class ProductInstanceExtensions
+    {
+        public static uint GetBundleState(this IProductInstance productInstance)
+        {
+            var tag = (productInstance as NativeProductInstance)?.Tag?.Value;
+            return uint.TryParse(ManagementChannelImpl.GetTagSuffix(tag), out var flags) ? flags : 0;
+        }
+    }
+}
