@@ -55,5 +55,34 @@ namespace Foundation.Sdk.Features.Toggling
         }
 
         public IFeatureCondition Condition { get; }
+
+        public static FeatureAvailability operator !(FeatureAvailability availability) => new FeatureAvailability(new NotCondition(availability.Condition));
+
+        public static FeatureAvailability operator &(FeatureAvailability left, FeatureAvailability right) => new FeatureAvailability(new AndCondition(left.Condition, right.Condition));
+    }
+
+    /// <summary>Holds when its operand does not.</summary>
+    public sealed class NotCondition : IFeatureCondition
+    {
+        public NotCondition([NotNull] IFeatureCondition operand)
+        {
+            Operand = Check.NotNull(operand, nameof(operand));
+        }
+
+        public IFeatureCondition Operand { get; }
+    }
+
+    /// <summary>Holds when both operands do.</summary>
+    public sealed class AndCondition : IFeatureCondition
+    {
+        public AndCondition([NotNull] IFeatureCondition left, [NotNull] IFeatureCondition right)
+        {
+            Left = Check.NotNull(left, nameof(left));
+            Right = Check.NotNull(right, nameof(right));
+        }
+
+        public IFeatureCondition Left { get; }
+
+        public IFeatureCondition Right { get; }
     }
 }
