@@ -159,20 +159,17 @@ namespace Calnoren.Service.Application
 
         #region Subscription
 
-        [ProhibitRpc]
-        public async Task<SubscriptionConfiguration> QuerySubscriptionConfiguration(bool invalidate)
+                public async Task<SubscriptionConfiguration> QuerySubscriptionConfiguration(bool invalidate)
         {
             return await SafeInvokeAsync<bool, SubscriptionConfiguration>(_purchaseFacade.QuerySubscriptionConfiguration, invalidate, TrId(10490));
         }
 
-        [ProhibitRpc]
-        public async Task<PurchaseReceipt> SubmitPayment(string plan, PaymentDetails details)
+                public async Task<PurchaseReceipt> SubmitPayment(string plan, PaymentDetails details)
         {
             return await SafeInvokeAsync<string, PaymentDetails, PurchaseReceipt>(_purchaseFacade.SubmitPayment, plan, details, TrId(10554));
         }
 
-        [ProhibitRpc]
-        public async Task<PurchaseReceipt> SubmitUpsellDecision(UpsellProduct product, bool accept)
+                public async Task<PurchaseReceipt> SubmitUpsellDecision(UpsellProduct product, bool accept)
         {
             return await SafeInvokeAsync<UpsellProduct, bool, PurchaseReceipt>(_purchaseFacade.SubmitUpsellDecision, product, accept, TrId(10584));
         }

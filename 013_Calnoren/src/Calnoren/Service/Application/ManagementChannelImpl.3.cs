@@ -530,10 +530,7 @@ namespace Calnoren.Service.Application
         public GeneralSettingsData GetGeneralSettings()
         {
             return SafeInvoke<GeneralSettingsData>(
-                () =>
-                {
-                    return null;
-                });
+                () => _generalSettings.Value);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -541,19 +538,14 @@ namespace Calnoren.Service.Application
         {
 
             SafeInvoke(
-                () =>
-                {
-                });
+                () => _generalSettings.Value = settings);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public NetworkSettingsData GetNetworkSettings()
         {
             return SafeInvoke<NetworkSettingsData>(
-                () =>
-                {
-                    return null;
-                });
+                () => _networkSettings.Value);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -561,19 +553,14 @@ namespace Calnoren.Service.Application
         {
 
             SafeInvoke(
-                () =>
-                {
-                });
+                () => _networkSettings.Value = settings);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ConfigurablePropertyMetadata[] GetAdvancedConfiguration()
         {
             return SafeInvoke<ConfigurablePropertyMetadata[]>(
-                () =>
-                {
-                    return null;
-                });
+                () => GetSensitiveProperties());
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -582,6 +569,11 @@ namespace Calnoren.Service.Application
             SafeInvoke(
                 () =>
                 {
+                    // The scopes are the types GetAdvancedConfiguration named.
+                    foreach (var property in properties)
+                    {
+                        _configurationManager.SetPropertyValue(_typeCache[property.Scope], property.Name, property.Value);
+                    }
                 });
         }
 
@@ -589,19 +581,14 @@ namespace Calnoren.Service.Application
         public KeyedValueMetadata[] QueryUserSettings(Guid[] keys)
         {
             return SafeInvoke<KeyedValueMetadata[]>(
-                () =>
-                {
-                    return null;
-                });
+                () => _userSettingsManager.Query(keys));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateUserSettings(KeyedValueMetadata[] settings)
         {
             SafeInvoke(
-                () =>
-                {
-                });
+                () => _userSettingsManager.Update(settings));
         }
 
 

@@ -36,27 +36,27 @@ namespace Calnoren.Service.Application
 	{
 		public Task<Section[]> GetSections(string locale)
 		{
-			return SafeInvoke(x => x.GetSections(locale), "GetSections()");
+			return SafeGetSections(locale);
 		}
 
 		public Task<Vote> CreateVote(Vote vote)
 		{
-			return SafeInvoke(x => x.CreateVote(vote), "CreateVote()");
+			return Vote(vote);
 		}
 
 		public Task<Article[]> GetArticles(long sectionId, string locale)
 		{
-			return SafeInvoke(x => x.GetArticles(sectionId, locale), "GetArticles()");
+			return SafeGetArticlesBy(sectionId, locale);
 		}
 	
 		public Task<SubmitReviewResponse> SubmitRating(Review review)
 		{
-			return SafeInvoke(x => x.SubmitRating(review), "SubmitRating()");
+			return SubmitReview(review);
 		}
 
 		public Task<TicketRequest> CreateTicketRequest(TicketRequest ticketRequest)
 		{
-			return SafeInvoke(x => x.CreateTicketRequest(ticketRequest), "CreateTicketRequest()");
+			return RequestZendeskTicket(ticketRequest);
 		}
 
 		public Task<ArticleComment> CreateComment(ArticleComment articleComment)
@@ -121,8 +121,7 @@ namespace Calnoren.Service.Application
 
 		private async Task<IEnumerable<TeamVpnLocation>> QueryVirtualLocations()
 		{
-			var virtualLocations = await QueryVpnLocationsAsync().ConfigureAwait(false);
-			return virtualLocations.Select(CreateVpnLocation);
+			return await LoadAvailableVpnLocationsAsync().ConfigureAwait(false);
 		}
 
 		private TeamVpnLocation CreateVpnLocation(VirtualLocation virtualLocation)
@@ -140,7 +139,7 @@ namespace Calnoren.Service.Application
 			return new TeamVpnLocation(virtualLocation.Code, children);
 		}
 		
-		internal IFirstRunService FirstRunService => ef;
+		internal IFirstRunService FirstRunService => _firstRunService;
 
 		public void Dispose()
 		{
@@ -386,11 +385,11 @@ namespace Calnoren.Service.Application
 		/// The cast expects SafeInvoke to hand back the service's boolean result, which is then
 		/// mapped to one of the cached completed tasks.
 		/// </summary>
-		public Task<bool> GetGdprPolicyAccepted() => (bool)SafeInvoke(() => FirstRunService.GetGdprPolicyAccepted(), "GetGdprPolicyAccepted()") ? TaskServices.TrueTask : TaskServices.FalseTask;
+		public Task<bool> GetGdprPolicyAccepted() => (bool)SafeInvoke(() => GetGdprPolicyAcceptedCore(), "GetGdprPolicyAccepted()") ? TaskServices.TrueTask : TaskServices.FalseTask;
 
 		public Task AcceptGdprPolicy(bool accept)
 		{
-			SafeInvoke(x => FirstRunService.AcceptGdprPolicy(x), accept, "AcceptGdprPolicy()");
+			SafeInvoke(x => SetGdprPolicyAccepted(x), accept, "AcceptGdprPolicy()");
 
 			return TaskServices.CompletedTask;
 		}
@@ -398,27 +397,13 @@ namespace Calnoren.Service.Application
 		public Task ConfirmUpsellRequest(UpsellRequest request)
 		{
 			Logger.Trace("{0}: {1}", nameof(ConfirmUpsellRequest), request);
-			SafeInvoke(x => FirstRunService.ConfirmUpsellRequest(x), request, nameof(ConfirmUpsellRequest));
+			SafeInvoke(x => ConfirmUpsellRequestCore(x), request, nameof(ConfirmUpsellRequest));
 
 			return TaskServices.CompletedTask;
 		}
 
-		public async Task<SubscriptionConfiguration> QuerySubscriptionConfiguration(bool invalidate)
-		{
-			// The first-run service is fetched asynchronously here, unlike the synchronous
-			// FirstRunService property used elsewhere. Exceptions are not wrapped in faults.
-			return await (await GetFirstRunServiceAsync()).GetSubscriptionConfiguration(invalidate);
-		}
 
-		public async Task<Foundation.Common.Rpc.Subscription.PurchaseReceipt> SubmitPayment(string plan, PaymentDetails details)
-		{
-			return await (await GetFirstRunServiceAsync()).SubmitPayment(plan, details);
-		}
 
-		public async Task<Foundation.Common.Rpc.Subscription.PurchaseReceipt> SubmitUpsellDecision(UpsellProduct product, bool accept)
-		{
-			return await (await GetFirstRunServiceAsync()).SubmitUpsellDecision(product, accept);
-		}
 
 		public KeyedValueMetadata[] QueryServiceState(Guid[] keys)
 		{
@@ -447,12 +432,12 @@ namespace Calnoren.Service.Application
 
 		public Task UpdateCurrentLocalization(string code)
 		{
-			SafeInvoke(x => FirstRunService.UpdateCurrentLocalization(x), code, "UpdateCurrentLocalization()");
+			SafeInvoke(x => SetLanguageCode(x), code, "UpdateCurrentLocalization()");
 
 			return TaskServices.CompletedTask;
 		}
 
-		public Task<BandwidthData> GetBandwidthData() => Task.FromResult(SafeInvoke(() => FirstRunService.GetBandwidthData(), "GetBandwidthData()"));
+		public Task<BandwidthData> GetBandwidthData() => Task.FromResult(SafeInvoke(() => GetBandwidth(), "GetBandwidthData()"));
 
 		public async Task<string> GetIPv4Address()
 		{
@@ -461,7 +446,7 @@ namespace Calnoren.Service.Application
 			{
 				// Any failure is logged and returned as an empty string instead of a fault, so an
 				// empty result means the address is unknown.
-				var address = await FirstRunService.CurrentIPv4Address().ConfigureAwait(false);
+				var address = await GetIPAddressAsyncCore().ConfigureAwait(false);
 				Logger.Trace("GetIPv4Address() = {0}", address);
 
 				return address;
@@ -480,7 +465,7 @@ namespace Calnoren.Service.Application
 			{
 				// Failures return an empty string rather than a fault, just as GetIPv4Address
 				// does.
-				var name = await FirstRunService.GetISPName().ConfigureAwait(false);
+				var name = await GetInternetServiceProviderAsyncCore().ConfigureAwait(false);
 				Logger.Trace("GetISPName() = {0}", name);
 
 				return name;
@@ -492,7 +477,7 @@ namespace Calnoren.Service.Application
 			}
 		}
 
-		public Task<bool> GetIsInternetConnected() => Task.FromResult(SafeInvoke(() => FirstRunService.GetIsInternetConnected(), nameof(GetIsInternetConnected)));
+		public Task<bool> GetIsInternetConnected() => Task.FromResult(SafeInvoke(() => IsConnectedToInternet(), nameof(GetIsInternetConnected)));
 
 		public string GetVersion()
 		{

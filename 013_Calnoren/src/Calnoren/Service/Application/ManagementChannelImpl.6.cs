@@ -202,9 +202,7 @@ namespace Calnoren.Service.Application
             return tokens[1];
         }
 
-        private GeneralSettingsData GetGeneralSettings() => _generalSettings.Value;
 
-        private NetworkSettingsData GetNetworkSettings() => _networkSettings.Value;
 
         private ConfigurablePropertyMetadata[] GetSensitiveProperties()
         {
@@ -253,12 +251,12 @@ namespace Calnoren.Service.Application
                 : new WlanNetworkAdapterInfo(adapterInfo.Name, adapterInfo.IsSafeNetwork);
         }
 
-        private Bool GetGdprPolicyAccepted() => _gdprPolicyAcceptedHolder.Value;
+        private Bool GetGdprPolicyAcceptedCore() => _gdprPolicyAcceptedHolder.Value;
 
         private Bool SetGdprPolicyAccepted(bool value) =>
             _gdprPolicyAcceptedHolder.Value = (Bool)value;
 
-        private void ConfirmUpsellRequest(UpsellRequest value) =>
+        private void ConfirmUpsellRequestCore(UpsellRequest value) =>
             _upsellRequestsManager.ConfirmRequest(value);
 
         private string SetLanguageCode(string value) => _languageCodeIso2.Value = value;
