@@ -8,7 +8,6 @@ namespace Calnoren.Service.Application
     using System.Runtime.CompilerServices;
     using System.ServiceModel;
     using System.Threading.Tasks;
-    using System.Windows.Forms;
     using Foundation.Analytics;
     using Foundation.Backend;
     using Foundation.Common;
@@ -231,7 +230,7 @@ namespace Calnoren.Service.Application
                                                                                                           {
                                                                                                               // Registered first so every later module can depend
                                                                                                               // on the catalog.
-                                                                                                              r.RegisterInstance(piiValueProviderCatalog);
+                                                                                                              r.RegisterInstance<IValueProviderCatalog>(piiValueProviderCatalog);
                                                                                                           }))
                                                                       .AddModule(ServiceModule.Create(CompositionRegistry.KunoroFeatureModule))
                                                                       .AddModule(ServiceModule.Create(CompositionRegistry.OsdaLinkModule))
@@ -242,10 +241,9 @@ namespace Calnoren.Service.Application
                                                                                                              // it is still being constructed.
                                                                                                              r.RegisterInstance(this);
                                                                                                              r.RegisterInstance(_productInstance);
-                                                                                                             // Holds whatever _backendFactory contains when this
-                                                                                                             // registration runs. The field is assigned only
+                                                                                                             // Resolved on first use: the field is assigned only
                                                                                                              // after Build.
-                                                                                                             r.RegisterInstance(_backendFactory);
+                                                                                                             r.RegisterSingle(() => _backendFactory);
                                                                                                              r.RegisterInstance(_registryDataContainerFactory);
                                                                                                              r.RegisterInstance(_pathCatalog);
                                                                                                              r.RegisterInstance(_eventTracker);
@@ -460,7 +458,7 @@ namespace Calnoren.Service.Application
 
             _gracefulChecker = _serviceRegistry.GetInstance<IGracefulChecker>();
 
-            var firstRunService = _serviceRegistry.GetInstance<IFirstRunService>();
+            _firstRunService = _serviceRegistry.GetInstance<IFirstRunService>();
 
             // Tracked after the tracker is initialized, using install info resolved from the
             // container.

@@ -50,7 +50,6 @@ namespace Calnoren.Service.Application
     using Foundation.Promotions;
     using Foundation.Survey;
     using Calnoren.Service.Extensions;
-    using PromotionInfo = Common.Rpc.PromotionInfo;
     using Foundation.Common;
     using Foundation.Common.Data;
     using Foundation.Common.Data.Persistence;
@@ -118,7 +117,7 @@ namespace Calnoren.Service.Application
         private readonly IAutoConnectPropertiesProvider _autoConnectPropertiesProvider;
         private readonly INetworkConnectivityProvider _networkConnectivityProvider;
         private readonly IUserStatus _userStatus;
-        private readonly IGracefulShutdownChecker _gracefulChecker;
+        private readonly IGracefulChecker _gracefulChecker;
         private readonly AsyncLock _servicePowerEventsLock = new AsyncLock();
         private readonly AsyncLock _uiConnectedLock = new AsyncLock();
         private readonly BackendFactory _backendFactory;
@@ -136,6 +135,8 @@ namespace Calnoren.Service.Application
         private long _disposeCounter;
 
         private readonly IFirstRunService _firstRunService;
+        private readonly IPowerChangedProvider _powerChangedProvider;
+        private IChannel _channel => this;
         private readonly IAuthenticationService _authenticationService;
         private int _isSigningIn;
         private int _isSigningOut;
