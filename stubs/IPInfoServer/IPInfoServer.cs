@@ -6,6 +6,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 
@@ -98,7 +99,11 @@ namespace Stubs.IPInfo
             using (var server = Start(args.Length > 0 ? int.Parse(args[0]) : 0))
             {
                 Console.WriteLine($"IP information stand-in on {server.BaseAddress}; Enter stops it.");
-                Console.ReadLine();
+                if (Console.ReadLine() == null)
+                {
+                    // No input (in the background or from a script): serve until stopped.
+                    Thread.Sleep(Timeout.Infinite);
+                }
             }
         }
     }

@@ -417,7 +417,11 @@ namespace Stubs.Mlab
             using (var server = Start(args.Length > 0 ? int.Parse(args[0]) : 0))
             {
                 Console.WriteLine($"M-Lab stand-in: locate at {server.LocateUrl}; Enter stops it.");
-                Console.ReadLine();
+                if (Console.ReadLine() == null)
+                {
+                    // No input (in the background or from a script): serve until stopped.
+                    Thread.Sleep(Timeout.Infinite);
+                }
             }
         }
     }

@@ -216,6 +216,12 @@ namespace Stubs.Notification
                         Console.WriteLine($"not sent: {ex.Message}");
                     }
                 }
+
+                if (line == null)
+                {
+                    // No input (in the background or from a script): serve until stopped.
+                    Thread.Sleep(Timeout.Infinite);
+                }
             }
         }
     }

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Foundation.Vpn.Ipsec.Ras.Internal
@@ -84,6 +85,12 @@ namespace Foundation.Vpn.Ipsec.Ras.Internal
                     {
                         responder.DeleteSessions();
                     }
+                }
+
+                if (line == null)
+                {
+                    // No input (in the background or from a script): serve until stopped.
+                    Thread.Sleep(Timeout.Infinite);
                 }
             }
         }

@@ -190,7 +190,11 @@ namespace Stubs.ServiceDiscovery
             using (var server = Start(args.Length > 0 ? int.Parse(args[0]) : 0))
             {
                 Console.WriteLine($"Service discovery stand-in on {server.BaseAddress}; Enter stops it.");
-                Console.ReadLine();
+                if (Console.ReadLine() == null)
+                {
+                    // No input (in the background or from a script): serve until stopped.
+                    Thread.Sleep(Timeout.Infinite);
+                }
             }
         }
     }

@@ -143,7 +143,11 @@ namespace Stubs.Speedtest
             using (var server = Start(args.Length > 0 ? int.Parse(args[0]) : 0))
             {
                 Console.WriteLine($"Speed test stand-in; config URL {server.ConfigUrl}; Enter stops it.");
-                Console.ReadLine();
+                if (Console.ReadLine() == null)
+                {
+                    // No input (in the background or from a script): serve until stopped.
+                    Thread.Sleep(Timeout.Infinite);
+                }
             }
         }
     }
