@@ -67,7 +67,7 @@ namespace Foundation.Common.Networking
 
         /// <summary>
         /// The GUID Windows gives an interface. Elsewhere the id is a name, and a GUID is derived from
-        /// it (the same derivation as NetworkInterfaceIndexExtensions in part 002).
+        /// it.
         /// </summary>
         public static Guid GetGuid(NetworkInterface networkInterface)
         {
@@ -100,7 +100,7 @@ namespace Foundation.Common.Networking
                     .Where(a => !a.Equals(IPAddress.Any) && !a.Equals(IPAddress.IPv6Any))
                     .ToList();
 
-                return new Interface(interfaceIndex, GetGuid(networkInterface), networkInterface.NetworkInterfaceType, isUp, addresses, gateways);
+                return new Interface(interfaceIndex, networkInterface.Name, GetGuid(networkInterface), networkInterface.NetworkInterfaceType, isUp, addresses, gateways);
             }
             catch (NetworkInformationException)
             {
@@ -141,10 +141,11 @@ namespace Foundation.Common.Networking
 
         internal sealed class Interface
         {
-            public Interface(NetworkInterfaceIndex index, Guid guid, NetworkInterfaceType type, bool isUp,
+            public Interface(NetworkInterfaceIndex index, string name, Guid guid, NetworkInterfaceType type, bool isUp,
                 IReadOnlyList<UnicastIPAddressRow> addresses, IReadOnlyList<IPAddress> gateways)
             {
                 Index = index;
+                Name = name;
                 Guid = guid;
                 Type = type;
                 IsUp = isUp;
@@ -153,6 +154,8 @@ namespace Foundation.Common.Networking
             }
 
             public NetworkInterfaceIndex Index { get; }
+
+            public string Name { get; }
 
             public Guid Guid { get; }
 

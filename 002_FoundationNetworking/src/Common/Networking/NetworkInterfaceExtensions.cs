@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.NetworkInformation;
 
 namespace Foundation.Common.Networking
@@ -53,18 +52,6 @@ namespace Foundation.Common.Networking
             catch (NetworkInformationException)
             {
                 return NetworkInterfaceIndex.Unknown;
-            }
-        }
-
-        internal static NetworkInterface? FindInterface(NetworkInterfaceIndex index)
-        {
-            try
-            {
-                return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(i => i.Match(index));
-            }
-            catch (NetworkInformationException)
-            {
-                return null;
             }
         }
     }
