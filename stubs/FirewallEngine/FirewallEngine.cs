@@ -2,7 +2,7 @@
 // Platform filters (FwpmFilterAdd0/FwpmFilterDeleteById0 in fwpuclnt.dll) and the NetFilter SDK
 // driver's rules and UDP callbacks (nf_addRule/nf_deleteRules, udpReceive in nfapi.dll), which 013
 // registers through WindowsFilteringPlatformModule and NetFilterSdkModule. It holds the rules it is
-// given, in order, and keeps how often it was given them. Deliver hands it an inbound UDP datagram,
+// given, in order. Deliver hands it an inbound UDP datagram,
 // as the driver sees one: the datagram is handed on (UdpDataReceived) when an inbound filtering
 // rule selects it, by the rule's conditions (unset ones match anything; a rule for a process does
 // not match a datagram of none). FirewallEngineModule registers it.
@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Foundation.Common;
 using Foundation.Composition;
 using Foundation.Firewall.Events;
@@ -24,7 +23,6 @@ namespace Foundation.Firewall
         private readonly object _sync = new object();
         private IReadOnlyList<FilteringRule> _filteringRules = new FilteringRule[0];
         private IReadOnlyList<BindingRule> _bindingRules = new BindingRule[0];
-        private int _applyCount;
 
         public event EventHandler<ValueEventArgs<IUdpDataEventParameters>> UdpDataReceived;
 
@@ -53,8 +51,6 @@ namespace Foundation.Firewall
             }
         }
 
-        public int ApplyCount => Volatile.Read(ref _applyCount);
-
         public void Apply(IReadOnlyList<FilteringRule> filteringRules, IReadOnlyList<BindingRule> bindingRules)
         {
             if (filteringRules == null || bindingRules == null || filteringRules.Contains(null) || bindingRules.Contains(null))
@@ -66,14 +62,13 @@ namespace Foundation.Firewall
             {
                 _filteringRules = filteringRules.ToArray();
                 _bindingRules = bindingRules.ToArray();
-                Interlocked.Increment(ref _applyCount);
             }
 
             Applied?.Invoke(this, new ValueEventArgs<IReadOnlyList<string>>(filteringRules.Select(x => x.Name).ToArray()));
         }
 
         /// <summary>An inbound UDP datagram from remote to local; true if a rule selected it and it was handed on.</summary>
-        public bool Deliver(IPEndPoint remote, IPEndPoint local, byte[] data)
+        internal bool Deliver(IPEndPoint remote, IPEndPoint local, byte[] data)
         {
             if (!FilteringRules.Any(x => Selects(x, remote, local)))
             {

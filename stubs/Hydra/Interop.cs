@@ -33,7 +33,7 @@ namespace Foundation.Common.Interop
         }
 
         /// <summary>Registers the object under the item name until the result is disposed.</summary>
-        public static IDisposable RegisterRunningObject(string itemName, object value)
+        internal static IDisposable RegisterRunningObject(string itemName, object value)
         {
             if (!RunningObjects.TryAdd(itemName ?? throw new ArgumentNullException(nameof(itemName)), value ?? throw new ArgumentNullException(nameof(value))))
             {
@@ -54,22 +54,13 @@ namespace Foundation.Common.Interop
     {
         [ThreadStatic] private static Stack<ActivationContext> t_active;
 
-        private ActivationContext(string manifestPath, string typeLibraryPath)
+        private ActivationContext()
         {
-            ManifestPath = manifestPath;
-            TypeLibraryPath = typeLibraryPath;
         }
 
-        public string ManifestPath { get; }
-
-        /// <summary>The type library the context carries besides the manifest, or null.</summary>
-        public string TypeLibraryPath { get; }
-
-        /// <summary>The context active on this thread, or null.</summary>
-        public static ActivationContext Current => t_active != null && t_active.Count > 0 ? t_active.Peek() : null;
-
+        /// <summary>A context from the manifest, carrying the type library besides it when one is given.</summary>
         public static ActivationContext Create(string manifestPath, string typeLibraryPath = null) =>
-            new ActivationContext(manifestPath ?? throw new ArgumentNullException(nameof(manifestPath)), typeLibraryPath);
+            manifestPath != null ? new ActivationContext() : throw new ArgumentNullException(nameof(manifestPath));
 
         /// <summary>Makes this the thread's active context until the result is disposed, on the same thread.</summary>
         public IDisposable Activate()

@@ -25,9 +25,6 @@ namespace Stubs.Mlab
         /// <summary>Servers listed by locate; 0 answers with an error and no "results".</summary>
         public int Machines { get; set; } = 1;
 
-        /// <summary>Bytes of each binary download message.</summary>
-        public int MessageSize { get; set; } = 8192;
-
         /// <summary>A measurement each time this many more bytes were moved; 0 = none by bytes.</summary>
         public long MeasurementBytes { get; set; } = 256 * 1024;
 
@@ -212,7 +209,7 @@ namespace Stubs.Mlab
             public async Task DownloadAsync()
             {
                 var ticker = TickAsync();
-                var payload = new byte[Math.Max(1, Options.MessageSize)];
+                var payload = new byte[8192]; // ndt7's initial message size
                 new Random().NextBytes(payload);
                 try
                 {

@@ -51,7 +51,6 @@ namespace Foundation.Vpn.Ipsec.Ras.Internal
     public struct RasConnectionEntry
     {
         public IntPtr Handle;
-        public string EntryName;
         public Guid EntryId;
         public Guid CorrelationId;
     }
@@ -60,13 +59,13 @@ namespace Foundation.Vpn.Ipsec.Ras.Internal
     {
         public const int Success = 0;
         public const int ErrorInvalidHandle = 6;
-        public const int ErrorInvalidName = 123;
+        internal const int ErrorInvalidName = 123;
         public const int ErrorDeviceDoesNotExist = 608;
         public const int ErrorCannotFindPhonebookEntry = 623;
         public const int ErrorDialAlreadyInProgress = 756;
         public const int ErrorServerNotResponding = 809;
         public const int ErrorNameNotResolved = 868;
-        public const int ErrorAuthenticationFailure = 13801;
+        internal const int ErrorAuthenticationFailure = 13801;
 
         private const int DefaultIkePort = 500;
         private static readonly char[] InvalidNameCharacters = "\\/:*?\"<>|".ToCharArray();
@@ -182,7 +181,7 @@ namespace Foundation.Vpn.Ipsec.Ras.Internal
             {
                 return Connections.Values.Select(x => new RasConnectionEntry
                 {
-                    Handle = x.Handle, EntryName = x.Entry.Name, EntryId = x.Entry.Id, CorrelationId = x.CorrelationId
+                    Handle = x.Handle, EntryId = x.Entry.Id, CorrelationId = x.CorrelationId
                 }).ToArray();
             }
         }

@@ -10,7 +10,7 @@ namespace Foundation.Common.Networking
         private static int _flushCount;
 
         /// <summary>How many times the cache has been flushed in this process.</summary>
-        public static int FlushCount => Volatile.Read(ref _flushCount);
+        internal static int FlushCount => Volatile.Read(ref _flushCount);
 
         public static void Clear()
         {

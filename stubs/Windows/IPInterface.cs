@@ -46,7 +46,7 @@ namespace Foundation.Common.Networking
         }
 
         /// <summary>For tests: delivers a notification to the registrations, as the OS would.</summary>
-        public static void RaiseInterfaceChange(IPInterfaceRow row, MibNotificationType type)
+        internal static void RaiseInterfaceChange(IPInterfaceRow row, MibNotificationType type)
         {
             Subscribers.Notify(row ?? throw new ArgumentNullException(nameof(row)), type);
         }

@@ -95,7 +95,7 @@ namespace NETWORKLIST
         /// For tests: the OS now reports this connectivity (null: the machine's own again). Raises
         /// NetworkConnectionConnectivityChanged when it differs from the last reported.
         /// </summary>
-        public static void SimulateConnectivity(NLM_CONNECTIVITY? connectivity)
+        internal static void SimulateConnectivity(NLM_CONNECTIVITY? connectivity)
         {
             lock (Sync) _simulated = connectivity;
             HandleMachineChanged();

@@ -113,7 +113,7 @@ namespace Foundation.Common.Networking
         }
 
         /// <summary>The routes in the table now (what "route print" would show).</summary>
-        public static IReadOnlyList<IPForwardRow> GetRows()
+        internal static IReadOnlyList<IPForwardRow> GetRows()
         {
             lock (Sync)
             {

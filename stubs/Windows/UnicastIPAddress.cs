@@ -47,7 +47,7 @@ namespace Foundation.Common.Networking
         }
 
         /// <summary>For tests: delivers a notification to the registrations, as the OS would.</summary>
-        public static void RaiseAddressChange(UnicastIPAddressRow row, MibNotificationType type)
+        internal static void RaiseAddressChange(UnicastIPAddressRow row, MibNotificationType type)
         {
             Subscribers.Notify(row ?? throw new ArgumentNullException(nameof(row)), type);
         }

@@ -43,7 +43,7 @@ namespace Foundation.Common.Networking
         }
 
         /// <summary>For tests: the wireless interface now has this connection, as after joining a network.</summary>
-        public static void SetConnection(Guid interfaceId, WlanConnectionInfo connection)
+        internal static void SetConnection(Guid interfaceId, WlanConnectionInfo connection)
         {
             lock (Sync)
             {
@@ -53,7 +53,7 @@ namespace Foundation.Common.Networking
         }
 
         /// <summary>For tests: the wireless interface is gone, as after unplugging the adapter.</summary>
-        public static void RemoveConnection(Guid interfaceId)
+        internal static void RemoveConnection(Guid interfaceId)
         {
             lock (Sync)
             {
@@ -63,7 +63,7 @@ namespace Foundation.Common.Networking
         }
 
         /// <summary>For tests: delivers a notification to every open client's registration, as the WLAN service would.</summary>
-        public static void RaiseNotification(WlanNotification notification)
+        internal static void RaiseNotification(WlanNotification notification)
         {
             if (notification == null) throw new ArgumentNullException(nameof(notification));
 
