@@ -21,7 +21,7 @@ namespace Stubs.ServiceDiscovery
     public sealed class ServiceDiscoveryServer : IDisposable
     {
         /// <summary>The sections it has data for at every location.</summary>
-        public static readonly string[] Keys = {"template", "SNIs", "patterns", "routes", "ssl", "ipsec_servers", "update", "gpr", "crash_rpt", "vpn_protocols", "if_config"};
+        public static readonly string[] Keys = {"template", "SNIs", "patterns", "routes", "ssl", "ipsec_servers", "update", "gpr", "crash_rpt", "vpn_protocols", "if_config", "experiments"};
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly ConcurrentDictionary<string, (string Id, long Timestamp, JObject Value)> _sections = new ConcurrentDictionary<string, (string, long, JObject)>(StringComparer.OrdinalIgnoreCase);
@@ -64,7 +64,8 @@ namespace Stubs.ServiceDiscovery
         public void Dispose() => _listener.Close();
 
         /// <summary>The section's current version: the published one, else its first own value (for
-        /// ipsec_servers naming this machine's IPsec servers).</summary>
+        /// ipsec_servers and routes naming this machine's servers, a Hydra template and the Hydra
+        /// RPC experiment).</summary>
         private (string Id, long Timestamp, JObject Value) Current(string location, string key)
         {
             if (!_sections.TryGetValue(location + "/" + key, out var section))
@@ -73,6 +74,20 @@ namespace Stubs.ServiceDiscovery
                 if (key.Equals("ipsec_servers", StringComparison.OrdinalIgnoreCase))
                 {
                     value["domains"] = new JArray("localhost", "127.0.0.1"); // IPsec servers: this machine
+                }
+                else if (key.Equals("template", StringComparison.OrdinalIgnoreCase))
+                {
+                    // Hydra's transport and DNS proxy rules, referencing the sections they take
+                    value.Merge(JObject.Parse(@"{""modules"":{""tranceport"":{""hash"":""$device_hash"",""version"":""$app_version"",""auth_string"":""$auth_string"",""ssl"":""#ssl""},
+                        ""viper"":{""dns-proxy"":{""proxy-rules"":[{""type"":""proxy_peer"",""default"":1}]}}},""sd"":{""SNIs"":""#SNIs"",""routes"":""#routes"",""patterns"":""#patterns""}}"));
+                }
+                else if (key.Equals("routes", StringComparison.OrdinalIgnoreCase))
+                {
+                    value["default"] = JObject.Parse(@"{""sections"":[{""servers"":[{""ips"":[""127.0.0.1""],""domain"":""localhost"",""sni_tag"":[""default""]}]}]}"); // Hydra servers: this machine
+                }
+                else if (key.Equals("experiments", StringComparison.OrdinalIgnoreCase))
+                {
+                    value["hydra_rpc"] = new JObject {["timeout_ms"] = 60000}; // how long the Hydra helper may take to offer its RPC interface
                 }
 
                 Publish(location, key, value);

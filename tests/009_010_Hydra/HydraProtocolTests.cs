@@ -78,7 +78,7 @@ namespace Tests.Hydra
                 Assert.True(JToken.DeepEquals(Routes, json["sd"]["routes"]));
                 Assert.Equal("x.example", (string) json["modules"]["viper"]["dns-proxy"]["proxy-rules"].Last["bypass"]);
                 Assert.Equal(new[] {"routes", "ssl", "template"}, configuration.CreateServiceDiscoveryContent().Keys.OrderBy(x => x));
-                Assert.Equal(TimeSpan.Zero, configuration.RpcTimeout); // no "experiments" served
+                Assert.Equal(TimeSpan.FromMinutes(1), configuration.RpcTimeout); // the server's "experiments"
 
                 _server.Publish("FR", "routes", JObject.Parse(@"{""default"":{""sections"":[{""servers"":[{""ips"":[""203.0.113.1""]}]}]}}"));
                 var invalid = await Assert.ThrowsAsync<VpnConfigurationException>(() => rig.Connect("FR"));
@@ -130,7 +130,7 @@ namespace Tests.Hydra
         {
             using (var rig = new Rig(this))
             {
-                var failure = await Assert.ThrowsAsync<HydraException>(() => rig.Connect("NL"));
+                var failure = await Assert.ThrowsAsync<HydraException>(() => rig.Connect("SE")); // the server's own template and routes
                 Assert.Equal("Failed to launch hydra.", failure.Message);
                 Assert.Equal("Hydra executable file doesn't exist.", Assert.IsType<FileNotFoundException>(failure.InnerException).Message);
                 Assert.Equal(VpnState.Disconnected, rig.Manager.State);
