@@ -97,3 +97,55 @@ namespace Foundation.Firewall
         public void Register(ICompositionRegistrar registrar) => registrar.RegisterSingleton<IFirewallEngine, FirewallEngine>();
     }
 }
+
+namespace Foundation.Firewall.FilteringPlatform
+{
+    using Foundation.Common;
+    using Foundation.Composition;
+
+    /// <summary>The Windows Filtering Platform as the service composes it: the engine stand-in.</summary>
+    public sealed class WindowsFilteringPlatformModule : ICompositionModule
+    {
+        public void Register(ICompositionRegistrar registrar) => new FirewallEngineModule().Register(registrar);
+    }
+
+    public static class WindowsFilteringPlatformFeature
+    {
+        public static readonly FeatureKey WfpFirewall = (FeatureKey) "WfpFirewall";
+    }
+}
+
+namespace Foundation.Firewall.NetFilter
+{
+    using Foundation.Composition;
+
+    /// <summary>The NetFilter SDK driver's settings.</summary>
+    public interface INetFilterSdkParameters
+    {
+        string DriverName { get; }
+
+        uint HandlerThreads { get; }
+    }
+
+    /// <summary>
+    /// The NetFilter SDK driver as the service composes it. The driver is not installed here, so its
+    /// feature NetFilterSdkAvailable is never enabled and the module registers no engine.
+    /// </summary>
+    public sealed class NetFilterSdkModule : ICompositionModule
+    {
+        public void Register(ICompositionRegistrar registrar)
+        {
+        }
+    }
+}
+
+namespace Foundation.Firewall.NetFilter.Features
+{
+    using Foundation.Common;
+
+    public static class NetFilterFeature
+    {
+        public static readonly FeatureKey NetFilterFirewall = (FeatureKey) "NetFilterFirewall";
+        public static readonly FeatureKey NetFilterSdkAvailable = (FeatureKey) "NetFilterSdkAvailable";
+    }
+}

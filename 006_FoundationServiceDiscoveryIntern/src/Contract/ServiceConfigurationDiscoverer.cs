@@ -69,6 +69,10 @@ namespace Foundation.ServiceDiscovery.Experiments
             get => _hydraRpcExperiment;
             set => _hydraRpcExperiment = value ?? new HydraRpcExperiment();
         }
+
+        /// <summary>The experiments by name, and whether each is on for this product.</summary>
+        [JsonProperty("flags")]
+        public System.Collections.Generic.Dictionary<string, bool> Flags { get; set; } = new System.Collections.Generic.Dictionary<string, bool>();
     }
 
     /// <summary>How long the Hydra helper may take to offer its RPC interface; zero leaves the helper's own floor.</summary>

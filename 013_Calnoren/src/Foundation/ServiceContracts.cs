@@ -37,7 +37,7 @@ namespace Foundation.Tracking
         long Uptime { get; set; }
         string InternetExplorerVersion { get; set; }
         string FrameworkVersion { get; set; }
-        Common.DynamicBag Details { get; set; }
+        Foundation.Common.Data.DynamicBag Details { get; set; }
     }
 
     /// <summary>When the product was installed.</summary>
@@ -100,7 +100,7 @@ namespace Foundation.Vpn.BandwidthLimit
     }
 }
 
-namespace Foundation.Vpn.Analytics
+namespace Calnoren.Service.Backend
 {
     using System;
     using System.Threading.Tasks;
@@ -124,7 +124,7 @@ namespace Foundation.Vpn.Analytics
     }
 }
 
-namespace Foundation.Update
+namespace Calnoren.Service.Backend
 {
     /// <summary>Updates of the .NET Framework the service runs on.</summary>
     public interface IFrameworkUpdateService
@@ -166,5 +166,95 @@ namespace Foundation.Sdk
         string FullImageName { get; }
 
         string DisplayName { get; }
+    }
+}
+
+namespace Foundation.Vpn
+{
+    using System.Runtime.Serialization;
+
+    /// <summary>Why the VPN is disconnected for a suspend.</summary>
+    public enum SuspendCause
+    {
+        UNSPECIFIED
+    }
+
+    /// <summary>How the VPN's network interface is set up; Collision marks an address that collided with the LAN's.</summary>
+    [DataContract]
+    public sealed class VpnInterfaceConfiguration
+    {
+        public static readonly VpnInterfaceConfiguration Default = new VpnInterfaceConfiguration();
+
+        [DataMember] public bool Collision { get; private set; }
+
+        public static Builder CreateBuilder(VpnInterfaceConfiguration configuration) => new Builder(configuration ?? Default);
+
+        public sealed class Builder
+        {
+            private bool _collision;
+
+            internal Builder(VpnInterfaceConfiguration configuration)
+            {
+                _collision = configuration.Collision;
+            }
+
+            public Builder WithCollision(bool collision)
+            {
+                _collision = collision;
+                return this;
+            }
+
+            public VpnInterfaceConfiguration Build() => new VpnInterfaceConfiguration {Collision = _collision};
+        }
+    }
+}
+
+namespace Foundation.Analytics.Identification
+{
+    using System;
+    using Foundation.Common.Data;
+
+    /// <summary>Who analytics events are from.</summary>
+    public interface IAnalyticsIdentification
+    {
+    }
+
+    public interface IAnalyticsIdentificationFactory
+    {
+        /// <summary>An identification from the machine's id and the device hash.</summary>
+        IAnalyticsIdentification Mixed(IValueProvider<Guid> machineGuid, IValueProvider<string> deviceHash);
+    }
+}
+
+namespace Foundation.Analytics.GA.Parameters
+{
+    using Foundation.Analytics.Identification;
+
+    /// <summary>What a Google Analytics client sends with each hit.</summary>
+    public abstract class BaseGoogleAnalyticsParameters
+    {
+        public abstract IAnalyticsIdentification Identification { get; }
+
+        public abstract string TrackingId { get; }
+    }
+}
+
+namespace Foundation.Common.Security
+{
+    using System;
+
+    /// <summary>The machine's id Windows keeps under HKLM\SOFTWARE\Microsoft\Cryptography.</summary>
+    public static class MachineGuid
+    {
+        public static Guid Value
+        {
+            get
+            {
+                using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
+                {
+                    return Guid.Parse((string) key?.GetValue("MachineGuid") ?? throw new InvalidOperationException("The machine has no MachineGuid."));
+                }
+            }
+        }
     }
 }

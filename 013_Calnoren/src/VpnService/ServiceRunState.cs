@@ -1,12 +1,13 @@
 using Foundation.Common.Data;
 using Foundation.Common.Data.Persistence;
+using Calnoren.Service.Common;
 namespace VpnService
 {
 /// <summary>
 /// Keeps a persisted running flag so that startup can tell whether the previous run ended without
 /// clearing it.
 /// </summary>
-internal sealed class ServiceRunState
+internal sealed class ServiceRunState : IGracefulChecker
 {
 	private readonly IValuable<bool> isRunningValue;
 	private readonly bool isGraceful;

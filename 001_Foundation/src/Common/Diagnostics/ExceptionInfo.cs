@@ -19,6 +19,13 @@ namespace Foundation.Common.Diagnostics
 
         public Exception Exception { get; }
 
+        public string Message => Exception.Message;
+
+        public string StackTrace => Exception.StackTrace;
+
+        /// <summary>The details previewers and reporters added.</summary>
+        public IReadOnlyDictionary<string, object> Details => _details;
+
         public object this[[NotNull] string key]
         {
             get => _details.TryGetValue(key, out var value) ? value : null;

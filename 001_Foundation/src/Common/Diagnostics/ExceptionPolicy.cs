@@ -21,6 +21,7 @@ namespace Foundation.Common.Diagnostics
             Check.NotNull(exception, nameof(exception));
 
             Logger.Error(exception, "Exception reported: {0}: {1}", exception.GetType().FullName, exception.Message);
+            ExceptionManager.Handle(new ExceptionInfo(exception));
         }
 
         public static void Setup()

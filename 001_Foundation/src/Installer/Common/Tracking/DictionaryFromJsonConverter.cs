@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Foundation.Installer.Common.Tracking
 {
-    internal class DictionaryFromJsonConverter : CustomCreationConverter<IDictionary<string, object>>
+    public class DictionaryFromJsonConverter : CustomCreationConverter<IDictionary<string, object>>
     {
         /// <summary>
         /// Succeeds only when every array element is an object with both "key" and "value"

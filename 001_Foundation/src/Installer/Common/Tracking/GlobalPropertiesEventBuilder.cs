@@ -23,6 +23,15 @@ namespace Foundation.Installer.Common.Tracking
             _globalProperties.AddOrUpdate(key, value, (_, __) => value);
         }
 
+        /// <summary>Adds each of the properties as a global property.</summary>
+        public void AddGlobalProperties([NotNull] IReadOnlyDictionary<string, object> properties)
+        {
+            foreach (var property in Check.NotNull(properties, nameof(properties)))
+            {
+                AddGlobalProperty(property.Key, property.Value);
+            }
+        }
+
         public IReadOnlyDictionary<string, object> UpdateProperties(IReadOnlyDictionary<string, object> payload)
         {
             IDictionary<string, object> result = new Dictionary<string, object>();

@@ -101,3 +101,13 @@ namespace Calnoren.Common.Wcf
         }
     }
 }
+
+namespace Foundation.Common
+{
+    /// <summary>The level an operation's failure is logged at.</summary>
+    public enum ExceptionLogLevel
+    {
+        Debug,
+        Error
+    }
+}

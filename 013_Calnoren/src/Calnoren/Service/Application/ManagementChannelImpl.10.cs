@@ -4,7 +4,6 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 using Foundation.Common;
 using Foundation.Common.Rpc;
-using Foundation.Common.Rpc.Extensions;
 using Foundation.Common.Rpc.Subscription;
 using Foundation.Networking;
 using Foundation.ServiceDiscovery;
@@ -119,40 +118,6 @@ namespace Calnoren.Service.Application
         [Obsolete]
         public void SetFeatureState(KeyedValueMetadata[] values)
         {
-        }
-
-        #endregion
-
-        #region Update Blocked Networks Monitoring
-
-        private void UpdateBlockedNetworksMonitoring()
-        {
-            // Holding the lock keeps both feature flags and the update call together, so
-            // concurrent callers cannot apply a mixed pair of flag values.
-            lock (_blockedNetworkService)
-            {
-                var isMonitoringActive = _isFeatureEnabled(FeatureKey.BlockedNetworksMetricsMonitoring);
-                var isDebugLoggingActive = _isFeatureEnabled(FeatureKey.BlockedNetworksMetricsMonitoringDebugLogging);
-                _blockedNetworkService.UpdateMonitoring(isMonitoringActive, isDebugLoggingActive);
-            }
-        }
-
-        #endregion
-
-        #region Tizen-specific
-
-        [ProhibitRpc]
-        public async Task<BundleState> GetTizenAppState()
-        {
-            var temp = await GetTizenAppStateInternal();
-            return temp.ToBundle();
-        }
-
-        [ProhibitRpc]
-        public async Task<bool> SetTizenAppState(BundleState state)
-        {
-            var temp = state.AsDictionary<ClientState>();
-            return await SafeInvokeAsync<ClientState, bool>(x => SetTizenAppStateInternal(x), temp);
         }
 
         #endregion

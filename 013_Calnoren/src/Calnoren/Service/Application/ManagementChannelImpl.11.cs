@@ -5,11 +5,9 @@ using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
 using Foundation.Common;
-using Foundation.Common.Filtering;
 using Foundation.Common.Rpc;
 using Foundation.Common.Rpc.Subscription;
 using Foundation.Firewall;
-using Foundation.Premium.Rpc;
 using Foundation.ServiceDiscovery;
 using Foundation.Vpn;
 using Foundation.Vpn.BandwidthLimit;
@@ -18,14 +16,6 @@ using Calnoren.Common;
 using Calnoren.Common.Rpc;
 using Calnoren.Common.Support;
 using Calnoren.Common.Wcf;
-using Calnoren.Service.AntiTheft;
-using Calnoren.Service.Application.Timer;
-using Calnoren.Service.Breach;
-using Calnoren.Service.FirstActivation;
-using Calnoren.Service.FirstActivation.Password;
-using Calnoren.Service.FirstActivation.Recommendation;
-using Calnoren.Service.FirstActivation.SecureVpn;
-using Calnoren.Service.RpcBackend;
 
 namespace Calnoren.Service.Application
 {

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 
 using Foundation.Backend;
 using Foundation.Common;
-using Foundation.Common.PropertyStorage;
 using Foundation.Common.Rpc;
 using Foundation.Networking.Web;
 using Foundation.Premium;
@@ -27,7 +26,7 @@ namespace Calnoren.Service.Application
     {
         public async Task<IEnumerable<string>> GetSupportedDNNSServiceProtocolsAsync()
         {
-            return await SafeInvokeAsync(GetSupportedProtocols, ExceptionLogLevel.Debug);
+            return await SafeInvokeAsync(GetSupportedProtocolsAsync, ExceptionLogLevel.Debug);
         }
 
         public async Task ConnectAsync(ConnectionReason reason)

@@ -9,15 +9,11 @@ using Foundation.Common.Extensions;
 using Foundation.Common.Threading;
 using Foundation.Premium;
 using Foundation.Rpc;
-using Foundation.Rpc.Exceptions;
 using Foundation.Tracking;
 using Foundation.Update;
-using Foundation.Update.Exceptions;
 using Foundation.Vpn;
-using Calnoren.Common.Helper;
 using Calnoren.Common.Rpc;
 using Calnoren.Common.Wcf;
-using Calnoren.Service.Tracking;
 using NLog;
 
 #endregion

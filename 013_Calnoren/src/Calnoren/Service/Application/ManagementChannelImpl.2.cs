@@ -11,20 +11,14 @@ namespace Calnoren.Service.Application
     using Foundation.Analytics;
     using Foundation.Backend;
     using Foundation.Common;
-    using Foundation.Common.Composition;
     using Foundation.Common.Data;
     using Foundation.Common.Data.Persistence;
     using Foundation.Common.Data.Persistence.Registry;
     using Foundation.Common.Diagnostics;
-    using Foundation.Common.Localization;
     using Foundation.Common.Rpc;
     using Foundation.Common.Rpc.Subscription;
     using Foundation.Common.Serialization;
-    using Foundation.Common.Serialization.Json;
-    using Foundation.Common.Telemetry;
     using Foundation.Common.Threading;
-    using Foundation.Common.Threading.Utils;
-    using Foundation.Common.Utils;
     using Foundation.Composition;
     using Foundation.Composition.SimpleInjector;
     using Foundation.Firewall;
@@ -38,12 +32,10 @@ namespace Calnoren.Service.Application
     using Foundation.Premium;
     using Foundation.Rpc;
     using Foundation.Sdk;
-    using Foundation.Sdk.Composition;
     using Foundation.Sdk.Features;
     using Foundation.ServiceDiscovery;
     using Foundation.ServiceDiscovery.VirtualLocations;
     using Foundation.Tracking;
-    using Foundation.Tracking.Distribution.Events;
     using Foundation.Update;
     using Foundation.Vpn;
     using Foundation.Vpn.Analytics;
@@ -53,34 +45,24 @@ namespace Calnoren.Service.Application
     using Calnoren.Common.Rpc;
     using Calnoren.Common.Support.Review;
     using Calnoren.Common.Support.Zendesk;
-    using Calnoren.Common.Wireless;
-    using Calnoren.Common.Wire;
     using Calnoren.Common.Wcf;
-    using Calnoren.Service.Analytics;
     using Calnoren.Service.Backend;
     using Calnoren.Service.Backend.Authentication;
     using Calnoren.Service.Backend.Tracking;
     using Calnoren.Service.Backend.Tracking.Decorators;
-    using Calnoren.Service.Backend.Update;
     using Calnoren.Service.Common;
-    using Calnoren.Service.Common.Analytics;
     using Calnoren.Service.Common.ConnectTo;
-    using Calnoren.Service.Common.Logging;
     using Calnoren.Service.Configuration;
     using Calnoren.Service.Core;
     using Calnoren.Service.DataPath;
-    using Calnoren.Service.Firewall;
     using Calnoren.Service.Management;
-    using Calnoren.Service.Management.VirtualLocations;
     using Calnoren.Service.Native;
     using Calnoren.Service.Support;
-    using Calnoren.Service.Support.Review;
-    using Calnoren.Service.Support.Zendesk;
-    using Calnoren.Service.Update.Framework;
     using Calnoren.Service.Virtualization;
-    using Calnoren.Service.VpnRules.Processes;
-    using Calnoren.Service.VpnRules.Routing;
     using Calnoren.Service.VpnRules.StatementLoaders;
+    using Calnoren.Service.VPN.Helper;
+    using ServiceDiagnostics;
+    using GlobalPropertiesEventBuilder = Foundation.Installer.Common.Tracking.GlobalPropertiesEventBuilder;
 
     /// <summary>
     /// Provides an implementation of the management service provider channel.
@@ -183,14 +165,14 @@ namespace Calnoren.Service.Application
             // service's subkey.
             _productInstance = CreateProductInstance(_dataContainerCatalog.SystemDataContainer);
             // Must be created before _virtualLocation, whose default comes from these settings.
-            _productSettings = new CalnorenProductSettings();
+            _productSettings = new ProductSettingsImpl();
 
             // The stored key carries a "1" suffix. Keep it unchanged, because the same name is
             // also the catalog key further down.
             _virtualLocation = _registryDataContainer.CreateValuable<string>("VirtualLocation1",
                                                                              _productSettings.DefaultVirtualLocationCode);
 
-            _pathCatalog = new PathCatalog();
+            _pathCatalog = new PathCatalogImpl();
 
             // A local, non-persisted provider registered under "Account". Its initial value is
             // whatever is passed here, until something sets it.
@@ -279,6 +261,7 @@ namespace Calnoren.Service.Application
                                                                       .AddModule(new NetFilterSdkModule())
                                                                       .AddModule(new VpnFirewallModule(piiValueProviderCatalog))
                                                                       .AddModule(new TrackingModule())
+                                                                      .AddModule(new ExceptionTrackingModule())
                                                                       .AddModule(ServiceModule.Create(CompositionRegistry.MozartModule))
                                                                       .AddModule(ServiceModule.Create(CompositionRegistry.BammModule))
                                                                       .AddModule(ServiceModule.Create(CompositionRegistry.TrelloModule))

@@ -1,5 +1,6 @@
 namespace Calnoren.Service.Application
 {
+    using ServiceHost.Product;
     using System;
     using System.Collections.Immutable;
     using System.Diagnostics;
@@ -13,16 +14,11 @@ namespace Calnoren.Service.Application
     using Foundation.Common.Debugging;
     using Foundation.Common.Extensions;
     using Foundation.Common.Security.Instance;
-    using Foundation.ContainerOptimization.Generator;
     using Foundation.Sdk;
-    using Foundation.ExecutionControl;
     using Foundation.NotificationChannel;
     using Foundation.Premium;
-    using Foundation.Premium.ContainerOptimization.Generator;
     using Foundation.Common.Data.Persistence;
-    using Foundation.Premium.State;
     using Foundation.Rpc;
-    using Calnoren.Common.Contracts.Support;
     using Calnoren.Common.Rpc;
     using Calnoren.Common.Rpc.Imc;
     using Calnoren.Common.Rpc.Promotions;
@@ -30,12 +26,9 @@ namespace Calnoren.Service.Application
     using Calnoren.Service.Common;
     using Foundation.Composition;
     using Calnoren.Service.Configuration;
-    using Calnoren.Service.Configuration.Data;
     using Calnoren.Service.Management;
     using JetBrains.Annotations;
     using NLog;
-    using static Foundation.Common.DebugHelper;
-    using static Foundation.Common.PerformanceLog;
 
     public partial class ManagementChannelImpl
         : IManagementChannel,
@@ -73,7 +66,7 @@ namespace Calnoren.Service.Application
             var clientTag = systemDataContainer.CreateValuable<string>("ClientTag", string.Empty);
             var channel = CreateChannelProvider(clientTag);
             var assembly = typeof(ManagementChannelImpl).Assembly;
-            var instance = new ProductInstance()
+            var instance = new NativeProductInstance()
             {
                 FullImageName = Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty,
                 DisplayName = assembly.GetProductName(),
@@ -327,6 +320,35 @@ namespace Calnoren.Service.Application
 
                 var message = ex.GetBaseException().Message;
                 throw CreateFaultException(caller, message);
+            }
+        }
+
+        // Like the overloads above, logging a failure at the level given rather than as an error.
+        private static Task<TResult> SafeInvokeAsync<TResult>(Func<Task<TResult>> action, ExceptionLogLevel logLevel, [System.Runtime.CompilerServices.CallerMemberName] string caller = null)
+        {
+            return InvokeLoggedAsync(action, logLevel, caller);
+        }
+
+        private static Task SafeInvokeAsync<TArg1>(Func<TArg1, Task> action, TArg1 arg1, ExceptionLogLevel logLevel, [System.Runtime.CompilerServices.CallerMemberName] string caller = null)
+        {
+            return InvokeLoggedAsync(async () => { await action(arg1); return true; }, logLevel, caller);
+        }
+
+        private static Task SafeInvokeAsync<TArg1, TArg2>(Func<TArg1, TArg2, Task> action, TArg1 arg1, TArg2 arg2, ExceptionLogLevel logLevel, [System.Runtime.CompilerServices.CallerMemberName] string caller = null)
+        {
+            return InvokeLoggedAsync(async () => { await action(arg1, arg2); return true; }, logLevel, caller);
+        }
+
+        private static async Task<TResult> InvokeLoggedAsync<TResult>(Func<Task<TResult>> action, ExceptionLogLevel logLevel, string caller)
+        {
+            try
+            {
+                return await action();
+            }
+            catch(Exception ex)
+            {
+                Logger.Log(logLevel == ExceptionLogLevel.Debug ? NLog.LogLevel.Debug : NLog.LogLevel.Error, ex, "Operation {0} failed.", caller);
+                throw CreateFaultException(caller, ex.GetBaseException().Message);
             }
         }
 

@@ -11,17 +11,12 @@ namespace Calnoren.Service.Application
     using System.Text;
     using System.Threading.Tasks;
     using Common;
-    using Common.Channels;
-    using Common.Extensions;
-    using Common.Native;
-    using Extensions;
     using Foundation.Common;
     using Foundation.Common.Data;
     using Foundation.Common.Data.Persistence;
     using Foundation.Common.Extensions;
     using Foundation.Common.Networking;
     using Foundation.Common.Networking.Wireless;
-    using Foundation.Common.Registry;
     using Foundation.Common.Rpc.Subscription;
     using Foundation.Common.Threading;
     using Foundation.Networking;
@@ -30,19 +25,14 @@ namespace Calnoren.Service.Application
     using Foundation.Vpn;
     using Foundation.Vpn.Analytics;
     using Calnoren.Common.Rpc;
-    using Calnoren.Common.Rpc.Subscription;
     using Calnoren.Common.Wcf;
     using Calnoren.Service;
     using Calnoren.Service.Backend;
     using Calnoren.Service.Backend.Tracking;
     using Calnoren.Service.Backend.VpnConnection;
     using Calnoren.Service.Common;
-    using Calnoren.Service.Common.Common;
     using Calnoren.Service.Configuration;
-    using Calnoren.Service.Logging.Logs;
     using Calnoren.Service.Management;
-    using Calnoren.Service.Naps.Actions;
-    using Calnoren.Service.Networking.Lan;
     using Newtonsoft.Json;
     using NLog;
 
@@ -267,86 +257,10 @@ namespace Calnoren.Service.Application
             return new BandwidthData { RX = rx, TX = tx };
         }
 
-        private async Task<string> GetStateReportAsync()
-        {
-            var width = GetColumnWidth();
-            // Left-aligns each label to the common column width. With width 18, the result looks
-            // like "Connection        : <state>".
-            var format = $"{{0,-{width}}}: {{1}}";
-            var builder = new StringBuilder();
-            var result = await _stateProvider.GetVpnProcessStateAsync();
-            // This first line is formatted without InvariantCulture, unlike the lines after it.
-            builder.Append(string.Format(format, "Identifier", result));
-            builder.Append(Environment.NewLine);
-            result = await _stateProvider.GetManagementProcessStateAsync();
-            builder.Append(string.Format(
-                CultureInfo.InvariantCulture,
-                format,
-                "Management.Process",
-                result));
-            builder.Append(Environment.NewLine);
-            result = await _stateProvider.GetServiceProcessStateAsync();
-            builder.Append(string.Format(
-                CultureInfo.InvariantCulture,
-                format,
-                "Service.Process",
-                result));
-            builder.Append(Environment.NewLine);
-            result = await _stateProvider.GetVpnConnectionStateAsync();
-            builder.Append(string.Format(
-                CultureInfo.InvariantCulture,
-                format,
-                "Connection",
-                result));
-            builder.Append(Environment.NewLine);
-            // The kill switch and connectivity states are read synchronously. The "OrUnknown"
-            // getters return a fallback value instead of awaiting.
-            result = _stateProvider.GetKillSwitchStateOrUnknown();
-            builder.Append(string.Format(
-                CultureInfo.InvariantCulture,
-                format,
-                "KillSwitch",
-                result));
-            builder.Append(Environment.NewLine);
-            result = _stateProvider.GetConnectivityStateOrUnknown();
-            builder.Append(string.Format(
-                CultureInfo.InvariantCulture,
-                format,
-                "Firewall",
-                result));
-            return builder.ToString();
-        }
 
-        private async Task<string> GetDomainAsync()
-        {
-            var result = await _subscriptionService.GetDomainAsync();
-            return result.Value;
-        }
 
         private bool IsConnectedToInternet() => _networkConnectivityProvider.IsConnectedToInternet;
 
-        private async Task MigrateDataAsync()
-        {
-            // The restore from storage is requested before the migrations run, so the tasks see
-            // the restored data.
-            _backupDataService.RequestRestoreFromStorage();
-            // Tasks are listed in ascending version order, and the order matters for
-            // ApplyMigrationTasksAsync.
-            var migrationService = new MigrationService(
-                new IMigrationTask[]
-                {
-                    new MigrationFrom367Task(),
-                    new MigrationFrom382Task(),
-                    new MigrationTo500Task(),
-                    new MigrationTo700fTask(),
-                    new MigrationTo8x0Task(),
-                    new MigrationTo9x0Task(),
-                    new MigrationTo1x2xTask(),
-                },
-                _backupDataService,
-                _registryDataContainer);
-            await migrationService.ApplyMigrationTasksAsync();
-        }
 
         private async Task SendPendingInstallerEventsAsync()
         {

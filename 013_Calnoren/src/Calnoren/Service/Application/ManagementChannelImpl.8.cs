@@ -5,12 +5,8 @@ namespace Calnoren.Service.Application
     using System.ServiceModel;
     using System.Threading.Tasks;
     using Foundation.Common;
-    using Foundation.Common.Job;
     using Foundation.Common.Vpn;
-    using Foundation.Contracts;
     using Foundation.Firewall;
-    using Foundation.Firewall.NetFilter.FirewallServiceDefinitions;
-    using Foundation.Notification;
     using Foundation.Rpc;
     using Foundation.ServiceDiscovery;
     using Foundation.Update;
@@ -19,6 +15,7 @@ namespace Calnoren.Service.Application
     using Calnoren.Common.Support.Zendesk;
     using Calnoren.Common.Wcf;
     using Newtonsoft.Json;
+    using Section = Calnoren.Common.Support.Zendesk.Section;
 
     public partial class ManagementChannelImpl : Calnoren.Common.Rpc.IManagementChannel
     {

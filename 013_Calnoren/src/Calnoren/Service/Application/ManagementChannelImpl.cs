@@ -9,10 +9,8 @@ namespace Calnoren.Service.Application
     using System.ServiceModel;
     using System.Threading;
     using System.Threading.Tasks;
-    using ApplicationTracking;
     using Foundation.Composition;
     using Foundation.Networking;
-    using Foundation.Networking.Globals;
     using Foundation.Networking.Web;
     using Foundation.Networking.Wireless;
     using Foundation.Rpc;
@@ -20,36 +18,26 @@ namespace Calnoren.Service.Application
     using Foundation.Sdk.Features;
     using Foundation.Vpn;
     using Foundation.Vpn.BandwidthLimit;
-    using Foundation.Vpn.Premium;
-    using Foundation.Vpn.Setup;
     using Calnoren.Common;
     using Calnoren.Common.Rpc;
-    using Calnoren.Common.Support.Messaging;
     using Calnoren.Common.Support.Review;
-    using Calnoren.Common.Support.Telemetry;
     using Calnoren.Common.Support.Zendesk;
     using Calnoren.Common.Wcf;
-    using Calnoren.Service.BandwidthLimit;
     using Calnoren.Service.Common;
     using Calnoren.Service.Configuration;
     using Calnoren.Service.Management;
     using Microsoft.Win32;
     using Newtonsoft.Json;
     using NLog;
-    using Foundation.CloudBackend;
     using Foundation.ServiceDiscovery;
     using Foundation.ServiceDiscovery.VirtualLocations;
-    using Foundation.VpnAgentHost.Setup;
     using Calnoren.Service.Backend;
     using Calnoren.Service.Backend.Authentication;
     using Calnoren.Service.Backend.Purchase;
     using Calnoren.Service.Backend.VpnConnection;
     using Foundation.Premium;
     using Foundation.Tracking;
-    using Foundation.Tracking.Distribution.Events;
     using Foundation.Promotions;
-    using Foundation.Survey;
-    using Calnoren.Service.Extensions;
     using Foundation.Common;
     using Foundation.Common.Data;
     using Foundation.Common.Data.Persistence;
@@ -61,6 +49,8 @@ namespace Calnoren.Service.Application
     using Foundation.Common.Security;
     using Foundation.Common.Security.Instance;
     using Foundation.Common.Threading;
+    using DictionaryFromJsonConverter = Foundation.Installer.Common.Tracking.DictionaryFromJsonConverter;
+    using GlobalPropertiesEventBuilder = Foundation.Installer.Common.Tracking.GlobalPropertiesEventBuilder;
 
     /// <summary>
     /// Implements a channel between a user interface and management layer of service.
@@ -135,8 +125,26 @@ namespace Calnoren.Service.Application
         private long _disposeCounter;
 
         private readonly IFirstRunService _firstRunService;
-        private readonly IPowerChangedProvider _powerChangedProvider;
+        private readonly Calnoren.Service.Native.IPowerChangedProvider _powerChangedProvider;
         private IChannel _channel => this;
+        private PrimaryInterface _cachedPrimaryInterface;
+
+        private IFeatureManager FeatureManager => _featureManager;
+
+        // The hidden operation names of the .10 members.
+        private static string TrId(int id) => OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(id);
+
+        /// <summary>Marks text for translation; the text is used as it is.</summary>
+        private static class Tr
+        {
+            public static string _(string text) => text;
+        }
+
+        /// <summary>The primary network interface as last seen.</summary>
+        private sealed class PrimaryInterface
+        {
+            public System.Net.IPAddress IpAddress { get; set; }
+        }
         private readonly IAuthenticationService _authenticationService;
         private int _isSigningIn;
         private int _isSigningOut;

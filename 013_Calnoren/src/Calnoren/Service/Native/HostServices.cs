@@ -78,11 +78,18 @@ namespace Calnoren.Service.Core
 {
     using System;
     using Foundation.Composition;
+    using Foundation.Sdk.Features.Toggling;
+    using VpnService;
 
-    /// <summary>The named modules the composition root adds; none of them registers anything the service uses.</summary>
+    /// <summary>The named modules the composition root adds; but for the feature toggles, none registers anything the service uses.</summary>
     internal static class CompositionRegistry
     {
-        public static readonly Action<ICompositionRegistrar> KunoroFeatureModule = NoRegistrations;
+        /// <summary>The product's feature toggles and the resolver of their product conditions.</summary>
+        public static readonly Action<ICompositionRegistrar> KunoroFeatureModule = r =>
+        {
+            r.AppendToSingletonCollection<IFeatureToggleCatalog, ServiceFeatureToggleCatalog>();
+            r.AppendToSingletonCollection<IFeatureConditionResolver, ProductConditionResolver>();
+        };
         public static readonly Action<ICompositionRegistrar> OsdaLinkModule = NoRegistrations;
         public static readonly Action<ICompositionRegistrar> MozartModule = NoRegistrations;
         public static readonly Action<ICompositionRegistrar> BammModule = NoRegistrations;

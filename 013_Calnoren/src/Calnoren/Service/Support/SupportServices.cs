@@ -1,9 +1,8 @@
-namespace Calnoren.Service.Support
+namespace Calnoren.Common.Support.Zendesk
 {
     using System.Collections.Generic;
     using System.Threading.Tasks;
     using Calnoren.Common.Support.Review;
-    using Calnoren.Common.Support.Zendesk;
 
     /// <summary>The help centre. Written with the support jobs.</summary>
     public interface IHelpService
@@ -23,6 +22,10 @@ namespace Calnoren.Service.Support
     {
     }
 
+}
+
+namespace Calnoren.Common.Support.Review
+{
     public interface IReviewService
     {
     }

@@ -1,0 +1,171 @@
+// The modules the composition root adds, with what their names and the services the channel
+// resolves imply. The backend, VPN and support services marked "written with ... jobs" are filled by
+// those jobs; until then their operations throw NotImplementedException.
+namespace Calnoren.Service.Core
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Threading.Tasks;
+    using Foundation.Common;
+    using Foundation.Common.Rpc.Subscription;
+    using Foundation.Sdk;
+    using Foundation.Sdk.Features.Toggling;
+    using Foundation.ServiceDiscovery;
+    using Foundation.ServiceDiscovery.Experiments;
+    using Foundation.ServiceDiscovery.Features;
+    using Calnoren.Common.Rpc;
+    using Calnoren.Common.Support.Review;
+    using Calnoren.Common.Support.Zendesk;
+    using Calnoren.Service.Backend;
+    using Calnoren.Service.Backend.Authentication;
+    using Calnoren.Service.Backend.Purchase;
+    using ServiceHost.Product;
+    using Section = Calnoren.Common.Support.Zendesk.Section;
+
+    /// <summary>Resolves the product's own conditions: its channel and the backend's experiments.</summary>
+    internal sealed class ProductConditionResolver : IFeatureConditionResolver
+    {
+        private readonly IProductInstance _productInstance;
+        private readonly IServiceConfigurationDiscoverer<ExperimentsData> _experiments;
+
+        public ProductConditionResolver(IProductInstance productInstance, IServiceConfigurationDiscoverer<ExperimentsData> experiments)
+        {
+            _productInstance = productInstance;
+            _experiments = experiments;
+        }
+
+        public bool CanProcess(IFeatureCondition condition) => condition is ChannelIsCondition || condition is ExperimentCondition;
+
+        public bool Resolve(IFeatureCondition condition)
+        {
+            if (condition is ChannelIsCondition channel)
+            {
+                return string.Equals((_productInstance as NativeProductInstance)?.Channel?.Value, channel.Channel, StringComparison.OrdinalIgnoreCase);
+            }
+
+            var experiment = (ExperimentCondition) condition;
+            var flags = _experiments.QueryConfigurationAsync(default).GetAwaiter().GetResult().Flags;
+            return experiment.Holds(flags);
+        }
+    }
+
+    internal sealed class AuthenticationService : IAuthenticationService
+    {
+        public Task<SubscriptionStatus> SignIn(string login, string password) => throw new NotImplementedException("Written with the backend jobs.");
+        public Task<SubscriptionStatus> SignOut() => throw new NotImplementedException("Written with the backend jobs.");
+        public async Task<SubscriptionStatus> QuerySubscription(bool invalidate) => throw new NotImplementedException("Written with the backend jobs.");
+    }
+
+    internal sealed class TempFlagService : ITempFlagService
+    {
+        public Task SetTempBundleFlagAsync(bool display) => throw new NotImplementedException("Written with the backend jobs.");
+    }
+
+    internal sealed class LoginService : ILoginService
+    {
+        public Task<ReferrerStatus> GetReferralInvitation() => throw new NotImplementedException("Written with the backend jobs.");
+    }
+
+    internal sealed class HelpService : IHelpService
+    {
+        public Task<IEnumerable<Section>> GetSections(string locale) => throw new NotImplementedException("Written with the support jobs.");
+        public Task<IEnumerable<Article>> GetArticlesBy(long sectionId, string locale) => throw new NotImplementedException("Written with the support jobs.");
+        public Task<Vote> Vote(Vote vote) => throw new NotImplementedException("Written with the support jobs.");
+        public Task<SubmitReviewResponse> SubmitReview(Review review) => throw new NotImplementedException("Written with the support jobs.");
+        public Task<TicketRequest> RequestZendeskTicket(TicketRequest ticketRequest) => throw new NotImplementedException("Written with the support jobs.");
+    }
+
+    internal sealed class TicketService : ITicketService
+    {
+    }
+
+    internal sealed class ReviewService : IReviewService
+    {
+    }
+
+    internal sealed class LatencyService : ILatencyService
+    {
+        public TimeSpan Latency => throw new NotImplementedException("Written with the VPN jobs.");
+        public Task UpdateLatency() => throw new NotImplementedException("Written with the VPN jobs.");
+    }
+
+    internal sealed class ConnectedTimeService : IConnectedTimeService
+    {
+        public TimeSpan ConnectedTime => throw new NotImplementedException("Written with the VPN jobs.");
+        public void ResetClockState() => throw new NotImplementedException("Written with the VPN jobs.");
+    }
+
+    internal sealed class ServerLoadService : IServerLoadService
+    {
+    }
+
+    internal sealed class FrameworkUpdateService : IFrameworkUpdateService
+    {
+    }
+
+    internal sealed class BandwidthService : Foundation.Vpn.BandwidthLimit.IBandwidthService
+    {
+        public event EventHandler<ValueEventArgs<BandwidthEvent>> BandwidthEvent;
+        public event EventHandler<ValueEventArgs<BandwidthStatus>> BandwidthStatusChanged;
+        public event EventHandler<ValueEventArgs<UserTrafficStatistics[]>> TrafficStatisticsChanged;
+        public event EventHandler<ValueEventArgs<double>> SpeedChanged;
+    }
+
+    internal sealed class BandwidthInfoConfigurationProvider : Foundation.Vpn.BandwidthLimit.IBandwidthInfoConfigurationProvider
+    {
+    }
+}
+
+namespace Foundation.ServiceDiscovery.Features
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using Foundation.Sdk.Features.Toggling;
+
+    /// <summary>A condition on the backend's experiments (section "experiments", its "flags").</summary>
+    public sealed class ExperimentCondition : IFeatureCondition
+    {
+        private readonly Func<IReadOnlyDictionary<string, bool>, bool> _holds;
+
+        public ExperimentCondition(Func<IReadOnlyDictionary<string, bool>, bool> holds)
+        {
+            _holds = holds;
+        }
+
+        public bool Holds(IReadOnlyDictionary<string, bool> flags) => _holds(flags ?? new Dictionary<string, bool>());
+    }
+
+    public static class ConditionFactory
+    {
+        public static FeatureAvailability ExperimentIsEnabled(string name) => Create(x => x.TryGetValue(name, out var on) && on);
+
+        public static FeatureAvailability ExperimentDefined(string name) => Create(x => x.ContainsKey(name));
+
+        public static FeatureAvailability ExperimentEndsWithIsEnabled(string suffix) => Create(x => x.Any(e => e.Value && e.Key.EndsWith(suffix, StringComparison.Ordinal)));
+
+        private static FeatureAvailability Create(Func<IReadOnlyDictionary<string, bool>, bool> holds) => new FeatureAvailability(new ExperimentCondition(holds));
+    }
+}
+
+namespace Calnoren.Common
+{
+    using Foundation.Common;
+
+    /// <summary>The product's features.</summary>
+    public static class Feature
+    {
+        public static readonly FeatureKey AutomaticUpdate = (FeatureKey) nameof(AutomaticUpdate);
+        public static readonly FeatureKey OnboardingAffiliates = (FeatureKey) nameof(OnboardingAffiliates);
+        public static readonly FeatureKey DarkOnboarding = (FeatureKey) nameof(DarkOnboarding);
+        public static readonly FeatureKey LightOnboarding = (FeatureKey) nameof(LightOnboarding);
+        public static readonly FeatureKey BlueOnboarding = (FeatureKey) nameof(BlueOnboarding);
+        public static readonly FeatureKey ProceedWithBasicSecondOptin = (FeatureKey) nameof(ProceedWithBasicSecondOptin);
+        public static readonly FeatureKey Speedtest = (FeatureKey) nameof(Speedtest);
+        public static readonly FeatureKey BypassProcess = (FeatureKey) nameof(BypassProcess);
+        public static readonly FeatureKey CdmsPromotions = (FeatureKey) nameof(CdmsPromotions);
+        public static readonly FeatureKey OnboardingAfterInstall = (FeatureKey) nameof(OnboardingAfterInstall);
+        public static readonly FeatureKey Upsell = (FeatureKey) nameof(Upsell);
+        public static readonly FeatureKey Promotions = (FeatureKey) nameof(Promotions);
+    }
+}
