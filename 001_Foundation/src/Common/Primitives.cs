@@ -56,6 +56,8 @@ namespace Foundation.Common
         public static implicit operator bool(Bool value) => Annotations.Check.NotNull(value, nameof(value)).Value;
 
         public static implicit operator Bool(bool value) => value ? True : False;
+
+        public bool ToBool() => Value;
     }
 
     public sealed class Integer : Primitive<int>

@@ -135,6 +135,7 @@ namespace Calnoren.Service.Backend
 namespace Foundation.ServiceDiscovery.VirtualLocations
 {
     using System.Collections.Generic;
+    using Foundation.ServiceDiscovery;
     using Newtonsoft.Json;
 
     /// <summary>A location the VPN connects to; a country holds its cities.</summary>
@@ -146,6 +147,7 @@ namespace Foundation.ServiceDiscovery.VirtualLocations
     }
 
     /// <summary>The service-discovery section listing the virtual locations.</summary>
+    [ServiceDiscoverySection("virtual_locations")]
     public sealed class VirtualLocationsSettings
     {
         [JsonProperty("locations")] public List<VirtualLocation> Locations { get; set; } = new List<VirtualLocation>();

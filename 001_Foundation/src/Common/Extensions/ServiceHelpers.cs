@@ -110,3 +110,36 @@ namespace Foundation.Common.Threading
         public static void Restore(this SynchronizationContext previous) => SynchronizationContext.SetSynchronizationContext(previous);
     }
 }
+
+namespace Foundation.Common.Extensions
+{
+    using System.IO;
+
+    public static class FileInfoExtensions
+    {
+        /// <summary>The file opened for asynchronous reads.</summary>
+        public static FileStream OpenAsyncRead([NotNull] this FileInfo file)
+        {
+            return (new FileStream(Check.NotNull(file, nameof(file)).FullName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, true));
+        }
+    }
+}
+
+namespace Foundation.Common
+{
+    /// <summary>The version of the installed Internet Explorer, which the web-browser control is.</summary>
+    public static class BrowserVersion
+    {
+        public static Version InternetExplorer
+        {
+            get
+            {
+                using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer"))
+                {
+                    var text = (key?.GetValue("svcVersion") ?? key?.GetValue("Version")) as string;
+                    return Version.TryParse(text, out var version) ? version : new Version(0, 0);
+                }
+            }
+        }
+    }
+}

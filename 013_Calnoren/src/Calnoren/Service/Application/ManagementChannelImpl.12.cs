@@ -18,6 +18,7 @@ using Foundation.Tracking;
 
 using Calnoren.Common.Rpc;
 using Calnoren.Common.Wcf;
+using Calnoren.Service.Common;
 using NLog;
 
 namespace Calnoren.Service.Application

@@ -61,6 +61,10 @@ namespace Calnoren.Service.Application
     using Calnoren.Service.Virtualization;
     using Calnoren.Service.VpnRules.StatementLoaders;
     using Calnoren.Service.VPN.Helper;
+    using Calnoren.Common.Support;
+    using Calnoren.Service.Common.Logging;
+    using Calnoren.Service.Management.VirtualLocations;
+    using Foundation.Promotions;
     using ServiceDiagnostics;
     using GlobalPropertiesEventBuilder = Foundation.Installer.Common.Tracking.GlobalPropertiesEventBuilder;
 
@@ -435,7 +439,7 @@ namespace Calnoren.Service.Application
 
             // Runs on the thread pool so installer-event tracking does not delay startup. Its
             // outcome is not awaited.
-            Task.Run(TrackInstallerEventsAsync);
+            Task.Run(SendPendingInstallerEventsAsync);
 
             _metaEventTracker = _serviceRegistry.GetInstance<IMetaEventTracker>();
 

@@ -5,6 +5,7 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 using Foundation.Common;
 using Foundation.Common.Data;
+using Foundation.Common.Data.Persistence;
 using Foundation.Common.Rpc;
 using Foundation.Common.Rpc.Subscription;
 using Foundation.Common.Threading;
@@ -259,8 +260,7 @@ namespace Calnoren.Service.Application
 		{
 			try
 			{
-				var adapter = await GetPrimaryNetworkAdapterAsync().ConfigureAwait(false);
-				return CreateWlanNetworkAdapterInfo(adapter);
+				return await GetWlanNetworkAdapterInfoCoreAsync().ConfigureAwait(false);
 			}
 			catch (Exception ex)
 			{
@@ -278,8 +278,7 @@ namespace Calnoren.Service.Application
 		{
 			return SafeInvoke(() =>
 			{
-				var adapter = GetPrimaryNetworkAdapter();
-				return CreateWlanNetworkAdapterInfo(adapter);
+				return GetWlanNetworkAdapterInfo();
 			}, "GetWlanAdapterInfoForPrimaryInterface()");
 		}
 	

@@ -19,6 +19,7 @@ using Calnoren.Service.Management;
 using Foundation.Common;
 using Foundation.Common.Data;
 using Foundation.Common.Data.Persistence;
+using Foundation.Common.Serialization;
 using Foundation.Common.Networking;
 using Foundation.Common.Rpc;
 using Foundation.Common.Rpc.Subscription;
@@ -93,7 +94,7 @@ public partial class ManagementChannelImpl :
                 _wasConnectedBeforeSuspend = (bool)_isTrafficDiverted.Value;
                 //since this method is called from power management message loop
                 //we must return quickly so that the power manager would know that we have processed the message.
-                powerEventTask = Task.Run(() => HandleSuspendEvent());
+                powerEventTask = Task.Run(() => AsyncDisconnectClient());
             }
             //Automatic wake-up from sleep (LAN card sensor)
             //Connect back to the server if was connected before suspend

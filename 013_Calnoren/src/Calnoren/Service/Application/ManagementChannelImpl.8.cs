@@ -58,7 +58,7 @@ namespace Calnoren.Service.Application
             try
             {
                 // Codes from every location are concatenated in order, and duplicates are kept.
-                return (await QueryVirtualLocations()).SelectMany(s => s.Codes).ToArray();
+                return (await QueryVirtualLocations()).SelectMany(s => new[] { s.Code }.Concat(s.Children)).ToArray();
             }
             catch (Exception ex)
             {

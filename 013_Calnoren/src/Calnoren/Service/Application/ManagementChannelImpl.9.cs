@@ -41,7 +41,7 @@ namespace Calnoren.Service.Application
 
     async Task<IEnumerable<VpnLocation>> LoadAvailableVpnLocationsAsync()
     {
-      var response = await _virtualLocationsDiscoverer.QueryConfigurationAsync<VirtualLocationsSettings>().ConfigureAwait(false);
+      var response = await _virtualLocationsDiscoverer.QueryConfigurationAsync(CancellationToken.None).ConfigureAwait(false);
       return response.Locations.Select(CreateVpnLocation).ToReadOnlyCollection();
     }
 

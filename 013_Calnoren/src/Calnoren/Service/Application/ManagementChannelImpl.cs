@@ -140,6 +140,44 @@ namespace Calnoren.Service.Application
             public static string _(string text) => text;
         }
 
+        private Foundation.Promotions.IPromotionsService _promotionsService => _serviceRegistry.GetInstance<Foundation.Promotions.IPromotionsService>();
+
+        private Calnoren.Service.Backend.Purchase.ILoginService _referrersService => Calnoren.Service.Backend.Purchase.PurchaseServiceExtensions.GetLoginService(_serviceRegistry);
+
+        private static Task<TResult> DoChangableOperationTryGet<TResult>(Func<Task<TResult>> operation, [System.Runtime.CompilerServices.CallerMemberName] string caller = null) => Try(operation, caller);
+
+        private static FaultException<Foundation.Rpc.GenericOperationFault> CreateFaultException(int code, string problem) => CreateFaultException(code.ToString(CultureInfo.InvariantCulture), problem);
+
+        private static KeyedValueMetadata CreateKeyedValueMetadata(Guid key, object value) => new KeyedValueMetadata { Key = key, Value = value };
+
+        private static TrialwareStatus CreateTrialStatus() => SettingsAccessor.Instance.Read().TrialStatus;
+
+        private VpnConnectionPreferences GetVpnConnectionPreferences() => new VpnConnectionPreferences { ServerLocation = _virtualLocation.Value, ConnectionReason = "Resume" };
+
+        private Task<UserTrafficStatistics> GetUserTrafficStatisticsAsync() => throw new NotImplementedException("Written with the VPN jobs.");
+
+        private void HandleFeatureChanged(object sender, FeatureChangedEventArgs args)
+        {
+            // The UI reads the features through IsFeatureEnabled; there is no event of them to send.
+            Logger.Info("The features' conditions changed.");
+        }
+
+        private void HandleLanguageCodeIso2Changed(object sender, ValueEventArgs<string> args)
+        {
+            Logger.Info(CultureInfo.InvariantCulture, "The UI's language is now {0}.", args.Value);
+        }
+
+        private void StartUpdateService()
+        {
+            // No updater is part of this service: GetUpdateStatus reports none available.
+            Logger.Info(CultureInfo.InvariantCulture, "Automatic update: {0}.", _featureManager.IsFeatureEnabled(Calnoren.Common.Feature.AutomaticUpdate));
+        }
+
+        private static void StartNativeCrashMonitoring(IServiceRegistry serviceRegistry)
+        {
+            serviceRegistry.GetInstance<Calnoren.Service.Native.CrashReporterLive.ICrashReportInstaller>().Install();
+        }
+
         /// <summary>The primary network interface as last seen.</summary>
         private sealed class PrimaryInterface
         {

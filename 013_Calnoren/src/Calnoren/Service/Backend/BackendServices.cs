@@ -25,6 +25,8 @@ namespace Calnoren.Service.Backend.Purchase
     public interface ILoginService
     {
         Task<ReferrerStatus> GetReferralInvitation();
+
+        Task<ReferrerStatus> SetReferrer(string referrer);
     }
 
     public static class PurchaseServiceExtensions

@@ -186,3 +186,165 @@ namespace Calnoren.Service.Common
         }
     }
 }
+
+namespace Calnoren.Service.Common
+{
+    using System.Threading.Tasks;
+    using Foundation.Common;
+    using Foundation.Common.Data.Persistence;
+    using Calnoren.Common.Rpc;
+
+    public static class Settings
+    {
+        public const string NotificationsEnabled = "NotificationsEnabled";
+
+        /// <summary>Gives the notification settings their defaults when a UI connects and none are stored: notifications on.</summary>
+        public static Task UpdateNotificationSettings(IDataContainer container)
+        {
+            return Task.Run(() =>
+            {
+                if (!container.TryRead(NotificationsEnabled, out Bool _))
+                {
+                    container.TryWrite(NotificationsEnabled, Bool.True);
+                }
+            });
+        }
+    }
+
+    /// <summary>The credentials stored for a sign-in at the service's next start.</summary>
+    public sealed class CredentialsPreferences
+    {
+        public string Login { get; set; }
+
+        public string Password { get; set; }
+
+        public SignInInfo ToSignInInfo() => new SignInInfo {Login = Login, Password = Password};
+    }
+}
+
+namespace Calnoren.Service.Backend.VpnConnection
+{
+    using System;
+    using System.Net;
+    using System.Threading.Tasks;
+    using Foundation.Common.Rpc.Subscription;
+
+    /// <summary>The VPN server the connection goes through.</summary>
+    public sealed class VpnNetworkAdapter
+    {
+        public VpnNetworkAdapter(IPEndPoint remoteEndPoint)
+        {
+            RemoteEndPoint = remoteEndPoint;
+        }
+
+        public IPEndPoint RemoteEndPoint { get; }
+    }
+
+    public static class VpnServerNetworkSelector
+    {
+        /// <summary>The current connection's server; set by the connection service while connected.</summary>
+        public static VpnNetworkAdapter CurrentVpnNetworkAdapter { get; internal set; }
+    }
+
+    public static class SubscriptionStatusExtensions
+    {
+        /// <summary>Written with the backend jobs.</summary>
+        public static Task<SubscriptionStatus> StatusChange(this Task<SubscriptionStatus> status) => throw new NotImplementedException("Written with the backend jobs.");
+    }
+}
+
+namespace Foundation.Vpn
+{
+    using Foundation.Common.Rpc.Subscription;
+
+    public static class HydraExtensions
+    {
+        /// <summary>A package that pays for the VPN: the Premium package.</summary>
+        public static bool IsPaidVpnPackage(SubscriptionPackage package) => package.Id == PackageId.Premium;
+
+        /// <summary>A package whose traffic is paid for: one that has not expired.</summary>
+        public static bool IsTrafficPaidPackage(SubscriptionPackage package) => !package.HasExpired;
+    }
+}
+
+namespace Foundation.Promotions
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Threading.Tasks;
+    using Calnoren.Common.Rpc.Promotions;
+
+    /// <summary>The promotions running now. Written with the support and marketing jobs.</summary>
+    public interface IPromotionsService
+    {
+        Task<IEnumerable<Promotion>> GetActivePromotionsAsync();
+
+        Task<double> GetActiveTopMoneySavingAmount();
+    }
+
+    internal sealed class PromotionsService : IPromotionsService
+    {
+        public Task<IEnumerable<Promotion>> GetActivePromotionsAsync() => throw new NotImplementedException("Written with the marketing jobs.");
+
+        public Task<double> GetActiveTopMoneySavingAmount() => throw new NotImplementedException("Written with the marketing jobs.");
+    }
+}
+
+namespace Foundation.Sdk
+{
+    using System;
+    using Foundation.Common.Data;
+    using Foundation.Common.Data.Persistence;
+
+    public static class InstanceIds
+    {
+        /// <summary>The prefix of the version 3 device hash.</summary>
+        public const string V3 = "v3";
+    }
+
+    public static class InstanceIdVersionFactory
+    {
+        /// <summary>The device hash's version stored in the container ("InstanceIdVersion"), 4 when none is.</summary>
+        public static IValueProvider<byte> CreateVersionProvider(IDataContainer container)
+        {
+            return ValueProvider.Create(() => container.TryRead("InstanceIdVersion", out int version) ? (byte) Math.Max(0, Math.Min(255, version)) : (byte) 4);
+        }
+    }
+
+    public static class TracingIdFactory
+    {
+        /// <summary>The service tag of a client tag "service-suffix": the part before the suffix.</summary>
+        public static string ClientTagToServiceTag(string clientTag)
+        {
+            if (string.IsNullOrWhiteSpace(clientTag))
+            {
+                return string.Empty;
+            }
+
+            var separator = clientTag.IndexOf('-');
+            return separator < 0 ? clientTag : clientTag.Substring(0, separator);
+        }
+    }
+}
+
+namespace Calnoren.Service.Application
+{
+    /// <summary>The labels of the bandwidth items.</summary>
+    internal static class Strings
+    {
+        public const string Streaming_Market_Unlimited = "Unlimited";
+        public const string Streaming_Country_Unlimited = "Unlimited in the country";
+        public const string Streaming_Service_Unlimited = "Unlimited for the service";
+        public const string Streaming_Protocol_Unlimited = "Unlimited for the protocol";
+    }
+
+    /// <summary>The categories of the bandwidth items.</summary>
+    internal static class Categories
+    {
+        public const string Market = "Market";
+        public const string Country = "Country";
+        public const string Service = "Service";
+        public const string Internet = "Internet";
+        public const string Gaming = "Gaming";
+    }
+}

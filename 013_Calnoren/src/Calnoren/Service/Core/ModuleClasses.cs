@@ -64,6 +64,7 @@ namespace Calnoren.Service.Core
     internal sealed class LoginService : ILoginService
     {
         public Task<ReferrerStatus> GetReferralInvitation() => throw new NotImplementedException("Written with the backend jobs.");
+        public Task<ReferrerStatus> SetReferrer(string referrer) => throw new NotImplementedException("Written with the backend jobs.");
     }
 
     internal sealed class HelpService : IHelpService

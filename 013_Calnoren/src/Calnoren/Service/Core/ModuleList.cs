@@ -35,6 +35,7 @@ namespace Calnoren.Service.Backend
             registrar.RegisterSingleton<DiagnosticsData>();
             registrar.RegisterSingleton<IServiceStateAggregatorInternal, ServiceStateAggregator>();
             registrar.RegisterSingleton<NetworkSecurityManager>();
+            registrar.RegisterSingleton<Calnoren.Service.Common.Logging.ILoggerConfiguration, Calnoren.Service.Common.Logging.LoggerConfiguration>();
         }
     }
 }
@@ -132,6 +133,7 @@ namespace Foundation.Premium
         {
             registrar.RegisterSingleton<IUpsellRequestsManager, UpsellRequestsManager>();
             registrar.RegisterSingleton<IPromotionsConfiguration, PromotionsConfiguration>();
+            registrar.RegisterSingleton<IPromotionsService, PromotionsService>();
         }
     }
 }

@@ -8,6 +8,7 @@ namespace Calnoren.Service.Core
     using Foundation.Common.Data;
     using Foundation.Common.Data.Persistence;
     using Foundation.Common.Rpc.Subscription;
+    using Foundation.Common.Serialization;
     using Foundation.Composition;
     using Foundation.Premium;
     using Foundation.Promotions;

@@ -36,10 +36,23 @@ namespace Calnoren.Service.Native
     internal sealed class SkyNutSubService : ISkyNutSubService { }
 }
 
-namespace Calnoren.Service.Native.CrashReporterLive
+namespace Calnoren.Service.Native
 {
-    public interface ICrashReportInstaller { }
-    internal sealed class CrashReportInstaller : ICrashReportInstaller { }
+    using Foundation.Common.Diagnostics;
+
+    public static class CrashReporterLive
+    {
+        public interface ICrashReportInstaller
+        {
+            void Install();
+        }
+
+        /// <summary>Native crashes end the process without a managed exception; the process's last unhandled exception is what is reported here.</summary>
+        internal sealed class CrashReportInstaller : ICrashReportInstaller
+        {
+            public void Install() => ExceptionPolicy.Setup();
+        }
+    }
 }
 
 namespace Calnoren.Service.Virtualization
@@ -50,10 +63,13 @@ namespace Calnoren.Service.Virtualization
     internal sealed class VirtualAdapterService : IVirtualAdapterService { }
 }
 
-namespace Calnoren.Service.Virtualization.CmwTap
+namespace Calnoren.Service.Virtualization
 {
-    public interface ICmwTapDriver { }
-    internal sealed class CmwTapDriver : ICmwTapDriver { }
+    public static class CmwTap
+    {
+        public interface ICmwTapDriver { }
+        internal sealed class CmwTapDriver : ICmwTapDriver { }
+    }
 }
 
 namespace Calnoren.Service.VpnRules.StatementLoaders
@@ -72,6 +88,22 @@ namespace Calnoren.Service.VpnRules.StatementLoaders
     internal sealed class OtcNodeSet : IStatementLoader { }
     internal sealed class VpnRuleManager : IStatementLoader { }
     internal sealed class DnsCacheFlushStatementLoader : IStatementLoader, IDnsCacheFlushController { }
+}
+
+namespace Calnoren.Service.Management.VirtualLocations
+{
+    public interface IVirtualLocationListProvider { }
+    internal sealed class VirtualLocationListProvider : IVirtualLocationListProvider { }
+    public interface IVirtualLocationListCatalog { }
+    internal sealed class VirtualLocationListCatalog : IVirtualLocationListCatalog { }
+    public interface IVirtualLocationListService { }
+    internal sealed class VirtualLocationListService : IVirtualLocationListService { }
+}
+
+namespace Calnoren.Service.Common.Logging
+{
+    public interface ILoggerConfiguration { }
+    internal sealed class LoggerConfiguration : ILoggerConfiguration { }
 }
 
 namespace Calnoren.Service.Core
