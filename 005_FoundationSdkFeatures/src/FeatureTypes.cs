@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 using Foundation.Annotations;
 using Foundation.Sdk.Features.Toggling;
 
@@ -7,6 +8,7 @@ namespace Foundation.Common
     /// <summary>
     /// The name of a feature; two keys with the same name are the same feature.
     /// </summary>
+    [DataContract]
     public sealed class FeatureKey : IEquatable<FeatureKey>
     {
         private FeatureKey(string name)
@@ -14,7 +16,8 @@ namespace Foundation.Common
             Name = Check.NotEmpty(name, nameof(name));
         }
 
-        public string Name { get; }
+        [DataMember]
+        public string Name { get; private set; }
 
         public static explicit operator FeatureKey(string name) => new FeatureKey(name);
 

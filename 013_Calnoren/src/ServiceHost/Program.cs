@@ -9,6 +9,7 @@ namespace ServiceHost
     using System.ServiceProcess;
     using Foundation.Common.Debugging;
     using Foundation.Common.Extensions;
+    using Foundation.Rpc;
     using Calnoren.Common.Rpc;
     using Calnoren.Common.Wcf;
     using Calnoren.Service.Application;
@@ -71,6 +72,7 @@ namespace ServiceHost
             _serviceHost = new System.ServiceModel.ServiceHost(Channel);
             var endpoint = _serviceHost.AddServiceEndpoint(typeof(IManagementChannel), new NetTcpBinding(SecurityMode.None), Address);
             endpoint.Behaviors.Add(new ClientChannelWatcher(this));
+            TaskOperations.Apply(endpoint);
             _serviceHost.Open();
             Logger.Info("Management channel open at {0}.", Address);
         }

@@ -67,7 +67,7 @@ namespace Foundation.Common.Data.Persistence
         {
             Check.NotNull(container, nameof(container));
             Check.NotEmpty(key, nameof(key));
-            return new Valuable<T>(() => container.TryRead(key, out T value) ? value : defaultValue, x => container.TryWrite(key, x), comparer);
+            return new Valuable<T>(() => container.TryRead(key, out T value) ? value : defaultValue, x => TryWrite(container, key, x), comparer);
         }
 
         public static Valuable<T> CreateSecureValuable<T>([NotNull] this IDataContainer container, [NotNull] string key, T defaultValue)
@@ -144,7 +144,7 @@ namespace Foundation.Common.Data.Persistence
                     return new DataOutcome(Flaw.None);
                 }
 
-                return new DataOutcome(container.TryWrite(key, value) ? Flaw.None : Flaw.Failed);
+                return new DataOutcome(TryWrite(container, key, value) ? Flaw.None : Flaw.Failed);
             });
         }
 

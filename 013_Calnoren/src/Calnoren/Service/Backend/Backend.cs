@@ -1,7 +1,12 @@
 namespace Calnoren.Service.Backend
 {
     using System;
+    using System.Collections.Generic;
+    using System.Linq;
     using System.Threading.Tasks;
+    using System.IO;
+    using Newtonsoft.Json;
+    using Foundation.Sdk;
     using Foundation.Common.Data;
     using Foundation.Common.Data.Persistence.Registry;
     using Foundation.Composition;
@@ -26,7 +31,12 @@ namespace Calnoren.Service.Backend
 
         public MetricsClient MetricsClient { get; }
 
-        public IEventTracker CreateEventTracker() => throw new NotImplementedException("The backend's event tracker is written with the backend jobs.");
+        /// <summary>The events wait in the pending events, with the global properties added, until the backend's client sends them.</summary>
+        public IEventTracker CreateEventTracker()
+        {
+            return new StoredEventTracker(Path.Combine(_serviceRegistry.GetInstance<IPathCatalog>().ApplicationCommonDataPath, "PendingEvents", "Events"),
+                                          _serviceRegistry.GetInstance<Foundation.Installer.Common.Tracking.GlobalPropertiesEventBuilder>());
+        }
 
         public void InitializeTracker()
         {
@@ -35,6 +45,34 @@ namespace Calnoren.Service.Backend
         public PurchaseFacade CreatePurchaseFacade() => new PurchaseFacade();
 
         public void Dispose()
+        {
+        }
+    }
+
+    internal sealed class StoredEventTracker : IEventTracker
+    {
+        private readonly string _path;
+        private readonly Foundation.Installer.Common.Tracking.GlobalPropertiesEventBuilder _globalProperties;
+
+        public StoredEventTracker(string path, Foundation.Installer.Common.Tracking.GlobalPropertiesEventBuilder globalProperties)
+        {
+            _path = path;
+            _globalProperties = globalProperties;
+        }
+
+        /// <summary>Appends the event as a JSON line.</summary>
+        public void Track(string eventName, IReadOnlyDictionary<string, object> properties = null)
+        {
+            var line = JsonConvert.SerializeObject(new TrackMetadata(eventName, _globalProperties.UpdateProperties(properties).ToDictionary(x => x.Key, x => x.Value)));
+            lock (this)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(_path));
+                File.AppendAllText(_path, line + Environment.NewLine);
+            }
+        }
+
+        /// <summary>Each event is stored as it is tracked; nothing waits to be flushed.</summary>
+        public void Flush()
         {
         }
     }

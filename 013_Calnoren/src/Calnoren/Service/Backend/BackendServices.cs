@@ -127,14 +127,15 @@ namespace Calnoren.Service.Backend.Tracking.Decorators
     using System.Collections.Generic;
     using Foundation.Tracking;
 
-    /// <summary>Creates the tracker it passes events to on the first event.</summary>
+    /// <summary>Creates the tracker it passes events to on the first event it tracks.</summary>
     public sealed class LazyEventTrackerDecorator : IEventTracker
     {
         private readonly Lazy<IEventTracker> _tracker;
 
         public LazyEventTrackerDecorator(Func<IEventTracker> factory)
         {
-            _tracker = new Lazy<IEventTracker>(factory);
+            // A failure to create the tracker is not kept: the next event tries again.
+            _tracker = new Lazy<IEventTracker>(factory, System.Threading.LazyThreadSafetyMode.PublicationOnly);
         }
 
         public void Track(string eventName, IReadOnlyDictionary<string, object> properties = null) => _tracker.Value.Track(eventName, properties);

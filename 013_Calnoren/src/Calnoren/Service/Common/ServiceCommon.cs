@@ -120,7 +120,7 @@ namespace Calnoren.Service.Common
 
                 if (after.TrialStatus != before.TrialStatus)
                 {
-                    written &= _container.TryWrite(RegistryKeys.TrialStatus, after.TrialStatus);
+                    written &= DataContainerExtensions.TryWrite(_container, RegistryKeys.TrialStatus, after.TrialStatus);
                 }
 
                 return new DataOutcome(written ? Flaw.None : Flaw.Failed);
@@ -205,7 +205,7 @@ namespace Calnoren.Service.Common
             {
                 if (!container.TryRead(NotificationsEnabled, out Bool _))
                 {
-                    container.TryWrite(NotificationsEnabled, Bool.True);
+                    DataContainerExtensions.TryWrite(container, NotificationsEnabled, Bool.True);
                 }
             });
         }

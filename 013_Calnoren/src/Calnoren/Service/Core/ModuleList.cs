@@ -35,6 +35,7 @@ namespace Calnoren.Service.Backend
             registrar.RegisterSingleton<DiagnosticsData>();
             registrar.RegisterSingleton<IServiceStateAggregatorInternal, ServiceStateAggregator>();
             registrar.RegisterSingleton<NetworkSecurityManager>();
+            registrar.RegisterSingleton<Foundation.Common.Events.IEventBus, Foundation.Common.Events.EventBus>();
             registrar.RegisterSingleton<Calnoren.Service.Common.Logging.ILoggerConfiguration, Calnoren.Service.Common.Logging.LoggerConfiguration>();
         }
     }
