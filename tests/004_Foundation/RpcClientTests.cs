@@ -21,10 +21,16 @@ namespace Tests.Foundation004
         [OperationContract] string Echo(string text);
     }
 
-    [ServiceContract(CallbackContract = typeof(ICallbackChannel)), ServiceKnownType(typeof(TestFaultDetail))]
-    public interface ITestService : IChannel, IEchoContract
+    // Offered on a simplex endpoint too: Mono's duplex WCF client cannot read a fault (the call times out).
+    [ServiceContract]
+    public interface ITestFaultContract : IChannel
     {
         [OperationContract, FaultContract(typeof(GenericOperationFault))] void Fail(int code);
+    }
+
+    [ServiceContract(CallbackContract = typeof(ICallbackChannel))]
+    public interface ITestService : IEchoContract, ITestFaultContract
+    {
         [OperationContract] void Publish(string text);
     }
 
@@ -52,11 +58,13 @@ namespace Tests.Foundation004
     {
         private readonly List<ICallbackChannel> _subscribers = new List<ICallbackChannel>();
 
-        private static ICallbackChannel Caller => OperationContext.Current.GetCallbackChannel<ICallbackChannel>();
+        // A caller on the simplex endpoint has none.
+        private static ICallbackChannel Caller =>
+            OperationContext.Current.Channel is IDuplexContextChannel ? OperationContext.Current.GetCallbackChannel<ICallbackChannel>() : null;
 
         public void SubscribeToEvents()
         {
-            lock (_subscribers) _subscribers.Add(Caller);
+            lock (_subscribers) if (Caller != null) _subscribers.Add(Caller);
         }
 
         public void UnsubscribeFromEvents()
@@ -84,6 +92,9 @@ namespace Tests.Foundation004
 
         public Uri Address { get; }
 
+        // Mono's net.tcp listeners share no port.
+        public Uri Simplex { get; } = new Uri($"net.tcp://127.0.0.1:{FreePort()}/test");
+
         // A call on a channel whose service went away fails after SendTimeout.
         public static NetTcpBinding Binding() => new NetTcpBinding(SecurityMode.None) {SendTimeout = TimeSpan.FromSeconds(3)};
 
@@ -100,6 +111,7 @@ namespace Tests.Foundation004
         {
             var host = new ServiceHost(new TestService());
             host.AddServiceEndpoint(typeof(ITestService), Binding(), Address);
+            host.AddServiceEndpoint(typeof(ITestFaultContract), Binding(), Simplex);
             host.Open();
             return host;
         }
@@ -117,8 +129,19 @@ namespace Tests.Foundation004
         public Type GetChannelType() => typeof(ITestService);
     }
 
-    // Mono's duplex WCF client cannot read a fault (the call times out), so faults come from this
-    // in-process channel, which behaves as a WCF CommunicationObject does.
+    public sealed class SimplexChannelFactory : IChannelFactory
+    {
+        private readonly TestEndpoint _endpoint;
+
+        public SimplexChannelFactory(TestEndpoint endpoint) => _endpoint = endpoint;
+
+        public IChannel Create(ICallbackChannel callbackInstance) =>
+            new ChannelFactory<ITestFaultContract>(TestEndpoint.Binding(), new EndpointAddress(_endpoint.Simplex)).CreateChannel();
+
+        public Type GetChannelType() => typeof(ITestFaultContract);
+    }
+
+    // An in-process channel, which behaves as a WCF CommunicationObject does.
     public sealed class FakeChannelFactory : IChannelFactory
     {
         public List<FakeChannel> Created { get; } = new List<FakeChannel>();
@@ -228,13 +251,15 @@ namespace Tests.Foundation004
         [Fact]
         public void AFaultArrivesAsTheExceptionMappedToItsDetail()
         {
-            using var fake = new RpcClientTests(typeof(FakeChannelFactory));
-            Assert.Equal("echo:hi", fake._proxy.Echo("hi"));
-            Assert.Equal(7, Assert.Throws<TestFaultException>(() => fake._proxy.Fail(7)).Code);
+            using var simplex = new RpcClientTests(typeof(SimplexChannelFactory));
+            simplex._host = simplex._endpoint.Host();
+            var counts = CountEvents(simplex._registry.GetInstance<IServiceCommunication>());
+            Assert.Equal(7, Assert.Throws<TestFaultException>(() => simplex._proxy.Fail(7)).Code);
             // Without details nothing maps, and the fault stays a ServiceFaultException.
-            Assert.IsType<ServiceFaultException>(Assert.ThrowsAny<ServiceFaultException>(() => fake._proxy.Fail(0)));
+            Assert.IsType<ServiceFaultException>(Assert.ThrowsAny<ServiceFaultException>(() => simplex._proxy.Fail(0)));
             // A fault is not a lost channel.
-            Assert.Single(((FakeChannelFactory) fake._registry.GetInstance<IChannelFactory>()).Created);
+            Assert.True(SpinWait.SpinUntil(() => counts().Establish == 1, 5000));
+            Assert.Equal((1, 0), counts());
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.Threading.Tasks;
+using Foundation.Rpc.Client.Faults;
 
 namespace Foundation.Rpc
 {
@@ -61,6 +62,11 @@ namespace Foundation.Rpc
     {
         private static IEnumerable<Type> GetKnownTypes()
         {
+            return LoadedTypes().Where(x => x.IsSubclassOf(typeof(Callback)) && !x.ContainsGenericParameters);
+        }
+
+        internal static IEnumerable<Type> LoadedTypes()
+        {
             return AppDomain.CurrentDomain.GetAssemblies()
                             .Where(x => !x.IsDynamic)
                             .SelectMany(x =>
@@ -73,8 +79,7 @@ namespace Foundation.Rpc
                                 {
                                     return ex.Types.Where(t => t != null).ToArray();
                                 }
-                            })
-                            .Where(x => x.IsSubclassOf(typeof(Callback)) && !x.ContainsGenericParameters);
+                            });
         }
     }
 
@@ -90,11 +95,21 @@ namespace Foundation.Rpc
 
     /// <summary>
     /// The detail of the fault a service operation ends with; Details may carry a more specific
-    /// detail object, which the client maps to its own exception type.
+    /// detail object, which the client maps to its own exception type. The detail types of the
+    /// fault exceptions in any loaded assembly are its known types: Mono's WCF ignores
+    /// [ServiceKnownType] on faults as well.
     /// </summary>
     [DataContract]
+    [KnownType(nameof(GetKnownTypes))]
     public class GenericOperationFault
     {
+        private static IEnumerable<Type> GetKnownTypes()
+        {
+            return Callback.LoadedTypes()
+                           .Select(x => x.GetCustomAttribute<FaultExceptionAttribute>(false)?.DetailType)
+                           .Where(x => x != null);
+        }
+
         [DataMember]
         public string Operation { get; set; }
 
