@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Foundation.Common;
 using Foundation.Composition;
 using Foundation.Speedtest;
+using Foundation.Speedtest.Bing;
 using Foundation.Speedtest.Mlab;
 using Foundation.Speedtest.Ookla;
 using Newtonsoft.Json;
@@ -44,6 +45,8 @@ namespace Tests.Speedtest007
 
         public static ISpeedTest Ookla(Uri configUrl) => Compose(new OoklaSpeedTestModule(), r =>
             r.RegisterInstance<IOoklaConfiguration>(new SpeedtestQuirks { _configUrl = configUrl }));
+
+        public static ISpeedTest Bing() => Compose(new BingSpeedTestModule(), r => { });
 
         private static ISpeedTest Compose(ICompositionModule module, Action<ICompositionRegistrar> register) =>
             Compositor.Create("Speedtest007").AddModule(module).AddModule(ServiceModule.Create(register)).Build().GetInstance<ISpeedTest>();

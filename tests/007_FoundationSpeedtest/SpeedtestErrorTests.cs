@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using Foundation.Speedtest;
-using Foundation.Speedtest.Bing;
 using Foundation.Speedtest.Mlab;
 using Foundation.Speedtest.Mlab.Api;
 using Foundation.Speedtest.Ookla;
@@ -106,7 +105,7 @@ namespace Tests.Speedtest007
             using (script == null ? null : Script(script, out path))
             using (Set(bing: path))
             {
-                var test = new BingSpeedTestExecutor();
+                var test = Bing();
                 var failure = Fails(() => test.RunSpeedTest(test.DefaultServer, null, default));
                 Assert.Equal(error, script == null ? failure.InnerException.GetType().Name : failure.Message);
             }

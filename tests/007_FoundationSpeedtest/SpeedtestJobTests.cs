@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Foundation.Speedtest;
-using Foundation.Speedtest.Bing;
 using Stubs.Mlab;
 using Stubs.Speedtest;
 using Xunit;
@@ -77,7 +76,7 @@ namespace Tests.Speedtest007
         {
             using (Set())
             {
-                var test = new BingSpeedTestExecutor();
+                var test = Bing();
                 Assert.Empty(test.GetClosestServers().Result);
 
                 var reports = new Reports();
