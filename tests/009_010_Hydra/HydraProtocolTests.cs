@@ -16,6 +16,7 @@ using Foundation.Composition;
 using Foundation.ExtProc.Hydra;
 using Foundation.ExtProc.Hydra.ComTypes;
 using Foundation.Firewall;
+using Foundation.Firewall.Modules;
 using Foundation.Networking;
 using Foundation.Premium;
 using Foundation.Sdk;
@@ -23,6 +24,9 @@ using Foundation.Sdk.Features;
 using Foundation.ServiceDiscovery;
 using Foundation.Tracking;
 using Foundation.Vpn;
+using Foundation.Vpn.Firewall;
+using Foundation.Vpn.Firewall.BypassDomains;
+using Foundation.Vpn.Firewall.PreventIPLeak;
 using Foundation.Vpn.Hydra;
 using Foundation.Vpn.Ipsec;
 using Foundation.Vpn.Ipsec.Ras.Internal;
@@ -68,7 +72,6 @@ namespace Tests.Hydra
             {
                 var configuration = await rig.Registry.GetInstance<IHydraConfigurationFactory>().Create(new VpnLocation("DE"), CancellationToken.None);
                 configuration.AuthorizationString = "identity";
-                configuration.SetBypassDomains(new[] {"x.example"});
                 configuration.Validate();
 
                 var json = JObject.Parse(configuration.ToString(false));
@@ -76,7 +79,6 @@ namespace Tests.Hydra
                 Assert.Equal(("device-hash", new Version(8, 3, 1, 7).ToAppVersionInt32(), "identity"), ((string) transport["hash"], (int) transport["version"], (string) transport["auth_string"]));
                 Assert.Equal(("DE", "ssl"), ((string) transport["ssl"]["location"], (string) transport["ssl"]["section"])); // the server's ssl section
                 Assert.True(JToken.DeepEquals(Routes, json["sd"]["routes"]));
-                Assert.Equal("x.example", (string) json["modules"]["viper"]["dns-proxy"]["proxy-rules"].Last["bypass"]);
                 Assert.Equal(new[] {"routes", "ssl", "template"}, configuration.CreateServiceDiscoveryContent().Keys.OrderBy(x => x));
                 Assert.Equal(TimeSpan.Zero, configuration.RpcTimeout); // no "experiments" served
 
@@ -102,9 +104,12 @@ namespace Tests.Hydra
                 var configuration = JObject.Parse(helper.Calls.First(x => x.StartsWith("AssignConfiguration ")).Substring(20));
                 var identity = JObject.Parse((string) configuration["modules"]["tranceport"]["auth_string"]);
                 Assert.Equal(("hydra", "NL"), ((string) identity["protocol"], (string) identity["location"]));
+                Assert.Equal("x.example", (string) configuration["modules"]["viper"]["dns-proxy"]["proxy-rules"].Last["bypass"]); // the user's bypass domains
+                Assert.True(rig.Registry.GetInstance<IPreventIPLeakFirewallModuleProperties>().Enabled);
                 Assert.Equal(new[] {"InitNetworkDevice aftap0901,tap0901", "EnableIPLeakPrevention True", "EnableAuditOutstandingSockets True", "EnableAuditTraffic True", "Start"},
                              helper.Calls.SkipWhile(x => !x.StartsWith("InitNetworkDevice")));
-                Assert.Subset(new HashSet<string>(RuleNames(rig)), new HashSet<string> {"Permit VPN adapter 127.0.0.1", "Permit process /bin/sh"});
+                var hydraRules = rig.Registry.GetInstance<IEnumerable<IFirewallModule>>().OfType<HydraFirewallModule>().Single().FilteringRules.Select(x => x.Name);
+                Assert.Subset(new HashSet<string>(hydraRules), new HashSet<string> {"Permit VPN adapter 127.0.0.1", "Permit process /bin/sh"});
 
                 helper.Controller.AuditSocketCreate(FakeHelper.SockAddrV4, (byte) ProtocolType.Tcp);
                 var socket = rig.Engine.FilteringRules.First(x => x.Name.StartsWith("Permit VPN socket"));
@@ -120,6 +125,7 @@ namespace Tests.Hydra
                 await rig.Manager.DisconnectAsync();
                 Assert.Contains("Quit 0", helper.Calls);
                 Assert.Empty(rig.Engine.FilteringRules);
+                Assert.False(rig.Registry.GetInstance<IPreventIPLeakFirewallModuleProperties>().Enabled);
                 Assert.True(rig.Manager.LastConnectionLog.IsComplete);
                 Assert.Equal(VpnState.Disconnected, rig.Manager.State);
             }
@@ -145,7 +151,7 @@ namespace Tests.Hydra
 
         private static IEnumerable<string> RuleNames(Rig rig) => rig.Engine.FilteringRules.Select(x => x.Name).ToList();
 
-        private sealed class Rig : IDisposable, IProductInstance, IUserStatus, IEventBus, IMetaEventTracker, IFeatureManager, IPathCatalog
+        private sealed class Rig : IDisposable, IProductInstance, IUserStatus, IEventBus, IMetaEventTracker, IFeatureManager, IPathCatalog, IBypassDomainsSettings
         {
             private readonly IDisposable _quirks;
             private readonly IRegistryDataContainer _data;
@@ -171,9 +177,11 @@ namespace Tests.Hydra
                                          r.RegisterInstance<IMetaEventTracker>(this);
                                          r.RegisterInstance<IFeatureManager>(this);
                                          r.RegisterInstance<IPathCatalog>(this);
+                                         r.RegisterInstance<IBypassDomainsSettings>(this);
                                      }))
                                      .AddModule(new ServiceDiscoveryModule())
                                      .AddModule(new VpnModule(_catalog))
+                                     .AddModule(new VpnFirewallModule(_catalog))
                                      .AddModule(new NetworkingModule())
                                      .AddModule(new IpsecModule())
                                      .AddModule(new HydraModule())
@@ -186,6 +194,7 @@ namespace Tests.Hydra
             }
 
             public event EventHandler<FeatureChangedEventArgs> FeatureChanged;
+            public event EventHandler DomainsToBypassChanged;
 
             public IServiceRegistry Registry { get; }
             public IVpnConnectionManager Manager { get; }
@@ -195,6 +204,7 @@ namespace Tests.Hydra
             public Version Version => new Version(8, 3, 1, 7);
             public IValueProvider<string> DeviceHash => ValueProvider.Create("device-hash");
             public IValueProvider<string> ServiceDiscoveryChannel => null;
+            public IEnumerable<string> DomainsToBypass => new[] {"x.example"};
             public bool IsPremium => false;
             public string ApplicationCommonDataPath => Path.GetTempPath();
             public string WriteRootCommonDataPath => Path.GetTempPath();

@@ -8,10 +8,10 @@ namespace Foundation.Vpn.Firewall.PreventIPLeak
     /// </summary>
     public interface IPreventIPLeakFirewallModuleProperties
     {
-        bool Enabled { get; }
+        bool Enabled { get; set; }
     }
 
-    /// <summary>Off until the protocol that prevents leaks (Hydra's HydraPreventIPLeak feature) turns it on.</summary>
+    /// <summary>Off until the protocol that prevents leaks (Hydra's HydraPreventIPLeak feature) turns it on for its connection.</summary>
     internal sealed class DefaultPreventIPLeakFirewallModuleProperties : IPreventIPLeakFirewallModuleProperties
     {
         private int _enabled;

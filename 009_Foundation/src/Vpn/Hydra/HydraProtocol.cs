@@ -11,6 +11,8 @@ using Foundation.Common.Threading;
 using Foundation.ExtProc.Hydra;
 using Foundation.ExtProc.Hydra.ComTypes;
 using Foundation.Sdk.Features;
+using Foundation.Vpn.Firewall.BypassDomains;
+using Foundation.Vpn.Firewall.PreventIPLeak;
 using Foundation.Vpn.Identity;
 using NLog;
 
@@ -18,11 +20,12 @@ namespace Foundation.Vpn.Hydra
 {
     /// <summary>
     /// The Hydra protocol. An attempt takes the configuration service discovery serves for the
-    /// location (validated). A connect puts the identity into it, launches the helper
-    /// (IHydraLauncher), hands it its storage folder and the configuration, sets up its network
-    /// device, permits its process, adapter and sockets in the firewall, turns on IP-leak prevention
-    /// (feature HydraPreventIPLeak) and the socket and traffic audits, starts it and waits until it
-    /// reports Connected. Any failure stops the helper, withdraws the permits and completes the log.
+    /// location (validated). A connect puts the identity and the user's bypass domains into it,
+    /// launches the helper (IHydraLauncher), hands it its storage folder and the configuration, sets
+    /// up its network device, permits its process, adapter and sockets in the firewall, turns on
+    /// IP-leak prevention (feature HydraPreventIPLeak; in the helper and, for the connection, in the
+    /// domain bypass) and the socket and traffic audits, starts it and waits until it reports
+    /// Connected. Any failure stops the helper, withdraws the permits and completes the log.
     /// </summary>
     internal sealed class HydraProtocol : IVpnProtocol
     {
@@ -36,6 +39,8 @@ namespace Foundation.Vpn.Hydra
         private readonly IHydraConsumeFirewallRules _firewallRules;
         private readonly IAuthorizationStringBuilderFactory _authorizationStringBuilderFactory;
         private readonly IFeatureManager _featureManager;
+        private readonly IBypassDomainsSettings _bypassDomainsSettings;
+        private readonly IPreventIPLeakFirewallModuleProperties _preventIPLeakFirewallModuleProperties;
 
         public HydraProtocol(
             [NotNull] IHydraConfigurationFactory configurationFactory,
@@ -43,7 +48,9 @@ namespace Foundation.Vpn.Hydra
             [NotNull] ISupportedNetworkDevicesProvider supportedNetworkDevices,
             [NotNull] IHydraConsumeFirewallRules firewallRules,
             [NotNull] IAuthorizationStringBuilderFactory authorizationStringBuilderFactory,
-            [NotNull] IFeatureManager featureManager)
+            [NotNull] IFeatureManager featureManager,
+            [NotNull] IBypassDomainsSettings bypassDomainsSettings,
+            [NotNull] IPreventIPLeakFirewallModuleProperties preventIPLeakFirewallModuleProperties)
         {
             _configurationFactory = Check.NotNull(configurationFactory, nameof(configurationFactory));
             _launcher = Check.NotNull(launcher, nameof(launcher));
@@ -51,6 +58,8 @@ namespace Foundation.Vpn.Hydra
             _firewallRules = Check.NotNull(firewallRules, nameof(firewallRules));
             _authorizationStringBuilderFactory = Check.NotNull(authorizationStringBuilderFactory, nameof(authorizationStringBuilderFactory));
             _featureManager = Check.NotNull(featureManager, nameof(featureManager));
+            _bypassDomainsSettings = Check.NotNull(bypassDomainsSettings, nameof(bypassDomainsSettings));
+            _preventIPLeakFirewallModuleProperties = Check.NotNull(preventIPLeakFirewallModuleProperties, nameof(preventIPLeakFirewallModuleProperties));
         }
 
         public string Name => ProtocolName;
@@ -98,6 +107,7 @@ namespace Foundation.Vpn.Hydra
             try
             {
                 configuration.AuthorizationString = attempt.Options.AuthorizationString ?? BuildAuthorizationString(attempt);
+                configuration.SetBypassDomains(_bypassDomainsSettings.DomainsToBypass.ToList());
                 cancellationToken.ThrowIfCancellationRequested();
 
                 host = await AFVpn.Connect(_launcher, configuration.RpcTimeout).ConfigureAwait(false);
@@ -109,14 +119,19 @@ namespace Foundation.Vpn.Hydra
                 Logger.Info("Network device {0}", networkDevice);
 
                 firewallRules = new HydraFirewallRuleProducer(host, networkDevice, _firewallRules);
-                host.EnableIPLeakPreventionPolicy(_featureManager.IsFeatureEnabled(HydraFeature.HydraPreventIPLeak));
+                _preventIPLeakFirewallModuleProperties.Enabled = _featureManager.IsFeatureEnabled(HydraFeature.HydraPreventIPLeak);
+                host.EnableIPLeakPreventionPolicy(_preventIPLeakFirewallModuleProperties.Enabled);
                 host.EnableAuditOutstandingSockets(true);
                 host.EnableAuditTraffic(true);
 
                 await StartAsync(host, cancellationToken).ConfigureAwait(false);
 
                 // From here the connection owns the helper and the permits; it completes the log.
-                var connection = new HydraConnection(host, networkDevice, connectionLogConsumer, firewallRules.Dispose);
+                var connection = new HydraConnection(host, networkDevice, connectionLogConsumer, () =>
+                {
+                    firewallRules.Dispose();
+                    _preventIPLeakFirewallModuleProperties.Enabled = false;
+                });
                 connected = true;
                 return connection;
             }
@@ -129,6 +144,7 @@ namespace Foundation.Vpn.Hydra
                 if (!connected)
                 {
                     firewallRules?.Dispose();
+                    _preventIPLeakFirewallModuleProperties.Enabled = false;
                     if (host != null)
                     {
                         await StopAsync(host).ConfigureAwait(false);
