@@ -163,7 +163,9 @@ namespace Tests.Vpn
                 _server.Publish("SE", "ipsec_servers", new JObject {["domains"] = new JArray("e.example")});
                 Assert.Equal("e.example", (await catalog.GetServerDomains(location, CancellationToken.None)).GetNextDomain());
                 _server.Publish("SE", "ipsec_servers", new JObject {["domains"] = new JArray()});
-                Assert.Throws<VpnException>(() => catalog.GetServerDomains(location, CancellationToken.None).Result.GetNextDomain());
+                // A location with no servers fails the connect before the dial, and its log completes.
+                await Assert.ThrowsAsync<VpnException>(() => rig.Connect("SE"));
+                Assert.True(rig.Manager.LastConnectionLog.IsComplete);
             }
         }
 

@@ -178,6 +178,7 @@ namespace Foundation.Vpn
             catch (Exception e)
             {
                 Logger.Warn(e, "Failed to connect with {0}", protocol.Name);
+                log.Complete();
                 SetState(VpnState.Disconnected);
                 throw;
             }
