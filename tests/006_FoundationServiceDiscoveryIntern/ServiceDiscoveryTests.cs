@@ -141,6 +141,24 @@ namespace Tests.ServiceDiscovery
             }
         }
 
+        [Fact]
+        public void DisposingRightAfterTrafficIsDivertedStopsTheReplayFirst()
+        {
+            using (var server = ServiceDiscoveryServer.Start())
+            {
+                server.Failing = true;
+                for (var i = 0; i < 20; i++)
+                {
+                    var rig = new Rig(_dataKey, server.BaseAddress);
+                    rig.Query(NL, "routes");
+                    rig.Diverted.Set(true);
+                    rig.Dispose();
+                }
+
+                Thread.Sleep(500); // a replay on the disposed composition would end the process here
+            }
+        }
+
         private static JToken Body(RawSection section) => section.ToSection().ExtractObject();
 
         /// <summary>ServiceDiscoveryModule composed as the service composes it, on a registry key of the test's own.</summary>

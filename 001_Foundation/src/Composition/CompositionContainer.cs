@@ -17,7 +17,9 @@ namespace Foundation.Composition
     /// one with the most parameters it can resolve). Every registration is a singleton kept by a
     /// <see cref="SingletonLifetime"/>, which sees the outermost instance of a decorated service:
     /// that instance gets its [Externally] properties set, then Initialize if it is an
-    /// IServiceControls, and is disposed with the container, in reverse order of creation.
+    /// IServiceControls, and is disposed with the container: the IServiceControls stop first, so
+    /// none works on services already gone, then the others, each in reverse order of creation; the
+    /// registry serves until all are disposed.
     /// </summary>
     internal sealed class CompositionContainer : ICompositionRegistrar, IServiceRegistry, IDisposable, IAsyncDisposable
     {
@@ -34,6 +36,7 @@ namespace Foundation.Composition
         private readonly List<(Type Service, Type Decorator)> _decorators = new List<(Type Service, Type Decorator)>();
         private int _collectionCount;
         private int _state;
+        private int _disposing;
 
         public CompositionContainer(string name)
         {
@@ -180,6 +183,7 @@ namespace Foundation.Composition
                 }
             }
 
+            Volatile.Write(ref _state, Disposed);
             _container.Dispose();
         }
 
@@ -210,12 +214,13 @@ namespace Foundation.Composition
                 }
             }
 
+            Volatile.Write(ref _state, Disposed);
             _container.Dispose();
         }
 
         private List<object> TakeCreatedForDisposal()
         {
-            if (Interlocked.Exchange(ref _state, Disposed) == Disposed)
+            if (Interlocked.Exchange(ref _disposing, 1) == 1)
             {
                 return null;
             }
@@ -228,7 +233,7 @@ namespace Foundation.Composition
             }
 
             created.Reverse();
-            return created;
+            return created.OrderBy(x => x is IServiceControls ? 0 : 1).ToList();
         }
 
         private bool IsControlled(ServiceRegistration registration)

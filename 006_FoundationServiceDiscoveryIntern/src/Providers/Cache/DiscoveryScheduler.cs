@@ -101,9 +101,6 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
             Logger.Trace("Execute querying jobs.");
             await ContextEx.SwitchToThreadPool();
 
-            // Resolves the registered discovery source, so the replay can go through the caching
-            // layer and refresh the cache.
-            var discoverySource = _serviceRegistry.GetInstance<IServiceDiscoverySource>();
             using (var enumerator = _scheduled.GetEnumerator())
             {
                 while (enumerator.MoveNext() && !token.IsCancellationRequested)
@@ -115,7 +112,10 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
 
                     try
                     {
-                        await discoverySource.QuerySections(location, set, token);
+                        // Resolves the registered discovery source, so the replay can go through the
+                        // caching layer and refresh the cache; only once the token was checked, as a
+                        // stopped scheduler's registry may be disposed.
+                        await _serviceRegistry.GetInstance<IServiceDiscoverySource>().QuerySections(location, set, token);
                     }
                     catch (OperationCanceledException) when (token.IsCancellationRequested)
                     {
@@ -135,13 +135,13 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
                 return;
             }
 
+            // Taken before the switch, while the scheduler is not yet disposed; a later Cancel
+            // signals it and installs a new source for the next run.
+            var cancellationToken = CancellationToken;
             await ContextEx.SwitchToThreadPool();
 
-            var cancellationToken = CancellationToken;
             try
             {
-                // Runs with a token taken at this moment; a later Cancel signals it and installs a
-                // new source for the next run.
                 await Task.Run(async () => await Execute(cancellationToken), cancellationToken);
             }
             catch (OperationCanceledException exception) when (exception.CancellationToken == cancellationToken)
