@@ -60,7 +60,7 @@ namespace Foundation.Networking
         /// </summary>
         public void Dispose()
         {
-            if (_networkListManager != null && Marshal.IsComObject(_networkListManager)) Marshal.ReleaseComObject(_networkListManager);
+            if (Marshal.IsComObject(_networkListManager)) Marshal.ReleaseComObject(_networkListManager);
         }
 
         public void Initialize()

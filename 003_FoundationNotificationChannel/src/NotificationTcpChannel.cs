@@ -20,7 +20,7 @@ namespace Foundation.NotificationChannel
   {
     private static readonly TimeSpan ReconnectInterval = TimeSpan.FromSeconds(5.0);
     // Settable so that tests need not wait seconds for each connect.
-    internal static TimeSpan StartReceivingDelay = TimeSpan.FromSeconds(5.0);
+    private static readonly TimeSpan StartReceivingDelay = TimeSpan.FromSeconds(5.0);
     private const int MaxReconnectCount = 5;
     private const int HeaderSize = 4;
 

@@ -25,12 +25,8 @@ namespace Tests.NotificationChannel
     [Collection("Quirks")]
     public sealed class NotificationChannelTests
     {
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(4);
-
-        static NotificationChannelTests()
-        {
-            NotificationTcpChannel.StartReceivingDelay = TimeSpan.FromMilliseconds(100);
-        }
+        // Beyond the channel's 5-second delay before each connect.
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
         [Fact]
         public void MessageOfTheSubscribedTypeArrivesAndOfAnotherTypeDoesNot()
@@ -91,7 +87,7 @@ namespace Tests.NotificationChannel
             {
                 rig.Server.StopListening();
                 rig.Diverted.Set(true);
-                Thread.Sleep(500);
+                Thread.Sleep(5500); // the first connect, after the channel's delay, is refused
                 rig.Server.ResumeListening();
                 Assert.True(rig.Server.WaitForAccepted(1, Wait));
                 rig.Server.Send(7, new {text = "late"});

@@ -6,8 +6,7 @@ namespace Foundation.Speedtest.Mlab
     {
         public MlabSpeedTestSpeedResult(AppInfo appInfo)
         {
-            // For example, 5,000,000 bytes over 2,500,000 µs give 2,000,000 bytes per second. The
-            // time is taken in microseconds: in whole milliseconds a report under 1 ms divided by 0.
+            // For example, 5,000,000 bytes over 2,500,000 µs give 2,000,000 bytes per second.
             Bandwidth = CalculateSpeed(appInfo.ByteCount, appInfo.ElapsedMicroseconds);
             Bytes = appInfo.ByteCount;
         }

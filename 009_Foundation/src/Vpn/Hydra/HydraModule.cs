@@ -34,9 +34,9 @@ namespace Foundation.Vpn.Hydra
 
             registrar.AppendToSingletonCollection<IVpnProtocol, HydraProtocol>();
 
-            // The firewall module is registered twice, once in the firewall module collection and
-            // once under IHydraConsumeFirewallRules, so that the rule producer and the firewall
-            // see the same rules. Whether both resolve to one instance depends on the registrar.
+            // The firewall module is registered in the firewall module collection, and
+            // IHydraConsumeFirewallRules forwards to that one instance, so that the rule producer
+            // and the firewall see the same rules.
             registrar.AppendToSingletonCollection<IFirewallModule, HydraFirewallModule>();
             registrar.RegisterSingleton<IHydraConsumeFirewallRules, HydraFirewallModuleForwarder>();
 
