@@ -25,7 +25,7 @@ namespace Tests.Networking002
 
         public Rig(Action<IDataContainer> seed = null)
         {
-            Data = new RegistryDataContainerFactory(Registry.CurrentUser).Open(_path);
+            Data = new RegistryDataContainerFactory().Open(_path);
             seed?.Invoke(Data);
             Services = Compositor.Create("Networking002").AddModule(new NetworkingModule())
                                  .AddModule(ServiceModule.Create(r => r.RegisterInstance<IDataContainer>(Data)))
@@ -49,7 +49,7 @@ namespace Tests.Networking002
             finally
             {
                 Data.Dispose();
-                Registry.CurrentUser.DeleteSubKeyTree(_path, false);
+                Registry.LocalMachine.DeleteSubKeyTree(_path, false);
             }
         }
 

@@ -33,7 +33,7 @@ namespace Tests.ServiceDiscovery
         private static readonly VpnLocation NL = new VpnLocation("NL");
         private readonly string _dataKey = @"Software\Tests006-" + Guid.NewGuid().ToString("N");
 
-        public void Dispose() => Registry.CurrentUser.DeleteSubKeyTree(_dataKey, false);
+        public void Dispose() => Registry.LocalMachine.DeleteSubKeyTree(_dataKey, false);
 
         [Fact]
         public void FreshQueryReturnsTheServersSectionsAndStoresThemSoASecondWithTheServerDownAnswersFromTheCache()
@@ -171,7 +171,7 @@ namespace Tests.ServiceDiscovery
             public Rig(string dataKey, params Uri[] endpoints)
             {
                 _quirks = QuirksFile.Set(new JObject {["service-discovery"] = new JObject {["endpoints"] = new JArray(endpoints.Select(x => x.ToString()))}}.ToString());
-                _data = new RegistryDataContainerFactory(Microsoft.Win32.Registry.CurrentUser).Open(dataKey);
+                _data = new RegistryDataContainerFactory().Open(dataKey);
                 var catalog = new ValueProviderCatalog();
                 catalog.Register("IsTrafficDiverted", Diverted);
                 _registry = Compositor.Create(nameof(ServiceDiscoveryTests))

@@ -62,7 +62,7 @@ namespace Tests.Hydra
         {
             _responder.Dispose();
             _server.Dispose();
-            Registry.CurrentUser.DeleteSubKeyTree(_dataKey, false);
+            Registry.LocalMachine.DeleteSubKeyTree(_dataKey, false);
         }
 
         [Fact]
@@ -165,7 +165,7 @@ namespace Tests.Hydra
                     ["ipsec"] = new JObject {["ike-port"] = test._responder.Port},
                     ["ext-proc"] = new JObject {["hydra"] = new JObject {["tools"] = Path.GetTempPath()}} // no hydra.exe there
                 }.ToString());
-                _data = new RegistryDataContainerFactory(Microsoft.Win32.Registry.CurrentUser).Open(test._dataKey);
+                _data = new RegistryDataContainerFactory().Open(test._dataKey);
                 Registry = Compositor.Create(nameof(HydraProtocolTests))
                                      .AddModule(ServiceModule.Create(r =>
                                      {

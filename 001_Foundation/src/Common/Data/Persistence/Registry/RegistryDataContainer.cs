@@ -21,27 +21,16 @@ namespace Foundation.Common.Data.Persistence.Registry
     }
 
     /// <summary>
-    /// Containers in the registry, by default under HKEY_LOCAL_MACHINE. Under Mono the registry
-    /// is kept in files, which MONO_REGISTRY_PATH moves.
+    /// Containers in the registry, under HKEY_LOCAL_MACHINE. Under Mono the registry is kept in
+    /// files, which MONO_REGISTRY_PATH moves.
     /// </summary>
     public sealed class RegistryDataContainerFactory : IRegistryDataContainerFactory
     {
-        private readonly RegistryKey _root;
-
-        public RegistryDataContainerFactory() : this(global::Microsoft.Win32.Registry.LocalMachine)
-        {
-        }
-
-        public RegistryDataContainerFactory([NotNull] RegistryKey root)
-        {
-            _root = Check.NotNull(root, nameof(root));
-        }
-
         public IRegistryDataContainer Open(string path)
         {
             Check.NotEmpty(path, nameof(path));
 
-            return new RegistryDataContainer(_root.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree));
+            return new RegistryDataContainer(global::Microsoft.Win32.Registry.LocalMachine.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree));
         }
     }
 
