@@ -21,6 +21,8 @@ using Foundation.Sdk;
 using Foundation.ServiceDiscovery;
 using Foundation.Tracking;
 using Foundation.Vpn;
+using Foundation.Vpn.Firewall;
+using Foundation.Vpn.Firewall.BypassDomains;
 using Foundation.Vpn.Ipsec;
 using Foundation.Vpn.Ipsec.Ras;
 using Foundation.Vpn.Ipsec.Ras.Internal;
@@ -43,19 +45,17 @@ namespace Tests.Vpn
         private static readonly VpnLocation NL = new VpnLocation("NL");
         private readonly ServiceDiscoveryServer _server = ServiceDiscoveryServer.Start();
         private readonly IkeResponder _responder = IkeResponder.Start();
-        private readonly string _dataKey = @"Software\Tests008-" + Guid.NewGuid().ToString("N");
 
         public void Dispose()
         {
             _responder.Dispose();
             _server.Dispose();
-            Registry.CurrentUser.DeleteSubKeyTree(_dataKey, false);
         }
 
         [Fact]
         public async Task AConnectReachesConnectedWithTheIpsecRulesAndTrafficDivertedAndADisconnectReversesThem()
         {
-            using (var rig = new Rig(this))
+            using (var rig = new Rig(_server, _responder))
             {
                 await rig.Manager.ConnectAsync("IPSec", new VpnOptions(NL), new ConnectionReportProperties("test"), CancellationToken.None);
 
@@ -98,13 +98,20 @@ namespace Tests.Vpn
         [Fact]
         public async Task DialErrorsMapToTheExceptionsTheCodeIntends()
         {
-            using (var rig = new Rig(this))
+            using (var rig = new Rig(_server, _responder))
             {
                 _responder.Accepts = _ => false;
                 var refused = await Assert.ThrowsAsync<VpnException>(() => rig.Connect("NL"));
                 Assert.Equal(RasApi.ErrorAuthenticationFailure, Assert.IsType<RasException>(refused.InnerException).ErrorCode);
                 Assert.Equal(1, Assert.Single(rig.Manager.LastConnectionLog.Entries).State);
                 Assert.True(rig.Manager.LastConnectionLog.IsComplete);
+
+                _server.Publish("SE", "ipsec_servers", new JObject {["domains"] = new JArray("nowhere.invalid")});
+                var unresolved = await Assert.ThrowsAsync<VpnException>(() => rig.Connect("SE"));
+                Assert.Equal(RasApi.ErrorNameNotResolved, Assert.IsType<RasException>(unresolved.InnerException).ErrorCode);
+                _responder.Dispose(); // nothing answers at the server's IKE port
+                var silent = await Assert.ThrowsAsync<VpnException>(() => rig.Connect("NL"));
+                Assert.Equal(RasApi.ErrorServerNotResponding, Assert.IsType<RasException>(silent.InnerException).ErrorCode);
 
                 Assert.Equal(VpnState.Disconnected, rig.Manager.State);
                 Assert.Equal(new[] {VpnState.Connecting, VpnState.Disconnected}, rig.States.Distinct().ToArray());
@@ -118,7 +125,7 @@ namespace Tests.Vpn
         [Fact]
         public async Task AnEntryThatCannotBeWrittenFailsTheConnectAndCompletesItsLog()
         {
-            using (var rig = new Rig(this, "calnoren:bad"))
+            using (var rig = new Rig(_server, _responder, "calnoren:bad"))
             {
                 var failure = await Assert.ThrowsAsync<VpnAdapterException>(() => rig.Connect("NL"));
                 Assert.Equal((NetworkAdapterStatus) (-1), failure.AdapterStatus);
@@ -140,7 +147,7 @@ namespace Tests.Vpn
         [Fact]
         public async Task TheServerCatalogKeepsThreeShuffledDomainsAndRotatesThemUntilTheSectionChanges()
         {
-            using (var rig = new Rig(this))
+            using (var rig = new Rig(_server, _responder))
             {
                 _server.TimeToLive = TimeSpan.Zero; // every query asks the server again
                 var location = new VpnLocation("SE");
@@ -172,7 +179,7 @@ namespace Tests.Vpn
         [Fact]
         public async Task AnUnexpectedHangUpRaisesTheBrokenConnection()
         {
-            using (var rig = new Rig(this))
+            using (var rig = new Rig(_server, _responder))
             {
                 await rig.Connect("NL");
                 var broken = new TaskCompletionSource<ConnectionBrokenEventArgs>();
@@ -197,22 +204,25 @@ namespace Tests.Vpn
                                           .First(x => x.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
                                           .GetIPProperties().GetIPv4Properties().Index;
 
-        private sealed class Rig : IDisposable, IProductInstance, IUserStatus, IEventBus, IMetaEventTracker
+        /// <summary>The service's VPN composition, VpnFirewallModule's split tunnelling with it, the user's bypass domains in the test's hands.</summary>
+        internal sealed class Rig : IDisposable, IProductInstance, IUserStatus, IEventBus, IMetaEventTracker
         {
             public const string ProductName = "calnoren-tests";
+            private readonly string _dataKey = @"Software\Tests008-" + Guid.NewGuid().ToString("N");
             private readonly IDisposable _quirks;
             private readonly IRegistryDataContainer _data;
             private readonly string _productName;
 
-            public Rig(VpnIpsecTests test, string productName = ProductName)
+            public Rig(ServiceDiscoveryServer server, IkeResponder responder, string productName = ProductName, params string[] domains)
             {
                 _productName = productName;
+                Domains = new Domains(domains);
                 _quirks = QuirksFile.Set(new JObject
                 {
-                    ["service-discovery"] = new JObject {["endpoints"] = new JArray(test._server.BaseAddress.ToString())},
-                    ["ipsec"] = new JObject {["ike-port"] = test._responder.Port}
+                    ["service-discovery"] = new JObject {["endpoints"] = new JArray(server.BaseAddress.ToString())},
+                    ["ipsec"] = new JObject {["ike-port"] = responder.Port}
                 }.ToString());
-                _data = new RegistryDataContainerFactory(Microsoft.Win32.Registry.CurrentUser).Open(test._dataKey);
+                _data = new RegistryDataContainerFactory().Open(_dataKey);
                 Registry = Compositor.Create(nameof(VpnIpsecTests))
                                      .AddModule(ServiceModule.Create(r =>
                                      {
@@ -222,9 +232,11 @@ namespace Tests.Vpn
                                          r.RegisterInstance<IUserStatus>(this);
                                          r.RegisterInstance<IEventBus>(this);
                                          r.RegisterInstance<IMetaEventTracker>(this);
+                                         r.RegisterInstance<IBypassDomainsSettings>(Domains);
                                      }))
                                      .AddModule(new ServiceDiscoveryModule())
                                      .AddModule(new VpnModule(Catalog))
+                                     .AddModule(new VpnFirewallModule(Catalog))
                                      .AddModule(new NetworkingModule())
                                      .AddModule(new IpsecModule())
                                      .AddModule(new FirewallModule())
@@ -237,6 +249,7 @@ namespace Tests.Vpn
             }
 
             public ValueProviderCatalog Catalog { get; } = new ValueProviderCatalog();
+            public Domains Domains { get; }
             public IServiceRegistry Registry { get; }
             public IVpnConnectionManager Manager { get; }
             public FirewallEngine Engine { get; }
@@ -267,6 +280,23 @@ namespace Tests.Vpn
                 ((IDisposable) Registry).Dispose();
                 _data.Dispose();
                 _quirks.Dispose();
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(_dataKey, false);
+            }
+        }
+
+        internal sealed class Domains : IBypassDomainsSettings
+        {
+            private volatile string[] _domains;
+
+            public Domains(string[] domains) => _domains = domains;
+
+            public IEnumerable<string> DomainsToBypass => _domains;
+            public event EventHandler DomainsToBypassChanged;
+
+            public void Set(params string[] domains)
+            {
+                _domains = domains;
+                DomainsToBypassChanged?.Invoke(this, EventArgs.Empty);
             }
         }
     }

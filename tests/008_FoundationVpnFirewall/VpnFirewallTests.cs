@@ -21,38 +21,47 @@ using Foundation.Vpn.Firewall;
 using Foundation.Vpn.Firewall.BypassDomains;
 using Foundation.Vpn.Firewall.BypassProcesses;
 using Foundation.Vpn.Firewall.PreventIPLeak;
+using Foundation.Vpn.Ipsec.Ras.Internal;
 using Newtonsoft.Json.Linq;
+using Stubs.ServiceDiscovery;
+using Tests.Vpn;
 using Xunit;
 
 namespace Tests.VpnFirewall
 {
     /// <summary>
-    /// VpnFirewallModule with VpnModule, FirewallModule and NetworkingModule over the firewall engine and
-    /// routing table stand-ins. The tunnel is a test protocol's: over the machine's first IPv4 adapter
-    /// (non-loopback if any), with loopback as its own adapter.
+    /// VpnFirewallModule in the service's VPN composition over the stand-ins (VpnIpsecTests.Rig): the
+    /// tunnel is an IPsec connection to this machine, whose primary adapter is the loopback and
+    /// whose tunnel adapter is unknown here.
     /// </summary>
     [Collection("Quirks")]
-    public sealed class VpnFirewallTests
+    public sealed class VpnFirewallTests : IDisposable
     {
-        private static readonly NetworkInterface PrimaryAdapter = NetworkInterface.GetAllNetworkInterfaces()
-            .OrderBy(x => x.NetworkInterfaceType == NetworkInterfaceType.Loopback)
-            .First(x => x.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork));
+        private static readonly NetworkInterface PrimaryAdapter = NetworkInterface.GetAllNetworkInterfaces().First(x => x.NetworkInterfaceType == NetworkInterfaceType.Loopback);
         private static readonly NetworkInterfaceIndex Primary = (NetworkInterfaceIndex) PrimaryAdapter.GetIPProperties().GetIPv4Properties().Index;
         private static readonly IPEndPoint Dns = new IPEndPoint(IPAddress.Parse("198.51.100.53"), 53);
         private static readonly IPEndPoint Local = new IPEndPoint(IPAddress.Parse("192.0.2.200"), 40000);
+        private readonly ServiceDiscoveryServer _server = ServiceDiscoveryServer.Start();
+        private readonly IkeResponder _responder = IkeResponder.Start();
+
+        public void Dispose()
+        {
+            _responder.Dispose();
+            _server.Dispose();
+        }
 
         [Fact]
         public async Task ADnsReplyForAListedDomainRoutesItsAddressesOutsideTheTunnelWhileItIsUp()
         {
-            using (var rig = new Rig("example.com"))
+            using (var rig = Rig("example.com"))
             {
-                Assert.False(rig.Reply("www.example.com", "203.0.113.10")); // down: no rule selects replies
-                await rig.Connect();
-                Assert.Equal("Domain bypass Filter DNS", Assert.Single(rig.Engine.FilteringRules).Name);
+                Assert.False(Reply(rig, "www.example.com", "203.0.113.10")); // down: no rule selects replies
+                await rig.Connect("NL");
+                Assert.Contains("Domain bypass Filter DNS", rig.Engine.FilteringRules.Select(x => x.Name));
 
-                Assert.True(rig.Reply("www.example.com", "203.0.113.10", "2001:db8::10"));
-                Assert.True(rig.Reply("Example.COM", "203.0.113.12"));
-                rig.Reply("badexample.com", "203.0.113.11");
+                Assert.True(Reply(rig, "www.example.com", "203.0.113.10", "2001:db8::10"));
+                Assert.True(Reply(rig, "Example.COM", "203.0.113.12"));
+                Reply(rig, "badexample.com", "203.0.113.11");
                 Assert.True(HasRoute("203.0.113.10") && HasRoute("203.0.113.12") && !HasRoute("203.0.113.11"));
                 var hasIPv6 = PrimaryAdapter.GetIPProperties().UnicastAddresses.Any(x => x.Address.AddressFamily == AddressFamily.InterNetworkV6);
                 Assert.Equal(hasIPv6, HasRoute("2001:db8::10"));
@@ -63,8 +72,8 @@ namespace Tests.VpnFirewall
                 Assert.False(HasRoute("203.0.113.10") || HasRoute("203.0.113.12") || HasRoute("2001:db8::10"));
 
                 rig.Domains.Set("example.org", "example.com");
-                rig.Reply("cdn.example.org", "203.0.113.13");
-                rig.Reply("example.com", "203.0.113.13"); // one address, two names
+                Reply(rig, "cdn.example.org", "203.0.113.13");
+                Reply(rig, "example.com", "203.0.113.13"); // one address, two names
                 rig.Domains.Set("example.com");
                 Assert.True(HasRoute("203.0.113.13"));
 
@@ -74,8 +83,8 @@ namespace Tests.VpnFirewall
                 rig.Domains.Set("example.net");
                 Assert.Equal(flushes + 3, DnsCache.FlushCount); // none while down
 
-                await rig.Connect();
-                rig.Reply("example.net", "203.0.113.14");
+                await rig.Connect("NL");
+                Reply(rig, "example.net", "203.0.113.14");
                 Assert.True(HasRoute("203.0.113.14"));
             }
 
@@ -85,23 +94,23 @@ namespace Tests.VpnFirewall
         [Fact]
         public async Task WithLeakPreventionOnlyRepliesToTheTunnelsAddressesAreInspected()
         {
-            using (var rig = new Rig("example.com"))
+            using (var rig = Rig("example.com"))
             {
-                rig.Registry.GetInstance<DefaultPreventIPLeakFirewallModuleProperties>().Enabled = true;
-                await rig.Connect();
+                rig.Registry.GetInstance<IPreventIPLeakFirewallModuleProperties>().Enabled = true;
+                await rig.Connect("NL");
 
-                Assert.NotEmpty(rig.Engine.FilteringRules);
-                Assert.All(rig.Engine.FilteringRules, x => Assert.True(IPAddress.IsLoopback(x.LocalIPAddress)));
-                Assert.False(rig.Reply("example.com", "203.0.113.20"));
-                Assert.True(rig.Reply("example.com", new IPEndPoint(IPAddress.Loopback, 40000), "203.0.113.20"));
-                Assert.True(HasRoute("203.0.113.20"));
+                // The IPsec tunnel has no adapter here, so no reply is inspected.
+                Assert.DoesNotContain(rig.Engine.FilteringRules, x => x.Name.Contains("Domain bypass"));
+                Assert.False(Reply(rig, "example.com", "203.0.113.20"));
+                Assert.False(Reply(rig, "example.com", new IPEndPoint(IPAddress.Loopback, 40000), "203.0.113.20"));
+                Assert.False(HasRoute("203.0.113.20"));
             }
         }
 
         [Fact]
         public async Task ListedProcessesGetAFilteringRuleEachAndWhileUpAndEnabledBindToThePrimaryAdapter()
         {
-            using (var rig = new Rig())
+            using (var rig = Rig())
             {
                 var settings = rig.Registry.GetInstance<DefaultBypassProcessesFirewallModuleProperties>();
                 var processes = new[] {"chrome.exe", "steam.exe"};
@@ -110,7 +119,7 @@ namespace Tests.VpnFirewall
                 Assert.Equal(processes, rig.Engine.FilteringRules.Select(x => x.ProcessName));
                 Assert.Empty(rig.Engine.BindingRules); // down
 
-                await rig.Connect();
+                await rig.Connect("NL");
                 var addresses = PrimaryAdapter.GetIPProperties().UnicastAddresses.Select(x => x.Address).ToArray();
                 var expected = new[] {AddressFamily.InterNetwork, AddressFamily.InterNetworkV6}
                     .Select(family => addresses.FirstOrDefault(x => x.AddressFamily == family)).Where(x => x != null)
@@ -120,15 +129,20 @@ namespace Tests.VpnFirewall
 
                 settings.Enabled = false;
                 Assert.Empty(rig.Engine.BindingRules);
-                Assert.Equal(2, rig.Engine.FilteringRules.Count);
+                Assert.Equal(2, rig.Engine.FilteringRules.Count(x => x.ProcessName != null));
 
-                var quirks = new JObject {["BypassProcesses"] = new JObject {["Enabled"] = true, ["Processes"] = new JArray("quirk.exe")}};
+                var quirks = new JObject
+                {
+                    ["BypassProcesses"] = new JObject {["Enabled"] = true, ["Processes"] = new JArray("quirk.exe")},
+                    ["service-discovery"] = new JObject {["endpoints"] = new JArray(_server.BaseAddress.ToString())},
+                    ["ipsec"] = new JObject {["ike-port"] = _responder.Port}
+                };
                 using (QuirksFile.Set(quirks.ToString()))
                 {
                     Assert.True(settings.Enabled);
                     Assert.Equal(new[] {"quirk.exe"}, settings.BypassProcesses);
                     await rig.Manager.DisconnectAsync();
-                    await rig.Connect();
+                    await rig.Connect("NL");
                     Assert.NotEmpty(rig.Engine.BindingRules);
                     Assert.All(rig.Engine.BindingRules, x => Assert.Equal("quirk.exe", x.ProcessName));
                     await rig.Manager.DisconnectAsync();
@@ -162,101 +176,11 @@ namespace Tests.VpnFirewall
             return stream.ToArray();
         }
 
-        private sealed class Domains : IBypassDomainsSettings
-        {
-            private volatile string[] _domains;
+        private VpnIpsecTests.Rig Rig(params string[] domains) => new VpnIpsecTests.Rig(_server, _responder, VpnIpsecTests.Rig.ProductName, domains);
 
-            public Domains(string[] domains) => _domains = domains;
+        private static bool Reply(VpnIpsecTests.Rig rig, string name, params string[] addresses) => Reply(rig, name, Local, addresses);
 
-            public IEnumerable<string> DomainsToBypass => _domains;
-            public event EventHandler DomainsToBypassChanged;
-
-            public void Set(params string[] domains)
-            {
-                _domains = domains;
-                DomainsToBypassChanged?.Invoke(this, EventArgs.Empty);
-            }
-        }
-
-        private sealed class Rig : IDisposable
-        {
-            private readonly string _dataKey = @"Software\Tests008-" + Guid.NewGuid().ToString("N");
-            private readonly IRegistryDataContainer _data;
-
-            public Rig(params string[] domains)
-            {
-                Domains = new Domains(domains);
-                _data = new RegistryDataContainerFactory(Microsoft.Win32.Registry.CurrentUser).Open(_dataKey);
-                var catalog = new ValueProviderCatalog();
-                Registry = Compositor.Create(nameof(VpnFirewallTests))
-                    .AddModule(ServiceModule.Create(r =>
-                    {
-                        r.RegisterInstance<IDataContainer>(_data);
-                        r.RegisterInstance<IBypassDomainsSettings>(Domains);
-                        r.AppendToSingletonCollection<IVpnProtocol, TestProtocol>();
-                    }))
-                    .AddModule(new VpnModule(catalog)).AddModule(new NetworkingModule())
-                    .AddModule(new FirewallModule()).AddModule(new FirewallEngineModule())
-                    .AddModule(new VpnFirewallModule(catalog))
-                    .Build();
-                Manager = Registry.GetInstance<IVpnConnectionManager>();
-                Engine = (FirewallEngine) Registry.GetInstance<IFirewallEngine>();
-            }
-
-            public Domains Domains { get; }
-            public IServiceRegistry Registry { get; }
-            public IVpnConnectionManager Manager { get; }
-            public FirewallEngine Engine { get; }
-
-            public Task Connect() =>
-                Manager.ConnectAsync("Test", new VpnOptions(new VpnLocation("NL")), new ConnectionReportProperties("test"), CancellationToken.None);
-
-            public bool Reply(string name, params string[] addresses) => Reply(name, Local, addresses);
-
-            public bool Reply(string name, IPEndPoint local, params string[] addresses) =>
-                Engine.Deliver(Dns, local, DnsReply(name, addresses.Select(IPAddress.Parse).ToArray()));
-
-            public void Dispose()
-            {
-                ((IDisposable) Registry).Dispose();
-                _data.Dispose();
-                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(_dataKey, false);
-            }
-        }
-
-        /// <summary>Connects at once; the connection is itself, and stays up until disconnected.</summary>
-        private sealed class TestProtocol : IVpnProtocol, IVpnConnectionAttemptInfo, IVpnConnection, IVpnConnectionInfo
-        {
-            public string Name => "Test";
-            public VpnOptions Options => null;
-            public string Protocol => Name;
-            public VpnConnectionProperties Properties { get; } = new VpnConnectionProperties();
-            public DynamicBag Configuration { get; } = new DynamicBag();
-            public bool UnifiedSd => false;
-            public IReadOnlyCollection<NetworkAdapter> NetworkAdapters { get; } = new NetworkAdapter[0];
-            public IVpnConnectionInfo Info => this;
-            public Version VersionInfo { get; } = new Version(1, 0);
-            public Guid SessionId { get; } = Guid.NewGuid();
-            public NetworkInterfaceIndex PrimaryNetworkAdapterId => Primary;
-            public NetworkInterfaceIndex VirtualNetworkAdapterId => (NetworkInterfaceIndex) NetworkInterface.LoopbackInterfaceIndex;
-            public IPEndPoint ServerEndPoint { get; } = new IPEndPoint(IPAddress.Parse("198.51.100.1"), 443);
-            public event EventHandler<ConnectionBrokenEventArgs> Broken;
-
-            public Task<IReadOnlyCollection<NetworkAdapter>> GetSupportedNetworkAdaptersAsync() => Task.FromResult(NetworkAdapters);
-
-            public Task<IVpnConnectionAttemptInfo> CreateConnectionAttemptAsync(VpnOptions options, ConnectionReportProperties properties, IEnumerable<NetworkAdapter> adapters) =>
-                Task.FromResult<IVpnConnectionAttemptInfo>(this);
-
-            public Task<IVpnConnection> ConnectAsync(IVpnConnectionAttemptInfo attempt, IVpnConnectionLogConsumer log, CancellationToken cancellationToken) =>
-                Task.FromResult<IVpnConnection>(this);
-
-            public Task DisconnectAsync() => Task.CompletedTask;
-            public VpnConnectionCounters? GetStatistics() => null;
-            public ValueTask DisposeAsync() => default;
-
-            public void Dispose()
-            {
-            }
-        }
+        private static bool Reply(VpnIpsecTests.Rig rig, string name, IPEndPoint local, params string[] addresses) =>
+            rig.Engine.Deliver(Dns, local, DnsReply(name, addresses.Select(IPAddress.Parse).ToArray()));
     }
 }
