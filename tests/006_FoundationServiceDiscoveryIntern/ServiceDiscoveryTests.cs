@@ -33,7 +33,7 @@ namespace Tests.ServiceDiscovery
         private static readonly VpnLocation NL = new VpnLocation("NL");
         private readonly string _dataKey = @"Software\Tests006-" + Guid.NewGuid().ToString("N");
 
-        public void Dispose() => Registry.CurrentUser.DeleteSubKeyTree(_dataKey, false);
+        public void Dispose() => Registry.LocalMachine.DeleteSubKeyTree(_dataKey, false);
 
         [Fact]
         public void FreshQueryReturnsTheServersSectionsAndStoresThemSoASecondWithTheServerDownAnswersFromTheCache()
@@ -141,6 +141,24 @@ namespace Tests.ServiceDiscovery
             }
         }
 
+        [Fact]
+        public void DisposingRightAfterTrafficIsDivertedStopsTheReplayFirst()
+        {
+            using (var server = ServiceDiscoveryServer.Start())
+            {
+                server.Failing = true;
+                for (var i = 0; i < 20; i++)
+                {
+                    var rig = new Rig(_dataKey, server.BaseAddress);
+                    rig.Query(NL, "routes");
+                    rig.Diverted.Set(true);
+                    rig.Dispose();
+                }
+
+                Thread.Sleep(500); // a replay on the disposed composition would end the process here
+            }
+        }
+
         private static JToken Body(RawSection section) => section.ToSection().ExtractObject();
 
         /// <summary>ServiceDiscoveryModule composed as the service composes it, on a registry key of the test's own.</summary>
@@ -153,7 +171,7 @@ namespace Tests.ServiceDiscovery
             public Rig(string dataKey, params Uri[] endpoints)
             {
                 _quirks = QuirksFile.Set(new JObject {["service-discovery"] = new JObject {["endpoints"] = new JArray(endpoints.Select(x => x.ToString()))}}.ToString());
-                _data = new RegistryDataContainerFactory(Microsoft.Win32.Registry.CurrentUser).Open(dataKey);
+                _data = new RegistryDataContainerFactory().Open(dataKey);
                 var catalog = new ValueProviderCatalog();
                 catalog.Register("IsTrafficDiverted", Diverted);
                 _registry = Compositor.Create(nameof(ServiceDiscoveryTests))
