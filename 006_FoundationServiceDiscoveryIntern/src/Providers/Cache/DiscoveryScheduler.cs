@@ -28,6 +28,8 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
         private static readonly NLog.ILogger Logger = NLog.LogManager.GetCurrentClassLogger();
         private readonly ConcurrentDictionary<VpnLocation, IImmutableSet<SectionMetadata>> _scheduled;
         private readonly ReaderWriterLockSlim _cancellationLock;
+        // Held by a replay; disposal takes it after canceling, so no replay still uses the registry then.
+        private readonly SemaphoreSlim _replayGate = new SemaphoreSlim(1, 1);
         private readonly IValueChangedProvider<Common.Bool> _isTrafficDivertedChangedProvider;
         private CancellationTokenSource _cancellation;
         private IServiceRegistry _serviceRegistry;
@@ -93,6 +95,7 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
         {
             _isTrafficDivertedChangedProvider.ValueChanged -= HandleIsTrafficDivertedChanged;
             Cancel(true);
+            _replayGate.Wait(TimeSpan.FromSeconds(10));
             _cancellationLock.Dispose();
         }
 
@@ -100,7 +103,20 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
         {
             Logger.Trace("Execute querying jobs.");
             await ContextEx.SwitchToThreadPool();
+            await _replayGate.WaitAsync(token).ConfigureAwait(false);
 
+            try
+            {
+                await ExecuteScheduled(token).ConfigureAwait(false);
+            }
+            finally
+            {
+                _replayGate.Release();
+            }
+        }
+
+        private async Task ExecuteScheduled(CancellationToken token)
+        {
             using (var enumerator = _scheduled.GetEnumerator())
             {
                 while (enumerator.MoveNext() && !token.IsCancellationRequested)

@@ -25,6 +25,8 @@ namespace Calnoren.Service.Core
     /// <summary>Resolves the product's own conditions: its channel and the backend's experiments.</summary>
     internal sealed class ProductConditionResolver : IFeatureConditionResolver
     {
+        private static readonly NLog.ILogger Logger = NLog.LogManager.GetCurrentClassLogger();
+
         private readonly IProductInstance _productInstance;
         private readonly IServiceConfigurationDiscoverer<ExperimentsData> _experiments;
 
@@ -44,7 +46,18 @@ namespace Calnoren.Service.Core
             }
 
             var experiment = (ExperimentCondition) condition;
-            var flags = _experiments.QueryConfigurationAsync(default).GetAwaiter().GetResult().Flags;
+            Dictionary<string, bool> flags;
+            try
+            {
+                flags = _experiments.QueryConfigurationAsync(default).GetAwaiter().GetResult().Flags;
+            }
+            catch (ServiceDiscoveryException ex)
+            {
+                // Without the backend's answer no experiment runs.
+                Logger.Warn(ex, "The experiments are not known.");
+                flags = null;
+            }
+
             return experiment.Holds(flags);
         }
     }

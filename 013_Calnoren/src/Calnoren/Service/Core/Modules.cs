@@ -136,7 +136,7 @@ namespace Calnoren.Service.Core
         public DateTimeOffset InstallationTime { get; }
     }
 
-    /// <summary>Tracks the meta events (an event's metadata, or a data contract's properties) through the event tracker.</summary>
+    /// <summary>Tracks the meta events (an event's metadata, a data contract's properties, or another object's) through the event tracker.</summary>
     internal sealed class MetaEventTracker : IMetaEventTracker
     {
         private readonly IEventTracker _eventTracker;
@@ -157,7 +157,9 @@ namespace Calnoren.Service.Core
                     _eventTracker.Track(values.ContractName, values.Values);
                     break;
                 default:
-                    throw new ArgumentException($"{metaEvent?.GetType()} is not a meta event.", nameof(metaEvent));
+                    // Any other event is tracked under its type's name with its public properties.
+                    _eventTracker.Track(metaEvent.GetType().Name, ObjectFormatter.FormatToJson(metaEvent).FromJson<Dictionary<string, object>>());
+                    break;
             }
         }
     }
