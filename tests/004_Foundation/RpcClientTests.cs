@@ -96,7 +96,7 @@ namespace Tests.Foundation004
         public Uri Simplex { get; } = new Uri($"net.tcp://127.0.0.1:{FreePort()}/test");
 
         // A call on a channel whose service went away fails after SendTimeout.
-        public static NetTcpBinding Binding() => new NetTcpBinding(SecurityMode.None) {SendTimeout = TimeSpan.FromSeconds(3)};
+        public static NetTcpBinding Binding() => new NetTcpBinding(SecurityMode.None) {SendTimeout = TimeSpan.FromSeconds(10)};
 
         public static int FreePort()
         {
