@@ -21,7 +21,7 @@ namespace Stubs.ServiceDiscovery
     public sealed class ServiceDiscoveryServer : IDisposable
     {
         /// <summary>The sections it has data for at every location.</summary>
-        public static readonly string[] Keys = {"template", "SNIs", "patterns", "routes", "ssl", "ipsec_servers", "update", "gpr", "crash_rpt", "vpn_protocols", "if_config", "experiments"};
+        public static readonly string[] Keys = {"template", "SNIs", "patterns", "routes", "ssl", "ipsec_servers", "update", "gpr", "crash_rpt", "vpn_protocols", "if_config", "experiments", "promotions"};
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly ConcurrentDictionary<string, (string Id, long Timestamp, JObject Value)> _sections = new ConcurrentDictionary<string, (string, long, JObject)>(StringComparer.OrdinalIgnoreCase);
@@ -65,7 +65,7 @@ namespace Stubs.ServiceDiscovery
 
         /// <summary>The section's current version: the published one, else its first own value (for
         /// ipsec_servers and routes naming this machine's servers, a Hydra template and the Hydra
-        /// RPC experiment).</summary>
+        /// RPC experiment, and a welcome offer in promotions).</summary>
         private (string Id, long Timestamp, JObject Value) Current(string location, string key)
         {
             if (!_sections.TryGetValue(location + "/" + key, out var section))
@@ -88,6 +88,12 @@ namespace Stubs.ServiceDiscovery
                 else if (key.Equals("experiments", StringComparison.OrdinalIgnoreCase))
                 {
                     value["hydra_rpc"] = new JObject {["timeout_ms"] = 60000}; // how long the Hydra helper may take to offer its RPC interface
+                }
+                else if (key.Equals("promotions", StringComparison.OrdinalIgnoreCase))
+                {
+                    // a welcome offer, running from a day before the section's first answer for a week
+                    var now = DateTimeOffset.UtcNow;
+                    value["promotions"] = new JArray(new JObject {["id"] = "welcome_" + (location.Length == 0 ? "any" : location.ToLowerInvariant()), ["title"] = "Welcome offer", ["money_saving_amount"] = 30.0, ["start"] = now.AddDays(-1), ["end"] = now.AddDays(6)});
                 }
 
                 Publish(location, key, value);

@@ -254,12 +254,19 @@ namespace Calnoren.Common.Rpc
 
 namespace Calnoren.Common.Rpc.Promotions
 {
+    using System;
     using System.Runtime.Serialization;
+    using Newtonsoft.Json;
 
+    /// <summary>A promotion as service discovery's section "promotions" lists it: running from Start until End.</summary>
     [DataContract]
     public sealed class Promotion
     {
-        [DataMember] public string Id { get; set; }
+        [DataMember, JsonProperty("id")] public string Id { get; set; }
+        [DataMember, JsonProperty("title")] public string Title { get; set; }
+        [DataMember, JsonProperty("money_saving_amount")] public double MoneySavingAmount { get; set; }
+        [DataMember, JsonProperty("start")] public DateTimeOffset Start { get; set; }
+        [DataMember, JsonProperty("end")] public DateTimeOffset End { get; set; }
     }
 }
 
@@ -273,6 +280,8 @@ namespace Calnoren.Common.Rpc.Imc
     public sealed class NotificationMetadata : MessageBase
     {
         public override int MessageType => 1;
+
+        [DataMember(Name = "text")] public string Text { get; set; }
     }
 
     /// <summary>A marketing message pushed by the notification server.</summary>
@@ -280,6 +289,8 @@ namespace Calnoren.Common.Rpc.Imc
     public sealed class MarketingMessage : MessageBase
     {
         public override int MessageType => 2;
+
+        [DataMember(Name = "text")] public string Text { get; set; }
     }
 }
 
@@ -287,10 +298,14 @@ namespace Calnoren.Common.Support.Zendesk
 {
     using System.Runtime.Serialization;
 
-    [DataContract] public sealed class Section { [DataMember] public long Id { get; set; } }
-    [DataContract] public sealed class Article { [DataMember] public long Id { get; set; } }
-    [DataContract] public sealed class Vote { [DataMember] public long ArticleId { get; set; } }
-    [DataContract] public sealed class TicketRequest { [DataMember] public string Subject { get; set; } }
+    [DataContract] public sealed class Section { [DataMember] public long Id { get; set; } [DataMember] public string Name { get; set; } }
+    [DataContract] public sealed class Article { [DataMember] public long Id { get; set; } [DataMember] public string Title { get; set; } [DataMember] public string Body { get; set; } [DataMember] public int VoteSum { get; set; } }
+
+    /// <summary>A vote on an article: Value 1 up, -1 down.</summary>
+    [DataContract] public sealed class Vote { [DataMember] public long Id { get; set; } [DataMember] public long ArticleId { get; set; } [DataMember] public int Value { get; set; } }
+
+    /// <summary>A support ticket: its description is its first comment.</summary>
+    [DataContract] public sealed class TicketRequest { [DataMember] public long Id { get; set; } [DataMember] public string Subject { get; set; } [DataMember] public string Description { get; set; } [DataMember] public string Email { get; set; } [DataMember] public string Status { get; set; } }
     [DataContract] public sealed class ArticleComment { [DataMember] public string Body { get; set; } }
 }
 
@@ -298,6 +313,7 @@ namespace Calnoren.Common.Support.Review
 {
     using System.Runtime.Serialization;
 
-    [DataContract] public sealed class Review { [DataMember] public int Rating { get; set; } }
-    [DataContract] public sealed class SubmitReviewResponse { [DataMember] public bool Success { get; set; } }
+    /// <summary>A review of the product: Rating 1 to 5.</summary>
+    [DataContract] public sealed class Review { [DataMember] public int Rating { get; set; } [DataMember] public string Comment { get; set; } }
+    [DataContract] public sealed class SubmitReviewResponse { [DataMember] public bool Success { get; set; } [DataMember] public long Id { get; set; } }
 }

@@ -3,6 +3,7 @@ namespace Calnoren.Service.Application
     using ServiceHost.Product;
     using System;
     using System.Collections.Immutable;
+    using System.Linq;
     using System.Diagnostics;
     using System.Globalization;
     using System.Runtime.CompilerServices;
@@ -118,10 +119,7 @@ namespace Calnoren.Service.Application
         public async Task<Promotion[]> GetPromotions()
         {
             return await SafeInvokeAsync(
-                async () =>
-                {
-                    return await Task.Run(() => new Promotion[0]);
-                });
+                async () => (await _promotionsService.GetActivePromotionsAsync()).ToArray());
         }
 
 

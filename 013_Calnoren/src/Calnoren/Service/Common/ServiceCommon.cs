@@ -271,10 +271,13 @@ namespace Foundation.Promotions
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Threading.Tasks;
+    using Foundation.ServiceDiscovery;
     using Calnoren.Common.Rpc.Promotions;
+    using Newtonsoft.Json;
 
-    /// <summary>The promotions running now. Written with the support and marketing jobs.</summary>
+    /// <summary>The promotions running now.</summary>
     public interface IPromotionsService
     {
         Task<IEnumerable<Promotion>> GetActivePromotionsAsync();
@@ -282,11 +285,30 @@ namespace Foundation.Promotions
         Task<double> GetActiveTopMoneySavingAmount();
     }
 
+    /// <summary>The service-discovery section listing the promotions.</summary>
+    [ServiceDiscoverySection("promotions")]
+    public sealed class PromotionsSettings
+    {
+        [JsonProperty("promotions")] public List<Promotion> Promotions { get; set; } = new List<Promotion>();
+    }
+
+    /// <summary>The promotions of service discovery's section that run now; the top saving is 0 while none runs.</summary>
     internal sealed class PromotionsService : IPromotionsService
     {
-        public Task<IEnumerable<Promotion>> GetActivePromotionsAsync() => throw new NotImplementedException("Written with the marketing jobs.");
+        private readonly IServiceConfigurationDiscoverer<PromotionsSettings> _settings;
 
-        public Task<double> GetActiveTopMoneySavingAmount() => throw new NotImplementedException("Written with the marketing jobs.");
+        public PromotionsService(IServiceConfigurationDiscoverer<PromotionsSettings> settings)
+        {
+            _settings = settings;
+        }
+
+        public async Task<IEnumerable<Promotion>> GetActivePromotionsAsync()
+        {
+            var now = DateTimeOffset.UtcNow;
+            return (await _settings.QueryConfigurationAsync(default).ConfigureAwait(false)).Promotions.Where(x => x.Start <= now && now < x.End).ToList();
+        }
+
+        public async Task<double> GetActiveTopMoneySavingAmount() => (await GetActivePromotionsAsync().ConfigureAwait(false)).Select(x => x.MoneySavingAmount).DefaultIfEmpty().Max();
     }
 }
 

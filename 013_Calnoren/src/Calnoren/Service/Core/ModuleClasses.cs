@@ -80,15 +80,6 @@ namespace Calnoren.Service.Core
         public Task<ReferrerStatus> SetReferrer(string referrer) => throw new NotImplementedException("Written with the backend jobs.");
     }
 
-    internal sealed class HelpService : IHelpService
-    {
-        public Task<IEnumerable<Section>> GetSections(string locale) => throw new NotImplementedException("Written with the support jobs.");
-        public Task<IEnumerable<Article>> GetArticlesBy(long sectionId, string locale) => throw new NotImplementedException("Written with the support jobs.");
-        public Task<Vote> Vote(Vote vote) => throw new NotImplementedException("Written with the support jobs.");
-        public Task<SubmitReviewResponse> SubmitReview(Review review) => throw new NotImplementedException("Written with the support jobs.");
-        public Task<TicketRequest> RequestZendeskTicket(TicketRequest ticketRequest) => throw new NotImplementedException("Written with the support jobs.");
-    }
-
     internal sealed class TicketService : ITicketService
     {
     }
