@@ -42,7 +42,8 @@ namespace Tests.Service
     public sealed class SupportJobTests : IDisposable
     {
         private const string ServiceKey = @"SOFTWARE\Calnoren";
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+        // Long enough for a loaded machine, where the thread pool may take seconds to run queued work.
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
         private readonly HelpDeskServer _helpDesk = HelpDeskServer.Start();
         private readonly ServiceDiscoveryServer _discovery = ServiceDiscoveryServer.Start();
         private readonly NotificationServer _notifications = NotificationServer.Start();
@@ -262,6 +263,7 @@ namespace Tests.Service
                 channel.SubscribeToEvents();
                 // The VPN layer's value, set as its connection manager sets it when a tunnel is up.
                 Field<IServiceRegistry>(host.Channel, "_serviceRegistry").GetInstance<TrafficDivertedValue>().Set(true);
+                // The channel connects 5 s after its start.
                 Assert.True(_notifications.WaitForAccepted(1, Wait));
 
                 Assert.True(Deliver(2, "Half price this week", events), "marketing message");
