@@ -21,7 +21,10 @@ namespace Stubs.ServiceDiscovery
     public sealed class ServiceDiscoveryServer : IDisposable
     {
         /// <summary>The sections it has data for at every location.</summary>
-        public static readonly string[] Keys = {"template", "SNIs", "patterns", "routes", "ssl", "ipsec_servers", "update", "gpr", "crash_rpt", "vpn_protocols", "if_config", "experiments"};
+        public static readonly string[] Keys = {"template", "SNIs", "patterns", "routes", "ssl", "ipsec_servers", "update", "gpr", "crash_rpt", "vpn_protocols", "if_config", "experiments", "virtual_locations"};
+
+        /// <summary>The countries it has servers in, with their cities: what virtual_locations lists.</summary>
+        public static readonly (string Code, string[] Cities)[] Locations = {("US", new[] {"US-NYC", "US-LAX"}), ("DE", new string[0]), ("NL", new string[0]), ("SE", new string[0]), ("GB", new[] {"GB-LON"})};
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly ConcurrentDictionary<string, (string Id, long Timestamp, JObject Value)> _sections = new ConcurrentDictionary<string, (string, long, JObject)>(StringComparer.OrdinalIgnoreCase);
@@ -65,7 +68,7 @@ namespace Stubs.ServiceDiscovery
 
         /// <summary>The section's current version: the published one, else its first own value (for
         /// ipsec_servers and routes naming this machine's servers, a Hydra template and the Hydra
-        /// RPC experiment).</summary>
+        /// RPC experiment, and the virtual locations from its own table).</summary>
         private (string Id, long Timestamp, JObject Value) Current(string location, string key)
         {
             if (!_sections.TryGetValue(location + "/" + key, out var section))
@@ -88,6 +91,11 @@ namespace Stubs.ServiceDiscovery
                 else if (key.Equals("experiments", StringComparison.OrdinalIgnoreCase))
                 {
                     value["hydra_rpc"] = new JObject {["timeout_ms"] = 60000}; // how long the Hydra helper may take to offer its RPC interface
+                }
+
+                else if (key.Equals("virtual_locations", StringComparison.OrdinalIgnoreCase))
+                {
+                    value["locations"] = new JArray(Array.ConvertAll(Locations, x => new JObject {["code"] = x.Code, ["children"] = new JArray(Array.ConvertAll(x.Cities, c => new JObject {["code"] = c}))}));
                 }
 
                 Publish(location, key, value);

@@ -41,6 +41,8 @@ namespace Calnoren.Service.Application
     using Foundation.Vpn.Analytics;
     using Foundation.Vpn.BandwidthLimit;
     using Foundation.Vpn.Firewall;
+    using Foundation.Vpn.Hydra;
+    using Foundation.Vpn.Ipsec;
     using Calnoren.Common;
     using Calnoren.Common.Rpc;
     using Calnoren.Common.Support.Review;
@@ -247,6 +249,8 @@ namespace Calnoren.Service.Application
                                                                       .AddModule(new ServiceDiscoveryModule())
                                                                       .AddModule(new BackendModule())
                                                                       .AddModule(new VpnModule(piiValueProviderCatalog))
+                                                                      .AddModule(new IpsecModule())
+                                                                      .AddModule(new HydraModule())
                                                                       .AddModule(new NetworkingModule())
                                                                       .AddModule(new BandwidthLimitModule())
                                                                       .AddModule(new DataPathModule())
@@ -392,6 +396,7 @@ namespace Calnoren.Service.Application
             // The connection service must exist before traffic, network and location handlers that
             // may touch it are wired up.
             _vpnConnectionService = InitializeConnectionService(_serviceRegistry);
+            piiValueProviderCatalog.Get<Bool>(VpnModule.IsTrafficDivertedKey).TryObserveValueChanged((sender, args) => _isTrafficDiverted.Value = args.Value, out _);
 
             _virtualLocationsDiscoverer = _serviceRegistry.GetInstance<IServiceConfigurationDiscoverer<VirtualLocationsSettings>>();
 

@@ -231,11 +231,10 @@ namespace Calnoren.Service.Application
 				else
 				{
 					// Union keeps the existing order and drops duplicates, so the new location
-					// lands last. With five entries the Take(4) then discards the newcomer itself,
-					// not the oldest, leaving a full list of four unchanged.
+					// lands last; a fifth one pushes out the oldest.
 					quickLocations = quickLocations.Union(new[] { quickLocation }).ToArray();
 					if (quickLocations.Length > 4)
-						quickLocations = quickLocations.Take(4).ToArray();
+						quickLocations = quickLocations.Skip(quickLocations.Length - 4).ToArray();
 				}
 
 				// The update result is converted to a bool with Non(Flaw.Missing) and Coalesce, so

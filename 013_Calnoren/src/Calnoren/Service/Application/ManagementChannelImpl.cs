@@ -154,7 +154,7 @@ namespace Calnoren.Service.Application
 
         private VpnConnectionPreferences GetVpnConnectionPreferences() => new VpnConnectionPreferences { ServerLocation = _virtualLocation.Value, ConnectionReason = "Resume" };
 
-        private Task<UserTrafficStatistics> GetUserTrafficStatisticsAsync() => throw new NotImplementedException("Written with the VPN jobs.");
+        private Task<UserTrafficStatistics> GetUserTrafficStatisticsAsync() => Task.FromResult(new UserTrafficStatistics { Received = _vpnSessionStatistics.Counters.Rx, Sent = _vpnSessionStatistics.Counters.Tx });
 
         private void HandleFeatureChanged(object sender, FeatureChangedEventArgs args)
         {

@@ -7,12 +7,15 @@ namespace Calnoren.Service.Core
     using System.Collections.Generic;
     using System.Threading.Tasks;
     using Foundation.Common;
+    using Foundation.Common.Debugging;
     using Foundation.Common.Rpc.Subscription;
+    using Foundation.Networking;
     using Foundation.Sdk;
     using Foundation.Sdk.Features.Toggling;
     using Foundation.ServiceDiscovery;
     using Foundation.ServiceDiscovery.Experiments;
     using Foundation.ServiceDiscovery.Features;
+    using Foundation.Vpn;
     using Calnoren.Common.Rpc;
     using Calnoren.Common.Support.Review;
     using Calnoren.Common.Support.Zendesk;
@@ -97,16 +100,54 @@ namespace Calnoren.Service.Core
     {
     }
 
+    /// <summary>The latency to the connected server: a TCP ping of its address (the quirk "vpn"/"latency"/"port", else TcpPing's port).</summary>
     internal sealed class LatencyService : ILatencyService
     {
-        public TimeSpan Latency => throw new NotImplementedException("Written with the VPN jobs.");
-        public Task UpdateLatency() => throw new NotImplementedException("Written with the VPN jobs.");
+        private static readonly NLog.ILogger Logger = NLog.LogManager.GetCurrentClassLogger();
+        private readonly IVpnConnectionManager _manager;
+
+        public LatencyService(IVpnConnectionManager manager)
+        {
+            _manager = manager;
+        }
+
+        public TimeSpan Latency { get; private set; }
+
+        public async Task UpdateLatency()
+        {
+            var server = _manager.ConnectionInfo?.ServerEndPoint.Address;
+            if (server == null)
+            {
+                return;
+            }
+
+            try
+            {
+                var ping = new TcpPing();
+                Latency = Quirks.Instance["vpn"]["latency"].Get<int?>("port").Value is int port ? await ping.SendAsync(server, port) : await ping.SendAsync(server);
+            }
+            catch (TcpPingException e)
+            {
+                Logger.Warn(e, "The server's latency is not known.");
+            }
+        }
     }
 
+    /// <summary>How long the VPN has been connected: from the last Connected state or clock reset, zero while not connected.</summary>
     internal sealed class ConnectedTimeService : IConnectedTimeService
     {
-        public TimeSpan ConnectedTime => throw new NotImplementedException("Written with the VPN jobs.");
-        public void ResetClockState() => throw new NotImplementedException("Written with the VPN jobs.");
+        private readonly IVpnStateInfo _stateInfo;
+        private DateTimeOffset _since;
+
+        public ConnectedTimeService(IVpnStateInfo stateInfo)
+        {
+            _stateInfo = stateInfo;
+            _stateInfo.StateChanged += (s, e) => ResetClockState();
+        }
+
+        public TimeSpan ConnectedTime => _stateInfo.State == VpnState.Connected ? DateTimeOffset.UtcNow - _since : TimeSpan.Zero;
+
+        public void ResetClockState() => _since = DateTimeOffset.UtcNow;
     }
 
     internal sealed class ServerLoadService : IServerLoadService

@@ -3,12 +3,14 @@ namespace Calnoren.Service.Core
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Threading;
     using System.Threading.Tasks;
     using Foundation.Common;
     using Foundation.Common.Data;
     using Foundation.Common.Data.Persistence;
     using Foundation.Common.Rpc.Subscription;
     using Foundation.Common.Serialization;
+    using Foundation.Common.Vpn;
     using Foundation.Composition;
     using Foundation.Premium;
     using Foundation.Promotions;
@@ -164,16 +166,33 @@ namespace Calnoren.Service.Core
         }
     }
 
-    /// <summary>The VPN connection as the channel sees it, over the VPN layer's connection manager.</summary>
+    /// <summary>
+    /// The VPN connection as the channel sees it, over the VPN layer's connection manager: the
+    /// protocol from the general settings, the location from the virtual-location setting unless a
+    /// connect names its own.
+    /// </summary>
     internal sealed class VpnConnectionService : IVpnConnectionService
     {
+        private readonly IVpnConnectionManager _manager;
         private readonly IVpnStateInfo _stateInfo;
+        private readonly IEnumerable<IVpnProtocol> _protocols;
+        private readonly IValueProvider<GeneralSettingsData> _generalSettings;
+        private readonly IValueProvider<string> _virtualLocation;
+        private string _preferredLocation;
 
-        public VpnConnectionService(IVpnStateInfo stateInfo, IServiceRegistry serviceRegistry)
+        public VpnConnectionService(IVpnConnectionManager manager, IVpnStateInfo stateInfo, IEnumerable<IVpnProtocol> protocols, IValueProviderCatalog catalog, IServiceRegistry serviceRegistry)
         {
+            _manager = manager;
             _stateInfo = stateInfo;
+            _protocols = protocols;
+            _generalSettings = catalog.Get<GeneralSettingsData>(DefaultValueKeys.GeneralSettings);
+            _virtualLocation = catalog.Get<string>("VirtualLocation1");
             ServiceRegistry = serviceRegistry;
-            _stateInfo.StateChanged += (s, e) => ConnectionStateChanged?.Invoke(this, new ValueEventArgs<ConnectionState>(Map(e.Value)));
+            _stateInfo.StateChanged += (s, e) =>
+            {
+                VpnServerNetworkSelector.CurrentVpnNetworkAdapter = e.Value == VpnState.Connected ? new VpnNetworkAdapter(_manager.ConnectionInfo.ServerEndPoint) : null;
+                ConnectionStateChanged?.Invoke(this, new ValueEventArgs<ConnectionState>(Map(e.Value)));
+            };
         }
 
         public event EventHandler<ValueEventArgs<ConnectionState>> ConnectionStateChanged;
@@ -184,19 +203,53 @@ namespace Calnoren.Service.Core
 
         public bool IsDisconnected() => ConnectionState == ConnectionState.Disconnected;
 
-        public Task Connect(string reason) => throw new NotImplementedException();
-        public Task Connect(string protocol, string reason) => throw new NotImplementedException();
-        public Task ConnectTo(string protocol, string location, string reason) => throw new NotImplementedException();
-        public Task ConnectToAsync(string location, string reason) => throw new NotImplementedException();
-        public Task Disconnect(string reason) => throw new NotImplementedException();
-        public Task Disconnect(string reason, bool userInitiated, bool applyWifiSettings) => throw new NotImplementedException();
-        public Task Disconnect(SuspendCause cause) => throw new NotImplementedException();
-        public Task DisconnectAsync(ConnectionReason reason) => throw new NotImplementedException();
-        public Task Reconnect() => throw new NotImplementedException();
-        public Task<string> GetProtocolAsync() => throw new NotImplementedException();
-        public IEnumerable<string> GetVpnProtocolOptions() => throw new NotImplementedException();
-        public Task<IEnumerable<string>> GetSupportedProtocolsAsync() => throw new NotImplementedException();
-        public void SetVpnConnectionPreferences(VpnConnectionPreferences preferences) => throw new NotImplementedException();
+        public async Task Connect(string reason) => await Connect(await GetProtocolAsync().ConfigureAwait(false), reason).ConfigureAwait(false);
+
+        public Task Connect(string protocol, string reason)
+        {
+            var location = Interlocked.Exchange(ref _preferredLocation, null) ?? _virtualLocation.Value;
+            return _manager.ConnectAsync(protocol, new VpnOptions(new VpnLocation(location)), new ConnectionReportProperties(reason), CancellationToken.None);
+        }
+
+        public Task ConnectTo(string protocol, string location, string reason)
+        {
+            SetVpnConnectionPreferences(new VpnConnectionPreferences {ServerLocation = location});
+            return Connect(protocol, reason);
+        }
+
+        public async Task ConnectToAsync(string location, string reason) => await ConnectTo(await GetProtocolAsync().ConfigureAwait(false), location, reason).ConfigureAwait(false);
+
+        public Task Disconnect(string reason) => _manager.DisconnectAsync();
+        public Task Disconnect(string reason, bool userInitiated, bool applyWifiSettings) => _manager.DisconnectAsync();
+        public Task Disconnect(SuspendCause cause) => _manager.DisconnectAsync();
+        public Task DisconnectAsync(ConnectionReason reason) => _manager.DisconnectAsync();
+
+        /// <summary>Connects again, replacing the current connection, so a changed location or protocol takes effect.</summary>
+        public Task Reconnect() => Connect("Reconnect");
+
+        /// <summary>The general settings' protocol as the connection manager names it; Hydra when it offers no such protocol.</summary>
+        public Task<string> GetProtocolAsync() =>
+            Task.FromResult(_manager.Protocols.FirstOrDefault(x => string.Equals(x, _generalSettings.Value.VpnProtocol, StringComparison.OrdinalIgnoreCase)) ?? ProtocolType.Hydra);
+
+        public IEnumerable<string> GetVpnProtocolOptions() => _manager.Protocols;
+
+        /// <summary>The protocols that can connect through an adapter of this machine.</summary>
+        public async Task<IEnumerable<string>> GetSupportedProtocolsAsync()
+        {
+            var supported = new List<string>();
+            foreach (var protocol in _protocols)
+            {
+                if ((await protocol.GetSupportedNetworkAdaptersAsync().ConfigureAwait(false)).Count > 0)
+                {
+                    supported.Add(protocol.Name);
+                }
+            }
+
+            return supported;
+        }
+
+        /// <summary>The next connect goes to the preferences' location.</summary>
+        public void SetVpnConnectionPreferences(VpnConnectionPreferences preferences) => _preferredLocation = preferences.ServerLocation;
 
         private static ConnectionState Map(VpnState state) => (ConnectionState) Enum.Parse(typeof(ConnectionState), state.ToString());
     }
