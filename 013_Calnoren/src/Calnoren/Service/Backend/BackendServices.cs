@@ -69,7 +69,7 @@ namespace Calnoren.Service.Backend.VpnConnection
         public string ConnectionReason { get; set; }
     }
 
-    /// <summary>The channel's VPN jobs over the VPN layer. Written with the VPN jobs.</summary>
+    /// <summary>The channel's VPN jobs over the VPN layer.</summary>
     public interface IVpnConnectionService
     {
         event EventHandler<ValueEventArgs<ConnectionState>> ConnectionStateChanged;
