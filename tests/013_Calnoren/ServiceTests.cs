@@ -1,6 +1,7 @@
 extern alias service;
 
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -30,6 +31,7 @@ namespace Tests.Service
         private const string ServiceKey = @"SOFTWARE\Calnoren";
         private readonly IDisposable _quirks;
         private readonly string _address;
+        private readonly List<ICommunicationObject> _clients = new List<ICommunicationObject>();
 
         public ServiceTests()
         {
@@ -47,6 +49,8 @@ namespace Tests.Service
 
         public void Dispose()
         {
+            // An open duplex client keeps a thread of the pool receiving under Mono.
+            _clients.ForEach(x => x.Abort());
             _quirks.Dispose();
             Registry.LocalMachine.DeleteSubKeyTree(ServiceKey, false);
         }
@@ -157,6 +161,7 @@ namespace Tests.Service
             var factory = new DuplexChannelFactory<IManagementChannel>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None) {SendTimeout = TimeSpan.FromSeconds(10)},
                                                                        new EndpointAddress(_address));
             TaskOperations.Apply(factory.Endpoint);
+            _clients.Add(factory);
             return factory.CreateChannel();
         }
 

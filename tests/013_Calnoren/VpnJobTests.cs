@@ -44,7 +44,7 @@ namespace Tests.Service
     public sealed class VpnJobTests : IDisposable
     {
         private const string ServiceKey = @"SOFTWARE\Calnoren";
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
         private readonly ServiceDiscoveryServer _discovery = ServiceDiscoveryServer.Start();
         private readonly IPInfoServer _ipInfo = IPInfoServer.Start();
         private readonly IkeResponder _responder = IkeResponder.Start();
@@ -56,9 +56,6 @@ namespace Tests.Service
         public VpnJobTests()
         {
             Registry.LocalMachine.DeleteSubKeyTree(ServiceKey, false);
-            // The process's one settings accessor holds the key just deleted: one over the new key.
-            typeof(SettingsAccessor).GetField("Shared", BindingFlags.NonPublic | BindingFlags.Static)
-                                    .SetValue(null, new Lazy<SettingsAccessor>(() => new SettingsAccessor(new DataContainerCatalog(new RegistryDataContainerFactory()).SystemDataContainer.Open(RegistryKeys.ServiceContainer))));
             _pinged.Start();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

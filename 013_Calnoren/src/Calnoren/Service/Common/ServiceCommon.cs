@@ -70,18 +70,17 @@ namespace Calnoren.Service.Common
     /// </summary>
     public sealed class SettingsAccessor
     {
-        private static readonly Lazy<SettingsAccessor> Shared = new Lazy<SettingsAccessor>(
-            () => new SettingsAccessor(new DataContainerCatalog(new RegistryDataContainerFactory()).SystemDataContainer.Open(RegistryKeys.ServiceContainer)));
+        private static readonly SemaphoreSlim Updates = new SemaphoreSlim(1, 1);
 
         private readonly IDataContainer _container;
-        private readonly SemaphoreSlim _updates = new SemaphoreSlim(1, 1);
 
         public SettingsAccessor(IDataContainer container)
         {
             _container = container;
         }
 
-        public static SettingsAccessor Instance => Shared.Value;
+        /// <summary>The settings in the service's container as it is now (opened at each use, so a key made anew is seen).</summary>
+        public static SettingsAccessor Instance => new SettingsAccessor(new DataContainerCatalog(new RegistryDataContainerFactory()).SystemDataContainer.Open(RegistryKeys.ServiceContainer));
 
         public ApplicationSettings Read()
         {
@@ -101,7 +100,7 @@ namespace Calnoren.Service.Common
         /// <summary>Applies the change to the settings read now and writes back what it changed.</summary>
         public async Task<DataOutcome> UpdateAsync(Action<ApplicationSettings, CancellationToken> change)
         {
-            await _updates.WaitAsync().ConfigureAwait(false);
+            await Updates.WaitAsync().ConfigureAwait(false);
             try
             {
                 var before = Read();
@@ -127,7 +126,7 @@ namespace Calnoren.Service.Common
             }
             finally
             {
-                _updates.Release();
+                Updates.Release();
             }
         }
     }
