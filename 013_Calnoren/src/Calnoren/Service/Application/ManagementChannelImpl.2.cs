@@ -429,6 +429,8 @@ namespace Calnoren.Service.Application
             // differ, not on every stored subscription change.
             _subscriptionProvider.CreateProxy(SubscriptionStatus.EnablementsComparer).ValueChanged +=
                 HandleSubscriptionChanged;
+            // Every stored change reaches the UI, and the location follows the Premium package.
+            _subscriptionProvider.ValueChanged += (s, e) => UpdateNetworkConnections(e);
 
             // Created only after the container is built because the factory needs the service
             // registry. From here on, the lazy tracker above can resolve.

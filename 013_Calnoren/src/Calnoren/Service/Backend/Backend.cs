@@ -9,6 +9,8 @@ namespace Calnoren.Service.Backend
     using Foundation.Sdk;
     using Foundation.Common.Data;
     using Foundation.Common.Data.Persistence.Registry;
+    using Foundation.Common.Debugging;
+    using Foundation.Common.Rpc.Subscription;
     using Foundation.Composition;
     using Foundation.Tracking;
     using Calnoren.Common.Rpc;
@@ -26,23 +28,23 @@ namespace Calnoren.Service.Backend
             _serviceRegistry = serviceRegistry;
             _dataContainerFactory = dataContainerFactory;
             _catalog = catalog;
-            MetricsClient = new MetricsClient();
+            MetricsClient = new MetricsClient(serviceRegistry.GetInstance<BackendClient>());
         }
 
         public MetricsClient MetricsClient { get; }
 
-        /// <summary>The events wait in the pending events, with the global properties added, until the backend's client sends them.</summary>
+        /// <summary>The events wait in the pending events, with the global properties added, until the backend has them.</summary>
         public IEventTracker CreateEventTracker()
         {
             return new StoredEventTracker(Path.Combine(_serviceRegistry.GetInstance<IPathCatalog>().ApplicationCommonDataPath, "PendingEvents", "Events"),
-                                          _serviceRegistry.GetInstance<Foundation.Installer.Common.Tracking.GlobalPropertiesEventBuilder>());
+                                          _serviceRegistry.GetInstance<Foundation.Installer.Common.Tracking.GlobalPropertiesEventBuilder>(),
+                                          _serviceRegistry.GetInstance<BackendClient>());
         }
 
-        public void InitializeTracker()
-        {
-        }
+        /// <summary>Sends the events left pending by an earlier run.</summary>
+        public void InitializeTracker() => Task.Run(() => CreateEventTracker().Flush());
 
-        public PurchaseFacade CreatePurchaseFacade() => new PurchaseFacade();
+        public PurchaseFacade CreatePurchaseFacade() => new PurchaseFacade(_serviceRegistry.GetInstance<BackendClient>(), (IValuable<SubscriptionConfiguration>) _catalog.Get<SubscriptionConfiguration>("ConfigProvider"));
 
         public void Dispose()
         {
@@ -51,36 +53,133 @@ namespace Calnoren.Service.Backend
 
     internal sealed class StoredEventTracker : IEventTracker
     {
+        private static readonly NLog.ILogger Logger = NLog.LogManager.GetCurrentClassLogger();
+        private static readonly object Sync = new object();
         private readonly string _path;
         private readonly Foundation.Installer.Common.Tracking.GlobalPropertiesEventBuilder _globalProperties;
+        private readonly BackendClient _backend;
 
-        public StoredEventTracker(string path, Foundation.Installer.Common.Tracking.GlobalPropertiesEventBuilder globalProperties)
+        public StoredEventTracker(string path, Foundation.Installer.Common.Tracking.GlobalPropertiesEventBuilder globalProperties, BackendClient backend)
         {
             _path = path;
             _globalProperties = globalProperties;
+            _backend = backend;
         }
 
-        /// <summary>Appends the event as a JSON line.</summary>
+        /// <summary>Appends the event as a JSON line, then sends the pending events in the background.</summary>
         public void Track(string eventName, IReadOnlyDictionary<string, object> properties = null)
         {
             var line = JsonConvert.SerializeObject(new TrackMetadata(eventName, _globalProperties.UpdateProperties(properties).ToDictionary(x => x.Key, x => x.Value)));
-            lock (this)
+            lock (Sync)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(_path));
                 File.AppendAllText(_path, line + Environment.NewLine);
             }
+
+            Task.Run(Flush);
         }
 
-        /// <summary>Each event is stored as it is tracked; nothing waits to be flushed.</summary>
+        /// <summary>Sends the pending events to the backend; they stay pending while it cannot be reached.</summary>
         public void Flush()
         {
+            lock (Sync)
+            {
+                try
+                {
+                    if (File.Exists(_path))
+                    {
+                        _backend.Post<object>("events", new {events = File.ReadAllLines(_path).Select(Newtonsoft.Json.Linq.JObject.Parse)}).GetAwaiter().GetResult();
+                        File.Delete(_path);
+                    }
+                }
+                catch (Exception e) when (e is System.Net.WebException || e is InvalidOperationException)
+                {
+                    Logger.Warn(e, "The pending events stay pending.");
+                }
+            }
         }
     }
 
     /// <summary>The backend's traffic metrics for the user.</summary>
     public sealed class MetricsClient
     {
-        public Task<UserTrafficStatisticsCollection> QueryUserTraffic() => throw new NotImplementedException("Traffic metrics are written with the backend jobs.");
+        private readonly BackendClient _backend;
+
+        public MetricsClient(BackendClient backend)
+        {
+            _backend = backend;
+        }
+
+        /// <summary>The signed-in user's traffic of the last 24 hours.</summary>
+        public Task<UserTrafficStatisticsCollection> QueryUserTraffic() => _backend.Post<UserTrafficStatisticsCollection>("traffic");
+    }
+
+    /// <summary>
+    /// The backend's HTTP/JSON API (POST base URL + "v1/" + operation, JSON both ways; an error answers
+    /// {"error": message}), at the quirk backend / url. Holds the signed-in user's token and stores
+    /// every subscription the backend reports in the service's "SubscriptionStatus".
+    /// </summary>
+    public sealed class BackendClient
+    {
+        private const string DefaultUrl = "https://api.backend.example/";
+        private readonly IValuable<SubscriptionStatus> _subscription;
+        private readonly IProductInstance _product;
+        private bool _hasQueried;
+
+        public BackendClient(IValueProviderCatalog catalog, IProductInstance product)
+        {
+            _subscription = (IValuable<SubscriptionStatus>) catalog.Get<SubscriptionStatus>("SubscriptionStatus");
+            _product = product;
+        }
+
+        public string Token { get; set; }
+
+        /// <summary>The backend's answer; a WebException without an answer, an InvalidOperationException with the backend's error.</summary>
+        public async Task<T> Post<T>(string operation, object body = null)
+        {
+            using (var client = new System.Net.WebClient())
+            {
+                client.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json";
+                client.Headers["X-Device-Id"] = _product.DeviceHash.Value;
+                if (Token != null)
+                {
+                    client.Headers[System.Net.HttpRequestHeader.Authorization] = "Bearer " + Token;
+                }
+
+                var url = new Uri(new Uri(Quirks.Instance["backend"].Get<string>("url").Value ?? DefaultUrl), "v1/" + operation);
+                try
+                {
+                    return JsonConvert.DeserializeObject<T>(await client.UploadStringTaskAsync(url, "POST", JsonConvert.SerializeObject(body ?? new object())).ConfigureAwait(false));
+                }
+                catch (System.Net.WebException e) when (e.Response != null)
+                {
+                    using (var reader = new StreamReader(e.Response.GetResponseStream()))
+                    {
+                        throw new InvalidOperationException((string) Newtonsoft.Json.Linq.JObject.Parse(reader.ReadToEnd())["error"]);
+                    }
+                }
+            }
+        }
+
+        /// <summary>The stored subscription, asked of the backend on the first query or when invalidated.</summary>
+        public async Task<SubscriptionStatus> QuerySubscription(bool invalidate, System.Net.IPAddress vpnServerAddress)
+        {
+            if (!invalidate && _hasQueried)
+            {
+                return _subscription.Value;
+            }
+
+            var status = Store(await Post<SubscriptionStatus>("subscription", new {vpnServer = vpnServerAddress?.ToString()}));
+            _hasQueried = true;
+            return status;
+        }
+
+        /// <summary>Stores the status in the service's subscription, whose change raises the subscription events.</summary>
+        public SubscriptionStatus Store(SubscriptionStatus status)
+        {
+            _subscription.Value = status;
+            return status;
+        }
     }
 
     public sealed class UserTrafficStatisticsCollection : System.Collections.Generic.List<UserTrafficRow>

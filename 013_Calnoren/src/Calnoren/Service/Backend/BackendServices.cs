@@ -3,18 +3,34 @@ namespace Calnoren.Service.Backend.Purchase
     using System;
     using System.Net;
     using System.Threading.Tasks;
+    using Foundation.Common.Data;
     using Foundation.Common.Rpc.Subscription;
     using Foundation.Composition;
     using Calnoren.Common.Rpc;
 
-    /// <summary>The backend's purchase operations. Written with the backend jobs.</summary>
+    /// <summary>The backend's purchase operations. Its billing decides on payments; the subscription follows the backend.</summary>
     public sealed class PurchaseFacade
     {
-        public Task<SubscriptionStatus> QuerySubscription(IPAddress vpnServerAddress, bool invalidate) => throw new NotImplementedException();
-        public Task<SubscriptionConfiguration> QuerySubscriptionConfiguration(bool invalidate) => throw new NotImplementedException();
-        public Task<PurchaseReceipt> SubmitPayment(string plan, PaymentDetails details) => throw new NotImplementedException();
-        public Task<PurchaseReceipt> SubmitUpsellDecision(UpsellProduct product, bool accept) => throw new NotImplementedException();
-        public Task UpdateSubscriptionConfigurationIfOutdated() => throw new NotImplementedException();
+        private readonly BackendClient _backend;
+        private readonly IValuable<SubscriptionConfiguration> _configuration;
+
+        public PurchaseFacade(BackendClient backend, IValuable<SubscriptionConfiguration> configuration)
+        {
+            _backend = backend;
+            _configuration = configuration;
+        }
+
+        public Task<SubscriptionStatus> QuerySubscription(IPAddress vpnServerAddress, bool invalidate) => _backend.QuerySubscription(invalidate, vpnServerAddress);
+
+        /// <summary>Asks the backend and stores the answer in the service's "ConfigProvider".</summary>
+        public async Task<SubscriptionConfiguration> QuerySubscriptionConfiguration(bool invalidate) => _configuration.Value = await _backend.Post<SubscriptionConfiguration>("subscription-configuration", new {invalidate});
+
+        public Task<PurchaseReceipt> SubmitPayment(string plan, PaymentDetails details) => _backend.Post<PurchaseReceipt>("payment", new {plan, details});
+
+        public Task<PurchaseReceipt> SubmitUpsellDecision(UpsellProduct product, bool accept) => _backend.Post<PurchaseReceipt>("upsell", new {product, accept});
+
+        /// <summary>Asks for the configuration when none is stored yet.</summary>
+        public Task UpdateSubscriptionConfigurationIfOutdated() => _configuration.Value == SubscriptionConfiguration.Undefined ? QuerySubscriptionConfiguration(true) : Task.CompletedTask;
     }
 
     public interface ITempFlagService

@@ -248,8 +248,8 @@ namespace Calnoren.Service.Backend.VpnConnection
 
     public static class SubscriptionStatusExtensions
     {
-        /// <summary>Written with the backend jobs.</summary>
-        public static Task<SubscriptionStatus> StatusChange(this Task<SubscriptionStatus> status) => throw new NotImplementedException("Written with the backend jobs.");
+        /// <summary>The status a query brought; the query stored it in the service's subscription, whose change raises the events.</summary>
+        public static async Task<SubscriptionStatus> StatusChange(this Task<SubscriptionStatus> status) => await status;
     }
 }
 

@@ -64,20 +64,60 @@ namespace Calnoren.Service.Core
 
     internal sealed class AuthenticationService : IAuthenticationService
     {
-        public Task<SubscriptionStatus> SignIn(string login, string password) => throw new NotImplementedException("Written with the backend jobs.");
-        public Task<SubscriptionStatus> SignOut() => throw new NotImplementedException("Written with the backend jobs.");
-        public async Task<SubscriptionStatus> QuerySubscription(bool invalidate) => throw new NotImplementedException("Written with the backend jobs.");
+        private readonly BackendClient _backend;
+
+        public AuthenticationService(BackendClient backend)
+        {
+            _backend = backend;
+        }
+
+        public async Task<SubscriptionStatus> SignIn(string login, string password)
+        {
+            var answer = await _backend.Post<SignInAnswer>("signin", new {login, password});
+            _backend.Token = answer.Token;
+            return _backend.Store(answer.Subscription);
+        }
+
+        public async Task<SubscriptionStatus> SignOut()
+        {
+            var status = await _backend.Post<SubscriptionStatus>("signout");
+            _backend.Token = null;
+            return _backend.Store(status);
+        }
+
+        public Task<SubscriptionStatus> QuerySubscription(bool invalidate) => _backend.QuerySubscription(invalidate, null);
+
+        private sealed class SignInAnswer
+        {
+            public string Token { get; set; }
+
+            public SubscriptionStatus Subscription { get; set; }
+        }
     }
 
     internal sealed class TempFlagService : ITempFlagService
     {
-        public Task SetTempBundleFlagAsync(bool display) => throw new NotImplementedException("Written with the backend jobs.");
+        private readonly BackendClient _backend;
+
+        public TempFlagService(BackendClient backend)
+        {
+            _backend = backend;
+        }
+
+        public Task SetTempBundleFlagAsync(bool display) => _backend.Post<object>("bundle-flag", new {display});
     }
 
     internal sealed class LoginService : ILoginService
     {
-        public Task<ReferrerStatus> GetReferralInvitation() => throw new NotImplementedException("Written with the backend jobs.");
-        public Task<ReferrerStatus> SetReferrer(string referrer) => throw new NotImplementedException("Written with the backend jobs.");
+        private readonly BackendClient _backend;
+
+        public LoginService(BackendClient backend)
+        {
+            _backend = backend;
+        }
+
+        public Task<ReferrerStatus> GetReferralInvitation() => _backend.Post<ReferrerStatus>("referrer");
+        public Task<ReferrerStatus> SetReferrer(string referrer) => _backend.Post<ReferrerStatus>("referrer/set", new {referrer});
     }
 
     internal sealed class HelpService : IHelpService

@@ -11,6 +11,7 @@ namespace Foundation.Backend
         {
             registrar.RegisterSingleton<ITempFlagService, TempFlagService>();
             registrar.RegisterSingleton<ILoginService, LoginService>();
+            registrar.RegisterSingleton<Calnoren.Service.Backend.BackendClient>();
         }
     }
 }
