@@ -430,7 +430,7 @@ namespace Calnoren.Service.Application
             _subscriptionProvider.CreateProxy(SubscriptionStatus.EnablementsComparer).ValueChanged +=
                 HandleSubscriptionChanged;
             // Every stored change reaches the UI, and the location follows the Premium package.
-            _subscriptionProvider.ValueChanged += (s, e) => UpdateNetworkConnections(e);
+            _subscriptionProvider.ValueChanged += (sender, args) => UpdateNetworkConnections(args);
 
             // Created only after the container is built because the factory needs the service
             // registry. From here on, the lazy tracker above can resolve.
