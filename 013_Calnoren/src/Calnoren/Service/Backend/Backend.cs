@@ -76,25 +76,36 @@ namespace Calnoren.Service.Backend
                 File.AppendAllText(_path, line + Environment.NewLine);
             }
 
-            Task.Run(Flush);
+            Task.Run(SendPendingAsync);
         }
 
+        public void Flush() => SendPendingAsync().GetAwaiter().GetResult();
+
         /// <summary>Sends the pending events to the backend; they stay pending while it cannot be reached.</summary>
-        public void Flush()
+        private async Task SendPendingAsync()
         {
+            string[] lines;
             lock (Sync)
             {
-                try
+                if (!File.Exists(_path))
                 {
-                    if (File.Exists(_path))
-                    {
-                        _backend.Post<object>("events", new {events = File.ReadAllLines(_path).Select(Newtonsoft.Json.Linq.JObject.Parse)}).GetAwaiter().GetResult();
-                        File.Delete(_path);
-                    }
+                    return;
                 }
-                catch (Exception e) when (e is System.Net.WebException || e is InvalidOperationException)
+
+                lines = File.ReadAllLines(_path);
+                File.Delete(_path);
+            }
+
+            try
+            {
+                await _backend.Post<object>("events", new {events = lines.Select(Newtonsoft.Json.Linq.JObject.Parse)}).ConfigureAwait(false);
+            }
+            catch (Exception e) when (e is System.Net.WebException || e is InvalidOperationException)
+            {
+                Logger.Warn(e, "The events stay pending.");
+                lock (Sync)
                 {
-                    Logger.Warn(e, "The pending events stay pending.");
+                    File.AppendAllLines(_path, lines);
                 }
             }
         }
@@ -169,9 +180,11 @@ namespace Calnoren.Service.Backend
                 return _subscription.Value;
             }
 
-            var status = Store(await Post<SubscriptionStatus>("subscription", new {vpnServer = vpnServerAddress?.ToString()}));
+            var token = Token;
+            var status = await Post<SubscriptionStatus>("subscription", new {vpnServer = vpnServerAddress?.ToString()});
             _hasQueried = true;
-            return status;
+            // The answer for a session signed in or out meanwhile is not stored over that session's.
+            return token == Token ? Store(status) : _subscription.Value;
         }
 
         /// <summary>Stores the status in the service's subscription, whose change raises the subscription events.</summary>
