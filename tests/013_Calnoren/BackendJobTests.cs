@@ -234,7 +234,7 @@ namespace Tests.Service
 
             using (var host = ManagementHost.Start())
             {
-                Assert.True(await Eventually(() => !host.Channel.QuerySubscriptionStatus(false).Result.IsAnonymous));
+                Assert.True(await Eventually(() => !Task.Run(() => host.Channel.QuerySubscriptionStatus(false)).Result.IsAnonymous));
                 Assert.Equal("", Registry.LocalMachine.OpenSubKey(ServiceKey + @"\TelroLix.VPN.Service").GetValue("CredentialsPreferences"));
                 Assert.True(_backend.CountOf("subscription") > 0);
                 Assert.True(await Eventually(() => !File.Exists(installerEvents), 30));
@@ -243,7 +243,7 @@ namespace Tests.Service
                 var events = Enumerable.Empty<JObject>();
                 Assert.True(await Eventually(() =>
                 {
-                    host.Channel.TrackEvent("Flushed", "{}").Wait();
+                    Task.Run(() => host.Channel.TrackEvent("Flushed", "{}")).Wait();
                     return (events = _backend.EventsOf("device:" + host.Channel.GetDeviceHash()).Concat(_backend.EventsOf(Login))).Any(x => (string) x["Name"] == installed);
                 }), string.Join(", ", events.Select(x => x["Name"])));
                 Assert.Contains(events, x => (string) x["Name"] == "IAppStartEvent");

@@ -42,7 +42,7 @@ namespace Calnoren.Service.Backend
         }
 
         /// <summary>Sends the events left pending by an earlier run.</summary>
-        public void InitializeTracker() => Task.Run(() => CreateEventTracker().Flush());
+        public void InitializeTracker() => CreateEventTracker().Flush();
 
         public PurchaseFacade CreatePurchaseFacade() => new PurchaseFacade(_serviceRegistry.GetInstance<BackendClient>(), (IValuable<SubscriptionConfiguration>) _catalog.Get<SubscriptionConfiguration>("ConfigProvider"));
 
@@ -76,10 +76,11 @@ namespace Calnoren.Service.Backend
                 File.AppendAllText(_path, line + Environment.NewLine);
             }
 
-            Task.Run(SendPendingAsync);
+            Flush();
         }
 
-        public void Flush() => SendPendingAsync().GetAwaiter().GetResult();
+        /// <summary>Starts sending the pending events; the caller does not wait for the backend.</summary>
+        public void Flush() => Task.Run(SendPendingAsync);
 
         /// <summary>Sends the pending events to the backend; they stay pending while it cannot be reached.</summary>
         private async Task SendPendingAsync()
