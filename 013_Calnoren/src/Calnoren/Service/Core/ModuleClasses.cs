@@ -1,6 +1,4 @@
-// The modules the composition root adds, with what their names and the services the channel
-// resolves imply. The backend, VPN and support services marked "written with ... jobs" are filled by
-// those jobs; until then their operations throw NotImplementedException.
+// The services the composition root's modules register for what the channel resolves.
 namespace Calnoren.Service.Core
 {
     using System;
