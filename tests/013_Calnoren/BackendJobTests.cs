@@ -34,6 +34,7 @@ namespace Tests.Service
         private const string ServiceKey = @"SOFTWARE\Calnoren";
         private const string Login = "user@example.org";
         private const string Password = "secret";
+        private readonly System.Collections.Generic.List<ICommunicationObject> _clients = new System.Collections.Generic.List<ICommunicationObject>();
         private readonly BackendServer _backend = BackendServer.Start();
         private readonly string _address;
         private IDisposable _quirks;
@@ -51,6 +52,8 @@ namespace Tests.Service
 
         public void Dispose()
         {
+            // An open duplex client keeps a thread of the pool receiving under Mono.
+            _clients.ForEach(x => x.Abort());
             _quirks.Dispose();
             _backend.Dispose();
             Registry.LocalMachine.DeleteSubKeyTree(ServiceKey, false);
@@ -275,6 +278,7 @@ namespace Tests.Service
             var factory = new DuplexChannelFactory<IManagementChannel>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None) {SendTimeout = TimeSpan.FromSeconds(10)},
                                                                        new EndpointAddress(_address));
             TaskOperations.Apply(factory.Endpoint);
+            _clients.Add(factory);
             return factory.CreateChannel();
         }
 

@@ -44,6 +44,7 @@ namespace Tests.Service
         private const string ServiceKey = @"SOFTWARE\Calnoren";
         // Long enough for a loaded machine, where the thread pool may take seconds to run queued work.
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
+        private readonly System.Collections.Generic.List<ICommunicationObject> _clients = new System.Collections.Generic.List<ICommunicationObject>();
         private readonly HelpDeskServer _helpDesk = HelpDeskServer.Start();
         private readonly ServiceDiscoveryServer _discovery = ServiceDiscoveryServer.Start();
         private readonly NotificationServer _notifications = NotificationServer.Start();
@@ -68,6 +69,8 @@ namespace Tests.Service
 
         public void Dispose()
         {
+            // An open duplex client keeps a thread of the pool receiving under Mono.
+            _clients.ForEach(x => x.Abort());
             _quirks.Dispose();
             _helpDesk.Dispose();
             _discovery.Dispose();
@@ -304,6 +307,7 @@ namespace Tests.Service
             var factory = new DuplexChannelFactory<IManagementChannel>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None) {SendTimeout = TimeSpan.FromSeconds(10)},
                                                                        new EndpointAddress(_address));
             TaskOperations.Apply(factory.Endpoint);
+            _clients.Add(factory);
             return factory.CreateChannel();
         }
 
