@@ -43,10 +43,7 @@ namespace Tests.Service
         {
             Registry.LocalMachine.DeleteSubKeyTree(ServiceKey, false);
             _backend.AddUser(Login, Password);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _address = $"net.tcp://127.0.0.1:{((IPEndPoint) listener.LocalEndpoint).Port}/ManagementChannel";
-            listener.Stop();
+            _address = ManagementClient.FreeAddress();
             _quirks = SetQuirks(_backend.BaseAddress.ToString());
         }
 
@@ -273,39 +270,15 @@ namespace Tests.Service
             ["backend"] = new JObject {["url"] = backendUrl}
         }.ToString());
 
-        private IManagementChannel Connect(IManagementEvents events)
-        {
-            var factory = new DuplexChannelFactory<IManagementChannel>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None) {SendTimeout = TimeSpan.FromSeconds(10)},
-                                                                       new EndpointAddress(_address));
-            TaskOperations.Apply(factory.Endpoint);
-            _clients.Add(factory);
-            return factory.CreateChannel();
-        }
+        private IManagementChannel Connect(IManagementEvents events) => ManagementClient.Connect(_address, events, _clients.Add);
 
-        private sealed class Events : IManagementEvents
+        private sealed class Events : ManagementEvents
         {
             private readonly System.Collections.Concurrent.BlockingCollection<SubscriptionStatus> _subscriptions = new System.Collections.Concurrent.BlockingCollection<SubscriptionStatus>();
 
             public Task<SubscriptionStatus> NextSubscription() => Task.Run(() => _subscriptions.TryTake(out var status, 10000) ? status : throw new TimeoutException("No subscription change arrived."));
 
-            public void OnSubscriptionChanged(SubscriptionStatus status) => _subscriptions.Add(status);
-
-            public void OnGdprPolicyAcceptedChanged(bool accepted) { }
-            public void OnConnectionStateChanged(ConnectionState state) { }
-            public void OnVirtualLocationChanged(string location) { }
-            public void OnNetworkEvent(NetworkEventArgs args) { }
-            public void OnAdapterChanged(NetworkAdapterChangedEventArgs args) { }
-            public void OnHardwareAdapterChanged(NetworkInterfaceIndex oldValue, NetworkInterfaceIndex newValue, bool sleeping) { }
-            public void OnBandwidthEvent(BandwidthEvent bandwidthEvent) { }
-            public void OnBandwidthStatusChanged(BandwidthStatus status) { }
-            public void OnBandwidthDataChanged(BandwidthData data) { }
-            public void OnTrafficStatisticsChanged(UserTrafficStatistics[] statistics) { }
-            public void OnSpeedChanged(double speed) { }
-            public void OnTrialwareStatusChanged(TrialwareStatus status) { }
-            public void OnUpsellRequested(UpsellRequest request) { }
-            public void OnDeviceHashChanged(string deviceHash) { }
-            public void OnNotification(NotificationMetadata notification) { }
-            public void OnMarketingMessage(MarketingMessage message) { }
+            public override void OnSubscriptionChanged(SubscriptionStatus status) => _subscriptions.Add(status);
         }
     }
 }

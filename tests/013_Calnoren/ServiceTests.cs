@@ -36,10 +36,7 @@ namespace Tests.Service
         public ServiceTests()
         {
             Registry.LocalMachine.DeleteSubKeyTree(ServiceKey, false);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _address = $"net.tcp://127.0.0.1:{((IPEndPoint) listener.LocalEndpoint).Port}/ManagementChannel";
-            listener.Stop();
+            _address = ManagementClient.FreeAddress();
             _quirks = QuirksFile.Set(new JObject
             {
                 ["service"] = new JObject {["address"] = _address},
@@ -156,37 +153,13 @@ namespace Tests.Service
             }
         }
 
-        private IManagementChannel Connect(IManagementEvents events)
-        {
-            var factory = new DuplexChannelFactory<IManagementChannel>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None) {SendTimeout = TimeSpan.FromSeconds(10)},
-                                                                       new EndpointAddress(_address));
-            TaskOperations.Apply(factory.Endpoint);
-            _clients.Add(factory);
-            return factory.CreateChannel();
-        }
+        private IManagementChannel Connect(IManagementEvents events) => ManagementClient.Connect(_address, events, _clients.Add);
 
-        private sealed class Events : IManagementEvents
+        private sealed class Events : ManagementEvents
         {
             public TaskCompletionSource<bool> GdprAccepted { get; } = new TaskCompletionSource<bool>();
 
-            public void OnGdprPolicyAcceptedChanged(bool accepted) => GdprAccepted.TrySetResult(accepted);
-
-            public void OnConnectionStateChanged(ConnectionState state) { }
-            public void OnVirtualLocationChanged(string location) { }
-            public void OnNetworkEvent(NetworkEventArgs args) { }
-            public void OnAdapterChanged(NetworkAdapterChangedEventArgs args) { }
-            public void OnHardwareAdapterChanged(NetworkInterfaceIndex oldValue, NetworkInterfaceIndex newValue, bool sleeping) { }
-            public void OnBandwidthEvent(BandwidthEvent bandwidthEvent) { }
-            public void OnBandwidthStatusChanged(BandwidthStatus status) { }
-            public void OnBandwidthDataChanged(BandwidthData data) { }
-            public void OnTrafficStatisticsChanged(UserTrafficStatistics[] statistics) { }
-            public void OnSpeedChanged(double speed) { }
-            public void OnSubscriptionChanged(SubscriptionStatus status) { }
-            public void OnTrialwareStatusChanged(TrialwareStatus status) { }
-            public void OnUpsellRequested(UpsellRequest request) { }
-            public void OnDeviceHashChanged(string deviceHash) { }
-            public void OnNotification(NotificationMetadata notification) { }
-            public void OnMarketingMessage(MarketingMessage message) { }
+            public override void OnGdprPolicyAcceptedChanged(bool accepted) => GdprAccepted.TrySetResult(accepted);
         }
     }
 }

@@ -54,10 +54,7 @@ namespace Tests.Service
         public SupportJobTests()
         {
             Registry.LocalMachine.DeleteSubKeyTree(ServiceKey, false);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _address = $"net.tcp://127.0.0.1:{((IPEndPoint) listener.LocalEndpoint).Port}/ManagementChannel";
-            listener.Stop();
+            _address = ManagementClient.FreeAddress();
             _quirks = QuirksFile.Set(new JObject
             {
                 ["service"] = new JObject {["address"] = _address},
@@ -302,39 +299,17 @@ namespace Tests.Service
 
         private static T Next<T>(BlockingCollection<T> items) => items.TryTake(out var item, Wait) ? item : default;
 
-        private IManagementChannel Connect(IManagementEvents events)
-        {
-            var factory = new DuplexChannelFactory<IManagementChannel>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None) {SendTimeout = TimeSpan.FromSeconds(10)},
-                                                                       new EndpointAddress(_address));
-            TaskOperations.Apply(factory.Endpoint);
-            _clients.Add(factory);
-            return factory.CreateChannel();
-        }
+        private IManagementChannel Connect(IManagementEvents events) => ManagementClient.Connect(_address, events, _clients.Add);
 
-        private sealed class Events : IManagementEvents
+        private sealed class Events : ManagementEvents
         {
             public BlockingCollection<UpsellRequest> Upsells { get; } = new BlockingCollection<UpsellRequest>();
 
             public BlockingCollection<string> Messages { get; } = new BlockingCollection<string>();
 
-            public void OnUpsellRequested(UpsellRequest request) => Upsells.Add(request);
-            public void OnNotification(NotificationMetadata notification) => Messages.Add("1 " + notification.Text);
-            public void OnMarketingMessage(MarketingMessage message) => Messages.Add("2 " + message.Text);
-
-            public void OnGdprPolicyAcceptedChanged(bool accepted) { }
-            public void OnConnectionStateChanged(ConnectionState state) { }
-            public void OnVirtualLocationChanged(string location) { }
-            public void OnNetworkEvent(NetworkEventArgs args) { }
-            public void OnAdapterChanged(NetworkAdapterChangedEventArgs args) { }
-            public void OnHardwareAdapterChanged(NetworkInterfaceIndex oldValue, NetworkInterfaceIndex newValue, bool sleeping) { }
-            public void OnBandwidthEvent(BandwidthEvent bandwidthEvent) { }
-            public void OnBandwidthStatusChanged(BandwidthStatus status) { }
-            public void OnBandwidthDataChanged(BandwidthData data) { }
-            public void OnTrafficStatisticsChanged(UserTrafficStatistics[] statistics) { }
-            public void OnSpeedChanged(double speed) { }
-            public void OnSubscriptionChanged(SubscriptionStatus status) { }
-            public void OnTrialwareStatusChanged(TrialwareStatus status) { }
-            public void OnDeviceHashChanged(string deviceHash) { }
+            public override void OnUpsellRequested(UpsellRequest request) => Upsells.Add(request);
+            public override void OnNotification(NotificationMetadata notification) => Messages.Add("1 " + notification.Text);
+            public override void OnMarketingMessage(MarketingMessage message) => Messages.Add("2 " + message.Text);
         }
     }
 }

@@ -57,10 +57,7 @@ namespace Tests.Service
         {
             Registry.LocalMachine.DeleteSubKeyTree(ServiceKey, false);
             _pinged.Start();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _address = $"net.tcp://127.0.0.1:{((IPEndPoint) listener.LocalEndpoint).Port}/ManagementChannel";
-            listener.Stop();
+            _address = ManagementClient.FreeAddress();
             _quirks = QuirksFile.Set(new JObject
             {
                 ["service"] = new JObject {["address"] = _address},
@@ -316,16 +313,9 @@ namespace Tests.Service
             return (channel, events);
         }
 
-        private IManagementChannel Connect(IManagementEvents events)
-        {
-            var factory = new DuplexChannelFactory<IManagementChannel>(new InstanceContext(events), new NetTcpBinding(SecurityMode.None) {SendTimeout = TimeSpan.FromSeconds(20)},
-                                                                       new EndpointAddress(_address));
-            TaskOperations.Apply(factory.Endpoint);
-            _clients.Enqueue(factory);
-            return factory.CreateChannel();
-        }
+        private IManagementChannel Connect(IManagementEvents events) => ManagementClient.Connect(_address, events, _clients.Enqueue, 20);
 
-        private sealed class Events : IManagementEvents
+        private sealed class Events : ManagementEvents
         {
             private readonly BlockingCollection<NetworkEventArgs> _networkEvents = new BlockingCollection<NetworkEventArgs>();
 
@@ -340,23 +330,9 @@ namespace Tests.Service
                 return args;
             }
 
-            public void OnConnectionStateChanged(ConnectionState state) => States.Enqueue(state);
-            public void OnVirtualLocationChanged(string location) => Locations.Enqueue(location);
-            public void OnNetworkEvent(NetworkEventArgs args) => _networkEvents.Add(args);
-            public void OnGdprPolicyAcceptedChanged(bool accepted) { }
-            public void OnAdapterChanged(NetworkAdapterChangedEventArgs args) { }
-            public void OnHardwareAdapterChanged(NetworkInterfaceIndex oldValue, NetworkInterfaceIndex newValue, bool sleeping) { }
-            public void OnBandwidthEvent(BandwidthEvent bandwidthEvent) { }
-            public void OnBandwidthStatusChanged(BandwidthStatus status) { }
-            public void OnBandwidthDataChanged(BandwidthData data) { }
-            public void OnTrafficStatisticsChanged(UserTrafficStatistics[] statistics) { }
-            public void OnSpeedChanged(double speed) { }
-            public void OnSubscriptionChanged(SubscriptionStatus status) { }
-            public void OnTrialwareStatusChanged(TrialwareStatus status) { }
-            public void OnUpsellRequested(UpsellRequest request) { }
-            public void OnDeviceHashChanged(string deviceHash) { }
-            public void OnNotification(NotificationMetadata notification) { }
-            public void OnMarketingMessage(MarketingMessage message) { }
+            public override void OnConnectionStateChanged(ConnectionState state) => States.Enqueue(state);
+            public override void OnVirtualLocationChanged(string location) => Locations.Enqueue(location);
+            public override void OnNetworkEvent(NetworkEventArgs args) => _networkEvents.Add(args);
         }
     }
 }
