@@ -167,41 +167,47 @@ namespace Stubs.ServiceDiscovery
                     return;
                 }
 
-                using (var response = context.Response)
+                // Each request on its own: one whose client went away mid-request holds no other.
+                _ = Task.Run(() => Serve(context));
+            }
+        }
+
+        private void Serve(HttpListenerContext context)
+        {
+            using (var response = context.Response)
+            {
+                Interlocked.Increment(ref _requestCount);
+                var request = context.Request;
+                string body;
+                using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
                 {
-                    Interlocked.Increment(ref _requestCount);
-                    var request = context.Request;
-                    string body;
-                    using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
-                    {
-                        body = reader.ReadToEnd();
-                    }
-
-                    string answer = null;
-                    if (Failing)
-                    {
-                        response.StatusCode = 503;
-                    }
-                    else if (request.HttpMethod != "POST" || request.Url.AbsolutePath != "/v1/sdapi")
-                    {
-                        response.StatusCode = 404;
-                    }
-                    else
-                    {
-                        try
-                        {
-                            answer = Answer(request.QueryString["vl"] ?? string.Empty, JObject.Parse(body));
-                        }
-                        catch (JsonException)
-                        {
-                            response.StatusCode = 400;
-                        }
-                    }
-
-                    response.ContentType = "application/json";
-                    var bytes = Encoding.UTF8.GetBytes(answer ?? "{}");
-                    response.OutputStream.Write(bytes, 0, bytes.Length);
+                    body = reader.ReadToEnd();
                 }
+
+                string answer = null;
+                if (Failing)
+                {
+                    response.StatusCode = 503;
+                }
+                else if (request.HttpMethod != "POST" || request.Url.AbsolutePath != "/v1/sdapi")
+                {
+                    response.StatusCode = 404;
+                }
+                else
+                {
+                    try
+                    {
+                        answer = Answer(request.QueryString["vl"] ?? string.Empty, JObject.Parse(body));
+                    }
+                    catch (JsonException)
+                    {
+                        response.StatusCode = 400;
+                    }
+                }
+
+                response.ContentType = "application/json";
+                var bytes = Encoding.UTF8.GetBytes(answer ?? "{}");
+                response.OutputStream.Write(bytes, 0, bytes.Length);
             }
         }
 
