@@ -32,7 +32,6 @@ namespace Foundation.Common.Diagnostics
     using System.Text;
     using System.Threading;
     using System.Threading.Tasks;
-    using Foundation.Common.Extensions;
     using Foundation.Sdk;
     using Foundation.Tracking;
     using Newtonsoft.Json;
@@ -105,12 +104,14 @@ namespace Foundation.Common.Diagnostics
         }
     }
 
-    /// <summary>The paths of the service before its composition exists.</summary>
+    /// <summary>The paths of the service before its composition exists: the service's own catalog's.</summary>
     public sealed class BootPathCatalog : IPathCatalog
     {
-        public string ApplicationCommonDataPath { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), typeof(BootPathCatalog).Assembly.GetProductName());
+        private readonly IPathCatalog _paths = new Calnoren.Service.VPN.Helper.PathCatalogImpl();
 
-        public string WriteRootCommonDataPath => Path.Combine(ApplicationCommonDataPath, "tuacWriteRoot");
+        public string ApplicationCommonDataPath => _paths.ApplicationCommonDataPath;
+
+        public string WriteRootCommonDataPath => _paths.WriteRootCommonDataPath;
     }
 }
 

@@ -17,7 +17,7 @@ namespace Foundation.Common.Data
         /// <summary>A valuable held in memory only, starting at the given value.</summary>
         public static Valuable<T> Create<T>(T value)
         {
-            var holder = new StrongBox<T>(value);
+            var holder = new System.Runtime.CompilerServices.StrongBox<T>(value);
             return new Valuable<T>(() => holder.Value, x => holder.Value = x, null);
         }
 
@@ -26,16 +26,6 @@ namespace Foundation.Common.Data
         {
             valuable = Check.NotNull(provider, nameof(provider)) as IValuable<T>;
             return valuable != null;
-        }
-
-        private sealed class StrongBox<T>
-        {
-            public StrongBox(T value)
-            {
-                Value = value;
-            }
-
-            public T Value;
         }
     }
 

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Foundation.Annotations;
 using Foundation.Common.Serialization;
-using Newtonsoft.Json;
 
 namespace Foundation.Common.Diagnostics
 {
@@ -12,10 +11,7 @@ namespace Foundation.Common.Diagnostics
     {
         public static void ArgumentNotNull<T>([ValidatedNotNull] T argument, string name) where T : class
         {
-            if (argument == null)
-            {
-                throw new ArgumentNullException(name);
-            }
+            Check.NotNull(argument, name);
         }
     }
 }
@@ -27,7 +23,7 @@ namespace Foundation.Common
         /// <summary>ArgumentNullException when the argument is null.</summary>
         public static T RequireNotNullArgument<T>([ValidatedNotNull] this T argument, string name) where T : class
         {
-            return argument ?? throw new ArgumentNullException(name);
+            return Check.NotNull(argument, name);
         }
 
         /// <summary>The inner exception of the type, looking through the chain of inner and aggregated exceptions.</summary>
@@ -54,7 +50,7 @@ namespace Foundation.Common
         /// <summary>A JSON object's properties.</summary>
         public static IReadOnlyDictionary<string, object> GetProperties([NotNull] this string json) => json.FromJsonString<Dictionary<string, object>>();
 
-        public static T FromJsonString<T>([NotNull] this string json) => JsonConvert.DeserializeObject<T>(Check.NotNull(json, nameof(json)));
+        public static T FromJsonString<T>([NotNull] this string json) => json.FromJson<T>();
     }
 }
 
