@@ -21,7 +21,7 @@ namespace Tests.Foundation004
         [OperationContract] string Echo(string text);
     }
 
-    // Offered on a simplex endpoint too: Mono's duplex WCF client cannot read a fault (the call times out).
+    // Offered on a simplex endpoint too: Mono's duplex WCF client cannot read a declared fault (the call times out).
     [ServiceContract]
     public interface ITestFaultContract : IChannel
     {

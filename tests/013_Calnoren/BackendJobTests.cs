@@ -25,8 +25,8 @@ namespace Tests.Service
 {
     /// <summary>
     /// The service's backend jobs through a WCF client on the started service, with the backend
-    /// stand-in on a free port as the quirk backend / url. Faults are checked in-process (host.Channel):
-    /// on a duplex net.tcp channel they do not reach the caller under Mono.
+    /// stand-in on a free port as the quirk backend / url. A fault's detail is checked in-process
+    /// (host.Channel): under Mono a duplex net.tcp caller gets only the generic fault.
     /// </summary>
     [Collection("Quirks")]
     public sealed class BackendJobTests : IDisposable
@@ -84,6 +84,12 @@ namespace Tests.Service
                 var fault = await Assert.ThrowsAsync<FaultException<GenericOperationFault>>(() => host.Channel.SignIn(new SignInInfo {Login = Login, Password = "wrong"}));
                 Assert.Equal("Wrong login or password.", fault.Detail.Message);
                 Assert.True((await host.Channel.QuerySubscriptionStatus(true)).IsAnonymous);
+
+                // Over WCF the refusal answers at once, and the same channel goes on answering.
+                var channel = Connect(new Events());
+                await Assert.ThrowsAnyAsync<FaultException>(() => channel.SignIn(new SignInInfo {Login = Login, Password = "wrong"}));
+                Assert.Equal(host.Channel.GetVersion(), channel.GetVersion());
+                Assert.Equal(AccessType.Free, (await channel.SignIn(new SignInInfo {Login = Login, Password = Password})).AccessType);
             }
         }
 

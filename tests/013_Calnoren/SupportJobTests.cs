@@ -35,8 +35,8 @@ namespace Tests.Service
 {
     /// <summary>
     /// The support and marketing jobs of the started service (ManagementHost.Start) through a WCF client,
-    /// with the help-desk, service-discovery and notification stand-ins running. Faults are checked
-    /// in-process (host.Channel): under Mono they do not reach a duplex net.tcp caller.
+    /// with the help-desk, service-discovery and notification stand-ins running. A fault's detail is
+    /// checked in-process (host.Channel): under Mono a duplex net.tcp caller gets only the generic fault.
     /// </summary>
     [Collection("Quirks")]
     public sealed class SupportJobTests : IDisposable

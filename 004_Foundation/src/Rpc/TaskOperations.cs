@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
@@ -73,7 +74,17 @@ namespace Foundation.Rpc
             public object Invoke(object instance, object[] inputs, out object[] outputs)
             {
                 var task = (Task) _inner.Invoke(instance, inputs, out outputs);
-                task.GetAwaiter().GetResult();
+                try
+                {
+                    task.GetAwaiter().GetResult();
+                }
+                catch (Exception ex)
+                {
+                    // Wrapped as the reflection invoker wraps a thrown exception: Mono's dispatcher
+                    // replies with a fault only for a TargetInvocationException.
+                    throw new TargetInvocationException(ex);
+                }
+
                 var type = task.GetType();
                 return type.IsGenericType && type.GetGenericArguments()[0].Name != "VoidTaskResult" ? type.GetProperty(nameof(Task<object>.Result)).GetValue(task) : null;
             }
