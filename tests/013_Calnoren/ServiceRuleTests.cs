@@ -1,7 +1,11 @@
 extern alias service;
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Foundation.Common;
 using Foundation.Common.Data;
 using Foundation.Common.Data.Persistence.Registry;
@@ -10,7 +14,9 @@ using Foundation.Sdk;
 using Foundation.Sdk.Features;
 using Foundation.Sdk.Features.Toggling;
 using Microsoft.Win32;
+using service::Calnoren.Common.Wcf;
 using service::Calnoren.Service.Common;
+using service::Calnoren.Service.Management;
 using service::Foundation.Common.Rpc.Subscription;
 using Xunit;
 
@@ -76,12 +82,52 @@ namespace Tests.Service
             Assert.Single(changes);
         }
 
+        [Fact]
+        public async Task ATargetGetsTheBroadcastEventsInTheOrderRaisedAndAFailedSendIsReported()
+        {
+            var broadcaster = new ManagementEventAsyncBroadcaster();
+            var target = new SpeedEvents();
+            var failure = new TaskCompletionSource<DispatchExceptionEventArgs>();
+            broadcaster.DispatchException += (s, e) => failure.TrySetResult(e);
+            Assert.True(broadcaster.AddTarget(target));
+            Assert.False(broadcaster.AddTarget(target));
+
+            for (var i = 0; i < 200; i++)
+            {
+                broadcaster.OnSpeedChanged(i);
+            }
+
+            Assert.Same(failure.Task, await Task.WhenAny(failure.Task, Task.Delay(30000)));
+            Assert.Same(target, failure.Task.Result.Source);
+            Assert.True(SpinWait.SpinUntil(() => target.Speeds.Count == 199, 30000));
+            Assert.Equal(Enumerable.Range(0, 200).Where(x => x != SpeedEvents.Failing).Select(x => (double) x), target.Speeds);
+        }
+
         private static IFirstRunService NewFirstRun(Foundation.Common.Data.Persistence.IDataContainer container, Version version)
         {
             return (IFirstRunService) Activator.CreateInstance(typeof(IFirstRunService).Assembly.GetType("Calnoren.Service.Common.FirstRunService"), container, new Product(version));
         }
 
         private static SubscriptionPackage Package(int days) => new SubscriptionPackage {Id = PackageId.Premium, ExpiresUtc = DateTime.UtcNow.AddDays(days)};
+
+        private sealed class SpeedEvents : ManagementEvents
+        {
+            public const int Failing = 100;
+
+            public ConcurrentQueue<double> Speeds { get; } = new ConcurrentQueue<double>();
+
+            public override void OnSpeedChanged(double speed)
+            {
+                if (speed == Failing)
+                {
+                    throw new InvalidOperationException();
+                }
+
+                // A send that takes a while, as one over the network does.
+                Thread.Sleep(1);
+                Speeds.Enqueue(speed);
+            }
+        }
 
         private sealed class Catalog : IFeatureToggleCatalog
         {

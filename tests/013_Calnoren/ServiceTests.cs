@@ -1,6 +1,7 @@
 extern alias service;
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -111,6 +112,28 @@ namespace Tests.Service
         }
 
         [Fact]
+        public async Task AClientSubscribedTwiceGetsAnEventOnceAndNoneAfterUnsubscribing()
+        {
+            using (ManagementHost.Start())
+            {
+                var events = new Events();
+                var channel = Connect(events);
+                channel.SubscribeToEvents();
+                channel.SubscribeToEvents();
+
+                await channel.AcceptGdprPolicy(true);
+                Assert.Same(events.GdprAccepted.Task, await Task.WhenAny(events.GdprAccepted.Task, Task.Delay(30000)));
+                await Task.Delay(1000);
+                Assert.Equal(new[] {true}, events.Gdpr);
+
+                channel.UnsubscribeFromEvents();
+                await channel.AcceptGdprPolicy(false);
+                await Task.Delay(1000);
+                Assert.Equal(new[] {true}, events.Gdpr);
+            }
+        }
+
+        [Fact]
         public void UserSettingsAndServiceStatesAreAnsweredByKey()
         {
             using (ManagementHost.Start())
@@ -129,7 +152,7 @@ namespace Tests.Service
         [Fact]
         public void AnUnknownUserSettingIsRefusedWithTheOperationsFault()
         {
-            // A fault on a duplex net.tcp channel does not reach the caller under Mono: called in-process.
+            // Under Mono a duplex net.tcp caller gets only the generic fault: the detail is read in-process.
             using (var host = ManagementHost.Start())
             {
                 var fault = Assert.Throws<FaultException<GenericOperationFault>>(
@@ -159,7 +182,13 @@ namespace Tests.Service
         {
             public TaskCompletionSource<bool> GdprAccepted { get; } = new TaskCompletionSource<bool>();
 
-            public override void OnGdprPolicyAcceptedChanged(bool accepted) => GdprAccepted.TrySetResult(accepted);
+            public ConcurrentQueue<bool> Gdpr { get; } = new ConcurrentQueue<bool>();
+
+            public override void OnGdprPolicyAcceptedChanged(bool accepted)
+            {
+                Gdpr.Enqueue(accepted);
+                GdprAccepted.TrySetResult(accepted);
+            }
         }
     }
 }

@@ -4,6 +4,7 @@ namespace Calnoren.Service.Management
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
+    using System.ServiceModel;
     using System.Threading.Tasks;
     using Foundation.Common;
     using Foundation.Common.Data;
@@ -15,13 +16,15 @@ namespace Calnoren.Service.Management
     using Calnoren.Common.Wcf;
 
     /// <summary>
-    /// Sends the service's events to every subscribed UI. A failure to send to one UI is reported
+    /// Sends the service's events to every subscribed UI, to each in the order they were raised. A
+    /// UI is known by its channel's session: WCF hands a new callback object to each call, so the
+    /// same client subscribing again is the same target. A failure to send to one UI is reported
     /// through DispatchException with that UI as the source; the others still get the event.
     /// </summary>
     public sealed class ManagementEventAsyncBroadcaster : IDisposable
     {
         private readonly object _sync = new object();
-        private readonly List<IManagementEvents> _targets = new List<IManagementEvents>();
+        private readonly Dictionary<object, Target> _targets = new Dictionary<object, Target>();
 
         public event EventHandler<DispatchExceptionEventArgs> DispatchException;
 
@@ -30,12 +33,12 @@ namespace Calnoren.Service.Management
         {
             lock (_sync)
             {
-                if (_targets.Contains(target))
+                if (_targets.ContainsKey(KeyOf(target)))
                 {
                     return false;
                 }
 
-                _targets.Add(target);
+                _targets.Add(KeyOf(target), new Target(target));
                 return true;
             }
         }
@@ -45,7 +48,7 @@ namespace Calnoren.Service.Management
         {
             lock (_sync)
             {
-                return target is IManagementEvents events && _targets.Remove(events);
+                return target is IManagementEvents events && _targets.Remove(KeyOf(events));
             }
         }
 
@@ -87,18 +90,31 @@ namespace Calnoren.Service.Management
 
         private void Broadcast(Action<IManagementEvents> send)
         {
-            IManagementEvents[] targets;
             lock (_sync)
             {
-                targets = _targets.ToArray();
+                foreach (var target in _targets.Values)
+                {
+                    // Each send waits for the one before it to the same target, off the raising thread.
+                    target.Pending = target.Pending.ContinueWith(_ => send(target.Events), TaskScheduler.Default);
+                    target.Pending.ContinueWith(
+                        t => DispatchException?.Invoke(this, new DispatchExceptionEventArgs(t.Exception.GetBaseException(), target.Events)),
+                        TaskContinuationOptions.OnlyOnFaulted);
+                }
+            }
+        }
+
+        private static object KeyOf(IManagementEvents target) => (target as IContextChannel)?.SessionId ?? (object) target;
+
+        private sealed class Target
+        {
+            public Target(IManagementEvents events)
+            {
+                Events = events;
             }
 
-            foreach (var target in targets)
-            {
-                Task.Run(() => send(target)).ContinueWith(
-                    t => DispatchException?.Invoke(this, new DispatchExceptionEventArgs(t.Exception.GetBaseException(), target)),
-                    TaskContinuationOptions.OnlyOnFaulted);
-            }
+            public IManagementEvents Events { get; }
+
+            public Task Pending { get; set; } = Task.CompletedTask;
         }
     }
 
