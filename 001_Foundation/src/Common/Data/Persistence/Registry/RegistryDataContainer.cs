@@ -204,6 +204,9 @@ namespace Foundation.Common.Data.Persistence.Registry
             try
             {
                 _key.SetValue(key, value, kind);
+                // Reaches the store at once: Mono writes a changed key to its file only some
+                // seconds later or on close, which a process ended right after the write misses.
+                _key.Flush();
                 return true;
             }
             catch (Exception ex) when (IsStoreFailure(ex))
