@@ -9,6 +9,7 @@ namespace Calnoren.Service.Management
     using Foundation.Common;
     using Foundation.Common.Data;
     using Foundation.Common.Networking;
+    using Foundation.Common.Threading;
     using Foundation.Common.Rpc.Subscription;
     using Foundation.Networking;
     using Calnoren.Common.Rpc;
@@ -24,7 +25,7 @@ namespace Calnoren.Service.Management
     public sealed class ManagementEventAsyncBroadcaster : IDisposable
     {
         private readonly object _sync = new object();
-        private readonly Dictionary<object, Target> _targets = new Dictionary<object, Target>();
+        private readonly Dictionary<object, (IManagementEvents Events, TaskQueue Sends)> _targets = new Dictionary<object, (IManagementEvents Events, TaskQueue Sends)>();
 
         public event EventHandler<DispatchExceptionEventArgs> DispatchException;
 
@@ -38,7 +39,7 @@ namespace Calnoren.Service.Management
                     return false;
                 }
 
-                _targets.Add(KeyOf(target), new Target(target));
+                _targets.Add(KeyOf(target), (target, new TaskQueue()));
                 return true;
             }
         }
@@ -92,30 +93,17 @@ namespace Calnoren.Service.Management
         {
             lock (_sync)
             {
-                foreach (var target in _targets.Values)
+                foreach (var (events, sends) in _targets.Values)
                 {
                     // Each send waits for the one before it to the same target, off the raising thread.
-                    target.Pending = target.Pending.ContinueWith(_ => send(target.Events), TaskScheduler.Default);
-                    target.Pending.ContinueWith(
-                        t => DispatchException?.Invoke(this, new DispatchExceptionEventArgs(t.Exception.GetBaseException(), target.Events)),
+                    sends.Enqueue(() => Task.Run(() => send(events))).ContinueWith(
+                        t => DispatchException?.Invoke(this, new DispatchExceptionEventArgs(t.Exception.GetBaseException(), events)),
                         TaskContinuationOptions.OnlyOnFaulted);
                 }
             }
         }
 
         private static object KeyOf(IManagementEvents target) => (target as IContextChannel)?.SessionId ?? (object) target;
-
-        private sealed class Target
-        {
-            public Target(IManagementEvents events)
-            {
-                Events = events;
-            }
-
-            public IManagementEvents Events { get; }
-
-            public Task Pending { get; set; } = Task.CompletedTask;
-        }
     }
 
     public enum ServiceStateKey
