@@ -30,6 +30,11 @@ namespace Foundation.NotificationChannel {
 
     private UnderlyingObserver<JObject> _jsonChannelObserver;
     private bool _disposed;
+    /// <summary>
+    /// Held while a subscriber is added or removed together with the attachment to the JSON stream,
+    /// so the last one leaving never detaches the stream a new one was just added on.
+    /// </summary>
+    private readonly object _observersSync = new object();
 
     [SuppressMessage("Microsoft.Design", "CA1065:DoNotRaiseExceptionsInUnexpectedLocations"), DebuggerStepThrough]
     static NotificationChannel() {
@@ -92,16 +97,18 @@ namespace Foundation.NotificationChannel {
     public override IDisposable Subscribe(IObserver<TMessage> observer) {
       ThrowIfDisposed();
 
-      // Attaches to the JSON channel when the first subscriber arrives. If two callers race, the
-      // loser disposes its own observer, leaving one attachment.
-      if (Interlocked.CompareExchange(ref _jsonChannelObserver, null, null) == null) {
-        var jsonChannelObserver = new UnderlyingObserver<JObject>(NotificationChannelFactory.GetOrCreate(UnderlyingChannel), OnNext, OnError, OnCompleted);
-        if (Interlocked.CompareExchange(ref _jsonChannelObserver, jsonChannelObserver, null) != null) {
-          jsonChannelObserver.Dispose();
+      lock (_observersSync) {
+        // Attaches to the JSON channel when the first subscriber arrives. If two callers race, the
+        // loser disposes its own observer, leaving one attachment.
+        if (Interlocked.CompareExchange(ref _jsonChannelObserver, null, null) == null) {
+          var jsonChannelObserver = new UnderlyingObserver<JObject>(NotificationChannelFactory.GetOrCreate(UnderlyingChannel), OnNext, OnError, OnCompleted);
+          if (Interlocked.CompareExchange(ref _jsonChannelObserver, jsonChannelObserver, null) != null) {
+            jsonChannelObserver.Dispose();
+          }
         }
-      }
 
-      return base.Subscribe(observer);
+        return base.Subscribe(observer);
+      }
     }
 
     public void Dispose() {
@@ -123,12 +130,14 @@ namespace Foundation.NotificationChannel {
     [SuppressMessage("Microsoft.Usage", "CA2202:Do not dispose objects multiple times")]
     [SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "0"), DebuggerStepThrough]
     protected override void Unsubscribe(IObserver<TMessage> observer) {
-      base.Unsubscribe(observer);
+      lock (_observersSync) {
+        base.Unsubscribe(observer);
 
-      // When the last observer leaves, this detaches from the JSON stream; the next Subscribe
-      // reattaches.
-      if (Observers.IsEmpty) {
-        Interlocked.Exchange(ref _jsonChannelObserver, null)?.Dispose();
+        // When the last observer leaves, this detaches from the JSON stream; the next Subscribe
+        // reattaches.
+        if (Observers.IsEmpty) {
+          Interlocked.Exchange(ref _jsonChannelObserver, null)?.Dispose();
+        }
       }
     }
 

@@ -45,6 +45,7 @@ namespace Foundation.NotificationChannel {
           var s = _subscriptions.GetOrAdd(typeof(TMessage).Name, value);
           if (!ReferenceEquals(s, value)) {
             s?.Dispose();
+            _subscriptions[typeof(TMessage).Name] = value;
           }
           // Receiving starts only after the observer is attached, so messages arriving right after
           // the start already have a subscriber.

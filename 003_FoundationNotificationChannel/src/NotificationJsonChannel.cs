@@ -17,6 +17,8 @@ namespace Foundation.NotificationChannel
 
     private UnderlyingObserver<byte[]> _notificationChannelObserver;
     private bool _disposed;
+    // Held while a subscriber is added or removed together with the attachment to the TCP channel.
+    private readonly object _observersSync = new object();
 
     public NotificationJsonChannel(INotificationTcpChannel notificationChannel)
     {
@@ -31,17 +33,20 @@ namespace Foundation.NotificationChannel
     {
       ThrowIfDisposed();
 
-      if (Interlocked.CompareExchange(ref _notificationChannelObserver, null, null) == null)
+      lock (_observersSync)
       {
-        var notificationChannelObserver = new UnderlyingObserver<byte[]>(UnderlyingChannel, OnNext, OnError, OnCompleted);
-
-        if (Interlocked.CompareExchange(ref _notificationChannelObserver, notificationChannelObserver, null) != null)
+        if (Interlocked.CompareExchange(ref _notificationChannelObserver, null, null) == null)
         {
-          notificationChannelObserver.Dispose();
-        }
-      }
+          var notificationChannelObserver = new UnderlyingObserver<byte[]>(UnderlyingChannel, OnNext, OnError, OnCompleted);
 
-      return base.Subscribe(observer);
+          if (Interlocked.CompareExchange(ref _notificationChannelObserver, notificationChannelObserver, null) != null)
+          {
+            notificationChannelObserver.Dispose();
+          }
+        }
+
+        return base.Subscribe(observer);
+      }
     }
 
     #endregion
@@ -65,11 +70,14 @@ namespace Foundation.NotificationChannel
 
     protected override void Unsubscribe(IObserver<JObject> observer)
     {
-      base.Unsubscribe(observer);
-
-      if (Observers.IsEmpty)
+      lock (_observersSync)
       {
-        Interlocked.Exchange(ref _notificationChannelObserver, null)?.Dispose();
+        base.Unsubscribe(observer);
+
+        if (Observers.IsEmpty)
+        {
+          Interlocked.Exchange(ref _notificationChannelObserver, null)?.Dispose();
+        }
       }
     }
 

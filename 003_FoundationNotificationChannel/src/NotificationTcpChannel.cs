@@ -152,6 +152,9 @@ namespace Foundation.NotificationChannel
       _connectedLock.EnterWriteLock();
       try
       {
+        // Set before the socket closes, so the message loop that wakes on the close does not
+        // restart receiving on this channel.
+        _disposed = true;
         FinishMessageLoopTask(ref _messageLoopTask);
         _keepAliveTimer.Dispose();
 
@@ -167,7 +170,6 @@ namespace Foundation.NotificationChannel
         _connectedLock.ExitWriteLock();
       }
 
-      _disposed = true;
       _connectedLock.Dispose();
     }
 
@@ -538,6 +540,15 @@ namespace Foundation.NotificationChannel
         var header = new byte[HeaderSize];
         Logger.Trace(CultureInfo.InvariantCulture, "Try read message header.");
         var headerSize = await socket.ReceiveAsync(header, 0, header.Length);
+        // TCP may deliver the header in pieces: the rest is read until it is whole or the peer
+        // closes.
+        while (headerSize > 0 && headerSize < HeaderSize)
+        {
+          var bytesRead = await socket.ReceiveAsync(header, headerSize, HeaderSize - headerSize);
+          if (bytesRead == 0)
+            break;
+          headerSize += bytesRead;
+        }
         cancellationToken.ThrowIfCancellationRequested();
 
         if (headerSize == 0 || headerSize < HeaderSize)

@@ -81,10 +81,11 @@ namespace Foundation.NotificationChannel
             
             foreach (var observer in observers)
             {
-                observer.Key.OnCompleted();
                 // Disposing calls Unsubscribe on an observer that was already removed, which only
-                // logs and finds nothing to remove.
+                // logs and finds nothing to remove; done before OnCompleted, so it cannot remove a
+                // subscription the observer makes anew there.
                 observer.Value.Value.Dispose();
+                observer.Key.OnCompleted();
             }
         }
 

@@ -43,6 +43,19 @@ namespace Tests.Foundation001
 		}
 
 		[Fact]
+		public void SafeEmitReachesEverySubscriberWhenOneThrows()
+		{
+			var received = new List<int>();
+			EventHandler<ValueEventArgs<int>> handler = (s, e) => throw new InvalidOperationException();
+			handler += (s, e) => received.Add(e.Value);
+			ValueEventHandler<int> valueHandler = (s, e) => throw new InvalidOperationException();
+			valueHandler += (s, e) => received.Add(e.Value);
+			handler.SafeEmit(this, 1);
+			valueHandler.SafeEmit(this, 2);
+			Assert.Equal(new[] { 1, 2 }, received);
+		}
+
+		[Fact]
 		public void ReadsProductNameAndVersionOfAnAssembly()
 		{
 			// The SDK gives the test assembly Product "Tests" and version 1.0.0.0.

@@ -316,6 +316,14 @@ namespace Tests.Networking002
                 wlan.Disable();
                 Wlan.RaiseNotification(new ScanCompletedNotification());
                 Assert.Equal(1, arrived);
+
+                // An events object disposed twice gives its subscription back once: the next Enable registers.
+                var events = new OneXEvents(wlan);
+                events.Dispose();
+                events.Dispose();
+                wlan.Enable();
+                Wlan.RaiseNotification(new ScanCompletedNotification());
+                Assert.Equal(2, arrived);
             }
         }
 

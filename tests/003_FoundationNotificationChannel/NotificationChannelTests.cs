@@ -1,8 +1,11 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Text;
 using System.Threading;
 using Foundation.Common;
 using Foundation.Common.Data;
@@ -38,6 +41,15 @@ namespace Tests.NotificationChannel
                 rig.Server.Send(7, new {text = "hello"});
                 Assert.Equal("hello", rig.Next());
                 Assert.Null(rig.Next(TimeSpan.FromMilliseconds(300)));
+
+                // A frame whose header arrives in two pieces is read whole, on the same connection.
+                var body = Encoding.UTF8.GetBytes("{\"message_type\":7,\"message\":{\"text\":\"split\"}}");
+                var frame = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(body.Length)).Concat(body).ToArray();
+                rig.Server.SendRaw(frame.Take(2).ToArray());
+                Thread.Sleep(300);
+                rig.Server.SendRaw(frame.Skip(2).ToArray());
+                Assert.Equal("split", rig.Next());
+                Assert.Equal(1, rig.Server.AcceptedCount);
             }
         }
 

@@ -30,8 +30,8 @@ namespace Foundation.Common
         }
 
         /// <summary>
-        /// Calls each subscriber on its own so one subscriber's TargetInvocationException does not
-        /// stop the rest; any other exception type still escapes and skips later subscribers.
+        /// Calls each subscriber on its own so one subscriber's exception does not stop the rest; it
+        /// is reported through ExceptionPolicy and does not reach the caller.
         /// </summary>
         public static void SafeEmit<TData>(this EventHandler<ValueEventArgs<TData>> handler, [NotNull] object sender, TData data)
         {
@@ -50,8 +50,10 @@ namespace Foundation.Common
                 {
                     invocation(sender, eventArgs);
                 }
-                catch (TargetInvocationException)
-                {}
+                catch (Exception ex)
+                {
+                    ExceptionPolicy.ReportException(ex);
+                }
             }
         }
 
@@ -70,8 +72,10 @@ namespace Foundation.Common
                 {
                     invocation(sender, eventArgs);
                 }
-                catch (TargetInvocationException)
-                {}
+                catch (Exception ex)
+                {
+                    ExceptionPolicy.ReportException(ex);
+                }
             }
         }
 

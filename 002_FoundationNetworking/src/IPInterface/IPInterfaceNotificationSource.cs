@@ -34,6 +34,12 @@ namespace Foundation.Networking.IPInterface
 
         private long _subscriptions;
 
+        /// <summary>
+        /// Held by Enable and Disable, so a registration and a release made at once on two threads
+        /// do not cross.
+        /// </summary>
+        private readonly object _subscriptionsLock = new object();
+
         public IPInterfaceNotificationSource()
         {
             _callback = HandleIPInterfaceChanged;
@@ -46,10 +52,13 @@ namespace Foundation.Networking.IPInterface
         public void Disable()
         {
             // Only the decrement that reaches zero releases the handle.
-            if (Interlocked.Decrement(ref _subscriptions) != 0) return;
+            lock (_subscriptionsLock)
+            {
+                if (Interlocked.Decrement(ref _subscriptions) != 0) return;
 
-            _notificationHandle?.Dispose();
-            _notificationHandle = null;
+                _notificationHandle?.Dispose();
+                _notificationHandle = null;
+            }
         }
 
         /// <inheritdoc/>
@@ -62,9 +71,12 @@ namespace Foundation.Networking.IPInterface
         public void Enable()
         {
             // Only the first subscriber registers with the system.
-            if (Interlocked.Increment(ref _subscriptions) != 1) return;
+            lock (_subscriptionsLock)
+            {
+                if (Interlocked.Increment(ref _subscriptions) != 1) return;
 
-            _notificationHandle = Common.Networking.IPInterface.NotifyIpInterfaceChange(AddressFamily.Unspecified, _callback, null, false);
+                _notificationHandle = Common.Networking.IPInterface.NotifyIpInterfaceChange(AddressFamily.Unspecified, _callback, null, false);
+            }
         }
 
         /// <summary>

@@ -136,9 +136,9 @@ namespace Foundation.Networking.Internet
             try
             {
                 IPHostEntry hostEntry = await Dns.GetHostEntryAsync(_dnsProbeHost).ConfigureAwait(false);
-                // Only the first resolved address is compared. A matching address further down the
-                // list still counts as offline.
-                return _dnsProbeContent.Equals(hostEntry.AddressList.FirstOrDefault());
+                // Any resolved address may match: a host often resolves to IPv6 addresses too, listed
+                // before the expected one.
+                return hostEntry.AddressList.Contains(_dnsProbeContent);
             }
             catch (System.Net.Sockets.SocketException)
             {

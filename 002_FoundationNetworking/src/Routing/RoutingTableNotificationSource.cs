@@ -32,6 +32,12 @@ namespace Foundation.Networking.Routing
 
         private long _subscriptions;
 
+        /// <summary>
+        /// Held by Enable and Disable, so a registration and a release made at once on two threads
+        /// do not cross.
+        /// </summary>
+        private readonly object _subscriptionsLock = new object();
+
         public RoutingTableNotificationSource()
         {
             _callback = HandleRoutingTableChanged;
@@ -49,10 +55,13 @@ namespace Foundation.Networking.Routing
         {
             // Only the decrement that reaches zero releases the handle. Calling Disable more often
             // than Enable leaves the count negative.
-            if (Interlocked.Decrement(ref _subscriptions) != 0) return;
+            lock (_subscriptionsLock)
+            {
+                if (Interlocked.Decrement(ref _subscriptions) != 0) return;
 
-            _notificationHandle?.Dispose();
-            _notificationHandle = null;
+                _notificationHandle?.Dispose();
+                _notificationHandle = null;
+            }
         }
 
         public void Dispose()
@@ -63,10 +72,13 @@ namespace Foundation.Networking.Routing
         public void Enable()
         {
             // Only the first subscriber registers with the system.
-            if (Interlocked.Increment(ref _subscriptions) != 1) return;
+            lock (_subscriptionsLock)
+            {
+                if (Interlocked.Increment(ref _subscriptions) != 1) return;
 
-            _notificationHandle =
-                Common.Networking.RoutingTable.NotifyRouteChange(AddressFamily.Unspecified, _callback, null, false);
+                _notificationHandle =
+                    Common.Networking.RoutingTable.NotifyRouteChange(AddressFamily.Unspecified, _callback, null, false);
+            }
         }
 
         /// <summary>

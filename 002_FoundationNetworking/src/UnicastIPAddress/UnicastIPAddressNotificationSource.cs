@@ -36,6 +36,12 @@ namespace Foundation.Networking.UnicastIPAddress
         /// </summary>
         private long _subscriptions;
 
+        /// <summary>
+        /// Held by Enable and Disable, so a registration and a release made at once on two threads
+        /// do not cross.
+        /// </summary>
+        private readonly object _subscriptionsLock = new object();
+
         public UnicastIPAddressNotificationSource()
         {
             _callback = HandleUnicastIPAddressChanged;
@@ -50,10 +56,13 @@ namespace Foundation.Networking.UnicastIPAddress
             // Only the call that brings the count to zero releases the handle. Calling Disable
             // more often than Enable drives the count negative, and the next Enable then registers
             // nothing.
-            if (Interlocked.Decrement(ref _subscriptions) != 0) return;
+            lock (_subscriptionsLock)
+            {
+                if (Interlocked.Decrement(ref _subscriptions) != 0) return;
 
-            _notificationHandle?.Dispose();
-            _notificationHandle = null;
+                _notificationHandle?.Dispose();
+                _notificationHandle = null;
+            }
         }
 
         /// <inheritdoc/>
@@ -66,9 +75,12 @@ namespace Foundation.Networking.UnicastIPAddress
         public void Enable()
         {
             // Only the first subscriber, taking the count from zero to one, registers.
-            if (Interlocked.Increment(ref _subscriptions) != 1) return;
+            lock (_subscriptionsLock)
+            {
+                if (Interlocked.Increment(ref _subscriptions) != 1) return;
 
-            _notificationHandle = Common.Networking.UnicastIPAddress.NotifyUnicastIPAddressChange(AddressFamily.Unspecified, _callback, null, false);
+                _notificationHandle = Common.Networking.UnicastIPAddress.NotifyUnicastIPAddressChange(AddressFamily.Unspecified, _callback, null, false);
+            }
         }
 
         /// <summary>

@@ -14,6 +14,8 @@ namespace Foundation.Networking.Wireless
     {
         private IWlanService WlanService { get; }
 
+        private bool _disposed;
+
         protected WirelessEventsBase([NotNull] IWlanService wlanService)
         {
             WlanService = Check.NotNull(wlanService, nameof(wlanService));
@@ -38,8 +40,10 @@ namespace Foundation.Networking.Wireless
 
         protected virtual void Dispose(bool disposing)
         {
-            if (disposing)
+            // Only the first disposal gives back this object's subscription.
+            if (disposing && !_disposed)
             {
+                _disposed = true;
                 // Disable runs before the handler is detached. This mirrors the order used in the
                 // constructor.
                 WlanService.Disable();

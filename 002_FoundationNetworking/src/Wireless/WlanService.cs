@@ -28,6 +28,8 @@ namespace Foundation.Networking.Wireless
         private readonly WlanNotificationCallback _wlanNotificationCallback;
         private readonly Lazy<WlanClient> _clientHandle;
         private long _subscriptions;
+        // Held by Enable and Disable, so a registration and an unregistration do not cross.
+        private readonly object _subscriptionsLock = new object();
 
         public event ValueEventHandler<WlanNotification> NotificationArrived;
 
@@ -84,22 +86,25 @@ namespace Foundation.Networking.Wireless
         {
             // Only the transition from 1 to 0 unregisters. An unmatched Disable drives the count
             // negative, so later Enable calls no longer register.
-            if (Interlocked.Decrement(ref _subscriptions) == 0)
+            lock (_subscriptionsLock)
             {
-                try
+                if (Interlocked.Decrement(ref _subscriptions) == 0)
                 {
-                    if (!TryGetIfValidClient(out WlanClient client)) return;
+                    try
+                    {
+                        if (!TryGetIfValidClient(out WlanClient client)) return;
 
-                    client.RegisterVirtualStationNotification(false);
+                        client.RegisterVirtualStationNotification(false);
 
-                    // Registering with source None turns off all notifications for this callback.
-                    client.RegisterNotification(WlanNotificationSource.None, true, _wlanNotificationCallback,
-                        "context to test");
-                }
-                catch (Exception ex)
-                {
-                    Logger.Error(ex, CultureInfo.InvariantCulture, "{0}.{1}: Failed to register Wlan notifications.",
-                        nameof(WlanService), nameof(Disable));
+                        // Registering with source None turns off all notifications for this callback.
+                        client.RegisterNotification(WlanNotificationSource.None, true, _wlanNotificationCallback,
+                            "context to test");
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Error(ex, CultureInfo.InvariantCulture, "{0}.{1}: Failed to register Wlan notifications.",
+                            nameof(WlanService), nameof(Disable));
+                    }
                 }
             }
         }
@@ -127,22 +132,25 @@ namespace Foundation.Networking.Wireless
         {
             // Only the first subscriber, on the transition from 0 to 1, registers with native
             // code. Later subscribers share that registration.
-            if (Interlocked.Increment(ref _subscriptions) == 1)
+            lock (_subscriptionsLock)
             {
-                try
+                if (Interlocked.Increment(ref _subscriptions) == 1)
                 {
-                    if (!TryGetIfValidClient(out WlanClient client)) return;
+                    try
+                    {
+                        if (!TryGetIfValidClient(out WlanClient client)) return;
 
-                    client.RegisterVirtualStationNotification(true);
+                        client.RegisterVirtualStationNotification(true);
 
-                    client.RegisterNotification(WlanNotificationSource.All, true, _wlanNotificationCallback,
-                        "context to test");
-                }
-                catch (Exception ex)
-                {
-                    Logger.Error(ex, CultureInfo.InvariantCulture, "{0}.{1}: Failed to register Wlan notifications.",
-                        nameof(WlanService), nameof(Enable));
-                    ExceptionPolicy.ReportException(ex);
+                        client.RegisterNotification(WlanNotificationSource.All, true, _wlanNotificationCallback,
+                            "context to test");
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Error(ex, CultureInfo.InvariantCulture, "{0}.{1}: Failed to register Wlan notifications.",
+                            nameof(WlanService), nameof(Enable));
+                        ExceptionPolicy.ReportException(ex);
+                    }
                 }
             }
         }

@@ -48,9 +48,8 @@ namespace Foundation.Common.Extensions
                 // A bad path throws a SystemException subtype, which falls through to the fallback
                 // result.
                 var asmInfo = FileVersionInfo.GetVersionInfo(location);
-                // ProductName can be null when the file has no version resource, despite the
-                // NotNull attribute.
-                return asmInfo.ProductName;
+                // ProductName is null when the file has no version resource; that reads as empty.
+                return asmInfo.ProductName ?? String.Empty;
             }
             catch (SystemException)
             {}

@@ -35,7 +35,9 @@ namespace Foundation.Common.IO
             Check.NotNull(filePath, nameof(filePath));
             Check.NotNull(streamName, nameof(streamName));
 
-            // FileMode.Open requires the stream to already exist; this code never creates it.
+            // FileMode.Open requires the stream to already exist; this code never creates it. A file
+            // without the stream, as most local files are, reads as null.
+            if (!new FileInfo(filePath).AlternateDataStreamExists(streamName)) return null;
             AlternateDataStreamInfo stream = new FileInfo(filePath).GetAlternateDataStream(streamName, FileMode.Open);
             // Disposing the reader closes the underlying alternate-stream handle.
             using (var streamReader = stream.OpenText())
@@ -49,6 +51,7 @@ namespace Foundation.Common.IO
             Check.NotNull(filePath, nameof(filePath));
             Check.NotNull(streamName, nameof(streamName));
 
+            if (!new FileInfo(filePath).AlternateDataStreamExists(streamName)) return null;
             AlternateDataStreamInfo stream = new FileInfo(filePath).GetAlternateDataStream(streamName, FileMode.Open);
             using (var streamReader = stream.OpenText())
             {

@@ -134,8 +134,12 @@ namespace Foundation.Installer.Common
             {
                 throw new InvalidOperationException("Failed to start sc.exe process!");
             }
-            // Waits at most 2 seconds for sc.exe.
-            process.WaitForExit(2 * 1000);
+            // Waits at most 2 seconds for sc.exe; a timeout or a failing exit code means the
+            // descriptor was not applied.
+            if (!process.WaitForExit(2 * 1000) || process.ExitCode != 0)
+            {
+                throw new InvalidOperationException("sc.exe failed to set the security descriptor!");
+            }
         }
     }
 }
