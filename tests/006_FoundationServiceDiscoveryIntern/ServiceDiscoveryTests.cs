@@ -64,8 +64,11 @@ namespace Tests.ServiceDiscovery
             {
                 Assert.Equal("update.upd", rig.Query(VpnLocation.Any, "update").Find("update").ExtractObject()["update-filename"]);
                 Assert.Equal(Body(ServiceDiscoveryResource.LU.Routes), rig.Query(new VpnLocation("LU"), "routes").Find("routes").ExtractObject());
-                var template = rig.Query(new VpnLocation("USNYC"), "template", "ipsec_servers");
-                Assert.Equal(Body(ServiceDiscoveryResource.NL.Template), Assert.Single(template).ExtractObject());
+                // A location's own section, else the shared one: every location gets the shared sections.
+                var sections = rig.Query(new VpnLocation("USNYC"), "template", "ipsec_servers");
+                Assert.Equal(Body(ServiceDiscoveryResource.NL.Template), sections.Find("template").ExtractObject());
+                Assert.Equal("ipsec-1.example", sections.Find("ipsec_servers").ExtractObject()["domains"][0]);
+                Assert.Equal("update.upd", rig.Query(NL, "update").Find("update").ExtractObject()["update-filename"]);
             }
         }
 

@@ -48,6 +48,9 @@ namespace Tests.Hydra
                 Assert.Equal(new object[] {OperationalState.Connected, OperationalError.OE_ERR_CREDENTIAL_EXPIRED, ("created", v4), ("closed", v6), new TrafficCounters {Rx = 4294967301, Tx = 7}}, seen);
                 Assert.Equal(new Version(5, 2, 1), host.QueryVersionInfo());
                 Assert.Equal("/bin/sh", host.FullImageName);
+                // A connected host reported without an address list leaves the connection's server at the any address.
+                helper.ConnectionInfo = new CONNECTION_INFO {Connected = new[] {new IP_ADDR_LIST {HostName = "a.example"}}};
+                Assert.Equal(new IPEndPoint(IPAddress.Any, 443), new HydraConnectionInfo(host, new NetworkDeviceInfo()).ServerEndPoint);
 
                 helper.Exit(3); // the helper ends on its own
                 Assert.Equal(3, await host.Exhausted.WithTimeout(Wait));

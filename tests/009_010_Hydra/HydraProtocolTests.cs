@@ -82,6 +82,11 @@ namespace Tests.Hydra
                 Assert.Equal(new[] {"routes", "ssl", "template"}, configuration.CreateServiceDiscoveryContent().Keys.OrderBy(x => x));
                 Assert.Equal(TimeSpan.FromMinutes(1), configuration.RpcTimeout); // the server's "experiments"
 
+                // A server's sni_tag may be a single string as well as a list.
+                _server.Publish("IT", "template", Template);
+                _server.Publish("IT", "routes", JObject.Parse(@"{""default"":{""sections"":[{""servers"":[{""domain"":""r.example"",""sni_tag"":""a""}]}]}}"));
+                (await rig.Registry.GetInstance<IHydraConfigurationFactory>().Create(new VpnLocation("IT"), CancellationToken.None)).Validate();
+
                 _server.Publish("FR", "routes", JObject.Parse(@"{""default"":{""sections"":[{""servers"":[{""ips"":[""203.0.113.1""]}]}]}}"));
                 var invalid = await Assert.ThrowsAsync<VpnConfigurationException>(() => rig.Connect("FR"));
                 Assert.Equal("Invalid SD configuration section:routes", invalid.Message);

@@ -13,9 +13,8 @@ namespace Foundation.ServiceDiscovery.Internal.Embedded
 				return sectionForLocation.ToSection();
 			}
 
-			// Shared sections are returned only for VpnLocation.Any; other locations with no entry
-			// of their own get null.
-			if (location == Common.Vpn.VpnLocation.Any && ServiceDiscoveryResource.Sections.TryGetValue(key, out RawSection rawSection))
+			// Any location with no entry of its own for the key gets the shared one.
+			if (ServiceDiscoveryResource.Sections.TryGetValue(key, out RawSection rawSection))
 			{
 				return rawSection.ToSection();
 			}

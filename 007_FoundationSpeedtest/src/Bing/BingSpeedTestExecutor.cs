@@ -153,11 +153,12 @@ namespace Foundation.Speedtest.Bing
                         progress?.Report(result);
                     }
                 }
-                catch (OperationCanceledException)
+                catch (Exception exception) when (exception is OperationCanceledException || exception is SpeedtestException)
                 {
                     Logger.Info("Quitting SpeedTest process.");
 
-                    // Stops the child process so it does not keep running after a cancel.
+                    // Stops the child process so it does not keep running after a cancel or an
+                    // output line it could not parse.
                     cmdProcess.Kill();
                     throw;
                 }

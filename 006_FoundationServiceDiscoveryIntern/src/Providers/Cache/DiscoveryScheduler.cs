@@ -170,8 +170,9 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
             }
             catch (Exception exception)
             {
+                // Reported, not rethrown: this handler is async void, where a rethrow would end the
+                // process.
                 ExceptionPolicy.ReportException(exception);
-                throw;
             }
         }
 

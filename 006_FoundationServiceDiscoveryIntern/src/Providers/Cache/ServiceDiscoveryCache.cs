@@ -49,6 +49,7 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
 		public void Dispose()
 		{
 			_cache.Dispose();
+			Disposable.TryDispose(_dataContainer);
 		}
 
 		public void Initialize()
@@ -138,7 +139,7 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
 					var weakResult = new WeakReference<IServiceDiscoveryCache>(tryResult);
 					// Another thread may register the same location at the same time; the loop
 					// retries until this instance is stored or a live instance from the other
-					// thread is found.
+					// thread is found, replacing an entry whose instance was collected.
 					do
 					{
 						if (tryCacheExists)
@@ -159,7 +160,7 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
 							return true;
 						}
 					}
-					while (!_cacheByLocation.TryGetValue(location, out tryCache) || !tryCache.TryGetTarget(out result));
+					while (!(tryCacheExists = _cacheByLocation.TryGetValue(location, out tryCache)) || !tryCache.TryGetTarget(out result));
 
 					// Another thread's live instance won and is returned in result, so this unused
 					// instance and its container are released.

@@ -61,13 +61,13 @@ namespace Foundation.Vpn.Hydra
                     var sniTagToken = server["sni_tag"];
 
                     // A server needs at least one of "ips" or "domain", and always a non-empty
-                    // "sni_tag".
+                    // "sni_tag" (a list, or a single string).
                     if (ipTokens == null && domainToken == null)
                     {
                         return false;
                     }
 
-                    if (sniTagToken == null || !sniTagToken.HasValues)
+                    if (sniTagToken == null || (sniTagToken is JValue ? string.IsNullOrEmpty(sniTagToken.ToObject<string>()) : !sniTagToken.HasValues))
                     {
                         return false;
                     }

@@ -25,9 +25,9 @@ namespace Foundation.Vpn.Hydra
             SessionId = host.QuerySessionId();
             VersionInfo = host.QueryVersionInfo();
 
-            // Takes the first address of the first connected host; with no connected addresses the
-            // endpoint becomes IPAddress.Any. The port is fixed at 443.
-            var remoteIpAddress = host.QueryConnectionInfo().Connected.SelectMany(domainInfo => domainInfo.Addresses).FirstOrDefault().Address ?? IPAddress.Any;
+            // Takes the first address of the first connected host; with no connected addresses (or
+            // no list of them) the endpoint becomes IPAddress.Any. The port is fixed at 443.
+            var remoteIpAddress = host.QueryConnectionInfo().Connected?.SelectMany(domainInfo => domainInfo.Addresses ?? new ExtProc.Hydra.IPConnInfo[0]).FirstOrDefault().Address ?? IPAddress.Any;
             ServerEndPoint = new IPEndPoint(remoteIpAddress, 443);
 
             _host.TrafficChanged += HostOnTrafficChanged;

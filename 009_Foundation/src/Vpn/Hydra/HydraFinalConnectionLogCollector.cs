@@ -52,10 +52,6 @@ namespace Foundation.Vpn.Hydra
                 catch (OperationCanceledException)
                 {
                 }
-
-                // Complete is still called when cancellation cuts the delays short, since the
-                // inner catch only ends the waiting.
-                connectionLogConsumer.Complete();
             }
             catch (OperationCanceledException)
             {
@@ -65,6 +61,12 @@ namespace Foundation.Vpn.Hydra
             }
             catch (VpnException)
             {
+            }
+            finally
+            {
+                // Complete is called whether cancellation cut the delays short or filling the log
+                // failed, so the consumer never waits for an unfinished log.
+                connectionLogConsumer.Complete();
             }
         }
 

@@ -254,36 +254,41 @@ namespace Foundation.Vpn.Hydra
 
         /// <summary>
         /// Takes a copy of each list under its own lock, then publishes the three together in a
-        /// fixed order: sockets, adapters, process.
+        /// fixed order: sockets, adapters, process. All of it runs under the adapter lock, which the
+        /// address-change handler takes first too, so rebuilds publish one at a time and the last
+        /// one published holds every change made before it.
         /// </summary>
         private void UpdateRules()
         {
-            IReadOnlyCollection<FilteringRule> transportPermitRules;
-            lock (_transportPermitRulesLocker)
-            {
-                // A copy is taken so the concatenation below does not run over a list that another
-                // thread is clearing.
-                transportPermitRules = _transportPermitRules.ToReadOnlyCollection(_transportPermitRules.Count);
-            }
-
-            IReadOnlyCollection<FilteringRule> virtualAdapterPermitRules;
             lock (_virtualAdapterPermitRulesLocker)
             {
-                virtualAdapterPermitRules = _virtualAdapterPermitRules.ToReadOnlyCollection(_virtualAdapterPermitRules.Count);
+                IReadOnlyCollection<FilteringRule> transportPermitRules;
+                lock (_transportPermitRulesLocker)
+                {
+                    // A copy is taken so the concatenation below does not run over a list that another
+                    // thread is clearing.
+                    transportPermitRules = _transportPermitRules.ToReadOnlyCollection(_transportPermitRules.Count);
+                }
+
+                IReadOnlyCollection<FilteringRule> virtualAdapterPermitRules;
+                lock (_virtualAdapterPermitRulesLocker)
+                {
+                    virtualAdapterPermitRules = _virtualAdapterPermitRules.ToReadOnlyCollection(_virtualAdapterPermitRules.Count);
+                }
+
+                IReadOnlyCollection<FilteringRule> processPermitRules;
+                lock (_processPermitRulesLocker)
+                {
+                    processPermitRules = _processPermitRules.ToReadOnlyCollection(_processPermitRules.Count);
+                }
+
+                FilteringRules = transportPermitRules
+                    .Concat(virtualAdapterPermitRules)
+                    .Concat(processPermitRules)
+                    .ToArray();
+
+                Context.UpdateRules();
             }
-
-            IReadOnlyCollection<FilteringRule> processPermitRules;
-            lock (_processPermitRulesLocker)
-            {
-                processPermitRules = _processPermitRules.ToReadOnlyCollection(_processPermitRules.Count);
-            }
-
-            FilteringRules = transportPermitRules
-                .Concat(virtualAdapterPermitRules)
-                .Concat(processPermitRules)
-                .ToArray();
-
-            Context.UpdateRules();
         }
 
         private void UpdateTransportPermits()

@@ -88,13 +88,13 @@ namespace Foundation.Vpn.Hydra
 
         private void HostOnSocketCreated(object sender, ValueEventArgs<SocketInfo> e)
         {
+            // Permitted under the lock, so a close raised at once on another thread cannot forbid
+            // the socket before it is permitted.
             lock (_openSocketsLock)
             {
                 _openSockets.Add(e.Value);
+                _firewallRules.PermitSocket(e.Value);
             }
-            // Called outside the lock so the firewall rebuild does not run while holding
-            // _openSockets.
-            _firewallRules.PermitSocket(e.Value);
         }
 
         private void HostOnSocketClosed(object sender, ValueEventArgs<SocketInfo> e)
@@ -102,10 +102,10 @@ namespace Foundation.Vpn.Hydra
             lock (_openSocketsLock)
             {
                 _openSockets.Remove(e.Value);
+                // Always forbids, even for a socket not in the set; the firewall module then logs
+                // the failed removal.
+                _firewallRules.ForbidSocket(e.Value);
             }
-            // Always forbids, even for a socket not in the set; the firewall module then logs the
-            // failed removal.
-            _firewallRules.ForbidSocket(e.Value);
         }
         #endregion
     }
