@@ -260,7 +260,9 @@ namespace Foundation.ExtProc.Hydra
 						}
 						catch (UnauthorizedAccessException ex)
 						{
-							if (processHandle.WaitOne())
+							// Denied with the process still running is a real fault, told apart
+							// at once instead of waiting for the process to end.
+							if (processHandle.WaitOne(0))
 								Logger.Error(ex, "Unable to terminate the process (already dead)");
 							else
 								Logger.Error(ex, "Unable to terminate the process (please investigate)");
@@ -460,7 +462,9 @@ namespace Foundation.ExtProc.Hydra
 							}
 							catch (UnauthorizedAccessException ex)
 							{
-								if (processHandle.WaitOne())
+								// Denied with the process still running is a real fault, told apart
+							// at once instead of waiting for the process to end.
+							if (processHandle.WaitOne(0))
 									Logger.Error(ex, "Unable to terminate the process (already dead)");
 								else
 									Logger.Error(ex, "Unable to terminate the process (please investigate)");
@@ -468,7 +472,6 @@ namespace Foundation.ExtProc.Hydra
 							catch (Exception ex)
 							{
 								Logger.Error(ex, "Failed to terminate the process (please investigate)");
-								throw;
 							}
 
 							processHandle.Dispose();
@@ -510,6 +513,8 @@ namespace Foundation.ExtProc.Hydra
 			IntPtr iTunnelManagerInterface;
 
 			HRESULT hr = new HRESULT(Marshal.QueryInterface(iUnknownObj, ref iid, out iTunnelManagerInterface));
+			// The reference GetIUnknownForObject added is released once the probe is made.
+			Marshal.Release(iUnknownObj);
 
 			if (hr == HRESULT.E_NOINTERFACE)
 			{
@@ -560,7 +565,8 @@ namespace Foundation.ExtProc.Hydra
 			{
 				HostName  = s.HostName,
 				Error     = s.DomainError,
-				Addresses = Array.AsReadOnly(s.Addresses.Select(x => new IPConnInfo
+				// A host reported without an address list keeps none, as its log expects.
+				Addresses = s.Addresses == null ? null : Array.AsReadOnly(s.Addresses.Select(x => new IPConnInfo
 				{
 					Address     = ToIPAddress(x.Address),
 					State       = x.State,
@@ -1241,10 +1247,11 @@ namespace Foundation.ExtProc.Hydra
 			{
 				using (ActivateContextForRpcCall(true))
 				{
+					// A socket the map does not hold has no helper handle to release.
 					if (!_protectedSocketsMap.TryRemove(socket.Handle, out UInt32 handle))
 						Logger.Warn(CultureInfo.InvariantCulture, "{0}: Failed to retrieve protected socket information.", nameof(ReleaseProtectedSocket));
-
-					RpcObj.ReleaseProtectedSocket(handle);
+					else
+						RpcObj.ReleaseProtectedSocket(handle);
 				}
 			}
 			catch (ExternalException ex)

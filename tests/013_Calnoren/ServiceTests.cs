@@ -61,6 +61,7 @@ namespace Tests.Service
                 var channel = Connect(new Events());
                 Assert.Equal(host.Channel.GetVersion(), channel.GetVersion());
                 Assert.True(channel.CheckHeartbeat(true).Result);
+                Assert.True(channel.CheckHeartbeat(false).Result); // the full check as well
                 Assert.False(string.IsNullOrEmpty(channel.GetDeviceHash()));
             }
 

@@ -112,8 +112,8 @@ namespace ServiceDiagnostics
                 value is IDictionary<string, object> flags)
             {
                 if (flags.Count > 0) return metadata;
-                // An empty read-only map cannot take the flag, so a fresh one is built.
-                if (flags.IsReadOnly) flags = CreateFlags();
+                // An empty map is replaced by a fresh one holding the flag.
+                flags = CreateFlags();
             }
             else
                 flags = CreateFlags();

@@ -106,6 +106,12 @@ namespace Foundation.Vpn.Ipsec
                             concludedTaskCompletionSource.TrySetException(new VpnAdapterException(e.Error.Message, e.Error));
                         }
                     }
+                    else
+                    {
+                        // A dial that ends neither connected nor cancelled and with no error, as a
+                        // timeout may, still fails the call instead of leaving it waiting.
+                        concludedTaskCompletionSource.TrySetException(new VpnAdapterException(e.TimedOut ? "The dial timed out." : "The dial did not connect.", null));
+                    }
                 }
             }
         }
@@ -120,11 +126,17 @@ namespace Foundation.Vpn.Ipsec
                 // Attached before StartDial so a completion raised during StartDial is not missed.
                 EventHandler<DialCompletedEventArgs> dialCompletedHandler = (sender, args) => { dialCompletedTcs.TrySetResult(null); };
                 _rasDialer.DialCompleted += dialCompletedHandler;
-                var handle = _rasDialer.StartDial(entry, credential);
-                await dialCompletedTcs.Task.ConfigureAwait(false);
-
-                _rasDialer.DialCompleted -= dialCompletedHandler;
-                return handle;
+                try
+                {
+                    var handle = _rasDialer.StartDial(entry, credential);
+                    await dialCompletedTcs.Task.ConfigureAwait(false);
+                    return handle;
+                }
+                finally
+                {
+                    // Detached also when StartDial throws, so no handler is left on the dialer.
+                    _rasDialer.DialCompleted -= dialCompletedHandler;
+                }
             }
         }
 

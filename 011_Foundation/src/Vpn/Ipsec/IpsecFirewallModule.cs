@@ -135,13 +135,18 @@ namespace Foundation.Vpn.Ipsec
             );
 
             // Address changes matter only while connected and only on the tunnel adapter; changes
-            // on other interfaces or during dialing are ignored.
-            if (_isConnected && e.UnicastIPAddressRow.InterfaceIndex == _networkAdapterInfo.TunnelAdapterInterfaceIndex)
+            // on other interfaces or during dialing are ignored. The check, rebuild and publish
+            // hold the permits' lock, so a disconnect that clears them meanwhile waits and clears
+            // after them, instead of being undone by them.
+            lock (_virtualAdapterPermitRulesLocker)
             {
-                // Permits are rebuilt before UpdateRules so the published set reflects the
-                // tunnel's new addresses.
-                UpdateVirtualAdapterPermits();
-                UpdateRules();
+                if (_isConnected && e.UnicastIPAddressRow.InterfaceIndex == _networkAdapterInfo.TunnelAdapterInterfaceIndex)
+                {
+                    // Permits are rebuilt before UpdateRules so the published set reflects the
+                    // tunnel's new addresses.
+                    UpdateVirtualAdapterPermits();
+                    UpdateRules();
+                }
             }
         }
 

@@ -193,15 +193,13 @@ namespace Calnoren.Service.Application
 		/// <summary>
 		/// Returns whether the communication is working as expected.
 		/// </summary>
-		/// <returns>True when the application is running as expected, false when an update is pending or one must check the update status.</returns>
+		/// <returns>True: the application answering is running as expected.</returns>
 		public Task<bool> CheckHeartbeat(bool communicationLayerOnly)
 		{
 			// CMW-1166: Returning false is meaningless as it has no effect. The NM-24 feature to one day return
 			// something else again from CheckHeartbeat is not implemented anyway, so clean this up. Keep the
 			// communicationLayerOnly parameter in case we one day get to NM-24.
-			if (communicationLayerOnly)
-				return TaskServices.TrueTask;
-			return TaskServices.FalseTask;
+			return TaskServices.TrueTask;
 		}
 
 		/// <summary>

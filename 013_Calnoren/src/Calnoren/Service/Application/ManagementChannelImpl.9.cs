@@ -92,9 +92,13 @@ namespace Calnoren.Service.Application
     async Task<WlanNetworkAdapterInfo> GetWlanNetworkAdapterInfoCoreAsync()
     {
       await ContextEx.SwitchToThreadPool(true);
-      var activeAdapter = _wlanService.GetActiveWlanAdapterInfo();
-      // A missing active adapter yields null rather than an error.
-      return SafeInvoke(() => activeAdapter == null ? null : new WlanNetworkAdapterInfo(activeAdapter.Name, activeAdapter.IsSafeNetwork), "Get adapter name");
+      // A missing active adapter yields null rather than an error; the lookup itself runs inside
+      // the safe wrapper, so its failure is logged and answered as a fault.
+      return SafeInvoke(() =>
+      {
+        var activeAdapter = _wlanService.GetActiveWlanAdapterInfo();
+        return activeAdapter == null ? null : new WlanNetworkAdapterInfo(activeAdapter.Name, activeAdapter.IsSafeNetwork);
+      }, "Get adapter name");
     }
   }
 }
