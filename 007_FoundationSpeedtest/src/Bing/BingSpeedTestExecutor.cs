@@ -153,12 +153,11 @@ namespace Foundation.Speedtest.Bing
                         progress?.Report(result);
                     }
                 }
-                catch (Exception exception) when (exception is OperationCanceledException || exception is SpeedtestException)
+                catch (OperationCanceledException)
                 {
                     Logger.Info("Quitting SpeedTest process.");
 
-                    // Stops the child process so it does not keep running after a cancel or an
-                    // output line it could not parse.
+                    // Stops the child process so it does not keep running after a cancel.
                     cmdProcess.Kill();
                     throw;
                 }
