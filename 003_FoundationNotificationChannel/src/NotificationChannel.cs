@@ -98,8 +98,8 @@ namespace Foundation.NotificationChannel {
       ThrowIfDisposed();
 
       lock (_observersSync) {
-        // Attaches to the JSON channel when the first subscriber arrives. If two callers race, the
-        // loser disposes its own observer, leaving one attachment.
+        // Attaches to the JSON channel when the first subscriber arrives; under the lock one caller
+        // at a time gets here, so there is one attachment.
         if (Interlocked.CompareExchange(ref _jsonChannelObserver, null, null) == null) {
           var jsonChannelObserver = new UnderlyingObserver<JObject>(NotificationChannelFactory.GetOrCreate(UnderlyingChannel), OnNext, OnError, OnCompleted);
           if (Interlocked.CompareExchange(ref _jsonChannelObserver, jsonChannelObserver, null) != null) {
