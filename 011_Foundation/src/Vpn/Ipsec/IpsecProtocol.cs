@@ -160,16 +160,16 @@ namespace Foundation.Vpn.Ipsec
             Check.NotNull(connectionAttemptInfo, nameof(connectionAttemptInfo));
             Check.NotNull(connectionLogConsumer, nameof(connectionLogConsumer));
 
-            // Services are started before any entry work, since entry and dial calls depend on
-            // them.
-            EnsureRequiredServicesRunning();
-
             var configuration = (IpsecConnectionConfiguration)connectionAttemptInfo;
 
             try
             {
-                // Inside the try, so a failed entry or a conflict is logged, completes the log and
-                // leaves no entry behind.
+                // Services are started before any entry work, since entry and dial calls depend on
+                // them.
+                EnsureRequiredServicesRunning();
+
+                // Inside the try, so a failed service start, a failed entry or a conflict is logged,
+                // completes the log and leaves no entry behind.
                 var entry = await EnsureDialEntry(configuration.Domain)
                     .ConfigureAwait(false);
 
