@@ -463,8 +463,8 @@ namespace Foundation.ExtProc.Hydra
 							catch (UnauthorizedAccessException ex)
 							{
 								// Denied with the process still running is a real fault, told apart
-							// at once instead of waiting for the process to end.
-							if (processHandle.WaitOne(0))
+								// at once instead of waiting for the process to end.
+								if (processHandle.WaitOne(0))
 									Logger.Error(ex, "Unable to terminate the process (already dead)");
 								else
 									Logger.Error(ex, "Unable to terminate the process (please investigate)");
