@@ -74,7 +74,7 @@ namespace Foundation.Common {
                 return true;
             }
 
-            if(seconds > MaxUnitTimeSeconds) {
+            if(seconds > MaxUnixTimeSeconds) {
                 value = DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc);
                 return true;
             }
@@ -89,13 +89,13 @@ namespace Foundation.Common {
         /// Unlike the Try variant, out-of-range input throws instead of clamping.
         /// </summary>
         public static DateTimeOffset FromUnixTimeSeconds(long seconds) {
-            if((seconds < MinUnixTimeSeconds) || (seconds > MaxUnitTimeSeconds)) {
+            if((seconds < MinUnixTimeSeconds) || (seconds > MaxUnixTimeSeconds)) {
                 throw new ArgumentOutOfRangeException(
                     nameof(seconds),
                     string.Format(
                         CultureInfo.InvariantCulture,
                         "Value must be in range [{0}, {1}]",
-                        MinUnixTimeSeconds, MaxUnitTimeSeconds));
+                        MinUnixTimeSeconds, MaxUnixTimeSeconds));
             }
 
             return new DateTime(seconds * TicksPerSecond + UnixEpochTicks, DateTimeKind.Utc);
@@ -212,7 +212,7 @@ namespace Foundation.Common {
         /// Whole seconds a DateTime can hold relative to 1970: [-62135596800, 253402300799].
         /// </summary>
         private const long MinUnixTimeSeconds = MinTicks / 10000000 - UnixEpochSeconds;
-        private const long MaxUnitTimeSeconds = MaxTicks / 10000000 - UnixEpochSeconds;
+        private const long MaxUnixTimeSeconds = MaxTicks / 10000000 - UnixEpochSeconds;
 
         /// <summary>
         /// Milliseconds: [-62135596800000, 253402300799999].
