@@ -211,14 +211,14 @@ namespace Foundation.Common {
         /// <summary>
         /// Whole seconds a DateTime can hold relative to 1970: [-62135596800, 253402300799].
         /// </summary>
-        private const long MinUnixTimeSeconds = MinTicks / 10000000 - UnixEpochSeconds;
-        private const long MaxUnixTimeSeconds = MaxTicks / 10000000 - UnixEpochSeconds;
+        private const long MinUnixTimeSeconds = MinTicks / TicksPerSecond - UnixEpochSeconds;
+        private const long MaxUnixTimeSeconds = MaxTicks / TicksPerSecond - UnixEpochSeconds;
 
         /// <summary>
         /// Milliseconds: [-62135596800000, 253402300799999].
         /// </summary>
-        private const long MinUnixTimeMilliseconds = MinTicks / 10000 - UnixEpochMilliseconds;
-        private const long MaxUnixTimeMilliseconds = MaxTicks / 10000 - UnixEpochMilliseconds;
+        private const long MinUnixTimeMilliseconds = MinTicks / TicksPerMillisecond - UnixEpochMilliseconds;
+        private const long MaxUnixTimeMilliseconds = MaxTicks / TicksPerMillisecond - UnixEpochMilliseconds;
 
         #endregion
 
