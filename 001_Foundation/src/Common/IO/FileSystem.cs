@@ -13,21 +13,21 @@ namespace Foundation.Common.IO
             Check.NotNull(filePath, nameof(filePath));
 
             // The UTC DateTime converts implicitly to a DateTimeOffset with zero offset.
-            return ((DateTime)File.GetCreationTimeUtc(filePath));
+            return File.GetCreationTimeUtc(filePath);
         }
 
         public DateTimeOffset GetFileLastAccessTime(string filePath)
         {
             Check.NotNull(filePath, nameof(filePath));
 
-            return ((DateTime)File.GetLastAccessTimeUtc(filePath));
+            return File.GetLastAccessTimeUtc(filePath);
         }
 
         public DateTimeOffset GetFileLastWriteTime(string filePath)
         {
             Check.NotNull(filePath, nameof(filePath));
 
-            return ((DateTime)File.GetLastWriteTimeUtc(filePath));
+            return File.GetLastWriteTimeUtc(filePath);
         }
 
         public string ReadAlternateDataStream(string filePath, string streamName)
