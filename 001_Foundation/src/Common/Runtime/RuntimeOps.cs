@@ -36,7 +36,7 @@ namespace Foundation.Common.Runtime
         /// </summary>
         [System.Obsolete("do not use this method", true), EditorBrowsable(EditorBrowsableState.Never)]
         public static bool PropertyBagCheckVersion(DynamicBag dynamicBag, object version)
-            => (object)dynamicBag.Class == version;
+            => dynamicBag.Class == version;
 
         [System.Obsolete("do not use this method", true), EditorBrowsable(EditorBrowsableState.Never)]
         public static void PropertyBagPromoteClass(DynamicBag dynamicBag, object oldClass, object newClass)
