@@ -53,8 +53,7 @@ namespace Foundation.Installer.Common.Tracking
             // instead.
             if (objectType.IsInterface || objectType == typeof(object))
             {
-                IDictionary<string, object> dictionary = new Dictionary<string, object>();
-                return dictionary;
+                return new Dictionary<string, object>();
             }
             return (IDictionary<string, object>)Activator.CreateInstance(objectType);
         }
