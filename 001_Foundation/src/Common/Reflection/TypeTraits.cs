@@ -277,14 +277,14 @@ namespace Foundation.Common.Reflection
 
         public static bool IsCloneable<T>() where T : class
         {
-            Bool isCache;
-            if ((isCache = Cache<T>.IsCloneable) != null)
-                return isCache;
+            Bool cached;
+            if ((cached = Cache<T>.IsCloneable) != null)
+                return cached;
 
-            bool isTrue = TypeTraits.IsCloneable(typeof(T));
-            Cache<T>.IsCloneable = isTrue;
+            bool isCloneable = TypeTraits.IsCloneable(typeof(T));
+            Cache<T>.IsCloneable = isCloneable;
 
-            return isTrue;
+            return isCloneable;
         }
 
         /// <summary>
