@@ -253,7 +253,7 @@ namespace Foundation.Common.Reflection
         {
             // A null Bool means not yet computed, so the cache needs a nullable wrapper rather
             // than a plain bool.
-            Bool canRoundtrip = Cache<T>.CanStringRountrip;
+            Bool canRoundtrip = Cache<T>.CanStringRoundtrip;
             if (canRoundtrip != null)
                 return canRoundtrip;
 
@@ -262,7 +262,7 @@ namespace Foundation.Common.Reflection
             // converting in only one direction is not enough.
             Boolean roundtrip = converter.CanConvertFrom(TypeCache.String) && converter.CanConvertTo(TypeCache.String);
 
-            Cache<T>.CanStringRountrip = roundtrip;
+            Cache<T>.CanStringRoundtrip = roundtrip;
             return roundtrip;
         }
 
@@ -298,7 +298,7 @@ namespace Foundation.Common.Reflection
             public static volatile Bool IsCloneable;
             public static volatile Bool IsSealable;
             public static volatile TypeConverter TypeConverter;
-            public static volatile Bool CanStringRountrip;
+            public static volatile Bool CanStringRoundtrip;
             public static volatile TypeCode TypeCode;
             public static volatile string PrettyTypeName;
             // ReSharper restore StaticFieldInGenericType
