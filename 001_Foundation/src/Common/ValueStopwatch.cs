@@ -5,7 +5,7 @@ namespace Foundation.Common {
     [DebuggerDisplay("Elapsed = {" + nameof(Elapsed) + "}")]
     public readonly struct ValueStopwatch {
         /// <summary>
-        /// Stopwatch units per TimeSpan tick. This is 1.0 only when Stopwatch.Frequency is 10 MHz.
+        /// TimeSpan ticks per Stopwatch unit. This is 1.0 only when Stopwatch.Frequency is 10 MHz.
         /// </summary>
         private static readonly double TimestampToTicks = ((double)TimeSpan.TicksPerSecond)/Stopwatch.Frequency;
 
