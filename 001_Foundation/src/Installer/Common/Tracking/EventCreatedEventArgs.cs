@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Foundation.Installer.Common.Tracking
 {
     /// <summary>
-    /// Arguments or the event <see cref="IEventsStorage.EventCreated"/>.
+    /// Arguments of the event <see cref="DirectoryEventsStorage.EventCreated"/>.
     /// </summary>
     public sealed class EventCreatedEventArgs : EventArgs
     {
