@@ -138,7 +138,7 @@ namespace Foundation.Vpn.Ipsec
             {
                 builder.Protocol(Foundation.Vpn.Identity.Protocol.IPSec);
                 // No specific address, only port 500, the standard IKE port.
-                builder.ServerEndPoint(new IPEndPoint(IPAddress.Any, 500));
+                builder.ServerEndPoint(new IPEndPoint(IPAddress.Any, IpsecProtocol.Port));
                 builder.ServerDomain(serverDomain);
 
                 return builder.Build();

@@ -37,7 +37,7 @@ namespace Foundation.Vpn.Ipsec
 
             SessionId = connection.CorrelationId;
             // The port is fixed at 500, the IKE port, and is not taken from the connection.
-            ServerEndPoint = new IPEndPoint(connection.RemoteEndPoint, 500);
+            ServerEndPoint = new IPEndPoint(connection.RemoteEndPoint, IpsecProtocol.Port);
 
             var networkInterfaces = networkInterfaceCatalog.GetAllNetworkInterfaces().ToArray();
             var primaryNetworkInterface = GetPrimaryNetworkInterface(networkInterfaces, connection);
