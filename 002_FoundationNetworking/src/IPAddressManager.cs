@@ -138,13 +138,13 @@ namespace Foundation.Networking
                 {
                     // We have to check if one is greater than the other.
 
-                    byte[] v4 = x.GetAddressBytes();
-                    byte[] v6 = y.GetAddressBytes();
+                    byte[] xBytes = x.GetAddressBytes();
+                    byte[] yBytes = y.GetAddressBytes();
 
                     // They are all the same size (4/16).
-                    for (var i = 0; i < v4.Length; i++)
+                    for (var i = 0; i < xBytes.Length; i++)
                     {
-                        var r = v4[i].CompareTo(v6[i]);
+                        var r = xBytes[i].CompareTo(yBytes[i]);
                         if (r != 0)
                         {
                             return r;
