@@ -441,16 +441,14 @@ namespace Foundation.Networking
 			// Resolve by IP first
 			if (IPAddress.TryParse(host, out IPAddress ipAddress))
 			{
-				var endPoint = new IPEndPoint(ipAddress, port);
-				return endPoint;
+				return new IPEndPoint(ipAddress, port);
 			}
 
 			// Resolve by hostname as a fallback.
 			ipAddress = GetHostIPAddress(host);
 			if (ipAddress != null)
 			{
-				var endPoint1 = new IPEndPoint(ipAddress, port);
-				return endPoint1;
+				return new IPEndPoint(ipAddress, port);
 			}
 
 			throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "Failed to create IP endpoint for the host '{0}' and port '{1}'.",
@@ -466,16 +464,14 @@ namespace Foundation.Networking
 			// Resolve by IP first
 			if (IPAddress.TryParse(host, out IPAddress ipAddress))
 			{
-				var endPoint = new IPEndPoint(ipAddress, port);
-				return endPoint;
+				return new IPEndPoint(ipAddress, port);
 			}
 
 			// Resolve by hostname as a fallback.
 			ipAddress = await GetHostIPAddressAsync(host);
 			if (ipAddress != null)
 			{
-				var endPoint1 = new IPEndPoint(ipAddress, port);
-				return endPoint1;
+				return new IPEndPoint(ipAddress, port);
 			}
 
 			throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "Failed to create IP endpoint for the host '{0}' and port '{1}'.",
@@ -493,8 +489,7 @@ namespace Foundation.Networking
 			}
 			// When a name resolves to several addresses, one is picked at random, so repeated
 			// pings to the same name may reach different machines and report different times.
-			var random = addresses.GetRandomElement();
-			return random;
+			return addresses.GetRandomElement();
 		}
 
 		private static async Task<IPAddress> GetHostIPAddressAsync(string host)
@@ -508,8 +503,7 @@ namespace Foundation.Networking
 				Logger.Warn(CultureInfo.InvariantCulture, "{0}: Failed to resolve host name '{1}'", nameof(GetHostIPAddress), host);
 				return null;
 			}
-			var random = addresses.GetRandomElement();
-			return random;
+			return addresses.GetRandomElement();
 		}
 	}
 }
