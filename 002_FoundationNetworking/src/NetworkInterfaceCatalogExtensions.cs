@@ -41,7 +41,6 @@ namespace Foundation.Networking
         {
             // Discards the interface and keeps only the result, so a primary index whose interface
             // is down or loopback counts as no connection.
-            NetworkInterface _;
             return catalog.TryGetCurrentPrimaryNetworkInterface(out _);
         }
 
