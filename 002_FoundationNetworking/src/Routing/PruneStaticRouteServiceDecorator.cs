@@ -14,7 +14,7 @@ namespace Foundation.Networking.Routing
 {
     /// <summary>
     ///     Decorates an IStaticRouteService by pruning stale routes on initialize,
-    ///     storing 'owned' routes for re-adding on deinitialization.
+    ///     storing 'owned' routes for removal on deinitialization.
     /// </summary>
     internal sealed class PruneStaticRouteServiceDecorator : IStaticRouteService, IServiceControls, IAsyncDisposable
     {
