@@ -12,13 +12,12 @@ using NLog;
 
 namespace Foundation.Networking.IPInterface
 {
-    /// <inheritdoc />
+    /// <summary>
+    /// Shares one native interface change registration among all subscribers by counting Enable
+    /// and Disable calls.
+    /// </summary>
     internal sealed class IPInterfaceNotificationSource : IIPInterfaceNotificationSource
     {
-        /// <summary>
-        /// Shares one native interface change registration among all subscribers by counting Enable
-        /// and Disable calls.
-        /// </summary>
         [NotNull]
         private static readonly ILogger Logger = LogManager.GetCurrentClassLogger();
 
