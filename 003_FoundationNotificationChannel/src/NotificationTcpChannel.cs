@@ -19,7 +19,6 @@ namespace Foundation.NotificationChannel
   public sealed class NotificationTcpChannel : ObservableBase<byte[]>, INotificationTcpChannel
   {
     private static readonly TimeSpan ReconnectInterval = TimeSpan.FromSeconds(5.0);
-    // Settable so that tests need not wait seconds for each connect.
     private static readonly TimeSpan StartReceivingDelay = TimeSpan.FromSeconds(5.0);
     private const int MaxReconnectCount = 5;
     private const int HeaderSize = 4;
