@@ -41,11 +41,11 @@ namespace Foundation.NotificationChannel {
             notificationTcpChannel = NotificationTcpChannel = NotificationChannelFactory.GetOrCreate(endPoint, KeepAliveTimeout);
           }
           notificationChannel = NotificationChannelFactory<TMessage>.GetOrCreate(notificationTcpChannel);
-          IDisposable value = notificationChannel.Subscribe(this);
-          var s = _subscriptions.GetOrAdd(typeof(TMessage).Name, value);
-          if (!ReferenceEquals(s, value)) {
-            s?.Dispose();
-            _subscriptions[typeof(TMessage).Name] = value;
+          IDisposable subscription = notificationChannel.Subscribe(this);
+          var previous = _subscriptions.GetOrAdd(typeof(TMessage).Name, subscription);
+          if (!ReferenceEquals(previous, subscription)) {
+            previous?.Dispose();
+            _subscriptions[typeof(TMessage).Name] = subscription;
           }
           // Receiving starts only after the observer is attached, so messages arriving right after
           // the start already have a subscriber.
