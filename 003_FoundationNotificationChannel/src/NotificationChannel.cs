@@ -74,13 +74,13 @@ namespace Foundation.NotificationChannel {
       try {
         // A missing "message" field yields null. The exception that follows is caught below, and
         // the message is dropped.
-        var m = value[MessageField];
+        var messageToken = value[MessageField];
 
         if (Logger.IsTraceEnabled) {
-          Logger.Trace(CultureInfo.InvariantCulture, "{0} received:{1}", typeof(TMessage).Name, m.ToString(Newtonsoft.Json.Formatting.None));
+          Logger.Trace(CultureInfo.InvariantCulture, "{0} received:{1}", typeof(TMessage).Name, messageToken.ToString(Newtonsoft.Json.Formatting.None));
         }
 
-        message = MessageConverter(m);
+        message = MessageConverter(messageToken);
         return true;
       }
       catch (Exception e) {
@@ -147,15 +147,15 @@ namespace Foundation.NotificationChannel {
     private void OnNext(JObject value) {
       Check.NotNull(value, nameof(value));
 
-      JToken mt;
+      JToken messageType;
       // Objects without "message_type" are ignored silently.
-      if (!value.TryGetValue(MessageTypeField, out mt)) {
+      if (!value.TryGetValue(MessageTypeField, out messageType)) {
         return;
       }
 
       // Other types on the shared JSON channel are skipped before any conversion. For example, a
       // channel whose MessageType is 7 ignores {"message_type":3,...}.
-      if (mt.Value<int>() == MessageType && TryReadMessage(value, out var message)) {
+      if (messageType.Value<int>() == MessageType && TryReadMessage(value, out var message)) {
         OnMessageReceived(message);
       }
     }
