@@ -30,7 +30,6 @@ namespace Foundation.NotificationChannel {
 
     [SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "0"), DebuggerStepThrough]
     internal static void Release(NotificationChannel<TMessage> channel) {
-      Lazy<NotificationChannel<TMessage>> _;
       // Removes only the map entry; disposing the channel is left to the caller.
       MessageChannels.TryRemove(channel.UnderlyingChannel, out _);
     }

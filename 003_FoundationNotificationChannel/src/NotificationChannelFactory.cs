@@ -46,7 +46,6 @@ namespace Foundation.NotificationChannel {
     internal static void Release(INotificationTcpChannel channel) {
       Check.NotNull(channel, nameof(channel));
 
-      Lazy<NotificationTcpChannel> _;
       // Removes only the map entry for the channel's endpoint and does not dispose the channel.
       // The next GetOrCreate for that endpoint builds a new one.
       TcpChannels.TryRemove(channel.EndPoint, out _);
@@ -56,7 +55,6 @@ namespace Foundation.NotificationChannel {
     internal static void Release(NotificationJsonChannel channel) {
       Check.NotNull(channel, nameof(channel));
 
-      Lazy<NotificationJsonChannel> _;
       // Keyed by the underlying TCP channel, matching GetOrCreate, so the next request for it
       // builds a fresh JSON channel.
       JsonChannels.TryRemove(channel.UnderlyingChannel, out _);

@@ -39,10 +39,9 @@ namespace Foundation.NotificationChannel
             Check.NotNull(observer, nameof(observer));
 
             Logger.Trace(CultureInfo.InvariantCulture, "{0}: {1}", nameof(Unsubscribe), typeof(TMessage).Name);
-            Lazy<Subscription> value;
             // Removing an observer that is not subscribed is a no-op, so disposing a subscription
             // twice is harmless.
-            Observers.TryRemove(observer, out value);
+            Observers.TryRemove(observer, out _);
         }
 
         protected virtual void OnMessageReceived(TMessage message)
