@@ -224,7 +224,7 @@ namespace Foundation.NotificationChannel
         {
           _isReceivingStarted = false;
           FinishMessageLoopTask(ref _messageLoopTask);
-          _keepAliveTimer.Change(-1, -1);
+          _keepAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
           _client?.Dispose();
         }
         finally
