@@ -131,7 +131,7 @@ namespace Calnoren.Service.Application
 
         private IFeatureManager FeatureManager => _featureManager;
 
-        // The hidden operation names of the .10 members.
+        // The hidden operation names of the members in ManagementChannelImpl.SubscriptionAndStates.cs.
         private static string TrId(int id) => OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(id);
 
         /// <summary>Marks text for translation; the text is used as it is.</summary>
