@@ -182,7 +182,7 @@ namespace Calnoren.Service.Application
 
             // A local, non-persisted provider registered under "Account". Its initial value is
             // whatever is passed here, until something sets it.
-            var kxaccount = ValueProvider.Create("");
+            var account = ValueProvider.Create("");
 
             // This catalog exposes the listed values by name to the modules that receive it (VPN,
             // notification channel, support, upsell, firewall) and to BackendFactory. A key
@@ -208,7 +208,7 @@ namespace Calnoren.Service.Application
             piiValueProviderCatalog.Register("SkipPostInstallOptIn", _skipPostInstallOptIn);
             // Registration order has no effect here, but the key names must match what the
             // consuming modules look up.
-            piiValueProviderCatalog.Register("Account", kxaccount);
+            piiValueProviderCatalog.Register("Account", account);
 
             // Module order follows the builder chain. Registrations in the inline modules sit
             // alongside the library modules, so an interface registered twice depends on how the
