@@ -1,6 +1,6 @@
 using Foundation.Firewall.NetFilter;
 
-namespace CALNOREN.Service.Backend
+namespace Calnoren.Service.Backend
 {
   /// <summary>
   /// Parameters handed to the NetFilter firewall SDK.
