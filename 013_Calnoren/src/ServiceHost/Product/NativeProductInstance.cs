@@ -201,7 +201,7 @@ namespace ServiceHost.Product
             // Runs once per process, before any instance member is used, so every instance shares
             // the same quirk container. If the lookup throws here, the type fails to initialize
             // and every later use of the class fails too.
-            quirks = ((QuirkContainer)Quirks.Instance)[OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(6432)];
+            quirks = Quirks.Instance[OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(6432)];
         }
     }
 }

@@ -488,9 +488,8 @@ namespace Calnoren.Service.Application
 		public async Task<BundleState> GetBundleState()
 		{
 			var state = _productInstance.GetBundleState();
-			// The product's bundle state is cast to its raw uint flags and rebuilt as the RPC
-			// BundleState type.
-			return BundleState.FromFlags((uint)state);
+			// The product's bundle state flags are rebuilt as the RPC BundleState type.
+			return BundleState.FromFlags(state);
 		}
 		
 		
