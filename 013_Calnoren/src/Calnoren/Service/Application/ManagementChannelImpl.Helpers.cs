@@ -41,8 +41,7 @@ namespace Calnoren.Service.Application
 
         private async Task<string> GetProtocolAsync()
         {
-            var protocol = await _vpnConnectionService.GetProtocolAsync();
-            return protocol;
+            return await _vpnConnectionService.GetProtocolAsync();
         }
 
         private async Task InternalReconnect()
@@ -167,8 +166,7 @@ namespace Calnoren.Service.Application
 
         private Task TrackJsonEventAsync(string @event, string body)
         {
-            var result = body.GetProperties();
-            TrackEvent(@event, result);
+            TrackEvent(@event, body.GetProperties());
             return Foundation.Common.Threading.TaskServices.CompletedTask;
         }
 

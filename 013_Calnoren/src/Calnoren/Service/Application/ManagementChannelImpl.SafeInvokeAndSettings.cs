@@ -67,7 +67,7 @@ namespace Calnoren.Service.Application
             var clientTag = systemDataContainer.CreateValuable<string>("ClientTag", string.Empty);
             var channel = CreateChannelProvider(clientTag);
             var assembly = typeof(ManagementChannelImpl).Assembly;
-            var instance = new NativeProductInstance()
+            return new NativeProductInstance()
             {
                 FullImageName = Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty,
                 DisplayName = assembly.GetProductName(),
@@ -85,8 +85,6 @@ namespace Calnoren.Service.Application
                 Release = assembly.GetProductRelease(),
                 Version = assembly.GetProductVersion(),
             };
-
-            return instance;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
