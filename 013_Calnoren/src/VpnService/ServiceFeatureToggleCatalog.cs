@@ -12,10 +12,10 @@ namespace VpnService{internal sealed class ServiceFeatureToggleCatalog:IFeatureT
 		/// </summary>
 		public ServiceFeatureToggleCatalog(){KAMMKGDFPEKDGJOAIPMAODLCCDHFLNIJGEOJ.INCOHFKBFJJCCCJDAHALGLACNPNFBIDJCIDJ.OCCBBKEJGJPHCIKNHHFDJCFEKMLHHJDPPMNF();}
 		public IEnumerable<IFeatureToggle>GetFeatureToggles(){
-		// Onboarding variants are chained so that at most one is picked. Affiliates onboarding
-		// excludes Dark, Dark excludes Light, and Blue is used only when neither Dark nor Light is
-		// on. The conditions use the non-short-circuit & operator, so both sides are built into
-		// the combined condition.
+		// Onboarding variants are chained: Affiliates onboarding excludes Dark, Dark excludes
+		// Light, and Blue is used only when neither Dark nor Light is on, so Affiliates can be on
+		// beside Light or Blue. The conditions use the non-short-circuit & operator, so both sides
+		// are built into the combined condition.
 		yield return FeatureToggle.Enable(Feature.AutomaticUpdate).When(!ConditionFactory.ChannelIs(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(8424)));yield return FeatureToggle.Enable(Feature.OnboardingAffiliates).When(ConditionFactory.RegistryKeyIsTrue(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(8434),OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(8502)));yield return FeatureToggle.Enable(Feature.DarkOnboarding).When(!ConditionFactory.FeatureAvailable(Feature.OnboardingAffiliates) & Foundation.ServiceDiscovery.Features.ConditionFactory.ExperimentIsEnabled(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(8546)));yield return FeatureToggle.Enable(Feature.LightOnboarding).When(!ConditionFactory.FeatureAvailable(Feature.DarkOnboarding) & Foundation.ServiceDiscovery.Features.ConditionFactory.ExperimentIsEnabled(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(8598)));yield return FeatureToggle.Enable(Feature.BlueOnboarding).When(!ConditionFactory.FeatureAvailable(Feature.DarkOnboarding) & !ConditionFactory.FeatureAvailable(Feature.LightOnboarding));yield return FeatureToggle.Enable(Feature.ProceedWithBasicSecondOptin).When(ConditionFactory.Always());yield return FeatureToggle.Enable(Feature.Speedtest).When(!Foundation.ServiceDiscovery.Features.ConditionFactory.ExperimentDefined(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(8652)));yield return FeatureToggle.Enable(Feature.BypassProcess).When(ConditionFactory.FeatureAvailable(Foundation.Firewall.NetFilter.Features.NetFilterFeature.NetFilterFirewall));
 			// Promotions from this source are suppressed when any enabled experiment matches by
 			// suffix, not by an exact name.

@@ -25,8 +25,8 @@ namespace ServiceHost.Product
         private Version version;
 
         /// <summary>
-        /// Readonly and never assigned in the shown constructors, so DeviceHashVersion reports the
-        /// field's default of zero unless set elsewhere during construction.
+        /// Readonly and never assigned, so DeviceHashVersion always reports the field's default of
+        /// zero.
         /// </summary>
         private readonly int deviceHashVersion;
 

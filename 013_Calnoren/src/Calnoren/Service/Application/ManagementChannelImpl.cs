@@ -302,7 +302,7 @@ namespace Calnoren.Service.Application
         {
             IBandwidthService bandwidthService = serviceRegistry.GetInstance<IBandwidthService>();
             // The service keeps a reference to this instance through these handlers, and they are
-            // not detached in the code shown.
+            // never detached.
             bandwidthService.BandwidthEvent += HandleBandwidthEvent;
             bandwidthService.BandwidthStatusChanged += HandleBandwidthStatusChanged;
             bandwidthService.TrafficStatisticsChanged += HandleTrafficStatisticsChanged;
