@@ -1,7 +1,0 @@
-namespace Calnoren.Common.Support
-{
-    internal sealed partial class DataContainerCatalog
-    {
-        private const string ROOT_PATH = @"SOFTWARE\Calnoren";
-    }
-}
