@@ -25,8 +25,8 @@ namespace ServiceHost.Product
         private Version version;
 
         /// <summary>
-        /// Readonly and never assigned in the shown constructors, so DeviceHashVersion reports the
-        /// field's default of zero unless set elsewhere during construction.
+        /// Readonly and never assigned, so DeviceHashVersion always reports the field's default of
+        /// zero.
         /// </summary>
         private readonly int deviceHashVersion;
 
@@ -201,7 +201,7 @@ namespace ServiceHost.Product
             // Runs once per process, before any instance member is used, so every instance shares
             // the same quirk container. If the lookup throws here, the type fails to initialize
             // and every later use of the class fails too.
-            quirks = ((QuirkContainer)Quirks.Instance)[OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(6432)];
+            quirks = Quirks.Instance[OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(6432)];
         }
     }
 }

@@ -2,7 +2,7 @@ namespace Calnoren.Common.Support
 {
     using Calnoren.Common.Rpc;
 
-    // The constants of the classes in HeadlessStudioSupport.cs, which the first commit does not hold.
+    // The constants of the classes in HeadlessStudioSupport.cs.
     internal sealed partial class BypassDomainsSettingsAdapter
     {
         private const string RK_GeneralSettings = DefaultValueKeys.GeneralSettings;
@@ -15,7 +15,7 @@ namespace Calnoren.Common.Support
 
     internal sealed partial class GoogleAnalyticsParameters
     {
-        // The product's tracking id is not in the first commit.
+        // Empty: no tracking id is set.
         private const string GA_TRACKING_ID = "";
         private const string KEY_MACHINEGUID = "MachineGuid";
     }

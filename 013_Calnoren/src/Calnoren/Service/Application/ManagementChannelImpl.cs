@@ -131,7 +131,7 @@ namespace Calnoren.Service.Application
 
         private IFeatureManager FeatureManager => _featureManager;
 
-        // The hidden operation names of the .10 members.
+        // The hidden operation names of the members in ManagementChannelImpl.SubscriptionAndStates.cs.
         private static string TrId(int id) => OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(id);
 
         /// <summary>Marks text for translation; the text is used as it is.</summary>
@@ -302,7 +302,7 @@ namespace Calnoren.Service.Application
         {
             IBandwidthService bandwidthService = serviceRegistry.GetInstance<IBandwidthService>();
             // The service keeps a reference to this instance through these handlers, and they are
-            // not detached in the code shown.
+            // never detached.
             bandwidthService.BandwidthEvent += HandleBandwidthEvent;
             bandwidthService.BandwidthStatusChanged += HandleBandwidthStatusChanged;
             bandwidthService.TrafficStatisticsChanged += HandleTrafficStatisticsChanged;
