@@ -61,7 +61,6 @@ namespace Foundation.Rpc.Client.Internal
 
         private void OnWatchedTaskCompleted(Task watchedTask)
         {
-            string _;
             _watchedTasks.TryRemove(watchedTask, out _);
         }
     }
