@@ -10,14 +10,14 @@ namespace Calnoren.Setup.RegCleaner
 		static void RemoveEmptyKey(
 		    RegistryKey parentKey,
 		    string subKeyPath,
-		    string keyToBeRemoved) => RemoveEmptyKey(parentKey, subKeyPath, null, keyToBeRemoved);
+		    string valueName) => RemoveEmptyKey(parentKey, subKeyPath, null, valueName);
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		static void RemoveEmptyKey(
 		    RegistryKey parentKey,
 		    string subKeyPath,
-		    string valueOfKeyToBeRemoved,
-		    string keyToBeRemoved)
+		    string valueSubKeyPath,
+		    string valueName)
 		{
 			SafeExecute(() =>
 			{
@@ -35,12 +35,12 @@ namespace Calnoren.Setup.RegCleaner
 						SafeExecute(() =>
 						{
 							// When a nested path is given, the value is read from
-							// name\valueOfKeyToBeRemoved, but the whole subkey name is deleted.
-							var adobeKeyName = (string.IsNullOrEmpty(valueOfKeyToBeRemoved)) ? 
+							// name\valueSubKeyPath, but the whole subkey name is deleted.
+							var adobeKeyName = (string.IsNullOrEmpty(valueSubKeyPath)) ? 
 								name : 
-								name + @"\" + valueOfKeyToBeRemoved;
+								name + @"\" + valueSubKeyPath;
 							using (var adobeSubKey = subKey.OpenSubKey(adobeKeyName)) {
-								var value = adobeSubKey?.GetValue(keyToBeRemoved) as string;
+								var value = adobeSubKey?.GetValue(valueName) as string;
 
 								if (value != null && 
 									value.StartsWith("IPSDRV", StringComparison.OrdinalIgnoreCase)) {
