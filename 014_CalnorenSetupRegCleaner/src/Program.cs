@@ -7,13 +7,13 @@ namespace Calnoren.Setup.RegCleaner
 	internal class Program
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		static void RemoveEmptyKey(
+		static void RemoveIpsdrvKeys(
 		    RegistryKey parentKey,
 		    string subKeyPath,
-		    string valueName) => RemoveEmptyKey(parentKey, subKeyPath, null, valueName);
+		    string valueName) => RemoveIpsdrvKeys(parentKey, subKeyPath, null, valueName);
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		static void RemoveEmptyKey(
+		static void RemoveIpsdrvKeys(
 		    RegistryKey parentKey,
 		    string subKeyPath,
 		    string valueSubKeyPath,
@@ -72,9 +72,9 @@ namespace Calnoren.Setup.RegCleaner
 			SafeExecute(() =>
 			{
 				using (var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default)) {
-					RemoveEmptyKey(localMachine, "UNREADABLE_88", "UNREADABLE_170");
-					RemoveEmptyKey(localMachine, "UNREADABLE_196", "UNREADABLE_270");
-					RemoveEmptyKey(localMachine, "UNREADABLE_296", "UNREADABLE_456", "UNREADABLE_170");
+					RemoveIpsdrvKeys(localMachine, "UNREADABLE_88", "UNREADABLE_170");
+					RemoveIpsdrvKeys(localMachine, "UNREADABLE_196", "UNREADABLE_270");
+					RemoveIpsdrvKeys(localMachine, "UNREADABLE_296", "UNREADABLE_456", "UNREADABLE_170");
 				}
 			});
 			SafeExecute(() =>
@@ -82,7 +82,7 @@ namespace Calnoren.Setup.RegCleaner
 				// The 32-bit view is opened separately so that WOW6432Node entries are cleaned on
 				// 64-bit systems.
 				using (var localMachine32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)) {
-					RemoveEmptyKey(localMachine32, "UNREADABLE_494", "UNREADABLE_170");
+					RemoveIpsdrvKeys(localMachine32, "UNREADABLE_494", "UNREADABLE_170");
 				}
 			});
 		}
