@@ -7,17 +7,17 @@ namespace Calnoren.Setup.RegCleaner
 	internal class Program
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		static void RemoveEmptyKey(
+		static void RemoveIpsdrvKeys(
 		    RegistryKey parentKey,
 		    string subKeyPath,
-		    string keyToBeRemoved) => RemoveEmptyKey(parentKey, subKeyPath, null, keyToBeRemoved);
+		    string valueName) => RemoveIpsdrvKeys(parentKey, subKeyPath, null, valueName);
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		static void RemoveEmptyKey(
+		static void RemoveIpsdrvKeys(
 		    RegistryKey parentKey,
 		    string subKeyPath,
-		    string valueOfKeyToBeRemoved,
-		    string keyToBeRemoved)
+		    string valueSubKeyPath,
+		    string valueName)
 		{
 			SafeExecute(() =>
 			{
@@ -35,12 +35,12 @@ namespace Calnoren.Setup.RegCleaner
 						SafeExecute(() =>
 						{
 							// When a nested path is given, the value is read from
-							// name\valueOfKeyToBeRemoved, but the whole subkey name is deleted.
-							var adobeKeyName = (string.IsNullOrEmpty(valueOfKeyToBeRemoved)) ? 
+							// name\valueSubKeyPath, but the whole subkey name is deleted.
+							var adobeKeyName = (string.IsNullOrEmpty(valueSubKeyPath)) ? 
 								name : 
-								name + @"\" + valueOfKeyToBeRemoved;
+								name + @"\" + valueSubKeyPath;
 							using (var adobeSubKey = subKey.OpenSubKey(adobeKeyName)) {
-								var value = adobeSubKey?.GetValue(keyToBeRemoved) as string;
+								var value = adobeSubKey?.GetValue(valueName) as string;
 
 								if (value != null && 
 									value.StartsWith("IPSDRV", StringComparison.OrdinalIgnoreCase)) {
@@ -72,9 +72,9 @@ namespace Calnoren.Setup.RegCleaner
 			SafeExecute(() =>
 			{
 				using (var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default)) {
-					RemoveEmptyKey(localMachine, "UNREADABLE_88", "UNREADABLE_170");
-					RemoveEmptyKey(localMachine, "UNREADABLE_196", "UNREADABLE_270");
-					RemoveEmptyKey(localMachine, "UNREADABLE_296", "UNREADABLE_456", "UNREADABLE_170");
+					RemoveIpsdrvKeys(localMachine, "UNREADABLE_88", "UNREADABLE_170");
+					RemoveIpsdrvKeys(localMachine, "UNREADABLE_196", "UNREADABLE_270");
+					RemoveIpsdrvKeys(localMachine, "UNREADABLE_296", "UNREADABLE_456", "UNREADABLE_170");
 				}
 			});
 			SafeExecute(() =>
@@ -82,7 +82,7 @@ namespace Calnoren.Setup.RegCleaner
 				// The 32-bit view is opened separately so that WOW6432Node entries are cleaned on
 				// 64-bit systems.
 				using (var localMachine32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)) {
-					RemoveEmptyKey(localMachine32, "UNREADABLE_494", "UNREADABLE_170");
+					RemoveIpsdrvKeys(localMachine32, "UNREADABLE_494", "UNREADABLE_170");
 				}
 			});
 		}
