@@ -192,8 +192,7 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Web
                     var sectionsToken = ((JObject)document)["sections"];
                     if (sectionsToken == null || sectionsToken.Type != JTokenType.Object)
                     {
-                        var errorMessage = string.Format(CultureInfo.InvariantCulture, "Document is missing required property '{0}' or it has invalid type", "sections");
-                        throw new FileFormatException(requestUri, errorMessage);
+                        throw new FileFormatException(requestUri, string.Format(CultureInfo.InvariantCulture, "Document is missing required property '{0}' or it has invalid type", "sections"));
                     }
 
                     var sections = ServiceDiscoveryDocument.EnumerateSections((JObject)sectionsToken).ToArray();
