@@ -149,34 +149,34 @@ namespace Foundation.ServiceDiscovery.Internal.Providers.Cache
             // Update cache with result
             foreach (var section in nonCached)
             {
-                var section1 = section;
-                if (section1.ValueType == Newtonsoft.Json.Linq.JTokenType.None)
+                var resolvedSection = section;
+                if (resolvedSection.ValueType == Newtonsoft.Json.Linq.JTokenType.None)
                 {
                     // An empty server value for a section we sent with the same id and timestamp
                     // means our local copy is current, so that body is reused.
                     if (query.Contains(section.Metadata, SectionMetadata.IdTimestampComparer))
                     {
                         // Replace body
-                        var localSection = result.Values.Find(section1.Metadata.Key);
+                        var localSection = result.Values.Find(resolvedSection.Metadata.Key);
                         if (localSection == null)
                         {
                             Logger.Error(CultureInfo.InvariantCulture, "Server returned empty value for section '{0}' and local value is also missing.", section.Metadata.Key);
                             continue;
                         }
 
-                        section1 = section1.CloneWithValue(localSection.ExtractObjectInternal(false));
+                        resolvedSection = resolvedSection.CloneWithValue(localSection.ExtractObjectInternal(false));
                     }
                     else
                     {
                         // An empty value for an unrequested version becomes an empty object so the
                         // cache never holds a valueless section.
-                        section1 = section1.CloneWithValue(new Newtonsoft.Json.Linq.JObject());
+                        resolvedSection = resolvedSection.CloneWithValue(new Newtonsoft.Json.Linq.JObject());
                     }
                 }
 
-                var metadata = section1.Metadata;
-                result[metadata] = section1;
-                locationCache?.UpdateObject(GetCacheKeyForSection(metadata, UserStatus.IsPremium), section1);
+                var metadata = resolvedSection.Metadata;
+                result[metadata] = resolvedSection;
+                locationCache?.UpdateObject(GetCacheKeyForSection(metadata, UserStatus.IsPremium), resolvedSection);
             }
 
             return result.Values;
