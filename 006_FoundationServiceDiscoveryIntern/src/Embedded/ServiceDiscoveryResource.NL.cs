@@ -259,7 +259,7 @@ namespace Foundation.ServiceDiscovery.Internal.Embedded
                     Ssl};
             
             /// <summary>
-            ///   A lookup table for each section keyed on its <see cref="RawSection.Key"/>.
+            ///   A lookup table for each section keyed on its <see cref="RawSectionMetadata.Key"/>.
             /// </summary>
             public static readonly global::System.Collections.Generic.IDictionary<string, RawSection> SectionByKey = new global::System.Collections.Generic.Dictionary<string, RawSection>(System.StringComparer.OrdinalIgnoreCase)
                     {
