@@ -57,7 +57,7 @@ namespace Foundation.Speedtest.Mlab
 
             IProgress<MeasurementData> uploadProgress = progress.Transform<MeasurementData, ISpeedtestResult>(result.UploadProgressConvertor);
             result.StartUpload();
-            await NdtUploader.UploadestAsync(new NdtOptions(ndtServer, _configuration.MaxUploadBytes), uploadProgress, cancellationToken).ConfigureAwait(false);
+            await NdtUploader.UploadTestAsync(new NdtOptions(ndtServer, _configuration.MaxUploadBytes), uploadProgress, cancellationToken).ConfigureAwait(false);
             result.FinishedUpload();
             progress.Report(result);
 

@@ -15,7 +15,7 @@ namespace Foundation.Speedtest.Mlab.Api
     /// </summary>
     internal static class NdtUploader
     {
-        public static async Task UploadestAsync(NdtOptions options, IProgress<MeasurementData> progress, CancellationToken cancellationToken)
+        public static async Task UploadTestAsync(NdtOptions options, IProgress<MeasurementData> progress, CancellationToken cancellationToken)
         {
             Check.NotNull(options, nameof(options));
             Check.NotNull(progress, nameof(progress));
