@@ -90,8 +90,7 @@ namespace Foundation.Speedtest.Ookla
                 string cliArgs = $"-L -f json {FormatConfigUrlArgument(configUrl)}";
                 using (Process cmdProcess = CreateSpeedTestCliProcess(cliArgs))
                 {
-                    bool success = cmdProcess.Start();
-                    if (!success)
+                    if (!cmdProcess.Start())
                     {
                         throw new SpeedtestException("Unable to start process [speedtest.exe] to retrieve speedtest servers.");
                     }
@@ -139,8 +138,7 @@ namespace Foundation.Speedtest.Ookla
             {
                 using (Process cmdProcess = CreateSpeedTestCliProcess(cliArgs))
                 {
-                    bool isStarted = cmdProcess.Start();
-                    if (!isStarted)
+                    if (!cmdProcess.Start())
                     {
                         throw new SpeedtestException("Unable to start process [speedtest.exe]");
                     }
