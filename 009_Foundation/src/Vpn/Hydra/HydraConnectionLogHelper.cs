@@ -30,12 +30,12 @@ namespace Foundation.Vpn.Hydra
                     {
                         foreach (var ipInfo in hostInfo.Addresses)
                         {
-                            connectionLogConsumer.AddEntry(new VpnConnectionLogEntry(hostInfo.HostName, (int)hostInfo.Error, ipInfo.Address, 443, (int)ipInfo.State, ipInfo.ErrorDetail));
+                            connectionLogConsumer.AddEntry(new VpnConnectionLogEntry(hostInfo.HostName, hostInfo.Error, ipInfo.Address, 443, ipInfo.State, ipInfo.ErrorDetail));
                         }
                     }
                     else
                     {
-                        connectionLogConsumer.AddEntry(new VpnConnectionLogEntry(hostInfo.HostName, (int)hostInfo.Error, IPAddress.Any, 443, (int)hostInfo.Error, 0));
+                        connectionLogConsumer.AddEntry(new VpnConnectionLogEntry(hostInfo.HostName, hostInfo.Error, IPAddress.Any, 443, hostInfo.Error, 0));
                     }
                 }
 
@@ -46,12 +46,12 @@ namespace Foundation.Vpn.Hydra
                     {
                         foreach (var ipInfo in hostInfo.Addresses)
                         {
-                            connectionLogConsumer.AddEntry(new VpnConnectionLogEntry(hostInfo.HostName, (int)hostInfo.Error, ipInfo.Address, 443, (int)ipInfo.State, ipInfo.ErrorDetail));
+                            connectionLogConsumer.AddEntry(new VpnConnectionLogEntry(hostInfo.HostName, hostInfo.Error, ipInfo.Address, 443, ipInfo.State, ipInfo.ErrorDetail));
                         }
                     }
                     else
                     {
-                        connectionLogConsumer.AddEntry(new VpnConnectionLogEntry(hostInfo.HostName, (int)hostInfo.Error, IPAddress.Any, 443, (int)hostInfo.Error, 0));
+                        connectionLogConsumer.AddEntry(new VpnConnectionLogEntry(hostInfo.HostName, hostInfo.Error, IPAddress.Any, 443, hostInfo.Error, 0));
                     }
                 }
             }
