@@ -165,15 +165,11 @@ namespace Foundation.Vpn.Hydra
             {
                 lock (_processPermitRulesLocker)
                 {
-                    var builder = Context
+                    _processPermitRules.Add(Context
                         .CreateFilteringRule($"Permit process {path}")
-                        .WithProcessName(path);
-
-                    var filteringRule = builder
-                       .WithFilteringFlags(FilteringFlags.None)
-                       .Build();
-
-                    _processPermitRules.Add(filteringRule);
+                        .WithProcessName(path)
+                        .WithFilteringFlags(FilteringFlags.None)
+                        .Build());
                 }
 
                 UpdateRules();
@@ -333,19 +329,12 @@ namespace Foundation.Vpn.Hydra
                             .Select(x => x.Address)
                             .Where(x => !x.IsAny())
                             .Select(
-                                address =>
-                                {
-                                    var builder = Context
-                                        .CreateFilteringRule($"Permit VPN adapter {address}")
-                                        .WithAddressFamily(address.AddressFamily)
-                                        .WithLocalIPAddress(address);
-
-                                    var filteringRule = builder
-                                        .WithFilteringFlags(FilteringFlags.None)
-                                        .Build();
-
-                                    return filteringRule;
-                                })
+                                address => Context
+                                    .CreateFilteringRule($"Permit VPN adapter {address}")
+                                    .WithAddressFamily(address.AddressFamily)
+                                    .WithLocalIPAddress(address)
+                                    .WithFilteringFlags(FilteringFlags.None)
+                                    .Build())
                             .ToList();
 
                         _virtualAdapterPermitRules.AddRange(filteringRules);
