@@ -97,10 +97,10 @@ namespace Foundation.Vpn.Hydra
                 // reference.
                 if (sectionMetadata.Count > 0)
                 {
-                    var temp = new List<Section>(sections);
-                    temp.AddRange(await _serviceDiscoverySource.QuerySections(location, sectionMetadata,
+                    var allSections = new List<Section>(sections);
+                    allSections.AddRange(await _serviceDiscoverySource.QuerySections(location, sectionMetadata,
                         cancellationToken));
-                    sections = temp;
+                    sections = allSections;
                 }
 
                 // Keys match case-insensitively. When a key appears more than once, the copy with
