@@ -932,7 +932,7 @@ namespace Foundation.ExtProc.Hydra
 					HRESULT hr = new HRESULT(value);
 					// Facility 175 is where adapter-specific HRESULTs live. Only those are mapped
 					// to a NetworkAdapterStatus; anything else gives a generic adapter exception.
-					if (hr.Facility == 175)
+					if (hr.Facility == AdapterError.Facility)
 					{
 						return new VpnAdapterException(GetAdapterStatus(hr), exception.Message, exception);
 					}

@@ -29,7 +29,7 @@ namespace Foundation.ExtProc.Hydra
     /// <summary>The helper's failures of InitNetworkDevice: HRESULTs of its facility 175 (packet manager).</summary>
     public static class AdapterError
     {
-        private const int Facility = 175;
+        internal const int Facility = 175;
 
         public static readonly HRESULT PKTMGR_E_ALREADY_ASSIGNED = Create(1);
         public static readonly HRESULT PKTMGR_E_ADAPTER_NOT_FOUND = Create(2);
