@@ -1,6 +1,6 @@
 // Stand-ins for the obfuscator's runtime: the hidden-string tables, the start-up call and the
 // argument check the obfuscated classes call. Nothing is decoded: a hidden string is the placeholder
-// "UNREADABLE_" + its number, the form the first commit uses for hidden literals.
+// "UNREADABLE_" + its number, the form the code uses for its hidden literals.
 using System;
 
 internal static class OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP
