@@ -112,11 +112,9 @@ namespace ServiceDiagnostics
                 value is IDictionary<string, object> flags)
             {
                 if (flags.Count > 0) return metadata;
-                // An empty map is replaced by a fresh one holding the flag.
-                flags = CreateFlags();
             }
-            else
-                flags = CreateFlags();
+            // A missing, non-dictionary or empty map is replaced by a fresh one holding the flag.
+            flags = CreateFlags();
 
             if (properties.IsReadOnly) properties = new Dictionary<string, object>(properties);
             properties[StringTable.Strings.Get(1586)] = flags;
